@@ -1,0 +1,14 @@
+using UnityEngine;
+
+public class MagnetPullParticle : MonoBehaviour
+{
+    void Start()
+    {
+
+    }
+
+    void Update()
+    {
+
+    }
+}

@@ -1,0 +1,60 @@
+using System;
+using BoplFixedMath;
+using UnityEngine;
+
+/// <summary>
+/// Registers the player's revive marker. Only one marker per caster is live; an older one is ended
+/// first.
+/// </summary>
+public class Revive : MonoUpdatable
+{
+	private void Awake()
+	{
+		Updater.RegisterUpdatable(this);
+	}
+
+	public override void Init()
+	{
+	}
+
+	public void SetReviveFlag(GameObject indicator)
+	{
+		bool flag = this.reviveIndicator != null && !this.reviveIndicator.IsDestroyed;
+		if (flag)
+		{
+			this.reviveIndicator.End();
+			// Walks backwards and removes null or destroyed entries, decrementing only when
+			// nothing was removed, so removals never skip an entry.
+			int i = this.player.RespawnPositions.Count - 1;
+			while (i >= 0 && i < this.player.RespawnPositions.Count)
+			{
+				bool flag2 = this.player.RespawnPositions[i] == null || (this.player.RespawnPositions[i] != null && this.player.RespawnPositions[i].IsDestroyed);
+				if (flag2)
+				{
+					this.player.RespawnPositions.RemoveAt(i);
+				}
+				else
+				{
+					i--;
+				}
+			}
+		}
+		this.reviveIndicator = indicator.GetComponent<RevivePositionIndicator>();
+		this.player = PlayerHandler.Get().GetPlayer(base.GetComponent<IPlayerIdHolder>().GetPlayerId());
+		// Marks that the next death will revive at a registered position.
+		this.player.ExtraLife = ReviveStatus.willReviveOnDeath;
+		this.player.ReviveInstance = this;
+		this.player.RespawnPositions.Add(this.reviveIndicator);
+	}
+
+	public override void UpdateSim(Fix SimDeltaTime)
+	{
+	}
+
+	private Player player;
+
+	[SerializeField]
+	private Vec2 positionOffset;
+
+	private RevivePositionIndicator reviveIndicator;
+}

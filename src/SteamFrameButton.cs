@@ -1,0 +1,10 @@
+using UnityEngine;
+using UnityEngine.UI;
+
+public class SteamFrameButton : MonoBehaviour
+{
+	public Image image;
+	public Button button;
+
+	[SerializeField] AnimationCurve AnimateIn;
+}

@@ -1,3 +1,4 @@
+using BoplFixedMath;
 public class ManualPlayerController : UnityEngine.MonoBehaviour {
 
     public int PlayerId = 1;

@@ -1,3 +1,4 @@
+using BoplFixedMath;
 public static class PhysTools {
     public const float RadiansToDegrees = 57.295776f;
 

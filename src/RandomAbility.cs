@@ -1,3 +1,4 @@
+using BoplFixedMath;
 using UnityEngine;
 
 public partial class RandomAbility : MonoUpdatable, IAbilityComponent, IPlayerIdHolder

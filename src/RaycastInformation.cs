@@ -1,3 +1,4 @@
+using BoplFixedMath;
 public struct RaycastInformation
 {
 	public Vec2 nearPos;

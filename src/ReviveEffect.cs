@@ -1,3 +1,4 @@
+using BoplFixedMath;
 using System.Collections.Generic;
 using UnityEngine;
 

@@ -1,3 +1,4 @@
+using BoplFixedMath;
 using Steamworks.Data;
 using UnityEngine;
 

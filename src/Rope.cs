@@ -1,3 +1,4 @@
+using BoplFixedMath;
 using UnityEngine;
 
 public class Rope : MonoUpdatable

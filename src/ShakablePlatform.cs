@@ -1,3 +1,4 @@
+using BoplFixedMath;
 using UnityEngine;
 using UnityEngine.U2D;
 

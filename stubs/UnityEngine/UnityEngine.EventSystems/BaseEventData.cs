@@ -1,0 +1,10 @@
+// Stand-in for the engine's UnityEngine.EventSystems.BaseEventData.
+namespace UnityEngine.EventSystems
+{
+	public class BaseEventData
+	{
+		public BaseEventData(EventSystem eventSystem)
+		{
+		}
+	}
+}

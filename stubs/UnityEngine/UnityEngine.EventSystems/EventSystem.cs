@@ -1,0 +1,33 @@
+// Stand-in for the engine's UnityEngine.EventSystems.EventSystem: the current system and its selection; no raycasting or input module.
+namespace UnityEngine.EventSystems
+{
+	public class EventSystem : UIBehaviour
+	{
+		public static EventSystem current { get; set; }
+
+		public GameObject currentSelectedGameObject { get; private set; }
+
+		public void SetSelectedGameObject(GameObject selected)
+		{
+			currentSelectedGameObject = selected;
+		}
+
+		protected override void OnEnable()
+		{
+			base.OnEnable();
+			if (current == null)
+				current = this;
+		}
+
+		protected override void OnDisable()
+		{
+			if (current == this)
+				current = null;
+			base.OnDisable();
+		}
+
+		protected virtual void Update()
+		{
+		}
+	}
+}

@@ -1,0 +1,17 @@
+// Stand-in for the engine's UnityEngine.UI.Graphic: keeps its colour and material; draws nothing.
+using UnityEngine.EventSystems;
+
+namespace UnityEngine.UI
+{
+	[RequireComponent(typeof(RectTransform))]
+	public abstract class Graphic : UIBehaviour
+	{
+		public virtual Color color { get; set; } = Color.white;
+
+		public virtual Material material { get; set; }
+
+		public virtual Material materialForRendering => material;
+
+		public RectTransform rectTransform => transform as RectTransform;
+	}
+}

@@ -1,0 +1,17 @@
+// Stand-in for the engine's UnityEngine.Bounds: an axis-aligned box given by centre and size.
+namespace UnityEngine
+{
+	public struct Bounds
+	{
+		public Vector3 center;
+		public Vector3 size;
+
+		public Bounds(Vector3 center, Vector3 size)
+		{
+			this.center = center;
+			this.size = size;
+		}
+
+		public Vector3 extents => size * 0.5f;
+	}
+}

@@ -1,0 +1,15 @@
+// Stand-in for the engine's UnityEngine.GradientAlphaKey: an alpha at a time of a Gradient.
+namespace UnityEngine
+{
+	public struct GradientAlphaKey
+	{
+		public float alpha;
+		public float time;
+
+		public GradientAlphaKey(float alpha, float time)
+		{
+			this.alpha = alpha;
+			this.time = time;
+		}
+	}
+}

@@ -1,0 +1,11 @@
+// Stand-in for the engine's UnityEngine.Resolution: a screen size.
+namespace UnityEngine
+{
+	public struct Resolution
+	{
+		public int width { get; set; }
+		public int height { get; set; }
+
+		public override string ToString() => width + " x " + height;
+	}
+}

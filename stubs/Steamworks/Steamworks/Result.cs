@@ -1,0 +1,10 @@
+// Stand-in for the Steam platform's Result codes.
+namespace Steamworks
+{
+	public enum Result
+	{
+		OK = 1,
+		Fail = 2,
+		NoConnection = 3,
+	}
+}

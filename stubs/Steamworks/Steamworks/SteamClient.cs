@@ -1,0 +1,52 @@
+// Stand-in for the Steam platform's SteamClient: this process's user, logged on to the loopback hub (STEAM_STANDIN_* settings).
+using System;
+
+namespace Steamworks
+{
+	public static class SteamClient
+	{
+		internal static HubConnection Hub;
+
+		public static bool IsValid => Hub != null;
+
+		public static bool IsLoggedOn => Hub != null && Hub.Online;
+
+		public static SteamId SteamId { get; private set; }
+
+		public static string Name { get; private set; }
+
+		public static uint AppId { get; private set; }
+
+		public static void Init(uint appid, bool asyncCallbacks = true)
+		{
+			if (Hub != null)
+				return;
+			if (!int.TryParse(Environment.GetEnvironmentVariable("STEAM_STANDIN_PORT"), out int port) || port <= 0 || port > 65535)
+				throw new Exception("Steam stand-in: STEAM_STANDIN_PORT is not set, no Steam");
+			if (!ulong.TryParse(Environment.GetEnvironmentVariable("STEAM_STANDIN_USER_ID"), out ulong id) || id == 0)
+				id = 76561197960265728UL + (uint)Environment.ProcessId;
+			string name = Environment.GetEnvironmentVariable("STEAM_STANDIN_USER_NAME");
+			if (string.IsNullOrEmpty(name))
+				name = "Player " + (uint)id;
+			Hub = HubConnection.Open(port, id, name, asyncCallbacks);
+			SteamId = id;
+			Name = name;
+			AppId = appid;
+		}
+
+		public static void RunCallbacks()
+		{
+			Hub?.RunCallbacks();
+		}
+
+		public static void Shutdown()
+		{
+			HubConnection hub = Hub;
+			Hub = null;
+			SteamId = default;
+			Name = null;
+			AppId = 0;
+			hub?.Close();
+		}
+	}
+}

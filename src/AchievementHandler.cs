@@ -214,7 +214,7 @@ public class AchievementHandler : MonoBehaviour
             for (int i = 0; i < players.Count; i++)
             {
                 List<Sprite> icons = players[i].AbilityIcons;
-                List<int> abilities = players[i].Abilities;
+                List<GameObject> abilities = players[i].Abilities;
                 if (icons.Count != 3)
                 {
                     achievedRandomAbilities = false;

@@ -270,7 +270,7 @@ public class AudioManager : MonoBehaviour
         return null;
     }
 
-    public void PlayOrContinueLoop(string name)
+    public void PlayOrContinueLoop(string name, bool unused = false)
     {
         for (int i = 0; i < sounds.Length; i++)
         {
@@ -299,7 +299,7 @@ public class AudioManager : MonoBehaviour
         return new InterruptableAudio(null, -1, -1);
     }
 
-    public void Play(string name)
+    public void Play(string name, bool unused = false)
     {
         Play(name, 0f);
     }

@@ -233,13 +233,13 @@ public class Drill : MonoUpdatable, IAbilityComponent
 		this.stuckInGround = false;
 		if (this.isDrilling)
 		{
-			num = DetPhysics.Get().CollideBox(box, ref Drill.collisionBuffer, this.drillables, null, null);
+			num = DetPhysics.Get().CollideBox(box, ref Drill.collisionBuffer, this.drillables);
 		}
 		else
 		{
 			// Same query as the drilling branch. Before the enter animation finishes, or after
 			// release, any overlap counts as stuck and zeroes self-imposed velocity.
-			num = DetPhysics.Get().CollideBox(box, ref Drill.collisionBuffer, this.drillables, null, null);
+			num = DetPhysics.Get().CollideBox(box, ref Drill.collisionBuffer, this.drillables);
 			if (num > 0)
 			{
 				this.stuckInGround = true;

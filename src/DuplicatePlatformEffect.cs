@@ -358,7 +358,7 @@ public class DuplicatePlatformEffect : MonoUpdatable
 					list[k].parent = null;
 				}
 				DetPhysics.Get().DeleteObjectFromDuplicateListWithId(hierarchyNumberOfGunTransform, 20);
-				GameObject gameObject = ShootDuplicator.DuplicateObject(newPlatformPos, srr.gameObject, 1800, safeDup: true, hierarchyNumberOfGunTransform);
+				GameObject gameObject = ShootDuplicator.DuplicateObject(newPlatformPos, srr.gameObject, 1800, allowOnlyASingleCopyWithInifinteLifespan: true, hierarchyNumberOfGunTransform);
 				for (int l = 0; l < list.Count; l++)
 				{
 					list[l].parent = transform;
@@ -403,7 +403,7 @@ public class DuplicatePlatformEffect : MonoUpdatable
 					list2[n].parent = null;
 				}
 				DetPhysics.Get().DeleteObjectFromDuplicateListWithId(hierarchyNumberOfGunTransform, 20);
-				GameObject gameObject2 = ShootDuplicator.DuplicateObject(newPlatformPos, srr.gameObject, 1800, safeDup: true, hierarchyNumberOfGunTransform);
+				GameObject gameObject2 = ShootDuplicator.DuplicateObject(newPlatformPos, srr.gameObject, 1800, allowOnlyASingleCopyWithInifinteLifespan: true, hierarchyNumberOfGunTransform);
 				for (int num4 = 0; num4 < list2.Count; num4++)
 				{
 					list2[num4].parent = transform2;

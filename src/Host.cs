@@ -1,3 +1,4 @@
+using BoplFixedMath;
 using Steamworks;
 using Steamworks.Data;
 using System;
@@ -492,7 +493,7 @@ public class Host : MonoBehaviour
             }
             if (playerOne.newTimePassed)
             {
-                float timePassedToCatchUp = playerOne.latestTimePassedReceived + playerOne.lagEstimateMillis * 0.001f;
+                float timePassedToCatchUp = playerOne.latestTimePassedReceived + (float)playerOne.lagEstimateMillis * 0.001f;
 
                 playerOne.newTimePassed = false;
                 float timedifFoundFirst = timePassedToCatchUp - timePassed;
@@ -813,7 +814,7 @@ public class Host : MonoBehaviour
 
     public void ReadPacket(byte[] bytes, int size)
     {
-        int clientSendingId = 0;
+        int clientSendingId = -1;
 
         if (bytes != null && size >= 1)
         {

@@ -40,7 +40,7 @@ public class LocalizationTable : ScriptableObject
     /// FR, IT, DE, ES and SE use the en font, and PTBR and TR use the pl font. KO, ZHCN and ZHTW
     /// share one asset. Unknown languages fall back to en.
     /// </summary>
-    public TMPro.TMP_FontAsset GetFont(Language lang, bool useFontWithStroke)
+    public TMPro.TMP_FontAsset GetFont(Language lang, bool useFontWithStroke = false)
     {
         if (useFontWithStroke)
         {

@@ -678,7 +678,7 @@ public class MachoThrow2 : MonoUpdatable, IAbilityComponent
 			component5.rotation = Fix.Zero;
 			int key = DetPhysics.Get().circles.ColliderIndex(component.gameObject.GetInstanceID());
 			DetPhysics.Get().circles.physicsBodies[key].orientation = Fix.Zero;
-			component.Initialize(component.GetPlayerId(), component.childNode, component.SurfaceOffset / scale, Fix.Zero, boulderSrr, scale, init: true);
+			component.Initialize(component.GetPlayerId(), component.childNode, component.SurfaceOffset / scale, Fix.Zero, boulderSrr, scale, skipInit: true);
 		}
 		else if ((bool)component2)
 		{

@@ -1,3 +1,4 @@
+using BoplFixedMath;
 using System.Collections.Generic;
 using UnityEngine;
 using BFix = BoplFixedMath.Fix;
@@ -187,7 +188,7 @@ public class Machoman : MonoUpdatable, IAbilityComponent
 
         // Set on every tick, before any early return, so invulnerability holds only while blocking
         // and is cleared in all other states, transforming included.
-        playerCol.SetInvulnerable(state == MachoState.blocking);
+        playerCol.SetInvulnerable(state == MachoState.blocking, PlayerCollision.Mask_IsBlocking);
 
         if (state == MachoState.transforming) return;
 
@@ -399,7 +400,7 @@ public class Machoman : MonoUpdatable, IAbilityComponent
                 if (other != null)
                 {
                     // it's a player
-                    other.killPlayer(playerInfo.playerId);
+                    other.killPlayer(playerInfo.playerId, true);
                     continue;
                 }
 

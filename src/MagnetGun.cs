@@ -491,8 +491,8 @@ public class MagnetGun : MonoUpdatable, IAbilityComponent
                         heldItemSlimeController.body.ropeBody.SetTimeInAir(Fix.One/10, heldItemSlimeController.body.topAttachment);
                     }
 
-                    heldItemSlimeController.ApplyRagDoll(fireRagdollDuration, ragDollForce);
-                    heldItemSlimeController?.playerPhysics.VelocityBasedRaycasts(true);
+                    heldItemSlimeController.ApplyRagDoll(fireRagdollDuration, ragDollForce, true);
+                    heldItemSlimeController?.playerPhysics.VelocityBasedRaycasts(true, Updater.standardFixedDeltaTime);
                     heldItemSlimeController = null;
                     break;
                 case HeldItemType.blackhole:

@@ -525,7 +525,7 @@ public class NetworkTools
             data[index++] = seqNumBytes[3];
         }
 
-        data[index] = last32Inputs[index++].input.targetDelayBufferSize;
+        data[index++] = last32Inputs[0].input.targetDelayBufferSize;
 
         // Angles are single bytes and need no swapping.
         for (int i = 0; i < 32; i++)

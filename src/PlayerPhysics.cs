@@ -300,7 +300,7 @@ public class PlayerPhysics : MonoUpdatable
     /// move along the surface, 
     /// also test for surface that has been dropped by the player, allow the player to be dropped away
     /// </summary>
-    public void Move(Vec2 inputVector, Fix simDeltaTime, bool moveAlongSurface = true)
+    public void Move(Vec2 inputVector, Fix simDeltaTime, bool moveAlongSurface = true, bool shouldBounce = false)
     {
         if (isGrounded == false)
         {

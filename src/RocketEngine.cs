@@ -156,7 +156,7 @@ public class RocketEngine : MonoUpdatable, IPlatformAttachable
     void TurnOff()
     {
         isEngineOn = false;
-        childAnimation.beginAnimation(new SpriteFrame[1] { null });
+        childAnimation.beginAnimation(new SpriteFrame[1] { default });
         childAnimation.enabled = false;
     }
 

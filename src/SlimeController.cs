@@ -96,7 +96,7 @@ public class SlimeController : MonoUpdatable, IPlayerIdHolder, ICollisionCallbac
     public Sprite CloseToPlayerRopeIcon;
     public Sprite ReelinRopeIcon;
 
-    private PhysicsParent ropeCastBuffer = null;
+    private PhysicsParent ropeCastBuffer;
 
     private bool wasUpsideDown = false;
 
@@ -535,7 +535,7 @@ public class SlimeController : MonoUpdatable, IPlayerIdHolder, ICollisionCallbac
         body.simulated = false;
         body.selfImposedVelocity = Vec2.zero;
         body.externalVelocity = Vec2.zero;
-        Vec2 vel = playerPhysics.Speed;
+        Fix vel = playerPhysics.Speed;
         // A reviving player (State.nothing) does not play the spawn animation.
         if (currentState != State.nothing)
         {

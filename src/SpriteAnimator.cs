@@ -498,7 +498,7 @@ public class SpriteAnimator : MonoUpdatable
     /// Clears any queued animation and callback, so calling this cancels a pending
     /// beginAnimThenPlayAnim.
     /// </summary>
-    public void beginAnimation(SpriteFrame[] anim)
+    public void beginAnimation(SpriteFrame[] anim, float speed = 1f)
     {
         animType = AnimationType.looped;
 
@@ -548,7 +548,7 @@ public class SpriteAnimator : MonoUpdatable
     /// <summary>
     /// The callback is set after beginAnimation, because beginAnimation clears it.
     /// </summary>
-    public void beginAnim(SpriteFrame[] anim, Action onAnimationSwapped)
+    public void beginAnim(SpriteFrame[] anim, Action onAnimationSwapped = null)
     {
         beginAnimation(anim);
         this.animationSwappedCallBack = onAnimationSwapped;
@@ -561,7 +561,7 @@ public class SpriteAnimator : MonoUpdatable
     /// <summary>
     /// The action runs once at the end of the first loop, while the last frame is still shown.
     /// </summary>
-    public void beginAnimThenDoAction(SpriteFrame[] anim, Action action)
+    public void beginAnimThenDoAction(SpriteFrame[] anim, Action action, float speed = 1f)
     {
         beginAnimation(anim);
         callBackOnLastFrame = true;

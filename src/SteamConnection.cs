@@ -50,7 +50,7 @@ public class SteamConnection : ConnectionManager
 		{
 			for (int i = 0; i < otherPlayers.Count; i++)
 			{
-				if (otherPlayers[i].Connected)
+				if (otherPlayers[i].Connected && !otherPlayers[i].haveSentInit_hostonly)
 				{
 					NetworkTools.EncodeLobbyInit(ref lobbyInitBuffer, new LobbyInit { nrOfAbilites = (byte)Settings.Get().NumberOfAbilities, extraByte = 0 });
 					otherPlayers[i].Connection.SendMessage(lobbyInitBuffer);

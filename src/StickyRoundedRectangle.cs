@@ -245,7 +245,7 @@ public class StickyRoundedRectangle : MonoUpdatable
 	/// path is the outline grown by playerRadius, so each corner arc gains playerRadius·π/2 and the
 	/// whole loop gains playerRadius·2π.
 	/// </summary>
-	public Vec2 PositionFromLocalPlayerPos(Fix localPlayerPos, Fix playerRadius)
+	public Vec2 PositionFromLocalPlayerPos(Fix localPlayerPos, Fix playerRadius = default)
 	{
 		localPlayerPos *= totalCircum + playerRadius * Fix.PiTimes2;
 		Fix fix = Fix.Zero;
@@ -311,7 +311,7 @@ public class StickyRoundedRectangle : MonoUpdatable
 	/// Inverse of PositionFromLocalPlayerPos. It sums the zones before the point's zone, adds the
 	/// offset within that zone, and divides by the same grown loop length.
 	/// </summary>
-	public Fix LocalPlayerPosFromPos(Vec2 pos, Fix playerRadius)
+	public Fix LocalPlayerPosFromPos(Vec2 pos, Fix playerRadius = default)
 	{
 		ZoneNormal zoneNormal = currentNormalZoned(pos);
 		Fix fix = Fix.Zero;

@@ -1,0 +1,6 @@
+public enum BeamState
+{
+	enter,
+	loop,
+	exit
+}

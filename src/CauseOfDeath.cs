@@ -1,0 +1,9 @@
+public enum CauseOfDeath
+{
+	NotDeadYet,
+	Other,
+	Accident,
+	Squished,
+	Beamed,
+	Eaten
+}

@@ -1,0 +1,8 @@
+public enum CharSelectMenu
+{
+	join,
+	select,
+	abilityGrid,
+	ready,
+	trueReady
+}

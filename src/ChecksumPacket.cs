@@ -1,0 +1,6 @@
+public struct ChecksumPacket
+{
+	public byte level;
+	public uint seqNumber;
+	public ulong checkSum;
+}

@@ -1,0 +1,7 @@
+public enum DuplicatePattern
+{
+	line,
+	circle,
+	randomCircle,
+	fan
+}

@@ -1,0 +1,4 @@
+public interface IGrenadeDetonation
+{
+	void Detonate();
+}

@@ -1,0 +1,6 @@
+public interface IMenuItem
+{
+	bool InputActive { get; set; }
+
+	void Init();
+}

@@ -1,0 +1,7 @@
+using UnityEngine;
+
+public interface IPlaceObject
+{
+	AbilityExitInfo ModifyExitInfo(AbilityExitInfo info);
+	GameObject Place(int playerId, StickyRoundedRectangle ground);
+}

@@ -1,0 +1,8 @@
+using UnityEngine;
+
+public interface IPlayerIdHolder
+{
+	int GetPlayerId();
+	Material GetPlayerMaterial();
+	void SetPlayerId(int id);
+}

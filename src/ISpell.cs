@@ -1,0 +1,6 @@
+using BoplFixedMath;
+
+public interface ISpell
+{
+	void AddScale(Fix scaleDiff);
+}

@@ -1,0 +1,5 @@
+public struct LobbyInit
+{
+	public byte nrOfAbilites;
+	public byte extraByte;
+}

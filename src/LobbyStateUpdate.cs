@@ -1,0 +1,6 @@
+public struct LobbyStateUpdate
+{
+	public byte color;
+	public byte team;
+	public byte isReady;
+}

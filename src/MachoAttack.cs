@@ -1,0 +1,7 @@
+public enum MachoAttack
+{
+	idle,
+	entering,
+	loadingClap,
+	clapping
+}

@@ -1,0 +1,12 @@
+public enum MachoState
+{
+	idle,
+	transforming,
+	run,
+	runLand,
+	turn,
+	air,
+	landIdle,
+	punch,
+	blocking
+}

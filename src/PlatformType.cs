@@ -1,0 +1,6 @@
+public enum PlatformType
+{
+	normal,
+	ice,
+	slime
+}

@@ -1,0 +1,7 @@
+public enum PunchInputBuffer
+{
+	nothing,
+	down,
+	up,
+	down2
+}

@@ -1,0 +1,7 @@
+public enum PunchState
+{
+	nothing,
+	punch1,
+	punch2,
+	punch3
+}

@@ -1,0 +1,8 @@
+public enum ReviveStatus
+{
+	NoRevive,
+	willReviveOnDeath,
+	isbeingRevived,
+	useLives,
+	permanentRevive
+}

@@ -1,0 +1,7 @@
+public enum Rumble
+{
+	None,
+	Small,
+	Big,
+	BuildTension
+}

@@ -1,0 +1,7 @@
+/// <summary>
+/// Values of Settings.Rumble.
+/// </summary>
+public enum RumbleOption
+{
+	NONE
+}

@@ -1,0 +1,7 @@
+public enum SelectionState
+{
+	Normal,
+	Highlighted,
+	Pressed,
+	Disabled
+}

@@ -1,0 +1,7 @@
+public enum Shape
+{
+	Circle,
+	Box,
+	RoundedRect,
+	Rope
+}

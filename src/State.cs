@@ -1,0 +1,10 @@
+/// <summary>
+/// The phases of MeteorSmash.
+/// </summary>
+public enum State
+{
+	Anticipation,
+	Jump,
+	Vibrate,
+	Dash
+}

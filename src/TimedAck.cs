@@ -1,0 +1,6 @@
+public struct TimedAck
+{
+	public uint seqNumber;
+	public long TimeOfArrivalTicks;
+	public byte level;
+}

@@ -1,0 +1,5 @@
+public struct TimedInputPacket
+{
+	public InputPacket input;
+	public long TimeSentTicks;
+}

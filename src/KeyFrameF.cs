@@ -1,0 +1,11 @@
+using System;
+using BoplFixedMath;
+
+[Serializable]
+public struct KeyFrameF
+{
+	public Fix time;
+	public Fix value;
+	public Fix inTangent;
+	public Fix outTangent;
+}

@@ -1,0 +1,7 @@
+/// <summary>
+/// Build indices of scenes; the levels start at Game.
+/// </summary>
+public enum SceneIndex
+{
+	Game = 6
+}

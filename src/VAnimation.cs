@@ -1,0 +1,8 @@
+using System;
+
+[Serializable]
+public struct VAnimation
+{
+	public string name;
+	public VelocityFrame[] animation;
+}

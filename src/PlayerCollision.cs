@@ -172,7 +172,7 @@ public class PlayerCollision : MonoUpdatable, ICollisionCallback
 			AudioManager.Get().Play("reviveOnDeath");
 		}
 		//this should happen if the player has 0 lives left or if this is the revival
-		else if (p.ExtraLife == ReviveStatus.useLives || p.ExtraLife == ReviveStatus.isbeingRevived)
+		else if (p.ExtraLife == ReviveStatus.NoRevive || p.ExtraLife == ReviveStatus.isbeingRevived)
 		{
 			SlimeController s = GetComponent<SlimeController>();
 

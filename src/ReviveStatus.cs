@@ -3,6 +3,5 @@ public enum ReviveStatus
 	NoRevive,
 	willReviveOnDeath,
 	isbeingRevived,
-	useLives,
 	permanentRevive
 }

@@ -119,7 +119,11 @@ namespace UnityEngine.SceneManagement
 					Time.timeSinceLevelLoad = 0f;
 				}
 				EngineLoop.RunBuilder(entry.builder);
-				EngineLoop.SendLevelWasLoaded(entry.buildIndex);
+				EngineLoop.DestroyDue();
+				if (mode == LoadSceneMode.Single)
+				{
+					EngineLoop.SendLevelWasLoaded(entry.buildIndex);
+				}
 				sceneLoaded?.Invoke(scene, mode);
 			}
 			finally

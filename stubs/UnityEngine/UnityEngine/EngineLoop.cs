@@ -109,6 +109,15 @@ namespace UnityEngine
 					Call(mb.Messages.LateUpdate, mb);
 				}
 			}
+			DestroyDue();
+			SceneManager.ApplyPending();
+			Compact();
+			inFrame = false;
+		}
+
+		// Applies the destroys whose time has come: at the end of a frame, and right after a scene load.
+		internal static void DestroyDue()
+		{
 			for (int pass = 0; pass < 10; pass++)
 			{
 				List<Object> due = new List<Object>();
@@ -130,9 +139,6 @@ namespace UnityEngine
 					DestroyNow(obj);
 				}
 			}
-			SceneManager.ApplyPending();
-			Compact();
-			inFrame = false;
 		}
 
 		// Destroys every object, prefabs and DontDestroyOnLoad ones included, and clears the loop, the clock and the scene.

@@ -1,0 +1,108 @@
+using System.Collections.Generic;
+using System.Globalization;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
+using UnityEngine.SceneManagement;
+
+/// <summary>
+/// The engine host's part, for Program and the tests: registers the scenes, adds the devices, builds the assets, loads
+/// the first scene and runs frames at 60 a second. Devices are kept from one start to the next, so their names stay.
+/// </summary>
+public static class Launcher
+{
+	public const float FrameTime = 1f / 60f;
+
+	static readonly Dictionary<string, InputDevice> devices = new Dictionary<string, InputDevice>();
+	static bool logsScenes;
+
+	// Frames run since Start.
+	public static int Frame { get; private set; }
+
+	// Keyboard, Mouse and the named gamepads ("Gamepad", "Gamepad1", ...) with nothing pressed, the scenes, the assets,
+	// then "MainMenu".
+	public static void Start(params string[] gamepads)
+	{
+		Frame = 0;
+		List<string> wanted = new List<string> { "Keyboard", "Mouse" };
+		wanted.AddRange(gamepads);
+		foreach (KeyValuePair<string, InputDevice> pair in devices)
+		{
+			if (!wanted.Contains(pair.Key))
+			{
+				InputSystem.RemoveDevice(pair.Value);
+			}
+		}
+		foreach (string name in wanted)
+		{
+			if (devices.TryGetValue(name, out InputDevice device))
+			{
+				InputSystem.AddDevice(device);
+				Release(device);
+			}
+			else
+			{
+				devices[name] = name == "Keyboard" ? InputSystem.AddDevice<Keyboard>() : name == "Mouse" ? InputSystem.AddDevice<Mouse>() : (InputDevice)InputSystem.AddDevice<Gamepad>(name);
+			}
+		}
+		RegisterScenes();
+		GameAssets.Build();
+		SceneManager.LoadScene("MainMenu");
+	}
+
+	// Sets a device's control ("Gamepad buttonSouth", "Keyboard enter", "Gamepad leftStick/x"); it applies at the next frame.
+	public static void Set(string device, string control, float value)
+	{
+		InputSystem.SetControlValue(InputSystem.GetDevice(device)[control], value);
+	}
+
+	// Runs frames until count have run or the game quits.
+	public static void RunFrames(int count)
+	{
+		for (int i = 0; i < count && !EngineLoop.QuitRequested; i++)
+		{
+			EngineLoop.RunFrame(FrameTime);
+			Frame++;
+		}
+	}
+
+	// One line per player of PlayerHandler's list.
+	public static void LogPlayers()
+	{
+		foreach (Player p in PlayerHandler.Get().PlayerList())
+		{
+			EngineLoop.Log(string.Format(CultureInfo.InvariantCulture, "Player {0} team {1} alive {2} won {3} position ({4:0.###}, {5:0.###})", p.Id, p.Team, p.IsAlive ? "true" : "false", p.GamesWon, (float)p.Position.x, (float)p.Position.y));
+		}
+	}
+
+	static void RegisterScenes()
+	{
+		SceneManager.RegisterScene("MainMenu", 0, MainMenuScene.Build);
+		SceneManager.RegisterScene("Replay", 1, ReplayScene.Build);
+		SceneManager.RegisterScene("ChSelect_online", 2, OnlineSelectScene.Build);
+		SceneManager.RegisterScene("Tutorial", 3, TutorialScene.Build);
+		SceneManager.RegisterScene("winnerTriangle", 4, WinnerTriangleScene.Build);
+		SceneManager.RegisterScene("CharacterSelect", 5, CharacterSelectScene.Build);
+		for (int level = 0; level < LevelScene.LevelCount; level++)
+		{
+			int l = level;
+			SceneManager.RegisterScene("Level" + (l + 1), (int)SceneIndex.Game + l, () => LevelScene.Build(l));
+		}
+		if (!logsScenes)
+		{
+			logsScenes = true;
+			SceneManager.sceneLoaded += (scene, mode) => EngineLoop.Log("Scene: " + scene.name + " (" + scene.buildIndex + ")");
+		}
+	}
+
+	static void Release(InputDevice device)
+	{
+		foreach (InputControl control in device.allControls)
+		{
+			if (control is AxisControl && !control.synthetic)
+			{
+				InputSystem.SetControlValue(control, 0);
+			}
+		}
+	}
+}

@@ -1,0 +1,197 @@
+using System.Collections.Generic;
+using BoplFixedMath;
+using UnityEngine;
+using UnityEngine.InputSystem;
+
+/// <summary>
+/// The prefabs a level spawns from: the player (SlimeController and what it looks up), its input
+/// handler with the player action map, the three ability-ready indicators and the effects a
+/// player leaves behind. Built once as prefabs, again after EngineLoop.Reset.
+/// </summary>
+public static class MatchPrefabs
+{
+	static SlimeController player;
+	static InputUpdater inputUpdater;
+	static List<GameObject> indicators;
+	static DynamicAbilityPickup pickup;
+	static ReviveEffect reviveEffect;
+
+	public static SlimeController Player
+	{
+		get
+		{
+			Ensure();
+			return player;
+		}
+	}
+
+	public static InputUpdater InputUpdater
+	{
+		get
+		{
+			Ensure();
+			return inputUpdater;
+		}
+	}
+
+	public static List<GameObject> AbilityReadyIndicators
+	{
+		get
+		{
+			Ensure();
+			return indicators;
+		}
+	}
+
+	static void Ensure()
+	{
+		if (player != null)
+		{
+			return;
+		}
+		using (EngineLoop.PrefabScope())
+		{
+			indicators = new List<GameObject>();
+			for (int i = 0; i < 3; i++)
+			{
+				indicators.Add(BuildIndicator(i));
+			}
+			pickup = BuildPickup();
+			player = BuildPlayer();
+			reviveEffect = BuildReviveEffect();
+			player.GetComponent<PlayerCollision>().reviveEffectPrefab = reviveEffect;
+			inputUpdater = BuildInputUpdater();
+		}
+	}
+
+	public static GameObject Object(string name, Transform parent, string layer = "Default")
+	{
+		GameObject go = new GameObject(name);
+		go.layer = LayerMask.NameToLayer(layer);
+		if (parent != null)
+		{
+			go.transform.SetParent(parent, false);
+		}
+		return go;
+	}
+
+	static SlimeController BuildPlayer()
+	{
+		GameObject go = Object("Player", null, "Player");
+		go.AddComponent<FixTransform>();
+		Serialized.Set(go.AddComponent<DPhysicsCircle>(), "startRadius", (Fix)0.76f);
+		go.AddComponent<PlayerBody>();
+		go.AddComponent<PlayerPhysics>();
+		PlayerCollision collision = go.AddComponent<PlayerCollision>();
+		collision.deathEffect = MatchArt.DeathEffect();
+		SlimeController slime = go.AddComponent<SlimeController>();
+		DestroyIfOutsideSceneBounds bounds = go.AddComponent<DestroyIfOutsideSceneBounds>();
+		bounds.DestroyIfTooFarX = true;
+		bounds.DownEffect = MatchArt.Effect();
+
+		GameObject flip = Object("Flip", go.transform, "Player");
+		flip.AddComponent<FlippingTransform>();
+		GameObject sprite = Object("Sprite", flip.transform, "Player");
+		sprite.tag = "PlayerSprite";
+		sprite.AddComponent<SpriteRenderer>().sprite = MatchArt.Sprite();
+		sprite.AddComponent<SpriteAnimator>();
+
+		slime.animData = MatchArt.Animations(3, 6, new[] { "spawn", "idle", "run", "stop", "runTurnAround", "land", "fallLeftLoop", "ragdollFast", "ragdollSlow", "bite", "chew", "swallow" }, "fallLeft");
+		slime.AbilityReadyIndicators = new AbilityReadyIndicator[0];
+		slime.abilityIconsFull = GameAssets.AbilityIcons;
+		slime.abilityIconsDemo = GameAssets.AbilityIconsDemo;
+		Serialized.Set(slime, "abilityPickupPrefab", pickup);
+		slime.AbilityResetEffect = MatchArt.Effect();
+		slime.RopeCircleCastRadius = 3;
+		slime.CloseToPlayerRopeIcon = MatchArt.Sprite();
+		slime.ReelinRopeIcon = MatchArt.Sprite();
+		slime.ragDollSpeedFallOff01 = MatchArt.FixedCurve(0, 1, 1, 0);
+		slime.scaleDiffBeforeNomNom = (Fix)0.5f;
+		slime.scaleIncreaseOnNom = (Fix)0.01f;
+		return slime;
+	}
+
+	static GameObject BuildIndicator(int index)
+	{
+		GameObject go = Object("AbilityReadyIndicator" + index, null, "effect");
+		go.transform.localPosition = new Vector3(index - 1, 1.6f, 0);
+		go.AddComponent<SpriteRenderer>().sprite = MatchArt.Sprite();
+		go.AddComponent<FollowTransform>();
+		AbilityReadyIndicator indicator = go.AddComponent<AbilityReadyIndicator>();
+		indicator.ResetColorAnimation = MatchArt.Curve(0, 1, 0.3f, 0);
+		indicator.ResetSizeAnimation = MatchArt.Curve(0, 1.2f, 0.3f, 0.7f);
+		indicator.ResetColor = Color.white;
+		return go;
+	}
+
+	static DynamicAbilityPickup BuildPickup()
+	{
+		GameObject go = Object("AbilityPickup", null, "weapon");
+		go.AddComponent<FixTransform>();
+		DPhysicsCircle circle = go.AddComponent<DPhysicsCircle>();
+		Serialized.Set(circle, "startRadius", Fix.One);
+		circle.manuallyCallInit = true;
+		go.AddComponent<BoplBody>().gravityScale = Fix.Zero;
+		go.AddComponent<SpriteRenderer>().sprite = MatchArt.Sprite();
+		go.AddComponent<DestroyIfOutsideSceneBounds>().DestroyIfTooFarX = true;
+		DynamicAbilityPickup pickup = go.AddComponent<DynamicAbilityPickup>();
+		pickup.abilityIcons = GameAssets.AbilityIcons;
+		pickup.abilityIcons_demo = GameAssets.AbilityIconsDemo;
+		pickup.scaleAnimOnAbilitySwap = MatchArt.FixedCurve(0, 0, 1, 0);
+		pickup.vibrationStr = (Fix)0.05f;
+		pickup.vibrationDuration = (Fix)0.5f;
+		return pickup;
+	}
+
+	static ReviveEffect BuildReviveEffect()
+	{
+		GameObject go = Object("ReviveEffect", null, "effect");
+		go.AddComponent<FixTransform>();
+		go.AddComponent<SpriteRenderer>().sprite = MatchArt.Sprite();
+		go.AddComponent<SpriteAnimator>();
+		ReviveEffect revive = go.AddComponent<ReviveEffect>();
+		Serialized.Set(revive, "animData", MatchArt.Animations(2, 4, new[] { "wisp", "shoot" }));
+		revive.emptyPlayerPrefab = player;
+		revive.AbilityReadyIndicators = indicators.ToArray();
+		revive.teamColors = GameAssets.TeamColors;
+
+		GameObject particle = Object("ReviveParticle", null, "effect");
+		particle.AddComponent<FixTransform>();
+		particle.AddComponent<SpriteRenderer>().sprite = MatchArt.Sprite();
+		particle.AddComponent<SpriteAnimator>();
+		ReviveParticle rp = particle.AddComponent<ReviveParticle>();
+		Serialized.Set(rp, "spawnEffect", MatchArt.Animations(2, 4, new[] { "spawn" }));
+		Serialized.Set(rp, "speed", (Fix)20);
+		Serialized.Set(revive, "Particle", rp);
+		return revive;
+	}
+
+	/// <summary>
+	/// The player action map. Actions 1-4 have a keyboard/mouse binding at index 1, and action 4
+	/// two more, as InputUpdater.Init overrides them for keyboard players.
+	/// </summary>
+	public static InputActionMap PlayerActionMap()
+	{
+		InputActionMap map = new InputActionMap("Player");
+		map.AddAction("Move", InputActionType.Value, "<Gamepad>/leftStick").AddBinding("<Gamepad>/dpad");
+		map.AddAction("Jump", InputActionType.Button, "<Gamepad>/buttonSouth").AddBinding("<Keyboard>/space");
+		map.AddAction("Ability0", InputActionType.Button, "<Gamepad>/buttonWest").AddBinding("<Mouse>/leftButton");
+		map.AddAction("Ability1", InputActionType.Button, "<Gamepad>/buttonNorth").AddBinding("<Mouse>/rightButton");
+		map.AddAction("Ability2", InputActionType.Button, "<Gamepad>/buttonEast").AddBinding("<Keyboard>/leftShift").AddBinding("<Gamepad>/rightShoulder").AddBinding("<Keyboard>/e");
+		map.AddAction("Start", InputActionType.Button, "<Gamepad>/start").AddBinding("<Keyboard>/enter");
+		map.AddAction("Select", InputActionType.Button, "<Gamepad>/select").AddBinding("<Keyboard>/tab");
+		map.AddAction("W", InputActionType.Button, "<Keyboard>/w");
+		map.AddAction("A", InputActionType.Button, "<Keyboard>/a");
+		map.AddAction("S", InputActionType.Button, "<Keyboard>/s");
+		map.AddAction("D", InputActionType.Button, "<Keyboard>/d");
+		map.AddAction("AimPosition", InputActionType.Value, "<Mouse>/position");
+		return map;
+	}
+
+	static InputUpdater BuildInputUpdater()
+	{
+		GameObject go = Object("InputUpdater", null);
+		go.AddComponent<PlayerInput>().currentActionMap = PlayerActionMap();
+		return go.AddComponent<InputUpdater>();
+	}
+}

@@ -1,0 +1,57 @@
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+/// <summary>
+/// Makes the canvas pieces the menu scenes are built from: rect nodes, images and texts with blank art.
+/// </summary>
+public static class Ui
+{
+	public static RectTransform Node(string name, Transform parent, float x = 0, float y = 0, float width = 100, float height = 100)
+	{
+		RectTransform rt = new GameObject(name).AddComponent<RectTransform>();
+		if (parent != null)
+		{
+			rt.SetParent(parent, false);
+		}
+		rt.sizeDelta = new Vector2(width, height);
+		rt.anchoredPosition = new Vector2(x, y);
+		return rt;
+	}
+
+	public static Image Image(string name, Transform parent, Sprite sprite = null, float x = 0, float y = 0)
+	{
+		Image image = Node(name, parent, x, y).gameObject.AddComponent<Image>();
+		image.sprite = sprite ?? GameAssets.BlankSprite;
+		return image;
+	}
+
+	// A label; a localized one shows its text as a key of the localisation table.
+	public static TextMeshProUGUI Text(string name, Transform parent, string text, bool localized = false, float x = 0, float y = 0)
+	{
+		RectTransform rt = Node(name, parent, x, y, 300, 60);
+		TextMeshProUGUI label = rt.gameObject.AddComponent<TextMeshProUGUI>();
+		label.text = text;
+		label.font = GameAssets.LocalizationTable.enFontAsset;
+		if (localized)
+		{
+			rt.gameObject.AddComponent<LocalizedText>();
+		}
+		return label;
+	}
+
+	// Slides the given transforms in and out (AnimateInOutUI on the first one's object unless another is given).
+	public static AnimateInOutUI Slide(GameObject holder, params RectTransform[] transforms)
+	{
+		AnimateInOutUI slide = holder.AddComponent<AnimateInOutUI>();
+		slide.animatedTransforms = transforms;
+		slide.animate01 = AnimationCurve.EaseInOut(0, 0, 0.3f, 1);
+		return slide;
+	}
+
+	// A short bump from 1 up and back, for hover and pick animations.
+	public static AnimationCurve Bump()
+	{
+		return new AnimationCurve(new Keyframe(0, 1), new Keyframe(0.1f, 1.15f), new Keyframe(0.2f, 1));
+	}
+}

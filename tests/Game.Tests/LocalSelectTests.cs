@@ -1,0 +1,76 @@
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+public class LocalSelectTests
+{
+	static string AbilityName(Sprite icon)
+	{
+		return GameAssets.AbilityIconsDemo.sprites.Find(s => s.sprite == icon).name;
+	}
+
+	static GameObject Prefab(Sprite icon)
+	{
+		return GameAssets.AbilityIconsDemo.sprites.Find(s => s.sprite == icon).associatedGameObject;
+	}
+
+	static void Keys(params string[] controls)
+	{
+		foreach (string control in controls)
+		{
+			TestGame.Press("Keyboard", control);
+		}
+	}
+
+	static void Pad(params string[] controls)
+	{
+		foreach (string control in controls)
+		{
+			TestGame.Press("Gamepad", control);
+		}
+	}
+
+	[Fact]
+	public void TwoPlayersJoinPickReadyAndTheMatchStartsWithTheirChoices()
+	{
+		TestGame.Start("Gamepad");
+		Launcher.RunFrames(5);
+		Keys("enter");
+		Launcher.RunFrames(70);
+		Assert.Equal("CharacterSelect", SceneManager.GetActiveScene().name);
+
+		Keys("space");
+		Pad("buttonSouth");
+		// Keyboard: team one left, first ability one to the right in the grid, colour two to the right, ready.
+		Keys("leftArrow", "downArrow", "enter", "rightArrow", "enter", "downArrow", "downArrow", "downArrow", "rightArrow", "rightArrow", "downArrow", "enter");
+		// Gamepad: first ability one row down in the grid, Start to ready, Start to start.
+		Pad("dpad/down", "buttonSouth", "dpad/down", "buttonSouth", "start");
+		Assert.True(CharacterSelectHandler.startButtonAvailable);
+		Assert.DoesNotContain(TestGame.Log, l => l.StartsWith("Exception:"));
+		Pad("start");
+		Launcher.RunFrames(2);
+
+		Assert.Equal("Level1", SceneManager.GetActiveScene().name);
+		Assert.Contains("Scene: winnerTriangle (4)", TestGame.Log);
+		List<Player> players = PlayerHandler.Get().PlayerList();
+		Assert.Equal(2, players.Count);
+
+		Player keyboard = players[0];
+		Assert.Equal(1, keyboard.Id);
+		Assert.True(keyboard.UsesKeyboardAndMouse);
+		Assert.Equal(3, keyboard.Team);
+		Assert.Same(GameAssets.PlayerColors[2].playerMaterial, keyboard.Color);
+		Assert.Equal(new[] { "Grenade", "Bow", "Grenade" }, keyboard.AbilityIcons.ConvertAll(AbilityName));
+
+		Player pad = players[1];
+		Assert.Equal(2, pad.Id);
+		Assert.False(pad.UsesKeyboardAndMouse);
+		Assert.Same(InputSystem.GetDevice("Gamepad"), pad.inputDevice);
+		Assert.Equal(1, pad.Team);
+		Assert.Same(GameAssets.PlayerColors[1].playerMaterial, pad.Color);
+		Assert.Equal(new[] { "Rock", "Bow", "Grenade" }, pad.AbilityIcons.ConvertAll(AbilityName));
+		Assert.Equal(pad.AbilityIcons.ConvertAll(Prefab), pad.Abilities);
+	}
+}

@@ -1,0 +1,61 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using UnityEngine;
+
+/// <summary>
+/// Starts the game through the launcher from a clean state (engine, the game's statics, a fresh data folder) and presses
+/// controls the way a player does. The log collects every line the game and the launcher print.
+/// </summary>
+public static class TestGame
+{
+	public static readonly List<string> Log = new List<string>();
+	static string dataFolder;
+
+	public static void Start(params string[] gamepads)
+	{
+		Reset();
+		Launcher.Start(gamepads);
+	}
+
+	// The clean state Start begins from, for a test that sets up more (e.g. saved PlayerPrefs) before Launcher.Start.
+	public static void Reset()
+	{
+		EngineLoop.Reset();
+		Updater.PreLevelLoad();
+		Updater.ReInit();
+		PlayerHandler.Get().SetPlayerList(new List<Player>());
+		GameLobby.isOnlineGame = false;
+		GameLobby.isPlayingAReplay = false;
+		GameLobby.nrOfAbilities = -1;
+		TutorialGameHandler.isInTutorial = false;
+		TutorialGameHandler.SwapToGamePadNextUpdate = false;
+		SteamFrame.IsInitialized = false;
+		SetStatic(typeof(SettingsInitializer), "hasBeenInitialized", false);
+		SetStatic(typeof(Host), "isLoaded", false);
+		if (dataFolder != null)
+		{
+			Directory.Delete(dataFolder, true);
+		}
+		dataFolder = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
+		Directory.CreateDirectory(dataFolder);
+		Environment.SetEnvironmentVariable("GAME_DATA_PATH", dataFolder);
+		Log.Clear();
+		EngineLoop.Log = line => Log.Add(line);
+	}
+
+	// Holds the control down for two frames, then lets go for two.
+	public static void Press(string device, string control)
+	{
+		Launcher.Set(device, control, 1);
+		Launcher.RunFrames(2);
+		Launcher.Set(device, control, 0);
+		Launcher.RunFrames(2);
+	}
+
+	static void SetStatic(Type type, string field, object value)
+	{
+		type.GetField(field, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).SetValue(null, value);
+	}
+}

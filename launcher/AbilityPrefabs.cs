@@ -1,5 +1,6 @@
 using BoplFixedMath;
 using UnityEngine;
+using UnityEngine.Events;
 
 /// <summary>
 /// Builds the prefab of each ability table entry as the engine would load it: a GameObject named
@@ -34,6 +35,20 @@ public static class AbilityPrefabs
 					return Spike();
 				case "Roll":
 					return Roll();
+				case "Teleport":
+					return Teleport();
+				case "Invisibility":
+					return Invisibility();
+				case "Grow ray":
+					return ScaleRay("Grow ray", (Fix)0.5f);
+				case "Shrink ray":
+					return ScaleRay("Shrink ray", -(Fix)0.5f);
+				case "Smoke":
+					return Smoke();
+				case "Mine":
+					return Mine();
+				case "Shockwave":
+					return Shockwave();
 				default:
 					return null;
 			}
@@ -68,17 +83,8 @@ public static class AbilityPrefabs
 	// Holds a grenade in the hands, thrown on release, exploding on a player or after a while.
 	static GameObject Grenade()
 	{
-		GameObject go = Transform("Grenade", 3, Box());
-		Child("AimIndicator", go);
-		Child("Dummy", go);
-		ThrowItem2 thrower = go.AddComponent<ThrowItem2>();
-		thrower.animData = MatchArt.Animations(2, 4, new[] { "gEnter", "gLoop", "gExit", "aEnter", "aLoop", "aExit" });
-		thrower.aThrowPosition = new Vec2((Fix)0.6f, (Fix)0.6f);
-		thrower.gThrowPosition = new Vec2((Fix)0.6f, Fix.One);
-		thrower.groundedDummyPositions = new[] { new Vec2((Fix)0.6f, Fix.One) };
-		thrower.airealDummyPositions = new[] { new Vec2((Fix)0.6f, (Fix)0.6f) };
-		thrower.maxEffectsSpawnedFromGrenades = 10;
-		thrower.isExplosiveGrenade = true;
+		GameObject go = Thrower("Grenade", 3, true);
+		ThrowItem2 thrower = go.GetComponent<ThrowItem2>();
 
 		GameObject grenade = Item("GrenadeItem", (Fix)0.4f, true);
 		Grenade timer = grenade.AddComponent<Grenade>();
@@ -224,6 +230,191 @@ public static class AbilityPrefabs
 		GameObject trail = MatchPrefabs.Object("DashTrail", null, "effect");
 		trail.AddComponent<FollowTransform>();
 		roll.DashTrailPrefab = trail.AddComponent<ParticleSystem>();
+		return go;
+	}
+
+	// Puts down a portal the first time and swaps everyone near the caster with it the second time.
+	static GameObject Teleport()
+	{
+		GameObject go = Instant("Teleport", 3);
+		Teleport teleport = go.AddComponent<Teleport>();
+		go.GetComponent<InstantAbility>().funcOnEnter.AddPersistentListener(teleport, "CastAbility");
+		teleport.upCastOffset = Fix.One;
+		teleport.radius = 3;
+		teleport.onCastParticlePrefab = PortalParticles();
+		teleport.onSpawnIndicatorParticlePrefab = PortalParticles();
+		teleport.onCastParticlePrefabSmall = PortalParticles();
+		teleport.betweenPortalsParticlePrefab = MatchArt.Particles();
+
+		GameObject indicator = MatchPrefabs.Object("TeleportIndicator", null, "spell");
+		indicator.AddComponent<FixTransform>();
+		indicator.AddComponent<SpriteRenderer>().sprite = MatchArt.Sprite();
+		DPhysicsCircle circle = indicator.AddComponent<DPhysicsCircle>();
+		Serialized.Set(circle, "startRadius", Fix.One);
+		indicator.AddComponent<ParticleSystem>();
+		TeleportIndicator portal = indicator.AddComponent<TeleportIndicator>();
+		portal.teleportRadius = 3;
+		portal.coreParticleRef = MatchPrefabs.Object("Core", indicator.transform, "effect").AddComponent<ParticleSystem>();
+		portal.maxScale = 3;
+		portal.minScale = (Fix)0.3f;
+		portal.teleportableThings = LayerMask.GetMask("Player", "item", "Projectile", "weapon", "RigidBodyAffector", "ability", "wall");
+		GameObject effect = MatchPrefabs.Object("TeleportedObjectEffect", null, "effect");
+		effect.AddComponent<FixTransform>();
+		effect.AddComponent<SpriteRenderer>().sprite = MatchArt.Sprite();
+		TeleportedObjectEffect teleported = effect.AddComponent<TeleportedObjectEffect>();
+		teleported.spawnParticlePrefab = MatchArt.Particles();
+		teleported.duration = (Fix)0.2f;
+		portal.teleportingSpriteEffectPrefab = teleported;
+		teleport.tpiPrefab = portal;
+		return go;
+	}
+
+	// Makes the caster see-through for a while.
+	static GameObject Invisibility()
+	{
+		GameObject go = Instant("Invisibility", 4);
+		go.GetComponent<InstantAbility>().isInvisibilty = true;
+		Invisibility invisibility = go.AddComponent<Invisibility>();
+		invisibility.cooldown = 4;
+		go.GetComponent<InstantAbility>().funcOnEnter.AddPersistentListener(invisibility, "CastInvisibility");
+		return go;
+	}
+
+	// A gun whose ray grows (or with a negative step shrinks) what it hits.
+	static GameObject ScaleRay(string name, Fix step)
+	{
+		GameObject go = Gun(name, 2);
+		ShootScaleChange ray = go.AddComponent<ShootScaleChange>();
+		ray.collisionMask = LayerMask.GetMask("wall", "Player", "Water", "RigidBodyAffector", "orb", "spell", "item", "weapon", "Projectile");
+		ray.collisionMaskNoWater = LayerMask.GetMask("wall", "Player", "RigidBodyAffector", "orb", "spell", "item", "weapon", "Projectile");
+		ray.raycastEffectSpacing = 0.5f;
+		ray.WaterExplosion = MatchArt.Effect();
+		ray.WaterRing = MatchArt.Effect();
+		ray.RayCastEffect = MatchArt.Effect();
+		ParticleSystem rayParticles = MatchPrefabs.Object("RayParticles", null, "effect").AddComponent<ParticleSystem>();
+		MatchPrefabs.Object("Child", rayParticles.transform, "effect").AddComponent<ParticleSystem>();
+		ray.RaycastParticlePrefab = rayParticles;
+		ray.RaycastParticleHitPrefab = MatchArt.Particles();
+		GameObject flare = MatchPrefabs.Object("GrowthFlare", null, "effect");
+		flare.AddComponent<SpriteRenderer>().sprite = MatchArt.Sprite();
+		GrowthFlare growthFlare = flare.AddComponent<GrowthFlare>();
+		growthFlare.opacityAnim01 = MatchArt.Curve(0, 1, 0.5f, 0);
+		ray.flarePrefab = growthFlare;
+
+		GameObject scaler = MatchPrefabs.Object("ScaleChanger", null, "effect");
+		scaler.AddComponent<FixTransform>();
+		ScaleChanger changer = scaler.AddComponent<ScaleChanger>();
+		changer.scaleAnimation = MatchArt.FixedCurve(0, 1, 0.5f, 0);
+		changer.multiplier = step / 10;
+		changer.PlayerMultiplier = step / 10;
+		changer.smallNonPlayersMultiplier = step / 5;
+		changer.inverseMassBeforeConsideredBig = (Fix)0.5f;
+		ray.ScaleChangerPrefab = changer;
+		return go;
+	}
+
+	// A grenade that bursts into a cloud of smoke, which explodes when something sets it off.
+	static GameObject Smoke()
+	{
+		GameObject go = Thrower("Smoke", 3, false);
+		GameObject grenade = Item("SmokeGrenadeItem", (Fix)0.4f, true);
+		Grenade timer = grenade.AddComponent<Grenade>();
+		timer.timedExplosion = true;
+		timer.detonationTime = 2;
+		timer.hasBeenThrown = false;
+		SmokeGrenadeExplode2 burst = grenade.AddComponent<SmokeGrenadeExplode2>();
+		burst.SmokeExplosion = MatchArt.Effect();
+		burst.cloudOffsets = new[] { Vec2.zero, new Vec2(Fix.One, Fix.Zero), new Vec2(-Fix.One, Fix.Zero) };
+
+		GameObject cloud = MatchPrefabs.Object("Smoke", null, "Smoke");
+		cloud.AddComponent<FixTransform>();
+		cloud.AddComponent<SpriteRenderer>().sprite = MatchArt.Sprite();
+		Child("Inner", cloud);
+		cloud.AddComponent<SpriteAnimator>();
+		cloud.AddComponent<Item>();
+		Serialized.Set(cloud.AddComponent<DPhysicsCircle>(), "startRadius", Fix.One);
+		FlammableSmoke smoke = cloud.AddComponent<FlammableSmoke>();
+		smoke.animData = MatchArt.Animations(2, 4, new[] { "enter", "loop" });
+		smoke.SmokeRadius = new[] { Fix.One, (Fix)1.5f };
+		smoke.ExplosionPrefab = Explosion("SmokeExplosion", 2).GetComponent<Explosion>();
+		burst.Smoke = smoke;
+		go.GetComponent<ThrowItem2>().ItemPrefab = grenade.GetComponent<BoplBody>();
+		return go;
+	}
+
+	// A mine that hovers, arms, chases a player in range and explodes.
+	static GameObject Mine()
+	{
+		GameObject go = Thrower("Mine", 3, true);
+		// Put down where the hands hold it, not thrown: its Grenade counts as thrown from the start.
+		GameObject mine = Item("MineItem", (Fix)0.5f, false);
+		mine.GetComponent<BoplBody>().gravityScale = Fix.Zero;
+		mine.AddComponent<Grenade>();
+		Mine state = mine.AddComponent<Mine>();
+		state.Light = Child("Light", mine).GetComponent<SpriteRenderer>();
+		state.Igniters = LayerMask.GetMask("Explosion", "Projectile", "LethalTerrain");
+		state.ScansFor = LayerMask.GetMask("Player");
+		state.shakeForce = 1;
+		state.Explosion = Explosion("MineExplosion", (Fix)2.5f).GetComponent<Explosion>();
+		Serialized.Set(state, "AnimateArmedFlash", MatchArt.Curve(0, 0, 0.5f, 1, 1, 0));
+		go.GetComponent<ThrowItem2>().ItemPrefab = mine.GetComponent<BoplBody>();
+		return go;
+	}
+
+	// A quick spell: a gust that pushes everything around the caster away.
+	static GameObject Shockwave()
+	{
+		GameObject go = Transform("Shockwave", 2, Circle((Fix)0.76f, false));
+		QuickSpell spell = go.AddComponent<QuickSpell>();
+		Serialized.Set(spell, "animData", MatchArt.Animations(2, 4, new[] { "castAir", "exit" }));
+		Serialized.Set(spell, "ParticleCastPrefab", MatchArt.Particles());
+		Serialized.Set(spell, "AudioToPlayOnCast", "gust");
+
+		GameObject gust = MatchPrefabs.Object("Gust", null, "effect");
+		gust.AddComponent<FixTransform>();
+		Shockwave wave = gust.AddComponent<Shockwave>();
+		wave.defaultForce = 20;
+		wave.platformForce = 2;
+		wave.collisionMask = LayerMask.GetMask("Player", "item", "Projectile", "RigidBodyAffector", "weapon");
+		wave.forceCurve01 = MatchArt.FixedCurve(0, 1, 0.1f, 0);
+		wave.killAfterOnFrame = true;
+		wave.isGustAbility = true;
+		Serialized.Set(spell, "spell", gust);
+		return go;
+	}
+
+	// The root of an instant ability: cast at the player's position; its saved call runs the component's cast method.
+	static GameObject Instant(string name, Fix cooldown)
+	{
+		GameObject go = MatchPrefabs.Object(name, null, "ability");
+		go.AddComponent<FixTransform>();
+		InstantAbility ability = go.AddComponent<InstantAbility>();
+		ability.SetCoolDown(cooldown);
+		ability.funcOnEnter = new UnityEvent();
+		return go;
+	}
+
+	static ParticleSystem PortalParticles()
+	{
+		ParticleSystem particles = MatchPrefabs.Object("PortalParticles", null, "effect").AddComponent<ParticleSystem>();
+		particles.gameObject.AddComponent<portalIndicatorParticle>().animCurve = MatchArt.Curve(0, 1, 1, 1);
+		return particles;
+	}
+
+	// The throwing form of ThrowItem2: the hands hold the item until release.
+	static GameObject Thrower(string name, Fix cooldown, bool explosive)
+	{
+		GameObject go = Transform(name, cooldown, Box());
+		Child("AimIndicator", go);
+		Child("Dummy", go);
+		ThrowItem2 thrower = go.AddComponent<ThrowItem2>();
+		thrower.animData = MatchArt.Animations(2, 4, new[] { "gEnter", "gLoop", "gExit", "aEnter", "aLoop", "aExit" });
+		thrower.aThrowPosition = new Vec2((Fix)0.6f, (Fix)0.6f);
+		thrower.gThrowPosition = new Vec2((Fix)0.6f, Fix.One);
+		thrower.groundedDummyPositions = new[] { new Vec2((Fix)0.6f, Fix.One) };
+		thrower.airealDummyPositions = new[] { new Vec2((Fix)0.6f, (Fix)0.6f) };
+		thrower.maxEffectsSpawnedFromGrenades = 10;
+		thrower.isExplosiveGrenade = explosive;
 		return go;
 	}
 

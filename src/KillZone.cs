@@ -20,7 +20,7 @@ public class KillZone : MonoUpdatable, ICollisionCallback
         {
             SpawnWaterSplash((Vector2)collision.collider.Pos());//kind of expensive but should be okay, might want to pool or have a smaller amount of time that particle systems play for before despawning.
             // The colliding object must carry an IPlayerIdHolder component.
-            int playerId = collision.pp.fixTrans.GetComponent<IPlayerIdHolder>().GetPlayerId();
+            int playerId = collision.colliderPP.fixTrans.GetComponent<IPlayerIdHolder>().GetPlayerId();
 
             var player = PlayerHandler.Get().GetPlayer(playerId);
 
@@ -31,12 +31,12 @@ public class KillZone : MonoUpdatable, ICollisionCallback
                 player.Kill(Constants.ENVIRONMENTAL_PLAYER_ID, Updater.SimulationTicks, CauseOfDeath.Accident);
             }
             // The object is destroyed even when no player is found for the id.
-            Updater.DestroyFix(collision.pp.fixTrans.gameObject);
+            Updater.DestroyFix(collision.colliderPP.fixTrans.gameObject);
         }
         else if(collision.layer == LayerMask.NameToLayer("item"))
         {
             SpawnWaterSplash((Vector2)collision.collider.Pos());//kind of expensive but should be okay, might want to pool or have a smaller amount of time that particle systems play for before despawning.
-            Updater.DestroyFix(collision.pp.fixTrans.gameObject);
+            Updater.DestroyFix(collision.colliderPP.fixTrans.gameObject);
         }
     }
 

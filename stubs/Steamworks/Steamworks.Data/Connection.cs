@@ -12,16 +12,15 @@ namespace Steamworks.Data
 
 		public Result SendMessage(byte[] data, SendType sendType = SendType.Reliable)
 		{
-			if (SteamClient.Hub == null || Id == 0)
-				return Result.NoConnection;
-			return SteamClient.Hub.Send(Id, data);
+			return SteamClient.Hub?.Send(Id, data) ?? Result.NoConnection;
 		}
 
 		public string DetailedStatus()
 		{
-			if (SteamClient.Hub == null || Id == 0)
+			HubConnection hub = SteamClient.Hub;
+			if (hub == null || Id == 0)
 				return "no connection";
-			return SteamClient.Hub.Status(Id);
+			return hub.Status(Id);
 		}
 
 		internal void Accept()

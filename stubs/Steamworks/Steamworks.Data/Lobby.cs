@@ -40,7 +40,7 @@ namespace Steamworks.Data
 
 		public Task<RoomEnter> Join()
 		{
-			if (SteamClient.Hub == null || !Id.IsValid)
+			if (SteamClient.Hub == null)
 				return Task.FromResult(RoomEnter.Error);
 			return SteamClient.Hub.Join(Id);
 		}

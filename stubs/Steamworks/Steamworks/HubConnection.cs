@@ -31,11 +31,8 @@ namespace Steamworks
 		readonly TcpClient tcp;
 		readonly NetworkStream stream;
 		readonly uint session;
-		readonly bool asyncCallbacks;
 		readonly object sync = new object();
-		readonly object running = new object();
 		readonly ConcurrentQueue<Action> callbacks = new ConcurrentQueue<Action>();
-		readonly AutoResetEvent queued = new AutoResetEvent(false);
 		readonly Dictionary<ulong, LobbyState> lobbies = new Dictionary<ulong, LobbyState>();
 		readonly Dictionary<ulong, string> names = new Dictionary<ulong, string>();
 		readonly Dictionary<int, Action<BinaryReader>> requests = new Dictionary<int, Action<BinaryReader>>();
@@ -45,20 +42,18 @@ namespace Steamworks
 		int lastRequest;
 		uint lastLink;
 		volatile bool online = true;
-		volatile bool closed;
 
-		HubConnection(TcpClient tcp, uint session, bool asyncCallbacks)
+		HubConnection(TcpClient tcp, uint session)
 		{
 			this.tcp = tcp;
 			stream = tcp.GetStream();
 			this.session = session;
-			this.asyncCallbacks = asyncCallbacks;
 		}
 
 		public bool Online => online;
 
 		// Logs on to the hub on 127.0.0.1:port, starting the hub in this process when none answers there.
-		public static HubConnection Open(int port, ulong user, string name, bool asyncCallbacks)
+		public static HubConnection Open(int port, ulong user, string name)
 		{
 			TcpClient tcp = Dial(port);
 			if (tcp == null)
@@ -91,11 +86,9 @@ namespace Steamworks
 				tcp.Close();
 				throw new Exception("Steam stand-in: the hub refused to log on: " + (op == HubProtocol.Refused ? answer.ReadString() : "no answer"));
 			}
-			var hub = new HubConnection(tcp, answer.ReadUInt32(), asyncCallbacks);
+			var hub = new HubConnection(tcp, answer.ReadUInt32());
 			hub.names[user] = name;
 			new Thread(hub.ReadLoop) { IsBackground = true, Name = "steam hub reader" }.Start();
-			if (asyncCallbacks)
-				new Thread(hub.PumpLoop) { IsBackground = true, Name = "steam callbacks" }.Start();
 			return hub;
 		}
 
@@ -117,41 +110,21 @@ namespace Steamworks
 
 		public void Close()
 		{
-			closed = true;
 			online = false;
-			queued.Set();
 			tcp.Close();
 		}
 
 		// Runs what was queued before this call; what those callbacks queue waits for the next call.
+		// A task completed here goes on with the game's await inside this call, on the game's thread.
 		public void RunCallbacks()
 		{
-			lock (running)
-			{
-				for (int n = callbacks.Count; n > 0 && callbacks.TryDequeue(out Action callback); n--)
-					callback();
-			}
-		}
-
-		void PumpLoop()
-		{
-			while (!closed)
-			{
-				queued.WaitOne(100);
-				RunCallbacks();
-			}
-		}
-
-		// Pumped by the game, an await goes on inside RunCallbacks on its thread; with the callback thread, awaits go on elsewhere so that thread is never held.
-		TaskCompletionSource<T> NewTask<T>()
-		{
-			return new TaskCompletionSource<T>(asyncCallbacks ? TaskCreationOptions.RunContinuationsAsynchronously : TaskCreationOptions.None);
+			for (int n = callbacks.Count; n > 0 && callbacks.TryDequeue(out Action callback); n--)
+				callback();
 		}
 
 		void Enqueue(Action callback)
 		{
 			callbacks.Enqueue(callback);
-			queued.Set();
 		}
 
 		bool Write(byte op, Action<BinaryWriter> body)
@@ -186,7 +159,7 @@ namespace Steamworks
 
 		public Task<Lobby?> CreateLobby(int maxMembers)
 		{
-			var task = NewTask<Lobby?>();
+			var task = new TaskCompletionSource<Lobby?>();
 			int request = Request(answer =>
 			{
 				ulong id = 0;
@@ -221,7 +194,7 @@ namespace Steamworks
 
 		public Task<RoomEnter> Join(ulong lobbyId)
 		{
-			var task = NewTask<RoomEnter>();
+			var task = new TaskCompletionSource<RoomEnter>();
 			int request = Request(answer =>
 			{
 				RoomEnter result = answer == null ? RoomEnter.Error : (RoomEnter)answer.ReadByte();
@@ -250,7 +223,7 @@ namespace Steamworks
 
 		public Task<Lobby[]> Query(int maxResults, int slotsAvailable, (bool notEqual, string key, string value)[] filters)
 		{
-			var task = NewTask<Lobby[]>();
+			var task = new TaskCompletionSource<Lobby[]>();
 			int request = Request(answer =>
 			{
 				int count = answer == null ? 0 : answer.ReadInt32();
@@ -277,8 +250,6 @@ namespace Steamworks
 
 		public void Leave(ulong lobbyId)
 		{
-			if (lobbyId == 0)
-				return;
 			lock (sync)
 				lobbies.Remove(lobbyId);
 			Write(HubProtocol.LeaveLobby, w => w.Write(lobbyId));
@@ -286,8 +257,6 @@ namespace Steamworks
 
 		public void SetData(ulong lobbyId, string key, string value)
 		{
-			if (lobbyId == 0)
-				return;
 			Write(HubProtocol.SetData, w =>
 			{
 				w.Write(lobbyId);
@@ -298,8 +267,6 @@ namespace Steamworks
 
 		public void SetJoinable(ulong lobbyId, bool joinable)
 		{
-			if (lobbyId == 0)
-				return;
 			Write(HubProtocol.SetJoinable, w =>
 			{
 				w.Write(lobbyId);
@@ -309,8 +276,6 @@ namespace Steamworks
 
 		public void SetPublic(ulong lobbyId, bool isPublic)
 		{
-			if (lobbyId == 0)
-				return;
 			Write(HubProtocol.SetPublic, w =>
 			{
 				w.Write(lobbyId);
@@ -320,8 +285,6 @@ namespace Steamworks
 
 		public void Chat(ulong lobbyId, string text)
 		{
-			if (lobbyId == 0)
-				return;
 			Write(HubProtocol.Chat, w =>
 			{
 				w.Write(lobbyId);
@@ -519,7 +482,7 @@ namespace Steamworks
 					{
 						// What reaches the opening side is never read by the game, so only the listener's side is queued.
 						if (links.TryGetValue(id, out Link link) && link.Manager == null && listener != null)
-							listener.Inbox.Enqueue((new Connection(id), link.Remote, data, ++link.Messages, clock.ElapsedTicks * 1000000 / Stopwatch.Frequency));
+							listener.Inbox.Enqueue((new Connection(id), link.Remote, data, ++link.Messages, clock.Elapsed.Ticks / TimeSpan.TicksPerMicrosecond));
 					}
 					break;
 				}

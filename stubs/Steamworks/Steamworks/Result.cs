@@ -4,7 +4,6 @@ namespace Steamworks
 	public enum Result
 	{
 		OK = 1,
-		Fail = 2,
 		NoConnection = 3,
 	}
 }

@@ -17,10 +17,13 @@ namespace Steamworks
 
 		public static uint AppId { get; private set; }
 
-		public static void Init(uint appid, bool asyncCallbacks = true)
+		// Callbacks run only inside RunCallbacks, as the game asks (asyncCallbacks false).
+		public static void Init(uint appid, bool asyncCallbacks)
 		{
 			if (Hub != null)
 				return;
+			if (asyncCallbacks)
+				throw new NotSupportedException("Steam stand-in: callbacks run only inside RunCallbacks");
 			if (!int.TryParse(Environment.GetEnvironmentVariable("STEAM_STANDIN_PORT"), out int port) || port <= 0 || port > 65535)
 				throw new Exception("Steam stand-in: STEAM_STANDIN_PORT is not set, no Steam");
 			if (!ulong.TryParse(Environment.GetEnvironmentVariable("STEAM_STANDIN_USER_ID"), out ulong id) || id == 0)
@@ -28,7 +31,7 @@ namespace Steamworks
 			string name = Environment.GetEnvironmentVariable("STEAM_STANDIN_USER_NAME");
 			if (string.IsNullOrEmpty(name))
 				name = "Player " + (uint)id;
-			Hub = HubConnection.Open(port, id, name, asyncCallbacks);
+			Hub = HubConnection.Open(port, id, name);
 			SteamId = id;
 			Name = name;
 			AppId = appid;

@@ -1,4 +1,4 @@
-// Stand-in for the Steam platform's SteamFriends: generated avatars; the overlay only records what was asked for.
+// Stand-in for the Steam platform's SteamFriends: generated avatars; there is no overlay to open.
 using System;
 using System.Threading.Tasks;
 using Steamworks.Data;
@@ -11,12 +11,8 @@ namespace Steamworks
 		public static event Action<Lobby, SteamId> OnGameLobbyJoinRequested;
 #pragma warning restore CS0067
 
-		// The last overlay page asked for (the stand-in has no overlay).
-		public static string LastOverlay { get; private set; }
-
 		public static void OpenOverlay(string type)
 		{
-			LastOverlay = type;
 		}
 
 		public static Task<Image?> GetMediumAvatarAsync(SteamId steamId)

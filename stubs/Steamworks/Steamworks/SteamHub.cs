@@ -33,6 +33,12 @@ namespace Steamworks
 			public Session From;
 			public Session To;
 			public bool Accepted;
+
+			// The end across from one of the two ends; null for a session that is neither.
+			public Session Other(Session end)
+			{
+				return end == From ? To : end == To ? From : null;
+			}
 		}
 
 		readonly object sync = new object();
@@ -48,7 +54,7 @@ namespace Steamworks
 			this.listener = listener;
 		}
 
-		public static bool TryStart(int port)
+		public static void TryStart(int port)
 		{
 			var listener = new TcpListener(IPAddress.Loopback, port);
 			try
@@ -57,11 +63,10 @@ namespace Steamworks
 			}
 			catch (SocketException)
 			{
-				return false;
+				return;
 			}
 			var hub = new SteamHub(listener);
 			new Thread(hub.AcceptLoop) { IsBackground = true, Name = "steam hub" }.Start();
-			return true;
 		}
 
 		void AcceptLoop()
@@ -238,10 +243,10 @@ namespace Steamworks
 				case HubProtocol.Close:
 				{
 					uint id = r.ReadUInt32();
-					if (links.TryGetValue(id, out Link link) && (link.From == session || link.To == session))
+					if (links.TryGetValue(id, out Link link) && link.Other(session) is Session other)
 					{
 						links.Remove(id);
-						Send(link.From == session ? link.To : link.From, HubProtocol.Frame(HubProtocol.Closed, w => w.Write(id)));
+						Send(other, HubProtocol.Frame(HubProtocol.Closed, w => w.Write(id)));
 					}
 					break;
 				}
@@ -249,9 +254,9 @@ namespace Steamworks
 				{
 					uint id = r.ReadUInt32();
 					byte[] data = r.ReadBytes(r.ReadInt32());
-					if (links.TryGetValue(id, out Link link) && link.Accepted && (link.From == session || link.To == session))
+					if (links.TryGetValue(id, out Link link) && link.Accepted && link.Other(session) is Session other)
 					{
-						Send(link.From == session ? link.To : link.From, HubProtocol.Frame(HubProtocol.Message, w =>
+						Send(other, HubProtocol.Frame(HubProtocol.Message, w =>
 						{
 							w.Write(id);
 							w.Write(data.Length);
@@ -315,10 +320,10 @@ namespace Steamworks
 				Leave(session, lobby, HubProtocol.MemberDisconnected);
 			foreach (KeyValuePair<uint, Link> link in new List<KeyValuePair<uint, Link>>(links))
 			{
-				if (link.Value.From != session && link.Value.To != session)
+				Session other = link.Value.Other(session);
+				if (other == null)
 					continue;
 				links.Remove(link.Key);
-				Session other = link.Value.From == session ? link.Value.To : link.Value.From;
 				if (other != session)
 					Send(other, HubProtocol.Frame(HubProtocol.Closed, w => w.Write(link.Key)));
 			}

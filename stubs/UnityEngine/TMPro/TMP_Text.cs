@@ -3,7 +3,7 @@ using UnityEngine.UI;
 
 namespace TMPro
 {
-	public class TMP_Text : MaskableGraphic
+	public class TMP_Text : Graphic
 	{
 		public virtual string text { get; set; }
 

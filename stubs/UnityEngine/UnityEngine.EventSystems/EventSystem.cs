@@ -1,16 +1,9 @@
-// Stand-in for the engine's UnityEngine.EventSystems.EventSystem: the current system and its selection; no raycasting or input module.
+// Stand-in for the engine's UnityEngine.EventSystems.EventSystem: the current system; no selection, raycasting or input module.
 namespace UnityEngine.EventSystems
 {
 	public class EventSystem : UIBehaviour
 	{
 		public static EventSystem current { get; set; }
-
-		public GameObject currentSelectedGameObject { get; private set; }
-
-		public void SetSelectedGameObject(GameObject selected)
-		{
-			currentSelectedGameObject = selected;
-		}
 
 		protected override void OnEnable()
 		{

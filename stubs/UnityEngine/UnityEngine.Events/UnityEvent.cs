@@ -30,16 +30,6 @@ namespace UnityEngine.Events
 			m_Listeners.Add(call);
 		}
 
-		public void RemoveListener(UnityAction call)
-		{
-			m_Listeners.Remove(call);
-		}
-
-		public void RemoveAllListeners()
-		{
-			m_Listeners.Clear();
-		}
-
 		public void Invoke()
 		{
 			for (int i = 0; i < m_PersistentTargets.Count; i++)

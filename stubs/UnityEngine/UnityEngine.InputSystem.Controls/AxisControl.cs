@@ -7,11 +7,6 @@ namespace UnityEngine.InputSystem.Controls
 	{
 		internal float m_Value;
 
-		public float ReadValue()
-		{
-			return m_Value;
-		}
-
 		public override object ReadValueAsObject()
 		{
 			return m_Value;

@@ -6,13 +6,10 @@ namespace UnityEngine.InputSystem.Controls
 		internal const float k_PressPoint = 0.5f;
 
 		int m_PressedInUpdate = -1;
-		int m_ReleasedInUpdate = -1;
 
 		public bool isPressed => m_Value >= k_PressPoint;
 
 		public bool wasPressedThisFrame => m_PressedInUpdate == InputSystem.s_UpdateCount;
-
-		public bool wasReleasedThisFrame => m_ReleasedInUpdate == InputSystem.s_UpdateCount;
 
 		internal override void SetValue(float value)
 		{
@@ -20,8 +17,6 @@ namespace UnityEngine.InputSystem.Controls
 			base.SetValue(value);
 			if (!wasPressed && isPressed)
 				m_PressedInUpdate = InputSystem.s_UpdateCount;
-			else if (wasPressed && !isPressed)
-				m_ReleasedInUpdate = InputSystem.s_UpdateCount;
 		}
 	}
 }

@@ -1,4 +1,4 @@
-// Stand-in for the Input System's Gamepad: face buttons (aButton/bButton/xButton/yButton are aliases of south/east/west/north), shoulders, triggers, sticks, dpad, start/select; rumble is recorded.
+// Stand-in for the Input System's Gamepad: face buttons (aButton/bButton/xButton/yButton are aliases of south/east/west/north), shoulders, triggers, sticks, dpad, start/select; rumble does nothing.
 using System.Collections.Generic;
 using UnityEngine.InputSystem.Controls;
 
@@ -41,19 +41,12 @@ namespace UnityEngine.InputSystem
 		public StickControl rightStick { get; }
 		public DpadControl dpad { get; }
 
-		// Stand-in only: the motor speeds last set, for the launcher and tests to read.
-		public float lowFrequencyMotorSpeed { get; private set; }
-		public float highFrequencyMotorSpeed { get; private set; }
-
 		public void SetMotorSpeeds(float lowFrequency, float highFrequency)
 		{
-			lowFrequencyMotorSpeed = lowFrequency;
-			highFrequencyMotorSpeed = highFrequency;
 		}
 
 		public void ResetHaptics()
 		{
-			SetMotorSpeeds(0, 0);
 		}
 
 		internal override void OnAdded()

@@ -1,4 +1,5 @@
-// Stand-in for the Input System's InputAction: bound to control paths, it raises started / performed / canceled from InputSystem.Update.
+// Stand-in for the Input System's InputAction: bound to control paths, it goes through started / performed / canceled in InputSystem.Update,
+// raising performed and telling its map's PlayerInput of each phase.
 using System;
 using System.Collections.Generic;
 using UnityEngine.InputSystem.Controls;
@@ -30,7 +31,6 @@ namespace UnityEngine.InputSystem
 		public InputActionType type { get; }
 		public InputActionMap actionMap { get; internal set; }
 		public bool enabled => InputSystem.s_EnabledActions.Contains(this);
-		public IReadOnlyList<InputBinding> bindings => m_Bindings;
 
 		public IReadOnlyList<InputControl> controls
 		{
@@ -41,9 +41,7 @@ namespace UnityEngine.InputSystem
 			}
 		}
 
-		public event Action<CallbackContext> started;
 		public event Action<CallbackContext> performed;
-		public event Action<CallbackContext> canceled;
 
 		public void Enable()
 		{
@@ -62,11 +60,6 @@ namespace UnityEngine.InputSystem
 			InputSystem.s_EnabledActions.Remove(this);
 			if (m_Phase != InputActionPhase.Waiting)
 				Trigger(InputActionPhase.Canceled, m_Control, null, 0);
-		}
-
-		public TValue ReadValue<TValue>() where TValue : struct
-		{
-			return m_Value == null ? default : (TValue)m_Value;
 		}
 
 		public InputAction AddBinding(string path)
@@ -128,19 +121,6 @@ namespace UnityEngine.InputSystem
 			if (!changed)
 				return;
 
-			if (type == InputActionType.PassThrough)
-			{
-				foreach (Source source in m_Sources)
-				{
-					if (source.Changed(now))
-					{
-						float magnitude = source.Read(out object value, out InputControl control);
-						Trigger(InputActionPhase.Performed, control, value, magnitude);
-					}
-				}
-				return;
-			}
-
 			// The most actuated of the bound controls drives the action.
 			float bestMagnitude = -1;
 			object bestValue = null;
@@ -177,11 +157,10 @@ namespace UnityEngine.InputSystem
 			m_Phase = phase == InputActionPhase.Canceled ? InputActionPhase.Waiting : phase;
 			m_Value = phase == InputActionPhase.Canceled ? null : value;
 			m_Control = control;
-			var context = new CallbackContext(this, control, phase, value, magnitude);
-			Action<CallbackContext> handlers = phase == InputActionPhase.Started ? started : phase == InputActionPhase.Performed ? performed : canceled;
-			if (handlers != null)
+			var context = new CallbackContext(this, control, value, magnitude);
+			if (phase == InputActionPhase.Performed && performed != null)
 			{
-				foreach (Action<CallbackContext> handler in handlers.GetInvocationList())
+				foreach (Action<CallbackContext> handler in performed.GetInvocationList())
 				{
 					try
 					{
@@ -304,18 +283,16 @@ namespace UnityEngine.InputSystem
 			readonly object m_Value;
 			readonly float m_Magnitude;
 
-			internal CallbackContext(InputAction action, InputControl control, InputActionPhase phase, object value, float magnitude)
+			internal CallbackContext(InputAction action, InputControl control, object value, float magnitude)
 			{
 				this.action = action;
 				this.control = control;
-				this.phase = phase;
 				m_Value = value;
 				m_Magnitude = magnitude;
 			}
 
 			public InputAction action { get; }
 			public InputControl control { get; }
-			public InputActionPhase phase { get; }
 
 			public TValue ReadValue<TValue>() where TValue : struct
 			{

@@ -17,7 +17,6 @@ namespace UnityEngine.InputSystem
 
 		public string name { get; }
 		public IReadOnlyList<InputAction> actions => m_Actions;
-		public bool enabled => m_Actions.Exists(a => a.enabled);
 
 		// Null means every device.
 		public IReadOnlyList<InputDevice> devices

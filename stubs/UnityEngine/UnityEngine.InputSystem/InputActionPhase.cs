@@ -3,7 +3,6 @@ namespace UnityEngine.InputSystem
 {
 	public enum InputActionPhase
 	{
-		Disabled,
 		Waiting,
 		Started,
 		Performed,

@@ -17,8 +17,6 @@ namespace UnityEngine.InputSystem
 
 		public static float pollingFrequency { get; set; } = 60;
 
-		public static IReadOnlyList<InputDevice> devices => s_Devices;
-
 		public static IReadOnlyList<InputDevice> disconnectedDevices => s_Disconnected;
 
 		// Names the device after its type, numbered from the second one on: "Gamepad", "Gamepad1", ...

@@ -3,22 +3,25 @@ using UnityEngine.InputSystem.Controls;
 
 namespace UnityEngine.InputSystem
 {
-	public class Mouse : Pointer
+	public class Mouse : InputDevice
 	{
 		public static Mouse current { get; private set; }
 
 		public Mouse()
 		{
+			AddChild<Vector2Control>("position");
+			press = AddChild<ButtonControl>("press");
 			press.synthetic = true;
 			leftButton = AddChild<ButtonControl>("leftButton");
-			rightButton = AddChild<ButtonControl>("rightButton");
+			AddChild<ButtonControl>("rightButton");
 			AddChild<ButtonControl>("middleButton");
 			AddChild<ButtonControl>("forwardButton");
 			AddChild<ButtonControl>("backButton");
 		}
 
+		readonly ButtonControl press;
+
 		public ButtonControl leftButton { get; }
-		public ButtonControl rightButton { get; }
 
 		internal override void OnChildChanged(InputControl child)
 		{

@@ -99,10 +99,6 @@ namespace UnityEngine.SceneManagement
 				}
 				pending.Remove(p);
 				Load(p.entry, p.mode);
-				if (op != null)
-				{
-					op.isDone = true;
-				}
 			}
 		}
 

@@ -1,27 +1,16 @@
-// Stand-in for the engine's UnityEngine.UI.Button: a submit or pointer click invokes onClick while it is active and interactable.
+// Stand-in for the engine's UnityEngine.UI.Button: a submit (which ExecuteEvents sends only while it is active and enabled) invokes onClick.
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-	public class Button : Selectable, IPointerClickHandler, ISubmitHandler
+	public class Button : Selectable, ISubmitHandler
 	{
 		public UnityEvent onClick { get; set; } = new UnityEvent();
 
-		public virtual void OnPointerClick(PointerEventData eventData)
+		public void OnSubmit(BaseEventData eventData)
 		{
-			Press();
-		}
-
-		public virtual void OnSubmit(BaseEventData eventData)
-		{
-			Press();
-		}
-
-		void Press()
-		{
-			if (isActiveAndEnabled && interactable)
-				onClick.Invoke();
+			onClick.Invoke();
 		}
 	}
 }

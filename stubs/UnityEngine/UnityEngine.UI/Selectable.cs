@@ -1,4 +1,4 @@
-// Stand-in for the engine's UnityEngine.UI.Selectable: keeps its colours and interactable flag.
+// Stand-in for the engine's UnityEngine.UI.Selectable: keeps its colours.
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
@@ -6,7 +6,5 @@ namespace UnityEngine.UI
 	public class Selectable : UIBehaviour
 	{
 		public ColorBlock colors { get; set; }
-
-		public bool interactable { get; set; } = true;
 	}
 }

@@ -1,7 +1,7 @@
 // Stand-in for the engine's UnityEngine.UI.Text: keeps its text.
 namespace UnityEngine.UI
 {
-	public class Text : MaskableGraphic
+	public class Text : Graphic
 	{
 		public virtual string text { get; set; }
 	}

@@ -1,4 +1,5 @@
-// Stand-in for the engine's UnityEngine.AnimationCurve: keys evaluated by cubic Hermite interpolation.
+// Stand-in for the engine's UnityEngine.AnimationCurve: keys evaluated by cubic Hermite interpolation, the end values held
+// outside them (the wrap modes are only read by the game, which leaves them clamping).
 using System;
 
 namespace UnityEngine
@@ -28,8 +29,6 @@ namespace UnityEngine
 		}
 
 		public int length => m_Keys.Length;
-
-		public Keyframe this[int index] => m_Keys[index];
 
 		public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
 		{
@@ -62,27 +61,15 @@ namespace UnityEngine
 			{
 				return 0f;
 			}
-			Keyframe first = k[0];
-			Keyframe last = k[k.Length - 1];
-			if (k.Length == 1)
+			if (time <= k[0].time)
 			{
-				return first.value;
+				return k[0].value;
 			}
-			float span = last.time - first.time;
-			if (time < first.time)
+			if (time >= k[k.Length - 1].time)
 			{
-				if (!Wrap(preWrapMode, ref time, first.time, span))
-				{
-					return first.value;
-				}
+				return k[k.Length - 1].value;
 			}
-			else if (time > last.time)
-			{
-				if (!Wrap(postWrapMode, ref time, first.time, span))
-				{
-					return last.value;
-				}
-			}
+			// The segment with k[i - 1].time < time <= k[i].time.
 			int i = 1;
 			while (i < k.Length - 1 && time > k[i].time)
 			{
@@ -91,37 +78,9 @@ namespace UnityEngine
 			return Hermite(time, k[i - 1], k[i]);
 		}
 
-		// Brings time into the keys' span for Loop and PingPong; false for the clamping modes.
-		static bool Wrap(WrapMode mode, ref float time, float start, float span)
-		{
-			if (span <= 0f || (mode != WrapMode.Loop && mode != WrapMode.PingPong))
-			{
-				return false;
-			}
-			float t = time - start;
-			if (mode == WrapMode.Loop)
-			{
-				t -= (float)Math.Floor(t / span) * span;
-			}
-			else
-			{
-				t -= (float)Math.Floor(t / (2f * span)) * 2f * span;
-				if (t > span)
-				{
-					t = 2f * span - t;
-				}
-			}
-			time = start + t;
-			return true;
-		}
-
 		static float Hermite(float time, Keyframe a, Keyframe b)
 		{
 			float dt = b.time - a.time;
-			if (dt <= 0f || float.IsInfinity(a.outTangent) || float.IsInfinity(b.inTangent))
-			{
-				return a.value;
-			}
 			float t = (time - a.time) / dt;
 			float t2 = t * t;
 			float t3 = t2 * t;

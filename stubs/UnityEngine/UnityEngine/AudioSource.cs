@@ -1,7 +1,7 @@
 // Stand-in for the engine's UnityEngine.AudioSource: plays nothing, but keeps its settings and play state over unscaled time.
 namespace UnityEngine
 {
-	public sealed class AudioSource : AudioBehaviour
+	public sealed class AudioSource : Behaviour
 	{
 		enum State
 		{

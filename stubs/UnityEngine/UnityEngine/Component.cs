@@ -1,5 +1,4 @@
 // Stand-in for the engine's UnityEngine.Component: a part of a GameObject; the lookups forward to it.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -12,12 +11,6 @@ namespace UnityEngine
 
 		public Transform transform => m_GameObject?.transform;
 
-		public string tag
-		{
-			get => m_GameObject.tag;
-			set => m_GameObject.tag = value;
-		}
-
 		public bool CompareTag(string tag)
 		{
 			return m_GameObject.CompareTag(tag);
@@ -28,24 +21,14 @@ namespace UnityEngine
 			return m_GameObject.GetComponent<T>();
 		}
 
-		public Component GetComponent(Type type)
-		{
-			return m_GameObject.GetComponent(type);
-		}
-
 		public T[] GetComponents<T>()
 		{
 			return m_GameObject.GetComponents<T>();
 		}
 
-		public Component[] GetComponents(Type type)
+		public T GetComponentInChildren<T>()
 		{
-			return m_GameObject.GetComponents(type);
-		}
-
-		public T GetComponentInChildren<T>(bool includeInactive = false)
-		{
-			return m_GameObject.GetComponentInChildren<T>(includeInactive);
+			return m_GameObject.GetComponentInChildren<T>();
 		}
 
 		public T GetComponentInParent<T>()
@@ -61,11 +44,6 @@ namespace UnityEngine
 		public void GetComponentsInChildren<T>(List<T> results)
 		{
 			m_GameObject.GetComponentsInChildren(false, results);
-		}
-
-		public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
-		{
-			m_GameObject.GetComponentsInChildren(includeInactive, results);
 		}
 	}
 }

@@ -3,14 +3,13 @@ using System.Collections;
 
 namespace UnityEngine
 {
-	public sealed class Coroutine : YieldInstruction
+	public sealed class Coroutine
 	{
 		internal MonoBehaviour owner;
 		internal IEnumerator routine;
 		internal bool done;
 		internal int lastStepFrame;
 		internal float resumeTime;
-		internal Coroutine waitFor;
 
 		internal Coroutine(MonoBehaviour owner, IEnumerator routine)
 		{

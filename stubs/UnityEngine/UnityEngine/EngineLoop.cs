@@ -1,6 +1,5 @@
 // Stand-in machinery (no engine counterpart): the player loop the launcher and tests drive, one RunFrame per frame.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using UnityEngine.SceneManagement;
 
@@ -75,44 +74,40 @@ namespace UnityEngine
 		{
 			inFrame = true;
 			Time.frameCount++;
-			Time.unscaledDeltaTime = deltaTime;
-			Time.deltaTime = deltaTime * Time.timeScale;
-			Time.time += Time.deltaTime;
-			Time.unscaledTime += deltaTime;
-			Time.timeSinceLevelLoad += Time.deltaTime;
+			Time.deltaTime = deltaTime;
+			Time.time += deltaTime;
+			Time.timeSinceLevelLoad += deltaTime;
 			UnityEngine.InputSystem.InputSystem.Update();
 			StartPending();
+			SendToStarted(m => m.Update);
+			int n = coroutines.Count;
+			for (int i = 0; i < n; i++)
+			{
+				Coroutine c = coroutines[i];
+				if (!c.done && c.lastStepFrame < Time.frameCount && Time.time >= c.resumeTime)
+				{
+					Step(c);
+				}
+			}
+			SendToStarted(m => m.LateUpdate);
+			DestroyDue();
+			SceneManager.ApplyPending();
+			Compact();
+			inFrame = false;
+		}
+
+		// A per-frame message to the enabled scripts that had Start; scripts added meanwhile wait for the next frame.
+		static void SendToStarted(Func<Messages, Action<object>> message)
+		{
 			int n = behaviours.Count;
 			for (int i = 0; i < n; i++)
 			{
 				MonoBehaviour mb = behaviours[i];
 				if (mb.started && mb.onEnableCalled)
 				{
-					Call(mb.Messages.Update, mb);
+					Call(message(mb.Messages), mb);
 				}
 			}
-			n = coroutines.Count;
-			for (int i = 0; i < n; i++)
-			{
-				Coroutine c = coroutines[i];
-				if (!c.done && c.lastStepFrame < Time.frameCount && Time.time >= c.resumeTime && (c.waitFor == null || c.waitFor.done))
-				{
-					Step(c);
-				}
-			}
-			n = behaviours.Count;
-			for (int i = 0; i < n; i++)
-			{
-				MonoBehaviour mb = behaviours[i];
-				if (mb.started && mb.onEnableCalled)
-				{
-					Call(mb.Messages.LateUpdate, mb);
-				}
-			}
-			DestroyDue();
-			SceneManager.ApplyPending();
-			Compact();
-			inFrame = false;
 		}
 
 		// Applies the destroys whose time has come: at the end of a frame, and right after a scene load.
@@ -156,12 +151,8 @@ namespace UnityEngine
 			QuitRequested = false;
 			SceneManager.ResetState();
 			Time.deltaTime = 0f;
-			Time.unscaledDeltaTime = 0f;
 			Time.time = 0f;
-			Time.unscaledTime = 0f;
 			Time.timeSinceLevelLoad = 0f;
-			Time.timeScale = 1f;
-			Time.fixedDeltaTime = 0.02f;
 			Time.frameCount = 0;
 		}
 
@@ -347,9 +338,7 @@ namespace UnityEngine
 				c.done = true;
 				return;
 			}
-			object current = c.routine.Current;
-			c.resumeTime = current is WaitForSeconds w ? Time.time + w.seconds : 0f;
-			c.waitFor = current as Coroutine ?? (current is IEnumerator nested ? c.owner.StartCoroutine(nested) : null);
+			c.resumeTime = c.routine.Current is WaitForSeconds w ? Time.time + w.seconds : 0f;
 		}
 
 		internal static void ScheduleDestroy(Object obj, float delay)
@@ -473,14 +462,7 @@ namespace UnityEngine
 					Action<object, int> m = mb.Messages.OnLevelWasLoaded;
 					if (m != null)
 					{
-						try
-						{
-							m(mb, level);
-						}
-						catch (Exception e)
-						{
-							Debug.LogException(e);
-						}
+						Call(target => m(target, level), mb);
 					}
 				}
 			}

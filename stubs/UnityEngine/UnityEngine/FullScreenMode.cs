@@ -5,7 +5,6 @@ namespace UnityEngine
 	{
 		ExclusiveFullScreen,
 		FullScreenWindow,
-		MaximizedWindow,
 		Windowed
 	}
 }

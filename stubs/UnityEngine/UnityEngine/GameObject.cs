@@ -11,11 +11,6 @@ namespace UnityEngine
 		internal bool isPrefab;
 		internal bool dontDestroyOnLoad;
 		internal bool destroying;
-		string m_Tag = "Untagged";
-
-		public GameObject() : this("New Game Object")
-		{
-		}
 
 		public GameObject(string name)
 		{
@@ -25,25 +20,13 @@ namespace UnityEngine
 			EngineLoop.gameObjects.Add(this);
 		}
 
-		public GameObject(string name, params Type[] components) : this(name)
-		{
-			foreach (Type t in components)
-			{
-				AddComponent(t);
-			}
-		}
-
 		public Transform transform => (Transform)components[0];
 
 		public GameObject gameObject => this;
 
 		public int layer { get; set; }
 
-		public string tag
-		{
-			get => m_Tag;
-			set => m_Tag = value;
-		}
+		public string tag { get; set; } = "Untagged";
 
 		public bool activeSelf => m_ActiveSelf;
 
@@ -85,7 +68,7 @@ namespace UnityEngine
 
 		public bool CompareTag(string tag)
 		{
-			return m_Tag == tag;
+			return this.tag == tag;
 		}
 
 		internal void AddComponentRaw(Component c)
@@ -107,7 +90,7 @@ namespace UnityEngine
 		{
 			foreach (RequireComponent req in componentType.GetCustomAttributes(typeof(RequireComponent), true))
 			{
-				foreach (Type t in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
+				foreach (Type t in new[] { req.m_Type0, req.m_Type1 })
 				{
 					if (t != null && !t.IsInterface && !t.IsAbstract && GetComponent(t) == null)
 					{
@@ -171,25 +154,10 @@ namespace UnityEngine
 			return components.FindAll(c => type.IsInstanceOfType(c)).ToArray();
 		}
 
-		public T GetComponentInChildren<T>(bool includeInactive = false)
+		public T GetComponentInChildren<T>()
 		{
-			if (includeInactive || activeInHierarchy)
-			{
-				T own = GetComponent<T>();
-				if (own != null)
-				{
-					return own;
-				}
-			}
-			foreach (Transform child in transform.children)
-			{
-				T found = child.gameObject.GetComponentInChildren<T>(includeInactive);
-				if (found != null)
-				{
-					return found;
-				}
-			}
-			return default;
+			T[] found = GetComponentsInChildren<T>();
+			return found.Length > 0 ? found[0] : default;
 		}
 
 		public T GetComponentInParent<T>()
@@ -246,7 +214,7 @@ namespace UnityEngine
 
 		public static GameObject FindGameObjectWithTag(string tag)
 		{
-			return EngineLoop.gameObjects.Find(go => go.m_Tag == tag && EngineLoop.IsLiveSceneObject(go) && go.activeInHierarchy);
+			return EngineLoop.gameObjects.Find(go => go.tag == tag && EngineLoop.IsLiveSceneObject(go) && go.activeInHierarchy);
 		}
 	}
 }

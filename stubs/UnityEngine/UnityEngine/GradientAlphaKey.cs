@@ -1,15 +1,7 @@
-// Stand-in for the engine's UnityEngine.GradientAlphaKey: an alpha at a time of a Gradient.
+// Stand-in for the engine's UnityEngine.GradientAlphaKey: an alpha at a time of a Gradient, which keeps no keys.
 namespace UnityEngine
 {
 	public struct GradientAlphaKey
 	{
-		public float alpha;
-		public float time;
-
-		public GradientAlphaKey(float alpha, float time)
-		{
-			this.alpha = alpha;
-			this.time = time;
-		}
 	}
 }

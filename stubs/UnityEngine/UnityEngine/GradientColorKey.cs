@@ -1,15 +1,10 @@
-// Stand-in for the engine's UnityEngine.GradientColorKey: a colour at a time of a Gradient.
+// Stand-in for the engine's UnityEngine.GradientColorKey: a colour at a time of a Gradient, which keeps no keys.
 namespace UnityEngine
 {
 	public struct GradientColorKey
 	{
-		public Color color;
-		public float time;
-
 		public GradientColorKey(Color col, float time)
 		{
-			color = col;
-			this.time = time;
 		}
 	}
 }

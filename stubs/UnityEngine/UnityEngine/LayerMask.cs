@@ -13,11 +13,7 @@ namespace UnityEngine
 
 		int m_Mask;
 
-		public int value
-		{
-			get => m_Mask;
-			set => m_Mask = value;
-		}
+		public int value => m_Mask;
 
 		public static implicit operator int(LayerMask mask)
 		{
@@ -32,11 +28,6 @@ namespace UnityEngine
 		public static int NameToLayer(string layerName)
 		{
 			return string.IsNullOrEmpty(layerName) ? -1 : System.Array.IndexOf(layerNames, layerName);
-		}
-
-		public static string LayerToName(int layer)
-		{
-			return layer >= 0 && layer < layerNames.Length ? layerNames[layer] : "";
 		}
 
 		public static int GetMask(params string[] layerNames)

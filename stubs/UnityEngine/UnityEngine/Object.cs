@@ -40,14 +40,6 @@ namespace UnityEngine
 			return instanceId;
 		}
 
-		internal Object CloneShallow()
-		{
-			Object copy = (Object)MemberwiseClone();
-			copy.instanceId = nextInstanceId++;
-			copy.destroyed = false;
-			return copy;
-		}
-
 		static bool IsNull(Object o)
 		{
 			return (object)o == null || o.destroyed;
@@ -110,44 +102,24 @@ namespace UnityEngine
 			}
 		}
 
-		public static Object Instantiate(Object original)
-		{
-			return ObjectCloner.Instantiate(original, null, false, default, default);
-		}
-
-		public static Object Instantiate(Object original, Transform parent)
-		{
-			return ObjectCloner.Instantiate(original, parent, false, default, default);
-		}
-
-		public static Object Instantiate(Object original, Vector3 position, Quaternion rotation)
-		{
-			return ObjectCloner.Instantiate(original, null, true, position, rotation);
-		}
-
-		public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent)
-		{
-			return ObjectCloner.Instantiate(original, parent, true, position, rotation);
-		}
-
 		public static T Instantiate<T>(T original) where T : Object
 		{
-			return (T)Instantiate((Object)original);
+			return (T)ObjectCloner.Instantiate(original, null, false, default, default);
 		}
 
 		public static T Instantiate<T>(T original, Transform parent) where T : Object
 		{
-			return (T)Instantiate((Object)original, parent);
+			return (T)ObjectCloner.Instantiate(original, parent, false, default, default);
 		}
 
 		public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
 		{
-			return (T)Instantiate((Object)original, position, rotation);
+			return (T)ObjectCloner.Instantiate(original, null, true, position, rotation);
 		}
 
 		public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
 		{
-			return (T)Instantiate((Object)original, position, rotation, parent);
+			return (T)ObjectCloner.Instantiate(original, parent, true, position, rotation);
 		}
 
 		public static T FindObjectOfType<T>() where T : Object

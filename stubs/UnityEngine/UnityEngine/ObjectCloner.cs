@@ -21,23 +21,15 @@ namespace UnityEngine
 			{
 				throw new ArgumentException("The Object you want to instantiate is null.");
 			}
-			Dictionary<object, object> map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
-			if (original is ScriptableObject so)
-			{
-				ScriptableObject copy = (ScriptableObject)New(so.GetType());
-				map[so] = copy;
-				CopyFields(so, copy, map);
-				copy.name = so.name + "(Clone)";
-				EngineLoop.Loaded(copy);
-				return copy;
-			}
 			GameObject source = original as GameObject ?? (original as Component)?.gameObject;
 			if (source == null)
 			{
-				Object copy = original.CloneShallow();
-				copy.name = original.name + "(Clone)";
-				return copy;
+				// Besides object trees the code copies only materials: a copy with values of its own.
+				Material material = new Material((Material)original);
+				material.name = original.name + "(Clone)";
+				return material;
 			}
+			Dictionary<object, object> map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
 			List<Component> originals = new List<Component>();
 			GameObject root = CopyTree(source, map, originals);
 			foreach (Component c in originals)
@@ -135,7 +127,7 @@ namespace UnityEngine
 
 		static bool IsCore(Type t)
 		{
-			return t == typeof(Object) || t == typeof(Component) || t == typeof(Behaviour) || t == typeof(MonoBehaviour) || t == typeof(ScriptableObject) || t == typeof(object) || t == typeof(ValueType);
+			return t == typeof(Object) || t == typeof(Component) || t == typeof(Behaviour) || t == typeof(MonoBehaviour) || t == typeof(object) || t == typeof(ValueType);
 		}
 
 		static bool IsSerializableClass(Type t)
@@ -193,7 +185,7 @@ namespace UnityEngine
 			{
 				return t.GetArrayRank() == 1 && IsSerializableElement(t.GetElementType());
 			}
-			if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>))
+			if (IsList(t))
 			{
 				return IsSerializableElement(t.GetGenericArguments()[0]);
 			}
@@ -202,7 +194,12 @@ namespace UnityEngine
 
 		static bool IsSerializableElement(Type t)
 		{
-			return !t.IsArray && !(t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) && IsSerializableType(t);
+			return !t.IsArray && !IsList(t) && IsSerializableType(t);
+		}
+
+		static bool IsList(Type t)
+		{
+			return t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>);
 		}
 
 		static object New(Type t)
@@ -229,7 +226,7 @@ namespace UnityEngine
 				{
 					return Array.CreateInstance(declared.GetElementType(), 0);
 				}
-				if (declared.IsGenericType && declared.GetGenericTypeDefinition() == typeof(List<>) || !typeof(Object).IsAssignableFrom(declared) && IsSerializableClass(declared) && !declared.IsAbstract && !declared.IsValueType)
+				if (IsList(declared) || !typeof(Object).IsAssignableFrom(declared) && IsSerializableClass(declared) && !declared.IsAbstract && !declared.IsValueType)
 				{
 					return New(declared);
 				}
@@ -263,7 +260,7 @@ namespace UnityEngine
 				}
 				return copy;
 			}
-			if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>))
+			if (IsList(t))
 			{
 				Type element = t.GetGenericArguments()[0];
 				IList copy = (IList)Activator.CreateInstance(t);

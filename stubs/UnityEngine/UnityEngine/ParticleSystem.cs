@@ -342,37 +342,24 @@ namespace UnityEngine
 			public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
 		}
 
+		// Only color is read back: the maximum colour, as in the engine (black for a gradient).
 		public struct MinMaxGradient
 		{
-			public Color colorMin { get; set; }
-			public Color colorMax { get; set; }
-			public Gradient gradient { get; set; }
-
-			public Color color
-			{
-				get => colorMax;
-				set => colorMax = value;
-			}
+			public Color color { get; set; }
 
 			public MinMaxGradient(Color color)
 			{
-				colorMin = Color.black;
-				colorMax = color;
-				gradient = null;
+				this.color = color;
 			}
 
 			public MinMaxGradient(Color min, Color max)
 			{
-				colorMin = min;
-				colorMax = max;
-				gradient = null;
+				color = max;
 			}
 
 			public MinMaxGradient(Gradient gradient)
 			{
-				colorMin = Color.black;
-				colorMax = Color.black;
-				this.gradient = gradient;
+				color = Color.black;
 			}
 
 			public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);

@@ -1,20 +1,12 @@
-// Stand-in for the engine's UnityEngine.QualitySettings: the chosen quality level and vertical sync, kept as data.
+// Stand-in for the engine's UnityEngine.QualitySettings: vertical sync kept as data; the quality level changes nothing here.
 namespace UnityEngine
 {
 	public static class QualitySettings
 	{
-		static int level;
-
 		public static int vSyncCount { get; set; } = 1;
-
-		public static int GetQualityLevel()
-		{
-			return level;
-		}
 
 		public static void SetQualityLevel(int index)
 		{
-			level = index;
 		}
 	}
 }

@@ -10,27 +10,16 @@ namespace UnityEngine
 		public int sortingLayerID { get; set; }
 		public string sortingLayerName { get; set; } = "Default";
 
-		public Material sharedMaterial
-		{
-			get => m_Material;
-			set => m_Material = value;
-		}
-
 		// The first read gives this renderer its own copy of the shared material, as the engine does.
 		public Material material
 		{
 			get
 			{
-				if (m_Material == null)
+				if (m_Material == null || m_Material.instanceOwner != this)
 				{
-					m_Material = new Material(Shader.Find("Sprites/Default"));
+					m_Material = m_Material == null ? new Material(Shader.Find("Sprites/Default")) : new Material(m_Material);
+					m_Material.instanceOwner = this;
 				}
-				else if (m_Material.instanceOwner == this)
-				{
-					return m_Material;
-				}
-				m_Material = new Material(m_Material);
-				m_Material.instanceOwner = this;
 				return m_Material;
 			}
 			set => m_Material = value;

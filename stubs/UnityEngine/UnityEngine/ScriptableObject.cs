@@ -1,4 +1,4 @@
-// Stand-in for the engine's UnityEngine.ScriptableObject: a data object; created and copied with Awake/OnEnable sent.
+// Stand-in for the engine's UnityEngine.ScriptableObject: a data object; created with Awake/OnEnable sent.
 using System;
 
 namespace UnityEngine

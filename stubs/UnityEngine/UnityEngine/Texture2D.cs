@@ -51,11 +51,6 @@ namespace UnityEngine
 			Pixels[Index(x, y)] = color;
 		}
 
-		public Color GetPixel(int x, int y)
-		{
-			return Pixels[Index(x, y)];
-		}
-
 		public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
 		{
 			for (int j = 0; j < blockHeight; j++)

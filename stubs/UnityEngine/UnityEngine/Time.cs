@@ -8,13 +8,14 @@ namespace UnityEngine
 		static readonly Stopwatch sinceStartup = Stopwatch.StartNew();
 
 		public static float deltaTime { get; internal set; }
-		public static float unscaledDeltaTime { get; internal set; }
 		public static float time { get; internal set; }
-		public static float unscaledTime { get; internal set; }
 		public static float timeSinceLevelLoad { get; internal set; }
-		public static float timeScale { get; set; } = 1f;
-		public static float fixedDeltaTime { get; set; } = 0.02f;
-		public static int frameCount { get; internal set; }
+		internal static int frameCount;
+
+		// Nothing scales time here, so the unscaled clock is the clock.
+		public static float unscaledDeltaTime => deltaTime;
+		public static float unscaledTime => time;
+		public static float fixedDeltaTime => 0.02f;
 		public static float realtimeSinceStartup => (float)sinceStartup.Elapsed.TotalSeconds;
 	}
 }

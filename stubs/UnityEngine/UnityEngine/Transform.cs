@@ -71,8 +71,6 @@ namespace UnityEngine
 			set => rotation = Quaternion.FromToRotation(Vector3.up, value);
 		}
 
-		public Vector3 forward => rotation * Vector3.forward;
-
 		public Transform parent
 		{
 			get => m_Parent;

@@ -1,7 +1,0 @@
-// Stand-in for the engine's UnityEngine.AudioBehaviour: the base of audio components.
-namespace UnityEngine
-{
-	public class AudioBehaviour : Behaviour
-	{
-	}
-}

@@ -8,7 +8,7 @@ namespace BoplFixedMath
 	/// raw step, halves away from zero, so (-a) * b == -(a * b).
 	/// </summary>
 	[Serializable]
-	public struct Fix : IEquatable<Fix>, IComparable<Fix>
+	public struct Fix
 	{
 		const int FractionBits = 32;
 		const long OneRaw = 1L << FractionBits;
@@ -88,10 +88,8 @@ namespace BoplFixedMath
 		public static bool operator <=(Fix a, Fix b) => a.rawValue <= b.rawValue;
 		public static bool operator >=(Fix a, Fix b) => a.rawValue >= b.rawValue;
 
-		public bool Equals(Fix other) => rawValue == other.rawValue;
 		public override bool Equals(object obj) => obj is Fix other && rawValue == other.rawValue;
 		public override int GetHashCode() => rawValue.GetHashCode();
-		public int CompareTo(Fix other) => rawValue.CompareTo(other.rawValue);
 		public override string ToString() => ((double)this).ToString("0.#####", System.Globalization.CultureInfo.InvariantCulture);
 
 		public static Fix Abs(Fix value) => value.rawValue < 0 ? FromRaw(-value.rawValue) : value;

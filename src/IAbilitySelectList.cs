@@ -1,14 +1,7 @@
-using UnityEngine;
-
 /// <summary>
 /// A player's panel on the results screen: either the editable ability list or the winner's
 /// score-only panel.
 /// </summary>
 public interface IAbilitySelectList
 {
-	RectTransform trans { get; }
-	void Init(int playerId);
-	void SetPlayer(int id);
-	void SetCharacterSprite(Sprite sprite);
-	int GetPlayerId();
 }

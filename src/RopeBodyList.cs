@@ -1,10 +1,9 @@
-using System;
 using BoplFixedMath;
 
 /// <summary>
 /// Fixed pool of ropes. A rope disabled this frame is not handed out again until the next one.
 /// </summary>
-public class RopeBodyList : IDisposable
+public class RopeBodyList
 {
 	public RopeBody[] ropeBodies;
 

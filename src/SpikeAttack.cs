@@ -32,9 +32,9 @@ public class SpikeAttack : MonoUpdatable, IPlatformAttachable
 	}
 
 	/// <summary>
-	/// position may lie off the surface; the spike goes to the surface point it projects onto.
-	/// init cancels the platform's scale in the start scale once the spike is its child, and init2
-	/// skips initialising a hitbox that was initialised before.
+	/// position may lie off the surface; the spike goes to the surface point it projects onto. The
+	/// spike is the platform's child by then, so the platform's scale is cancelled in its start
+	/// scale. Spike, the only caller, passes init true and init2 false.
 	/// </summary>
 	public void Initialize(Vec2 position, Fix surfaceOffset, StickyRoundedRectangle attachedGround, Fix scale, bool init, bool init2)
 	{
@@ -44,18 +44,8 @@ public class SpikeAttack : MonoUpdatable, IPlatformAttachable
 		Vec2 surfacePosition = attachedGround.PositionFromLocalPlayerPos(LocalPlatformPosition, Fix.Zero);
 		fixTrans.position = surfacePosition;
 		fixTrans.up = -attachedGround.currentNormal(surfacePosition);
-		if (init2)
-		{
-			hitbox.UpdatePhysicsPositions();
-		}
-		else
-		{
-			hitbox.ManualInit();
-		}
-		if (init)
-		{
-			fixTrans.startScale = new Vector3(fixTrans.startScale.x / attachedGround.transform.localScale.x, fixTrans.startScale.y / attachedGround.transform.localScale.y, 1f);
-		}
+		hitbox.ManualInit();
+		fixTrans.startScale = new Vector3(fixTrans.startScale.x / attachedGround.transform.localScale.x, fixTrans.startScale.y / attachedGround.transform.localScale.y, 1f);
 		Fix finalScale = Fix.Clamp(scale, hitbox.MinScale, hitbox.MaxScale);
 		SurfaceOffset = surfaceOffset * finalScale;
 		hitbox.Scale = finalScale;

@@ -555,15 +555,15 @@ public class SteamManager : MonoBehaviour
         }
         if (!foundPlayerInput2)
         {
-            p.p2_ability1 = 0;
+            p.p2_ability2 = 0;
         }
         if (!foundPlayerInput3)
         {
-            p.p3_ability1 = 0;
+            p.p3_ability2 = 0;
         }
         if (!foundPlayerInput4)
         {
-            p.p4_ability1 = 0;
+            p.p4_ability2 = 0;
         }
 
 

@@ -8,7 +8,7 @@ namespace BoplFixedMath
 	/// of them as complex numbers, which adds their angles.
 	/// </summary>
 	[Serializable]
-	public struct Vec2 : IEquatable<Vec2>
+	public struct Vec2
 	{
 		public Fix x;
 		public Fix y;
@@ -49,7 +49,6 @@ namespace BoplFixedMath
 		public Vector3 ToVector() => (Vector3)this;
 		public Vector2 ToVector2() => (Vector2)this;
 
-		public bool Equals(Vec2 other) => this == other;
 		public override bool Equals(object obj) => obj is Vec2 other && this == other;
 		public override int GetHashCode() => x.GetHashCode() * 31 + y.GetHashCode();
 		public override string ToString() => "(" + x + ", " + y + ")";

@@ -11,47 +11,44 @@ public static class AbilityPrefabs
 {
 	public static GameObject Build(string abilityName)
 	{
-		using (EngineLoop.PrefabScope())
+		switch (abilityName)
 		{
-			switch (abilityName)
-			{
-				case "None":
-					return MatchPrefabs.Object("None", null).AddComponent<NullAbility>().gameObject;
-				case "Random":
-					return Random();
-				case "Dash":
-					return Dash();
-				case "Grenade":
-					return Grenade();
-				case "Bow":
-					return Bow();
-				case "Blink gun":
-					return BlinkGun();
-				case "Rock":
-					return Rock();
-				case "Missile":
-					return Missile();
-				case "Spike":
-					return Spike();
-				case "Roll":
-					return Roll();
-				case "Teleport":
-					return Teleport();
-				case "Invisibility":
-					return Invisibility();
-				case "Grow ray":
-					return ScaleRay("Grow ray", (Fix)0.5f);
-				case "Shrink ray":
-					return ScaleRay("Shrink ray", -(Fix)0.5f);
-				case "Smoke":
-					return Smoke();
-				case "Mine":
-					return Mine();
-				case "Shockwave":
-					return Shockwave();
-				default:
-					return null;
-			}
+			case "None":
+				return MatchPrefabs.Object("None", null).AddComponent<NullAbility>().gameObject;
+			case "Random":
+				return Random();
+			case "Dash":
+				return Dash();
+			case "Grenade":
+				return Grenade();
+			case "Bow":
+				return Bow();
+			case "Blink gun":
+				return BlinkGun();
+			case "Rock":
+				return Rock();
+			case "Missile":
+				return Missile();
+			case "Spike":
+				return Spike();
+			case "Roll":
+				return Roll();
+			case "Teleport":
+				return Teleport();
+			case "Invisibility":
+				return Invisibility();
+			case "Grow ray":
+				return ScaleRay("Grow ray", (Fix)0.5f);
+			case "Shrink ray":
+				return ScaleRay("Shrink ray", -(Fix)0.5f);
+			case "Smoke":
+				return Smoke();
+			case "Mine":
+				return Mine();
+			case "Shockwave":
+				return Shockwave();
+			default:
+				return null;
 		}
 	}
 
@@ -71,8 +68,8 @@ public static class AbilityPrefabs
 		Dash dash = go.AddComponent<Dash>();
 		dash.pauseLength = (Fix)0.1f;
 		dash.dashLength = 12;
-		dash.dashSprite = MatchArt.Sprite();
-		dash.anticipationSprite = MatchArt.Sprite();
+		dash.dashSprite = GameAssets.BlankSprite;
+		dash.anticipationSprite = GameAssets.BlankSprite;
 		dash.colliders = LayerMask.GetMask("wall", "Player", "Projectile", "item", "weapon");
 		SpriteRenderer smear = Child("Smear", go).AddComponent<SpriteRenderer>();
 		Serialized.Set(dash, "SmearFrame", smear);
@@ -105,7 +102,6 @@ public static class AbilityPrefabs
 		bow.FirepointOffset = new Vec2(Fix.Zero, (Fix)1.3f);
 		bow.KnockBack = 5;
 		bow.animData = MatchArt.Animations(2, 4, new[] { "transform", "load", "loop", "fireGround", "fireAir" });
-		Serialized.Set(bow, "ArrowSpeed", (Fix)8);
 
 		GameObject arrow = Body("Arrow", "Projectile", Circle((Fix)0.25f, false));
 		arrow.AddComponent<Projectile>();
@@ -134,7 +130,7 @@ public static class AbilityPrefabs
 
 		GameObject tunnel = MatchPrefabs.Object("QuantumTunnel", null, "effect");
 		tunnel.AddComponent<FixTransform>();
-		tunnel.AddComponent<SpriteRenderer>().sprite = MatchArt.Sprite();
+		tunnel.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
 		QuantumTunnel quantumTunnel = tunnel.AddComponent<QuantumTunnel>();
 		quantumTunnel.ScaleAnim = MatchArt.Curve(0, 0, 0.2f, 1, 1, 1);
 		quantumTunnel.OpacityAnim = MatchArt.Curve(0, 1, 1, 1);
@@ -159,9 +155,6 @@ public static class AbilityPrefabs
 		flameAnimation.data = MatchArt.Animations(2, 4, new[] { "flame" });
 		flameAnimation.animationToPlay = "flame";
 		Missile rocket = missile.AddComponent<Missile>();
-		// The shot leaves unturned, so the rocket keeps the gun's aim instead of pushing along its own up.
-		rocket.accel = Fix.Zero;
-		rocket.instabilityAccel = Fix.Zero;
 		rocket.animData = MatchArt.Animations(2, 4, new[] { "rocketR", "rocketL" });
 		rocket.particleSmokePrefab = MatchArt.Particles();
 		rocket.flameAnimator = flameAnimation;
@@ -174,12 +167,10 @@ public static class AbilityPrefabs
 	static GameObject Rock()
 	{
 		GameObject go = Transform("Rock", 3, Circle((Fix)0.9f, true));
-		BoplBody body = go.AddComponent<BoplBody>();
-		body.bounciness = (Fix)0.8f;
+		go.AddComponent<BoplBody>();
 		Child("Trail", go).AddComponent<SpriteRenderer>();
 		go.GetComponent<Ability>().KillPlayersOnContact = true;
 		BounceBall ball = go.AddComponent<BounceBall>();
-		ball.maxDuration = 3;
 		ball.scaleOnEnter = MatchArt.FixedCurve(0, 1, 0.2f, 1);
 		ball.ScaleOnExit = MatchArt.FixedCurve(0, 1, 0.2f, 1);
 		ball.minRopeLength = 2;
@@ -200,7 +191,7 @@ public static class AbilityPrefabs
 
 		GameObject attack = MatchPrefabs.Object("SpikeAttack", null, "LethalTerrain");
 		attack.AddComponent<FixTransform>();
-		attack.AddComponent<SpriteRenderer>().sprite = MatchArt.Sprite();
+		attack.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
 		DPhysicsBox box = attack.AddComponent<DPhysicsBox>();
 		Serialized.Set(box, "startExtents", new Vec2((Fix)0.4f, (Fix)1.5f));
 		box.manuallyCallInit = true;
@@ -248,7 +239,7 @@ public static class AbilityPrefabs
 
 		GameObject indicator = MatchPrefabs.Object("TeleportIndicator", null, "spell");
 		indicator.AddComponent<FixTransform>();
-		indicator.AddComponent<SpriteRenderer>().sprite = MatchArt.Sprite();
+		indicator.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
 		DPhysicsCircle circle = indicator.AddComponent<DPhysicsCircle>();
 		Serialized.Set(circle, "startRadius", Fix.One);
 		indicator.AddComponent<ParticleSystem>();
@@ -260,7 +251,7 @@ public static class AbilityPrefabs
 		portal.teleportableThings = LayerMask.GetMask("Player", "item", "Projectile", "weapon", "RigidBodyAffector", "ability", "wall");
 		GameObject effect = MatchPrefabs.Object("TeleportedObjectEffect", null, "effect");
 		effect.AddComponent<FixTransform>();
-		effect.AddComponent<SpriteRenderer>().sprite = MatchArt.Sprite();
+		effect.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
 		TeleportedObjectEffect teleported = effect.AddComponent<TeleportedObjectEffect>();
 		teleported.spawnParticlePrefab = MatchArt.Particles();
 		teleported.duration = (Fix)0.2f;
@@ -296,7 +287,7 @@ public static class AbilityPrefabs
 		ray.RaycastParticlePrefab = rayParticles;
 		ray.RaycastParticleHitPrefab = MatchArt.Particles();
 		GameObject flare = MatchPrefabs.Object("GrowthFlare", null, "effect");
-		flare.AddComponent<SpriteRenderer>().sprite = MatchArt.Sprite();
+		flare.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
 		GrowthFlare growthFlare = flare.AddComponent<GrowthFlare>();
 		growthFlare.opacityAnim01 = MatchArt.Curve(0, 1, 0.5f, 0);
 		ray.flarePrefab = growthFlare;
@@ -328,7 +319,7 @@ public static class AbilityPrefabs
 
 		GameObject cloud = MatchPrefabs.Object("Smoke", null, "Smoke");
 		cloud.AddComponent<FixTransform>();
-		cloud.AddComponent<SpriteRenderer>().sprite = MatchArt.Sprite();
+		cloud.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
 		Child("Inner", cloud);
 		cloud.AddComponent<SpriteAnimator>();
 		cloud.AddComponent<Item>();
@@ -424,7 +415,7 @@ public static class AbilityPrefabs
 	{
 		GameObject go = MatchPrefabs.Object(name, null, "Player");
 		go.AddComponent<FixTransform>();
-		go.AddComponent<SpriteRenderer>().sprite = MatchArt.Sprite();
+		go.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
 		go.AddComponent<SpriteAnimator>();
 		collider(go);
 		go.AddComponent<Ability>().Cooldown = cooldown;
@@ -463,7 +454,7 @@ public static class AbilityPrefabs
 	static GameObject Child(string name, GameObject parent)
 	{
 		GameObject go = MatchPrefabs.Object(name, parent.transform, "effect");
-		go.AddComponent<SpriteRenderer>().sprite = MatchArt.Sprite();
+		go.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
 		return go;
 	}
 
@@ -472,7 +463,7 @@ public static class AbilityPrefabs
 	{
 		GameObject go = MatchPrefabs.Object(name, null, layer);
 		go.AddComponent<FixTransform>();
-		go.AddComponent<SpriteRenderer>().sprite = MatchArt.Sprite();
+		go.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
 		collider(go);
 		go.AddComponent<BoplBody>();
 		go.AddComponent<DestroyIfOutsideSceneBounds>().DestroyIfTooFarX = true;
@@ -491,7 +482,7 @@ public static class AbilityPrefabs
 	{
 		GameObject go = MatchPrefabs.Object(name, null, "Explosion");
 		go.AddComponent<FixTransform>();
-		go.AddComponent<SpriteRenderer>().sprite = MatchArt.Sprite();
+		go.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
 		go.AddComponent<SpriteAnimator>();
 		Serialized.Set(go.AddComponent<DPhysicsCircle>(), "startRadius", radius);
 		Explosion explosion = go.AddComponent<Explosion>();

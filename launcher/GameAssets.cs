@@ -44,13 +44,14 @@ public static class GameAssets
 		return Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), new Vector2(0.5f, 0.5f));
 	}
 
-	static IEnumerable<string[]> Rows(string file)
+	// The file's lines other than blank ones and # comments, split at the separator.
+	static IEnumerable<string[]> Rows(string file, char separator = '\t')
 	{
 		foreach (string line in File.ReadAllLines(Path.Combine(DataPath, file)))
 		{
 			if (line.Trim().Length > 0 && !line.StartsWith("#"))
 			{
-				yield return line.Split('\t');
+				yield return line.Split(separator);
 			}
 		}
 	}
@@ -105,13 +106,8 @@ public static class GameAssets
 	{
 		List<Sound> sounds = new List<Sound>();
 		List<Song> songs = new List<Song>();
-		foreach (string line in File.ReadAllLines(Path.Combine(DataPath, "audio.txt")))
+		foreach (string[] word in Rows("audio.txt", ' '))
 		{
-			string[] word = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-			if (word.Length < 2 || word[0].StartsWith("#"))
-			{
-				continue;
-			}
 			if (word[0] == "sound")
 			{
 				Sound sound = new Sound { name = word[1], clip = Clip(word[1], 0.5f) };

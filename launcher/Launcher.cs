@@ -6,21 +6,28 @@ using UnityEngine.InputSystem.Controls;
 using UnityEngine.SceneManagement;
 
 /// <summary>
-/// The engine host's part, for Program and the tests: registers the scenes, adds the devices, builds the assets, loads
-/// the first scene and runs frames at 60 a second. Devices are kept from one start to the next, so their names stay.
+/// The engine host's part, for Program and the tests: the project's settings, made once as EngineLoop.Reset keeps them
+/// (the scenes in the build, the layer collision matrix, the scene log line), then at each start the devices, the assets
+/// and the first scene, and frames at 60 a second. Devices are kept from one start to the next, so their names stay.
 /// </summary>
 public static class Launcher
 {
 	public const float FrameTime = 1f / 60f;
 
 	static readonly Dictionary<string, InputDevice> devices = new Dictionary<string, InputDevice>();
-	static bool logsScenes;
 
 	// Frames run since Start.
 	public static int Frame { get; private set; }
 
-	// Keyboard, Mouse and the named gamepads ("Gamepad", "Gamepad1", ...) with nothing pressed, the scenes, the assets,
-	// then "MainMenu".
+	static Launcher()
+	{
+		RegisterScenes();
+		SetLayerMatrix();
+		SceneManager.sceneLoaded += (scene, mode) => EngineLoop.Log("Scene: " + scene.name + " (" + scene.buildIndex + ")");
+	}
+
+	// Keyboard, Mouse and the named gamepads ("Gamepad", "Gamepad1", ...) with nothing pressed, the assets, then
+	// "MainMenu".
 	public static void Start(params string[] gamepads)
 	{
 		Frame = 0;
@@ -45,7 +52,6 @@ public static class Launcher
 				devices[name] = name == "Keyboard" ? InputSystem.AddDevice<Keyboard>() : name == "Mouse" ? InputSystem.AddDevice<Mouse>() : (InputDevice)InputSystem.AddDevice<Gamepad>(name);
 			}
 		}
-		RegisterScenes();
 		GameAssets.Build();
 		SceneManager.LoadScene("MainMenu");
 	}
@@ -88,11 +94,26 @@ public static class Launcher
 			int l = level;
 			SceneManager.RegisterScene("Level" + (l + 1), (int)SceneIndex.Game + l, () => LevelScene.Build(l));
 		}
-		if (!logsScenes)
+	}
+
+	// Which layers pass through each other: effects touch nothing, smoke and water pass through walls and themselves
+	// (water only kills what falls in), ropes are handled apart from the layer pairs.
+	static void SetLayerMatrix()
+	{
+		int effect = LayerMask.NameToLayer("effect");
+		int smoke = LayerMask.NameToLayer("Smoke");
+		int water = LayerMask.NameToLayer("Water");
+		int wall = LayerMask.NameToLayer("wall");
+		int rope = LayerMask.NameToLayer("Rope");
+		for (int i = 0; i < 32; i++)
 		{
-			logsScenes = true;
-			SceneManager.sceneLoaded += (scene, mode) => EngineLoop.Log("Scene: " + scene.name + " (" + scene.buildIndex + ")");
+			Physics2D.IgnoreLayerCollision(effect, i, true);
+			Physics2D.IgnoreLayerCollision(rope, i, true);
 		}
+		Physics2D.IgnoreLayerCollision(smoke, smoke, true);
+		Physics2D.IgnoreLayerCollision(smoke, wall, true);
+		Physics2D.IgnoreLayerCollision(water, water, true);
+		Physics2D.IgnoreLayerCollision(water, wall, true);
 	}
 
 	static void Release(InputDevice device)

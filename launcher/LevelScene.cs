@@ -1,6 +1,5 @@
 using BoplFixedMath;
 using UnityEngine;
-using UnityEngine.UI;
 
 /// <summary>
 /// Builds a level scene (build index 6 + level) as the engine would load it: the physics world,
@@ -29,8 +28,6 @@ public static class LevelScene
 
 	public static void Build(int level)
 	{
-		SetLayerMatrix();
-
 		DetPhysics physics = MatchPrefabs.Object("DetPhysics", null).AddComponent<DetPhysics>();
 		physics.ropeGravity = 30;
 		physics.ropeRelaxationIterations = 8;
@@ -67,7 +64,7 @@ public static class LevelScene
 		BuildCamera();
 
 		GameObject fade = MatchPrefabs.Object("TransitionFade", null);
-		fade.AddComponent<SpriteRenderer>().sprite = MatchArt.Sprite();
+		fade.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
 		AlphaFade alphaFade = fade.AddComponent<AlphaFade>();
 		alphaFade.fadeAnimation = MatchArt.Curve(0, 0, 0.5f, 1);
 		fade.SetActive(false);
@@ -112,26 +109,6 @@ public static class LevelScene
 		}
 	}
 
-	// Which layers pass through each other: effects and smoke touch nothing, water only kills what
-	// falls in, ropes are handled apart from the layer pairs.
-	static void SetLayerMatrix()
-	{
-		int effect = LayerMask.NameToLayer("effect");
-		int smoke = LayerMask.NameToLayer("Smoke");
-		int water = LayerMask.NameToLayer("Water");
-		int wall = LayerMask.NameToLayer("wall");
-		int rope = LayerMask.NameToLayer("Rope");
-		for (int i = 0; i < 32; i++)
-		{
-			Physics2D.IgnoreLayerCollision(effect, i, true);
-			Physics2D.IgnoreLayerCollision(rope, i, true);
-		}
-		Physics2D.IgnoreLayerCollision(smoke, smoke, true);
-		Physics2D.IgnoreLayerCollision(smoke, wall, true);
-		Physics2D.IgnoreLayerCollision(water, water, true);
-		Physics2D.IgnoreLayerCollision(water, wall, true);
-	}
-
 	// FixTransform's saved pose: what its Awake copies into position and rotation.
 	static void SetPose(FixTransform fixTrans, Vec2 position, Fix rotation)
 	{
@@ -151,7 +128,7 @@ public static class LevelScene
 		Serialized.Set(rr, "startRadius", (Fix)radius);
 		BoplBody body = go.AddComponent<BoplBody>();
 		body.gravityScale = Fix.Zero;
-		go.AddComponent<SpriteRenderer>().sprite = MatchArt.Sprite();
+		go.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
 		go.AddComponent<StickyRoundedRectangle>();
 		go.AddComponent<ShakablePlatform>();
 		go.AddComponent<AnimateVelocity>().suddenDeathYSpeed = MatchArt.FixedCurve(0, 0, 2, 1);
@@ -173,29 +150,18 @@ public static class LevelScene
 
 	static void BuildExitGameMenu()
 	{
-		GameObject menu = MatchPrefabs.Object("ExitGameMenu", null, "UI");
-		menu.AddComponent<RectTransform>();
-		GameObject canvas = MatchPrefabs.Object("Canvas", menu.transform, "UI");
-		canvas.AddComponent<RectTransform>();
-		ExitGameMenu exit = menu.AddComponent<ExitGameMenu>();
-		exit.canvas = canvas;
+		RectTransform menu = Ui.Node("ExitGameMenu", null);
+		RectTransform canvas = Ui.Node("Canvas", menu);
+		ExitGameMenu exit = menu.gameObject.AddComponent<ExitGameMenu>();
+		exit.canvas = canvas.gameObject;
 		exit.scaleAnim = MatchArt.Curve(0, 1, 0.5f, 1.1f, 1, 1);
 		exit.yesSelectedColor = Color.green;
 		exit.noSelectedColor = Color.red;
-		exit.leaveGameButton = UIImage("LeaveGame", canvas.transform).GetComponent<RectTransform>();
-		exit.exitButton = UIImage("Cancel", canvas.transform).GetComponent<RectTransform>();
-		Serialized.Set(exit, "vImage", UIImage("V", exit.leaveGameButton));
-		Serialized.Set(exit, "vCircleImage", UIImage("VCircle", exit.leaveGameButton));
-		Serialized.Set(exit, "xImage", UIImage("X", exit.exitButton));
-		Serialized.Set(exit, "xCircleImage", UIImage("XCircle", exit.exitButton));
-	}
-
-	public static Image UIImage(string name, Transform parent)
-	{
-		GameObject go = MatchPrefabs.Object(name, parent, "UI");
-		go.AddComponent<RectTransform>();
-		Image image = go.AddComponent<Image>();
-		image.sprite = MatchArt.Sprite();
-		return image;
+		exit.leaveGameButton = Ui.Image("LeaveGame", canvas).rectTransform;
+		exit.exitButton = Ui.Image("Cancel", canvas).rectTransform;
+		Serialized.Set(exit, "vImage", Ui.Image("V", exit.leaveGameButton));
+		Serialized.Set(exit, "vCircleImage", Ui.Image("VCircle", exit.leaveGameButton));
+		Serialized.Set(exit, "xImage", Ui.Image("X", exit.exitButton));
+		Serialized.Set(exit, "xCircleImage", Ui.Image("XCircle", exit.exitButton));
 	}
 }

@@ -25,9 +25,7 @@ public static class MainMenuScene
 		audio.songs = GameAssets.Songs;
 		audio.menuSong = GameAssets.MenuSong;
 
-		Host host = new GameObject("Host").AddComponent<Host>();
-		Serialized.Set(host, "playerColors", GameAssets.PlayerColors);
-		host.DebugTextRenderer = new GameObject("HostDebugText").AddComponent<TextMeshPro>();
+		Host host = NewHost();
 
 		SteamManager steam = new GameObject("SteamManager").AddComponent<SteamManager>();
 		Serialized.Set(steam, "abilityIconsFull", GameAssets.AbilityIcons);
@@ -75,6 +73,15 @@ public static class MainMenuScene
 		optionsMenu.ConfiguredMenuItems = new List<GameObject> { abilities.gameObject, back.gameObject };
 
 		Ui.Node("InviteFriends", canvas, 700, 400).gameObject.AddComponent<InviteFriendsButton>();
+	}
+
+	// The online and replay driver with its debug text (the Replay scene has one of its own).
+	public static Host NewHost()
+	{
+		Host host = new GameObject("Host").AddComponent<Host>();
+		Serialized.Set(host, "playerColors", GameAssets.PlayerColors);
+		host.DebugTextRenderer = new GameObject("HostDebugText").AddComponent<TextMeshPro>();
+		return host;
 	}
 
 	static MainMenu Menu(string name, Transform canvas, bool startDisabled)

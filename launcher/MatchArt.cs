@@ -8,20 +8,9 @@ using UnityEngine;
 /// </summary>
 public static class MatchArt
 {
-	static Sprite blank;
 	static GameObject effect;
 	static GameObject deathEffect;
 	static ParticleSystem particles;
-
-	public static Sprite Sprite()
-	{
-		if (blank == null)
-		{
-			blank = UnityEngine.Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), new Vector2(0.5f, 0.5f));
-			blank.name = "blank";
-		}
-		return blank;
-	}
 
 	// A plain visual effect prefab: a sprite at a fixed-point position.
 	public static GameObject Effect()
@@ -32,7 +21,7 @@ public static class MatchArt
 			{
 				effect = MatchPrefabs.Object("Effect", null, "effect");
 				effect.AddComponent<FixTransform>();
-				effect.AddComponent<SpriteRenderer>().sprite = Sprite();
+				effect.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
 			}
 		}
 		return effect;
@@ -47,7 +36,7 @@ public static class MatchArt
 			{
 				deathEffect = MatchPrefabs.Object("DeathEffect", null, "effect");
 				deathEffect.AddComponent<FixTransform>();
-				deathEffect.AddComponent<SpriteRenderer>().sprite = Sprite();
+				deathEffect.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
 				deathEffect.AddComponent<SpriteAnimator>();
 				DeathEffect2 death = deathEffect.AddComponent<DeathEffect2>();
 				death.animData = Animations(2, 4, new[] { "anticipation", "start", "end" });
@@ -114,14 +103,14 @@ public static class MatchArt
 				SpriteFrame[] anim = new SpriteFrame[frames];
 				for (int f = 0; f < frames; f++)
 				{
-					anim[f] = new SpriteFrame(Sprite(), frameDuration);
+					anim[f] = new SpriteFrame(GameAssets.BlankSprite, frameDuration);
 				}
 				data.animations[i] = new Animation(names[i], anim);
 			}
 			List<VAnimation> maps = new List<VAnimation>();
 			foreach (string name in velocityMaps)
 			{
-				maps.Add(new VAnimation { name = name, animation = new[] { new VelocityFrame(Sprite(), Fix.Zero, (Fix)10000), new VelocityFrame(Sprite(), -(Fix)10000, Fix.Zero) } });
+				maps.Add(new VAnimation { name = name, animation = new[] { new VelocityFrame(GameAssets.BlankSprite, Fix.Zero, (Fix)10000), new VelocityFrame(GameAssets.BlankSprite, -(Fix)10000, Fix.Zero) } });
 			}
 			data.velocityAnimations = maps.ToArray();
 			data.animation2Ds = new Animation2D[0];

@@ -13,8 +13,6 @@ public static class MatchPrefabs
 	static SlimeController player;
 	static InputUpdater inputUpdater;
 	static List<GameObject> indicators;
-	static DynamicAbilityPickup pickup;
-	static ReviveEffect reviveEffect;
 
 	public static SlimeController Player
 	{
@@ -56,10 +54,8 @@ public static class MatchPrefabs
 			{
 				indicators.Add(BuildIndicator(i));
 			}
-			pickup = BuildPickup();
-			player = BuildPlayer();
-			reviveEffect = BuildReviveEffect();
-			player.GetComponent<PlayerCollision>().reviveEffectPrefab = reviveEffect;
+			player = BuildPlayer(BuildPickup());
+			player.GetComponent<PlayerCollision>().reviveEffectPrefab = BuildReviveEffect();
 			inputUpdater = BuildInputUpdater();
 		}
 	}
@@ -75,7 +71,7 @@ public static class MatchPrefabs
 		return go;
 	}
 
-	static SlimeController BuildPlayer()
+	static SlimeController BuildPlayer(DynamicAbilityPickup pickup)
 	{
 		GameObject go = Object("Player", null, "Player");
 		go.AddComponent<FixTransform>();
@@ -93,7 +89,7 @@ public static class MatchPrefabs
 		flip.AddComponent<FlippingTransform>();
 		GameObject sprite = Object("Sprite", flip.transform, "Player");
 		sprite.tag = "PlayerSprite";
-		sprite.AddComponent<SpriteRenderer>().sprite = MatchArt.Sprite();
+		sprite.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
 		sprite.AddComponent<SpriteAnimator>();
 
 		slime.animData = MatchArt.Animations(3, 6, new[] { "spawn", "idle", "run", "stop", "runTurnAround", "land", "fallLeftLoop", "ragdollFast", "ragdollSlow", "bite", "chew", "swallow" }, "fallLeft");
@@ -103,8 +99,8 @@ public static class MatchPrefabs
 		Serialized.Set(slime, "abilityPickupPrefab", pickup);
 		slime.AbilityResetEffect = MatchArt.Effect();
 		slime.RopeCircleCastRadius = 3;
-		slime.CloseToPlayerRopeIcon = MatchArt.Sprite();
-		slime.ReelinRopeIcon = MatchArt.Sprite();
+		slime.CloseToPlayerRopeIcon = GameAssets.BlankSprite;
+		slime.ReelinRopeIcon = GameAssets.BlankSprite;
 		slime.ragDollSpeedFallOff01 = MatchArt.FixedCurve(0, 1, 1, 0);
 		slime.scaleDiffBeforeNomNom = (Fix)0.5f;
 		slime.scaleIncreaseOnNom = (Fix)0.01f;
@@ -115,7 +111,7 @@ public static class MatchPrefabs
 	{
 		GameObject go = Object("AbilityReadyIndicator" + index, null, "effect");
 		go.transform.localPosition = new Vector3(index - 1, 1.6f, 0);
-		go.AddComponent<SpriteRenderer>().sprite = MatchArt.Sprite();
+		go.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
 		go.AddComponent<FollowTransform>();
 		AbilityReadyIndicator indicator = go.AddComponent<AbilityReadyIndicator>();
 		indicator.ResetColorAnimation = MatchArt.Curve(0, 1, 0.3f, 0);
@@ -132,7 +128,7 @@ public static class MatchPrefabs
 		Serialized.Set(circle, "startRadius", Fix.One);
 		circle.manuallyCallInit = true;
 		go.AddComponent<BoplBody>().gravityScale = Fix.Zero;
-		go.AddComponent<SpriteRenderer>().sprite = MatchArt.Sprite();
+		go.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
 		go.AddComponent<DestroyIfOutsideSceneBounds>().DestroyIfTooFarX = true;
 		DynamicAbilityPickup pickup = go.AddComponent<DynamicAbilityPickup>();
 		pickup.abilityIcons = GameAssets.AbilityIcons;
@@ -147,7 +143,7 @@ public static class MatchPrefabs
 	{
 		GameObject go = Object("ReviveEffect", null, "effect");
 		go.AddComponent<FixTransform>();
-		go.AddComponent<SpriteRenderer>().sprite = MatchArt.Sprite();
+		go.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
 		go.AddComponent<SpriteAnimator>();
 		ReviveEffect revive = go.AddComponent<ReviveEffect>();
 		Serialized.Set(revive, "animData", MatchArt.Animations(2, 4, new[] { "wisp", "shoot" }));
@@ -157,7 +153,7 @@ public static class MatchPrefabs
 
 		GameObject particle = Object("ReviveParticle", null, "effect");
 		particle.AddComponent<FixTransform>();
-		particle.AddComponent<SpriteRenderer>().sprite = MatchArt.Sprite();
+		particle.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
 		particle.AddComponent<SpriteAnimator>();
 		ReviveParticle rp = particle.AddComponent<ReviveParticle>();
 		Serialized.Set(rp, "spawnEffect", MatchArt.Animations(2, 4, new[] { "spawn" }));

@@ -3,17 +3,13 @@ using UnityEngine;
 using UnityEngine.UI;
 
 /// <summary>
-/// Makes the canvas pieces the menu scenes are built from: rect nodes, images and texts with blank art.
+/// Makes the canvas pieces the scenes are built from: rect nodes, images and texts with blank art.
 /// </summary>
 public static class Ui
 {
 	public static RectTransform Node(string name, Transform parent, float x = 0, float y = 0, float width = 100, float height = 100)
 	{
-		RectTransform rt = new GameObject(name).AddComponent<RectTransform>();
-		if (parent != null)
-		{
-			rt.SetParent(parent, false);
-		}
+		RectTransform rt = MatchPrefabs.Object(name, parent, "UI").AddComponent<RectTransform>();
 		rt.sizeDelta = new Vector2(width, height);
 		rt.anchoredPosition = new Vector2(x, y);
 		return rt;
@@ -40,12 +36,11 @@ public static class Ui
 		return label;
 	}
 
-	// Slides the given transforms in and out (AnimateInOutUI on the first one's object unless another is given).
+	// Slides the given transforms in and out (AnimateInOutUI on holder).
 	public static AnimateInOutUI Slide(GameObject holder, params RectTransform[] transforms)
 	{
 		AnimateInOutUI slide = holder.AddComponent<AnimateInOutUI>();
 		slide.animatedTransforms = transforms;
-		slide.animate01 = AnimationCurve.EaseInOut(0, 0, 0.3f, 1);
 		return slide;
 	}
 

@@ -11,21 +11,21 @@ public static class WinnerTriangleScene
 {
 	public static void Build()
 	{
-		GameObject canvas = UI("WinnerTriangleCanvas", null);
+		GameObject canvas = Ui.Node("WinnerTriangleCanvas", null).gameObject;
 		canvas.AddComponent<DontDestroyOnLoad>();
 		WinnerTriangleCanvas winnerCanvas = canvas.AddComponent<WinnerTriangleCanvas>();
 
-		GameObject screen = UI("winnerTriangle", canvas.transform);
+		GameObject screen = Ui.Node("winnerTriangle", canvas.transform).gameObject;
 		screen.SetActive(false);
 
-		HandleAbilitySelectUI abilitySelectUi = UI("AbilitySelectUI", screen.transform).AddComponent<HandleAbilitySelectUI>();
+		HandleAbilitySelectUI abilitySelectUi = Ui.Node("AbilitySelectUI", screen.transform).gameObject.AddComponent<HandleAbilitySelectUI>();
 		abilitySelectUi.circles = new AbilitySelectCircle[4];
 		for (int i = 0; i < 4; i++)
 		{
 			abilitySelectUi.circles[i] = BuildCircle(abilitySelectUi.transform, i);
 		}
 
-		GameObject statsObject = UI("CharacterStatsList", screen.transform);
+		GameObject statsObject = Ui.Node("CharacterStatsList", screen.transform).gameObject;
 		CharacterStatsList stats = statsObject.AddComponent<CharacterStatsList>();
 		stats.Delay = 0.5f;
 		stats.DelaySpacing = 0.2f;
@@ -43,43 +43,24 @@ public static class WinnerTriangleScene
 		winnerCanvas.charStatsList = stats;
 	}
 
-	static GameObject UI(string name, Transform parent)
-	{
-		GameObject go = MatchPrefabs.Object(name, parent, "UI");
-		go.AddComponent<RectTransform>();
-		return go;
-	}
-
-	static Image Image(string name, Transform parent)
-	{
-		return LevelScene.UIImage(name, parent);
-	}
-
-	static TextMeshProUGUI Text(string name, Transform parent, string text)
-	{
-		TextMeshProUGUI label = UI(name, parent).AddComponent<TextMeshProUGUI>();
-		label.text = text;
-		return label;
-	}
-
 	// A button label that animates in: the stats list turns it on and sets "visible".
 	static GameObject Button(string name, Transform parent)
 	{
-		GameObject go = UI(name, parent);
+		GameObject go = Ui.Node(name, parent).gameObject;
 		go.AddComponent<Animator>();
-		Text("Label", go.transform, name);
+		Ui.Text("Label", go.transform, name);
 		go.SetActive(false);
 		return go;
 	}
 
 	static Animator Triangle(string name, Transform parent, int winners, out Image[] images)
 	{
-		GameObject go = UI(name, parent);
+		GameObject go = Ui.Node(name, parent).gameObject;
 		Animator animator = go.AddComponent<Animator>();
 		images = new Image[winners];
 		for (int i = 0; i < winners; i++)
 		{
-			images[i] = Image("Winner" + i, go.transform);
+			images[i] = Ui.Image("Winner" + i, go.transform);
 		}
 		go.SetActive(false);
 		return animator;
@@ -87,21 +68,19 @@ public static class WinnerTriangleScene
 
 	static AbilitySelectCircle BuildCircle(Transform parent, int index)
 	{
-		GameObject go = UI("AbilitySelectCircle" + index, parent);
-		RectTransform rect = go.GetComponent<RectTransform>();
-		rect.anchoredPosition = new Vector2(-300 + 200 * index, -200);
-		Image fill = Image("Fill", go.transform);
-		Image border = Image("Border", go.transform);
+		RectTransform rect = Ui.Node("AbilitySelectCircle" + index, parent, -300 + 200 * index, -200);
+		Image fill = Ui.Image("Fill", rect);
+		Image border = Ui.Image("Border", rect);
 
-		GameObject winnerObject = UI("Winner", go.transform);
-		AbilitySelectWinner winner = winnerObject.AddComponent<AbilitySelectWinner>();
-		Serialized.Set(winner, "rectTrans", winnerObject.GetComponent<RectTransform>());
-		Serialized.Set(winner, "character", Image("Character", winnerObject.transform));
-		Serialized.Set(winner, "ScoreText", Text("Score", winnerObject.transform, "0"));
+		RectTransform winnerRect = Ui.Node("Winner", rect);
+		AbilitySelectWinner winner = winnerRect.gameObject.AddComponent<AbilitySelectWinner>();
+		Serialized.Set(winner, "rectTrans", winnerRect);
+		Serialized.Set(winner, "character", Ui.Image("Character", winnerRect));
+		Serialized.Set(winner, "ScoreText", Ui.Text("Score", winnerRect, "0"));
 
-		AbilitySelectCircle circle = go.AddComponent<AbilitySelectCircle>();
+		AbilitySelectCircle circle = rect.gameObject.AddComponent<AbilitySelectCircle>();
 		circle.winner = winner;
-		circle.loser = BuildAbilityList(go.transform);
+		circle.loser = BuildAbilityList(rect);
 		Serialized.Set(circle, "moveUpAnim", MatchArt.Curve(0, 0, 0.5f, 1));
 		Serialized.Set(circle, "startPosition", new Vector2(0, -400));
 		Serialized.Set(circle, "targetPosition", new Vector2(0, -200));
@@ -119,49 +98,48 @@ public static class WinnerTriangleScene
 	// ability circles with its arrows, the busy dots and the score.
 	static AbilitySelectController BuildAbilityList(Transform parent)
 	{
-		GameObject go = UI("AbilityList", parent);
-		RectTransform character = UI("Character", go.transform).GetComponent<RectTransform>();
+		RectTransform rect = Ui.Node("AbilityList", parent);
+		RectTransform character = Ui.Node("Character", rect);
 		for (int i = 0; i < 3; i++)
 		{
-			Image("CharacterImage" + i, character);
+			Ui.Image("CharacterImage" + i, character);
 		}
-		RectTransform arrow = Image("Arrow", go.transform).rectTransform;
+		RectTransform arrow = Ui.Image("Arrow", rect).rectTransform;
 
-		GameObject listObject = UI("AbilityCircles", go.transform);
-		MidGameAbilitySelect list = listObject.AddComponent<MidGameAbilitySelect>();
+		RectTransform listRect = Ui.Node("AbilityCircles", rect);
+		MidGameAbilitySelect list = listRect.gameObject.AddComponent<MidGameAbilitySelect>();
 		list.Circles = new RectTransform[3];
 		for (int i = 0; i < 3; i++)
 		{
-			RectTransform circle = UI("Circle" + i, listObject.transform).GetComponent<RectTransform>();
-			circle.anchoredPosition = new Vector2(0, 72 * (i + 1));
-			Image("Icon", circle).material = MatchArt.Material();
+			RectTransform circle = Ui.Node("Circle" + i, listRect, 0, 72 * (i + 1));
+			Ui.Image("Icon", circle).material = MatchArt.Material();
 			list.Circles[i] = circle;
 		}
-		list.ArrowL = Image("ArrowL", listObject.transform).rectTransform;
-		list.ArrowR = Image("ArrowR", listObject.transform).rectTransform;
+		list.ArrowL = Ui.Image("ArrowL", listRect).rectTransform;
+		list.ArrowR = Ui.Image("ArrowR", listRect).rectTransform;
 		list.ArrowImages = new[] { list.ArrowL.GetComponent<Image>(), list.ArrowR.GetComponent<Image>() };
 		list.AbilityIcons = GameAssets.AbilityIcons;
 		list.AbilityIcons_demo = GameAssets.AbilityIconsDemo;
-		list.lockedSprite = MatchArt.Sprite();
+		list.lockedSprite = GameAssets.BlankSprite;
 		list.ArrowMovementX = MatchArt.Curve(0, 0, 0.5f, 10, 1, 0);
 		Serialized.Set(list, "ScaleAnimation", MatchArt.Curve(0, 1.2f, 1, 1));
 		Serialized.Set(list, "RotationAnimation", MatchArt.Curve(0, 10, 1, 0));
 
-		RectTransform dots = UI("BusyDots", go.transform).GetComponent<RectTransform>();
+		RectTransform dots = Ui.Node("BusyDots", rect);
 		RectTransform[] dot = new RectTransform[3];
 		for (int i = 0; i < 3; i++)
 		{
-			dot[i] = Image("Dot" + i, dots).rectTransform;
+			dot[i] = Ui.Image("Dot" + i, dots).rectTransform;
 		}
 
-		AbilitySelectController controller = go.AddComponent<AbilitySelectController>();
+		AbilitySelectController controller = rect.gameObject.AddComponent<AbilitySelectController>();
 		Serialized.Set(controller, "character", character);
 		Serialized.Set(controller, "arrow", arrow);
 		Serialized.Set(controller, "abilityCirclesParent", list);
-		Serialized.Set(controller, "rectTrans", go.GetComponent<RectTransform>());
+		Serialized.Set(controller, "rectTrans", rect);
 		Serialized.Set(controller, "OpenAnimation01", MatchArt.Curve(0, 0, 0.3f, 1, 0.6f, 1));
 		Serialized.Set(controller, "ScaleAnimation", MatchArt.Curve(0, 1.3f, 0.3f, 1));
-		Serialized.Set(controller, "ScoreText", Text("Score", go.transform, "0"));
+		Serialized.Set(controller, "ScoreText", Ui.Text("Score", rect, "0"));
 		Serialized.Set(controller, "busyDotsParent", dots);
 		Serialized.Set(controller, "dots", dot);
 		controller.busyDotsAnimation = MatchArt.Curve(0, 0, 0.5f, 1, 1, 0);

@@ -6,29 +6,16 @@ using Xunit;
 
 public class LocalSelectTests
 {
-	static string AbilityName(Sprite icon)
+	static NamedSprite Entry(Sprite icon)
 	{
-		return GameAssets.AbilityIconsDemo.sprites.Find(s => s.sprite == icon).name;
+		return GameAssets.AbilityIconsDemo.sprites.Find(s => s.sprite == icon);
 	}
 
-	static GameObject Prefab(Sprite icon)
-	{
-		return GameAssets.AbilityIconsDemo.sprites.Find(s => s.sprite == icon).associatedGameObject;
-	}
-
-	static void Keys(params string[] controls)
+	static void Press(string device, params string[] controls)
 	{
 		foreach (string control in controls)
 		{
-			TestGame.Press("Keyboard", control);
-		}
-	}
-
-	static void Pad(params string[] controls)
-	{
-		foreach (string control in controls)
-		{
-			TestGame.Press("Gamepad", control);
+			TestGame.Press(device, control);
 		}
 	}
 
@@ -37,19 +24,19 @@ public class LocalSelectTests
 	{
 		TestGame.Start("Gamepad");
 		Launcher.RunFrames(5);
-		Keys("enter");
+		Press("Keyboard", "enter");
 		Launcher.RunFrames(70);
 		Assert.Equal("CharacterSelect", SceneManager.GetActiveScene().name);
 
-		Keys("space");
-		Pad("buttonSouth");
+		Press("Keyboard", "space");
+		Press("Gamepad", "buttonSouth");
 		// Keyboard: team one left, first ability one to the right in the grid, colour two to the right, ready.
-		Keys("leftArrow", "downArrow", "enter", "rightArrow", "enter", "downArrow", "downArrow", "downArrow", "rightArrow", "rightArrow", "downArrow", "enter");
+		Press("Keyboard", "leftArrow", "downArrow", "enter", "rightArrow", "enter", "downArrow", "downArrow", "downArrow", "rightArrow", "rightArrow", "downArrow", "enter");
 		// Gamepad: first ability one row down in the grid, Start to ready, Start to start.
-		Pad("dpad/down", "buttonSouth", "dpad/down", "buttonSouth", "start");
+		Press("Gamepad", "dpad/down", "buttonSouth", "dpad/down", "buttonSouth", "start");
 		Assert.True(CharacterSelectHandler.startButtonAvailable);
 		Assert.DoesNotContain(TestGame.Log, l => l.StartsWith("Exception:"));
-		Pad("start");
+		Press("Gamepad", "start");
 		Launcher.RunFrames(2);
 
 		Assert.Equal("Level1", SceneManager.GetActiveScene().name);
@@ -62,7 +49,7 @@ public class LocalSelectTests
 		Assert.True(keyboard.UsesKeyboardAndMouse);
 		Assert.Equal(3, keyboard.Team);
 		Assert.Same(GameAssets.PlayerColors[2].playerMaterial, keyboard.Color);
-		Assert.Equal(new[] { "Grenade", "Bow", "Grenade" }, keyboard.AbilityIcons.ConvertAll(AbilityName));
+		Assert.Equal(new[] { "Grenade", "Bow", "Grenade" }, keyboard.AbilityIcons.ConvertAll(i => Entry(i).name));
 
 		Player pad = players[1];
 		Assert.Equal(2, pad.Id);
@@ -70,7 +57,7 @@ public class LocalSelectTests
 		Assert.Same(InputSystem.GetDevice("Gamepad"), pad.inputDevice);
 		Assert.Equal(1, pad.Team);
 		Assert.Same(GameAssets.PlayerColors[1].playerMaterial, pad.Color);
-		Assert.Equal(new[] { "Rock", "Bow", "Grenade" }, pad.AbilityIcons.ConvertAll(AbilityName));
-		Assert.Equal(pad.AbilityIcons.ConvertAll(Prefab), pad.Abilities);
+		Assert.Equal(new[] { "Rock", "Bow", "Grenade" }, pad.AbilityIcons.ConvertAll(i => Entry(i).name));
+		Assert.Equal(pad.AbilityIcons.ConvertAll(i => Entry(i).associatedGameObject), pad.Abilities);
 	}
 }

@@ -67,14 +67,6 @@ public static class MatchSetup
 		return condition();
 	}
 
-	public static void Hold(string device, string control, int frames)
-	{
-		Launcher.Set(device, control, 1);
-		Launcher.RunFrames(frames);
-		Launcher.Set(device, control, 0);
-		Launcher.RunFrames(1);
-	}
-
 	// Points the mouse at a spot in the level.
 	public static void AimMouseAt(Vec2 world)
 	{
@@ -85,7 +77,8 @@ public static class MatchSetup
 
 	public static bool Spawned(List<Player> players)
 	{
-		return UnityEngine.Object.FindObjectsOfType<SlimeController>().Length == players.Count && Array.TrueForAll(UnityEngine.Object.FindObjectsOfType<SlimeController>(), s => s.HasSpawned);
+		SlimeController[] slimes = UnityEngine.Object.FindObjectsOfType<SlimeController>();
+		return slimes.Length == players.Count && Array.TrueForAll(slimes, s => s.HasSpawned);
 	}
 
 	// Spawned, landed, and every ability off its first cooldown.
@@ -100,7 +93,7 @@ public static class MatchSetup
 	{
 		Launcher.Set(gamepad, "leftStick/x", -1);
 		RunUntil(() => player.Position.x < -11, 120);
-		Hold(gamepad, "buttonSouth", 10);
+		TestGame.Hold(gamepad, "buttonSouth", 10);
 		RunUntil(() => !player.IsAlive, 200);
 		Launcher.Set(gamepad, "leftStick/x", 0);
 	}

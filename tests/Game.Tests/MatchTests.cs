@@ -18,7 +18,7 @@ public class MatchTests
 
 		// The keyboard player walks left (A), jumps (space) and dashes (left mouse button) up towards the mouse.
 		Fix x = keyboard.Position.x;
-		MatchSetup.Hold("Keyboard", "a", 20);
+		TestGame.Hold("Keyboard", "a", 20);
 		Assert.True(keyboard.Position.x < x - 3);
 		Fix y = keyboard.Position.y;
 		Fix top = y;
@@ -33,7 +33,7 @@ public class MatchTests
 		MatchSetup.RunUntil(() => keyboard.Position.y < y + (Fix)0.1f, 120);
 		MatchSetup.AimMouseAt(keyboard.Position + new Vec2(0, 10));
 		Launcher.RunFrames(1);
-		MatchSetup.Hold("Mouse", "leftButton", 2);
+		TestGame.Hold("Mouse", "leftButton", 2);
 		Assert.True(MatchSetup.RunUntil(() => keyboard.Position.y > y + 8, 20));
 
 		// The gamepad player runs off the edge and jumps into the water.
@@ -55,10 +55,14 @@ public class MatchTests
 		MatchSetup.RunUntilReady(players);
 		Assert.True(players.TrueForAll(p => p.IsAlive));
 
-		// The keyboard player shoots an arrow (right mouse button, the second ability) at the other team's player.
+		// The keyboard player walks up to the other team's player (D) and shoots an arrow at it (right mouse button, the
+		// second ability).
+		Launcher.Set("Keyboard", "d", 1);
+		MatchSetup.RunUntil(() => players[0].Position.x > players[2].Position.x - 4, 200);
+		Launcher.Set("Keyboard", "d", 0);
 		MatchSetup.AimMouseAt(players[2].Position + new Vec2(0, (Fix)(-0.8f)));
 		Launcher.RunFrames(1);
-		MatchSetup.Hold("Mouse", "rightButton", 40);
+		TestGame.Hold("Mouse", "rightButton", 40);
 		Assert.True(MatchSetup.RunUntil(() => !players[2].IsAlive, 120));
 		// The kill's hit-stop holds the simulation for a few ticks.
 		Assert.True(MatchSetup.RunUntil(GameSessionHandler.HasGameEnded, 20));

@@ -48,10 +48,17 @@ public static class TestGame
 	// Holds the control down for two frames, then lets go for two.
 	public static void Press(string device, string control)
 	{
+		Hold(device, control, 2);
+		Launcher.RunFrames(1);
+	}
+
+	// Holds the control down for the given frames, then lets go for one.
+	public static void Hold(string device, string control, int frames)
+	{
 		Launcher.Set(device, control, 1);
-		Launcher.RunFrames(2);
+		Launcher.RunFrames(frames);
 		Launcher.Set(device, control, 0);
-		Launcher.RunFrames(2);
+		Launcher.RunFrames(1);
 	}
 
 	static void SetStatic(Type type, string field, object value)

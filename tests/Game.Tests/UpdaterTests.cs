@@ -37,10 +37,7 @@ public class UpdaterTests
 
 	static void Reset()
 	{
-		EngineLoop.Reset();
-		Updater.PreLevelLoad();
-		Updater.ReInit();
-		PlayerHandler.Get().SetPlayerList(new List<Player>());
+		TestGame.Reset();
 		Recorder.log.Clear();
 	}
 

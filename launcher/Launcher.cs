@@ -16,6 +16,10 @@ public static class Launcher
 
 	static readonly Dictionary<string, InputDevice> devices = new Dictionary<string, InputDevice>();
 
+	// The scene Start loads: "MainMenu", as the game starts, or a development scene (DevScenes) named by --scene, as the
+	// editor plays the scene it has open.
+	public static string FirstScene = "MainMenu";
+
 	// Frames run since Start.
 	public static int Frame { get; private set; }
 
@@ -53,7 +57,7 @@ public static class Launcher
 			}
 		}
 		GameAssets.Build();
-		SceneManager.LoadScene("MainMenu");
+		SceneManager.LoadScene(FirstScene);
 	}
 
 	// Sets a device's control ("Gamepad buttonSouth", "Keyboard enter", "Gamepad leftStick/x"); it applies at the next frame.
@@ -94,6 +98,7 @@ public static class Launcher
 			int l = level;
 			SceneManager.RegisterScene("Level" + (l + 1), (int)SceneIndex.Game + l, () => LevelScene.Build(l));
 		}
+		DevScenes.Register();
 	}
 
 	// Which layers pass through each other: effects touch nothing, smoke and water pass through walls and themselves

@@ -110,7 +110,7 @@ public static class LevelScene
 	}
 
 	// FixTransform's saved pose: what its Awake copies into position and rotation.
-	static void SetPose(FixTransform fixTrans, Vec2 position, Fix rotation)
+	public static void SetPose(FixTransform fixTrans, Vec2 position, Fix rotation)
 	{
 		Serialized.Set(fixTrans, "_position", position);
 		Serialized.Set(fixTrans, "_rotation", rotation);
@@ -119,7 +119,7 @@ public static class LevelScene
 		fixTrans.transform.position = (Vector3)position;
 	}
 
-	static void BuildPlatform(Transform level, float x, float y, float halfWidth, float halfHeight, float radius, float rotation)
+	public static void BuildPlatform(Transform level, float x, float y, float halfWidth, float halfHeight, float radius, float rotation)
 	{
 		GameObject go = MatchPrefabs.Object("Platform", level, "wall");
 		SetPose(go.AddComponent<FixTransform>(), new Vec2((Fix)x, (Fix)y), (Fix)rotation);
@@ -134,7 +134,7 @@ public static class LevelScene
 		go.AddComponent<AnimateVelocity>().suddenDeathYSpeed = MatchArt.FixedCurve(0, 0, 2, 1);
 	}
 
-	static void BuildCamera()
+	public static void BuildCamera()
 	{
 		GameObject shake = MatchPrefabs.Object("ShakableCamera", null);
 		shake.tag = "ShakableCamera";

@@ -13,7 +13,8 @@ public static class MainMenuScene
 {
 	public const string Version = "1.0.0";
 
-	public static void Build()
+	// The services that start the game and stay loaded (settings, audio, Host, Steam); development scenes hold them too.
+	public static void Services()
 	{
 		SettingsInitializer settingsInitializer = new GameObject("SettingsInitializer").AddComponent<SettingsInitializer>();
 		settingsInitializer.settings = GameAssets.Settings;
@@ -31,7 +32,11 @@ public static class MainMenuScene
 		Serialized.Set(steam, "abilityIconsFull", GameAssets.AbilityIcons);
 		Serialized.Set(steam, "abilityIconsDemo", GameAssets.AbilityIconsDemo);
 		steam.networkClient = host;
+	}
 
+	public static void Build()
+	{
+		Services();
 		new GameObject("EventSystem").AddComponent<MultiEventSystem>();
 		Transform canvas = Ui.Node("Canvas", null, 0, 0, 1920, 1080);
 		Ui.Text("Version", canvas, Version, false, 880, -520).gameObject.AddComponent<printText>();

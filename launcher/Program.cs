@@ -22,6 +22,10 @@ public static class Program
 			{
 				frames = int.Parse(args[++i], CultureInfo.InvariantCulture);
 			}
+			else if (args[i] == "--scene" && i + 1 < args.Length)
+			{
+				Launcher.FirstScene = args[++i];
+			}
 			else if (inputFile == null && !args[i].EndsWith(".rep") && File.Exists(args[i]))
 			{
 				inputFile = args[i];

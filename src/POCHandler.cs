@@ -35,8 +35,8 @@ public partial class POCHandler : MonoUpdatable
         Shader.SetGlobalFloat("_Timestop01", 1f);
         string[] array = Environment.GetCommandLineArgs();
         localPlayerId = 1;
-        // Counts the IPn= arguments; only zero versus non-zero matters, and zero falls back to a
-        // four-player local default with player 1.
+        // Counts the IPn= arguments, one player each; zero falls back to a four-player local default
+        // with player 1.
         int num = 0;
         for (int i = 0; i < array.Length; i++)
         {
@@ -71,6 +71,10 @@ public partial class POCHandler : MonoUpdatable
         // Colors are assigned by list position, so more than four players would index past the
         // four-slot colors array.
         List<Player> playerList = PlayerHandler.Get().PlayerList();
+        for (int i = playerList.Count; i < num; i++)
+        {
+            playerList.Add(new Player(i + 1, i));
+        }
         for (int i = 0; i < playerList.Count; i++)
         {
             playerList[i].Color = colors[i];

@@ -34,6 +34,8 @@ public static class TestGame
 		SteamFrame.IsInitialized = false;
 		SetStatic(typeof(SettingsInitializer), "hasBeenInitialized", false);
 		SetStatic(typeof(Host), "isLoaded", false);
+		POCHandler.levelToLoad = 1;
+		Launcher.FirstScene = "MainMenu";
 		if (dataFolder != null)
 		{
 			Directory.Delete(dataFolder, true);

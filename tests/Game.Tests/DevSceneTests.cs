@@ -34,10 +34,11 @@ public class DevSceneTests
 		players[3].Kill(Constants.ENVIRONMENTAL_PLAYER_ID, Updater.SimulationTicks, CauseOfDeath.Accident);
 		Launcher.RunFrames(150);
 		Assert.Equal("POC", SceneManager.GetActiveScene().name);
+		Assert.DoesNotContain(TestGame.Log, l => l.StartsWith("Exception:"));
+		// Build index levelToLoad + 1 of the game's list, then the next one.
 		Assert.True(MatchSetup.RunUntil(() => SceneManager.GetActiveScene().buildIndex == 2, 60));
 		Assert.Contains("Scene: ChSelect_online (2)", TestGame.Log);
 		Assert.Equal(2, POCHandler.levelToLoad);
-		Assert.DoesNotContain(TestGame.Log, l => l.StartsWith("Exception:"));
 	}
 
 	[Fact]

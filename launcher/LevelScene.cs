@@ -28,6 +28,13 @@ public static class LevelScene
 
 	public static void Build(int level)
 	{
+		BuildSession(level, BuildWorld(level));
+	}
+
+	// The physics world, the level's platforms under the Level root, the water and the camera rig. Returns the physics,
+	// Level and water objects.
+	public static GameObject[] BuildWorld(int level)
+	{
 		DetPhysics physics = MatchPrefabs.Object("DetPhysics", null).AddComponent<DetPhysics>();
 		physics.ropeGravity = 30;
 		physics.ropeRelaxationIterations = 8;
@@ -62,7 +69,11 @@ public static class LevelScene
 		killZone.WaterHeight = (float)SceneBounds.WaterHeight;
 
 		BuildCamera();
+		return new[] { physics.gameObject, levelRoot, water };
+	}
 
+	static void BuildSession(int level, GameObject[] world)
+	{
 		GameObject fade = MatchPrefabs.Object("TransitionFade", null);
 		fade.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
 		AlphaFade alphaFade = fade.AddComponent<AlphaFade>();
@@ -81,7 +92,7 @@ public static class LevelScene
 			handler.teamSpawns[i] = new Vec2((Fix)s[2 * i], (Fix)s[2 * i + 1]);
 		}
 		handler.playerSpawnsRoot = MatchPrefabs.Object("Players", null);
-		handler.Level = levelRoot;
+		handler.Level = world[1];
 		handler.levelType = LevelType.normal;
 		handler.levelAnimationRadius = 40;
 		handler.MaxRandomDelay = (Fix)0.3f;
@@ -98,9 +109,14 @@ public static class LevelScene
 
 		BuildExitGameMenu();
 
-		// Level objects have distinct saved numbers, as a scene saves them, in creation order.
+		NumberUpdatables(world[0], world[1], world[2], handlerObject);
+	}
+
+	// Level objects have distinct saved numbers, as a scene saves them, in creation order.
+	public static void NumberUpdatables(params GameObject[] roots)
+	{
 		int number = 1;
-		foreach (GameObject root in new[] { physics.gameObject, levelRoot, water, handlerObject })
+		foreach (GameObject root in roots)
 		{
 			foreach (MonoUpdatable updatable in root.GetComponentsInChildren<MonoUpdatable>(true))
 			{
@@ -110,7 +126,7 @@ public static class LevelScene
 	}
 
 	// FixTransform's saved pose: what its Awake copies into position and rotation.
-	static void SetPose(FixTransform fixTrans, Vec2 position, Fix rotation)
+	public static void SetPose(FixTransform fixTrans, Vec2 position, Fix rotation)
 	{
 		Serialized.Set(fixTrans, "_position", position);
 		Serialized.Set(fixTrans, "_rotation", rotation);
@@ -148,7 +164,7 @@ public static class LevelScene
 		average.UpdateY = true;
 	}
 
-	static void BuildExitGameMenu()
+	public static void BuildExitGameMenu()
 	{
 		RectTransform menu = Ui.Node("ExitGameMenu", null);
 		RectTransform canvas = Ui.Node("Canvas", menu);

@@ -1,6 +1,7 @@
 using Steamworks;
 using TMPro;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using Xunit;
 
@@ -72,7 +73,11 @@ public class MenuTests
 		TestGame.Press("Gamepad", "buttonSouth");
 		Launcher.RunFrames(70);
 		Assert.Equal("Tutorial", SceneManager.GetActiveScene().name);
-		Assert.True(TutorialGameHandler.SwapToGamePadNextUpdate);
+		// Taken with the gamepad: the tutorial moves player 1 from keyboard and mouse to that gamepad.
+		Player player = PlayerHandler.Get().PlayerList()[0];
+		Assert.False(player.UsesKeyboardAndMouse);
+		Assert.Same(InputSystem.GetDevice("Gamepad"), player.inputDevice);
+		Assert.Contains(player.inputDevice, Object.FindObjectOfType<PlayerInput>().devices);
 	}
 
 	[Fact]

@@ -90,9 +90,9 @@ public class GameSessionHandler : MonoUpdatable
 
         AudioManager.Get().Play("return");
 
-        // Scenes below build index 6 are menus. Only level scenes, loaded at 6 + level, need the
-        // teardown below.
-        if (SceneManager.GetActiveScene().buildIndex < 6)
+        // Scenes below build index 6 are menus, the tutorial aside. Only level scenes, loaded at
+        // 6 + level, and the tutorial need the teardown below.
+        if (SceneManager.GetActiveScene().buildIndex < 6 && !TutorialGameHandler.isInTutorial)
         {
             return;
         }

@@ -51,8 +51,13 @@ public class TutorialGameHandler : MonoBehaviour
 		}
 	}
 
+	/// <summary>
+	/// Leaving the tutorial also drops its players, so the select screen does not take the
+	/// dummies for the previous match's choices.
+	/// </summary>
 	private void OnDestroy()
 	{
 		isInTutorial = false;
+		PlayerHandler.Get().PlayerList().Clear();
 	}
 }

@@ -40,7 +40,7 @@ public class AbilityGrid : MonoBehaviour
         notAvailableInDemo.enabled = false;
         animateUI.AnimateIn();
         SelectedIcon = startSelection - 1;
-        text.text = LocalizedText.localizationTable.GetText(abilityIcons.sprites[SelectedIcon + 1].name, Settings.Get().Language);
+        text.text = LocalizedText.localizationTable.GetText(abilityIcons.sprites[SelectedIcon + 1].name.ToLower(), Settings.Get().Language);
         AudioManager.Get().Play("accept");
         borderImage.transform.SetAsLastSibling();
     }
@@ -223,7 +223,6 @@ public class AbilityGrid : MonoBehaviour
         }
 
 
-        // Looked up in lower case here, but Init uses the name as is.
         text.text = LocalizedText.localizationTable.GetText(abilityIcons.sprites[SelectedIcon + 1].name.ToLower(), Settings.Get().Language);
         // Border colour is copied from borderImage only when entry 0 differs, which avoids
         // resetting every entry each frame.

@@ -56,21 +56,17 @@ public static class MainMenuScene
 		online.startOnlineInstead = true;
 		tutorial.startTutorialInstead = true;
 		OptionsButton options = Item<OptionsButton>(items, "options", 3);
-		ExitButton exit = Item<ExitButton>(items, "exit", 4);
+		ExitButton exit = Item<ExitButton>(items, "exit", 5);
 		mainMenu.ConfiguredMenuItems = new List<GameObject> { play.gameObject, online.gameObject, tutorial.gameObject, options.gameObject, exit.gameObject };
 
-		SettingSelector abilities = AbilityCountSelector(optionsMenu.transform);
-		OptionsButton back = Item<OptionsButton>(optionsMenu.transform, "back", 1);
+		List<GameObject> optionRows = OptionRows(optionsMenu.transform);
+		OptionsButton back = Item<OptionsButton>(optionsMenu.transform, "back", optionRows.Count);
 		back.reverse = true;
-		foreach (OptionsButton button in new[] { options, back })
-		{
-			button.mainMenu = mainMenu;
-			button.optionsMenu = optionsMenu;
-			button.onClick = new UnityEvent();
-			button.players = new List<int>();
-			button.ClickButtons = new Constants.Button[0];
-		}
-		optionsMenu.ConfiguredMenuItems = new List<GameObject> { abilities.gameObject, back.gameObject };
+		Link(options, mainMenu, optionsMenu);
+		Link(back, mainMenu, optionsMenu);
+		optionRows.Add(back.gameObject);
+		optionsMenu.ConfiguredMenuItems = optionRows;
+		LanguageMenus(canvas, mainMenu);
 
 		Ui.Node("InviteFriends", canvas, 700, 400).gameObject.AddComponent<InviteFriendsButton>();
 	}
@@ -93,39 +89,129 @@ public static class MainMenuScene
 		return menu;
 	}
 
-	// A menu item: its component on a rect with a localized label, one row down per index.
-	static T Item<T>(Transform menu, string label, int row) where T : Component
+	// A menu item: its component on a rect with a label (localized: the label is a key of the table), one row down per index.
+	static T Item<T>(Transform menu, string label, int row, bool localized = true) where T : Component
 	{
 		RectTransform rt = Ui.Node(label, menu, 0, 300 - row * 150, 500, 120);
 		Ui.Image("Background", rt);
-		Ui.Text("Label", rt, label, true);
+		Ui.Text("Label", rt, label, localized);
 		return rt.gameObject.AddComponent<T>();
 	}
 
-	// Options row for Settings.NumberOfAbilities: one image per choice (1-3), arrows that step it and save.
-	static SettingSelector AbilityCountSelector(Transform menu)
+	// An OptionsButton that goes from the main menu to a submenu, or back with reverse.
+	static void Link(OptionsButton button, MainMenu mainMenu, MainMenu subMenu)
 	{
-		SettingSelector selector = Item<SettingSelector>(menu, "number of abilities", 0);
+		button.mainMenu = mainMenu;
+		button.optionsMenu = subMenu;
+		button.onClick = new UnityEvent();
+		button.players = new List<int>();
+		button.ClickButtons = new Constants.Button[0];
+	}
+
+	// The options rows: one for each setting Settings keeps and shows, stepped with the arrows and saved at each step.
+	static List<GameObject> OptionRows(Transform menu)
+	{
 		Settings settings = GameAssets.Settings;
-		selector.settings = settings;
-		selector.setting = "NumberOfAbilities";
-		selector.optionIndexAdd_HACK = -1;
-		selector.Images = new GameObject[3];
-		selector.SetSetting = new UnityEvent[3];
-		for (int i = 0; i < 3; i++)
+		AudioChanger audio = menu.gameObject.AddComponent<AudioChanger>();
+		string[] onOff = { "on", "off" };
+		string[] volumes = { "0", "1", "2", "3", "4", "5", "6", "7", "8", "9", "10" };
+		return new List<GameObject>
 		{
-			int count = i + 1;
-			selector.Images[i] = Ui.Text("Choice" + count, selector.transform, count.ToString(), false, 200, 0).gameObject;
+			Selector(menu, "number of abilities", 0, "NumberOfAbilities", new[] { "1", "2", "3" }, -1, i => settings.NumberOfAbilities = i + 1),
+			Selector(menu, "screen shake", 1, "AllowScreenShake", onOff, 0, i => settings.AllowScreenShake = i == 0),
+			Selector(menu, "vsync", 2, "Vsync", onOff, 0, i => settings.Vsync = i == 0),
+			Selector(menu, "music volume", 3, "MusicVolume", volumes, 0, i => settings.MusicVolume = i, audio.UpdateMusicVolume),
+			Selector(menu, "sound volume", 4, "SfxVolume", volumes, 0, i => settings.SfxVolume = i, audio.UpdateSfxVolume),
+			Selector(menu, "rumble", 5, "Rumble", new[] { "off", "on", "strong" }, 0, i => settings.Rumble = i),
+			Selector(menu, "window mode", 6, "FullScreen", new[] { "windowed", "borderless", "full screen" }, 0, i => settings.FullScreen = i),
+			ResolutionRow(menu, 7),
+			Selector(menu, "hide", 8, "Hide", new[] { "nothing", "names", "names and avatars" }, 0, i => settings.Hide = i)
+		};
+	}
+
+	// A SettingSelector row for a setting by name: one text per choice (a word is a key of the table), arrows that step it,
+	// and for choice i an event that sets it (set(i)), saves, then runs then.
+	static GameObject Selector(Transform menu, string label, int row, string setting, string[] choices, int indexAdd, System.Action<int> set, UnityAction then = null)
+	{
+		SettingSelector selector = Item<SettingSelector>(menu, label, row);
+		selector.settings = GameAssets.Settings;
+		selector.setting = setting;
+		selector.optionIndexAdd_HACK = indexAdd;
+		selector.Images = new GameObject[choices.Length];
+		selector.SetSetting = new UnityEvent[choices.Length];
+		for (int i = 0; i < choices.Length; i++)
+		{
+			int choice = i;
+			selector.Images[i] = Ui.Text("Choice" + i, selector.transform, choices[i], !int.TryParse(choices[i], out _), 200, 0).gameObject;
 			selector.SetSetting[i] = new UnityEvent();
 			selector.SetSetting[i].AddListener(() =>
 			{
-				settings.NumberOfAbilities = count;
-				settings.Save();
+				set(choice);
+				GameAssets.Settings.Save();
 			});
+			if (then != null)
+			{
+				selector.SetSetting[i].AddListener(then);
+			}
 		}
-		Arrow(selector.transform, "ArrowLeft", true).onClick.AddListener(selector.Previous);
-		Arrow(selector.transform, "ArrowRight", false).onClick.AddListener(selector.Next);
-		return selector;
+		Arrows(selector.transform, selector.Previous, selector.Next);
+		return selector.gameObject;
+	}
+
+	// The resolution row: the screen sizes Screen offers, width and height shown apart; each step is saved, which applies it.
+	static GameObject ResolutionRow(Transform menu, int row)
+	{
+		ResolutionSelector selector = Item<ResolutionSelector>(menu, "resolution", row);
+		selector.settings = GameAssets.Settings;
+		selector.widthTextMesh = Ui.Text("Width", selector.transform, "", false, 160, 0);
+		Ui.Text("By", selector.transform, "x", false, 200, 0);
+		selector.HeightTextMesh = Ui.Text("Height", selector.transform, "", false, 240, 0);
+		Arrows(selector.transform, () =>
+		{
+			selector.Previous();
+			GameAssets.Settings.Save();
+		}, () =>
+		{
+			selector.Next();
+			GameAssets.Settings.Save();
+		});
+		return selector.gameObject;
+	}
+
+	static void Arrows(Transform row, UnityAction previous, UnityAction next)
+	{
+		Arrow(row, "ArrowLeft", true).onClick.AddListener(previous);
+		Arrow(row, "ArrowRight", false).onClick.AddListener(next);
+	}
+
+	// The languages in the order of the Language enum, each named in itself.
+	static readonly string[] LanguageNames = { "English", "Deutsch", "Español", "Français", "Italiano", "日本語", "한국어", "Polski", "Português (Brasil)", "Русский", "Svenska", "Türkçe", "简体中文", "繁體中文" };
+
+	// The main menu's language item (with the ModeSelector that holds the language menu) opens the language menu: a row
+	// per language, named in itself; choosing one sets it (LanguageMenu.SetLanguage) and goes back to the main menu.
+	static void LanguageMenus(Transform canvas, MainMenu mainMenu)
+	{
+		MainMenu languageMenu = Menu("LanguageMenu", canvas, true);
+		OptionsButton open = Item<OptionsButton>(mainMenu.transform, "language", 4);
+		Link(open, mainMenu, languageMenu);
+		open.gameObject.AddComponent<ModeSelector>().languageMenu = languageMenu;
+		mainMenu.ConfiguredMenuItems.Insert(4, open.gameObject);
+
+		LanguageMenu chooser = languageMenu.gameObject.AddComponent<LanguageMenu>();
+		chooser.settings = GameAssets.Settings;
+		chooser.MainMenu = mainMenu;
+		chooser.languageMenu = languageMenu;
+		chooser.localizationText = open.GetComponentInChildren<LocalizedText>();
+		languageMenu.ConfiguredMenuItems = new List<GameObject>();
+		for (int i = 0; i < LanguageNames.Length; i++)
+		{
+			int language = i;
+			OptionsButton row = Item<OptionsButton>(languageMenu.transform, LanguageNames[i], i, false);
+			Link(row, mainMenu, languageMenu);
+			row.reverse = true;
+			row.onClick.AddListener(() => chooser.SetLanguage(language));
+			languageMenu.ConfiguredMenuItems.Add(row.gameObject);
+		}
 	}
 
 	static Button Arrow(Transform parent, string name, bool left)

@@ -34,6 +34,7 @@ public static class TestGame
 		SteamFrame.IsInitialized = false;
 		SetStatic(typeof(SettingsInitializer), "hasBeenInitialized", false);
 		SetStatic(typeof(Host), "isLoaded", false);
+		Screen.SetResolution(1920, 1080, FullScreenMode.FullScreenWindow);
 		if (dataFolder != null)
 		{
 			Directory.Delete(dataFolder, true);
@@ -43,6 +44,15 @@ public static class TestGame
 		Environment.SetEnvironmentVariable("GAME_DATA_PATH", dataFolder);
 		Log.Clear();
 		EngineLoop.Log = line => Log.Add(line);
+	}
+
+	// A restart as a player makes one: the PlayerPrefs the last run saved, everything else as Start leaves it.
+	public static void Restart()
+	{
+		string prefs = File.ReadAllText(Path.Combine(dataFolder, "playerprefs.txt"));
+		Reset();
+		File.WriteAllText(Path.Combine(dataFolder, "playerprefs.txt"), prefs);
+		Launcher.Start();
 	}
 
 	// Holds the control down for two frames, then lets go for two.

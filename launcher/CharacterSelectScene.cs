@@ -1,12 +1,13 @@
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
 
 /// <summary>
-/// Builds "CharacterSelect" (build index 5): the handler, the start button and four boxes. A box's selectables, top to
-/// bottom: rebind keys, team, the three ability slots, colour, ready.
+/// Builds "CharacterSelect" (build index 5): the handler, the start button, the hints, the circles behind and four boxes.
+/// A box's selectables, top to bottom: rebind keys, team, the three ability slots, colour, ready.
 /// </summary>
 public static class CharacterSelectScene
 {
@@ -26,6 +27,16 @@ public static class CharacterSelectScene
 		handler.startBorder = Ui.Image("Border", start);
 		handler.startText = Ui.Text("Label", start, "start", true);
 		handler.startButton = Ui.Slide(start.gameObject, Ui.Node("Visual", start));
+		// The pointer on the start button: hover, click and leave go to the handler.
+		CallOnHover hover = start.gameObject.AddComponent<CallOnHover>();
+		hover.onHover = new UnityEvent();
+		hover.onHover.AddListener(handler.HoverStartButton);
+		hover.onClick = new UnityEvent();
+		hover.onClick.AddListener(handler.ClickStartButton);
+		hover.onExitHover = new UnityEvent();
+		hover.onExitHover.AddListener(handler.DeHoverStartButton);
+		Hints(canvas);
+		MainMenuScene.Circles(canvas);
 
 		GameObject joiner = new GameObject("DeviceJoiner");
 		joiner.AddComponent<PlayerInputManager>();
@@ -104,6 +115,11 @@ public static class CharacterSelectScene
 		join.textHoverColor = Color.black;
 
 		box.abilityGrid = Grid(rt, box);
+		// A mark for each ability slot, left on where the number of abilities leaves that slot unused.
+		for (int k = 0; k < 3; k++)
+		{
+			Ui.Image("EmptySlot" + k, rt, null, 0, 180 - k * 100).gameObject.AddComponent<DisableIfNotEnoughAbilitesAreEnabled>().AbilityNumber = k;
+		}
 		KeyBind(keyBind, box, rt);
 		Team(team, box, ready, keyBind, index);
 		for (int k = 0; k < 3; k++)
@@ -118,6 +134,17 @@ public static class CharacterSelectScene
 		ready.hoverColorAddition = new Color(0.1f, 0.1f, 0.1f, 0);
 		ready.clickColorAddition = new Color(0.2f, 0.2f, 0.2f, 0);
 		return box;
+	}
+
+	// The hints that slide in and out over the boxes: the heading once, then "A" and its box again and again.
+	static void Hints(Transform canvas)
+	{
+		SelectYourAbilities hints = Ui.Node("SelectYourAbilities", canvas, 0, 0, 1920, 1080).gameObject.AddComponent<SelectYourAbilities>();
+		Serialized.Set(hints, "SelectAbilitiesText", Ui.Node("SelectAbilitiesText", hints.transform, 0, 480));
+		Serialized.Set(hints, "AText", Ui.Node("AText", hints.transform, -100, 420));
+		Serialized.Set(hints, "UseAbilityText", Ui.Node("UseAbilityText", hints.transform, 100, 420));
+		Serialized.Set(hints, "bigBlueBox", new[] { Ui.Node("BigBlueBox", hints.transform, 0, 420, 600, 80) });
+		Serialized.Set(hints, "curve", MatchArt.Curve(0, 1, 0.5f, 0));
 	}
 
 	// A selectable row with its label; rows other than the team and the buttons start disabled, as they wait to be selected.
@@ -201,6 +228,7 @@ public static class CharacterSelectScene
 		ability.abilityIcons = GameAssets.AbilityIcons;
 		ability.abilityIconRenderer = Ui.Image("Icon", ability.transform, start);
 		ability.abilityIconLockRenderer = Ui.Image("Lock", ability.transform);
+		ability.abilityIconLockRenderer.enabled = false;
 		ability.BorderRenderer = Ui.Image("Border", ability.transform);
 		ability.circlesRenderer = Ui.Image("Circles", ability.transform);
 		ability.circlesSprite_1_2 = GameAssets.NewSprite();

@@ -87,7 +87,8 @@ public static class DevScenes
 		tester.hasRunTest = false;
 	}
 
-	// The winner screen, the players (the POC handler's, with no spawn points: none is spawned) and player 1 holding Start.
+	// The winner screen with a place for each of four players coloured by standing (ColourCharacter), the players (the POC
+	// handler's, with no spawn points: none is spawned) and player 1 holding Start.
 	static void Winner()
 	{
 		Handler();
@@ -95,6 +96,14 @@ public static class DevScenes
 		SessionWinner winner = new GameObject("SessionWinner").AddComponent<SessionWinner>();
 		winner.settings = GameAssets.Settings;
 		winner.SecondsBeforeYouCanExit = 2;
+		Transform canvas = Ui.Node("Canvas", null, 0, 0, 1920, 1080);
+		for (int i = 0; i < 4; i++)
+		{
+			RectTransform place = Ui.Node("Place" + i, canvas, -450 + 300 * i, 0);
+			ColourCharacter character = Ui.Image("Character", place).gameObject.AddComponent<ColourCharacter>();
+			character.placing = i;
+			character.correspondingRipple = Ui.Image("Ripple" + i, canvas, null, -450 + 300 * i, -100).gameObject;
+		}
 	}
 
 	static GameObject Ability(string name)

@@ -72,6 +72,7 @@ public static class MainMenuScene
 		optionRows.Add(back.gameObject);
 		optionsMenu.ConfiguredMenuItems = optionRows;
 		LanguageMenus(canvas, mainMenu);
+		MenuLooks(canvas);
 
 		Ui.Node("InviteFriends", canvas, 700, 400).gameObject.AddComponent<InviteFriendsButton>();
 	}
@@ -239,6 +240,61 @@ public static class MainMenuScene
 		AnimateInOutUI slide = Ui.Slide(rt.gameObject, rt);
 		slide.autoCallAnimateInOnStart = true;
 		return slide;
+	}
+
+	// The menus' own looks: each item's border and label coloured by whether it is the one picked (the online item greyed
+	// without Steam), the option rows' choices sized like their label, the title flying in, the version sliding in, and the
+	// circles behind.
+	static void MenuLooks(Transform canvas)
+	{
+		foreach (MainMenu menu in canvas.GetComponentsInChildren<MainMenu>(true))
+		{
+			foreach (GameObject item in menu.ConfiguredMenuItems)
+			{
+				// An item's first image is its background, its first text its label.
+				TextMeshProUGUI label = item.GetComponentInChildren<TextMeshProUGUI>();
+				SelectionBorder border = item.GetComponentInChildren<Image>().gameObject.AddComponent<SelectionBorder>();
+				border.SelectedBorderColor = Color.white;
+				border.UnSelectedBorderColor = Color.gray;
+				border.SelectedTextColor = Color.black;
+				border.UnselectedTextColor = Color.white;
+				border.texts = new[] { label };
+				PlayButton play = item.GetComponent<PlayButton>();
+				border.overrideAlphaIfNotOnSteam = play != null && play.startOnlineInstead;
+				foreach (TextMeshProUGUI text in item.GetComponentsInChildren<TextMeshProUGUI>(true))
+				{
+					if (text != label)
+					{
+						text.gameObject.AddComponent<SetFontSizeBasedOnParent>().parent = label;
+					}
+				}
+			}
+		}
+
+		GameObject title = new GameObject("Title");
+		title.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
+		title.transform.position = new Vector3(4, 3, 0);
+		AnimateIn flyIn = title.AddComponent<AnimateIn>();
+		flyIn.Animation01 = AnimationCurve.EaseInOut(0, 0, 0.5f, 1);
+		flyIn.StartPosition = new Vector2(4, 12);
+		flyIn.LoopAnimation01 = new AnimationCurve();
+
+		AnimateInUI version = canvas.GetComponentInChildren<printText>().gameObject.AddComponent<AnimateInUI>();
+		version.animateIn = AnimationCurve.EaseInOut(0, -100, 0.5f, 0);
+		version.direction = Vector2.up;
+
+		Circles(canvas);
+	}
+
+	// The circles behind a menu, whose shader time runs on across the menus (CircleBG), and the camera it reads.
+	public static void Circles(Transform canvas)
+	{
+		GameObject camera = new GameObject("Main Camera");
+		camera.tag = "MainCamera";
+		camera.AddComponent<Camera>();
+		Image circles = Ui.Image("Circles", canvas);
+		circles.material = MatchArt.Material();
+		circles.gameObject.AddComponent<CircleBG>();
 	}
 
 	// The looping video backdrop.

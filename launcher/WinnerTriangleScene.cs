@@ -5,7 +5,7 @@ using UnityEngine.UI;
 /// <summary>
 /// Builds the additive results scene "winnerTriangle": the canvas (kept across loads) holding the
 /// inactive results screen, which is the stats list with its triangles and buttons, and one circle
-/// per player slot with the winner's score panel and the editable ability list.
+/// per player slot with the winner's score panel, the editable ability list and the ability slots.
 /// </summary>
 public static class WinnerTriangleScene
 {
@@ -49,6 +49,12 @@ public static class WinnerTriangleScene
 		GameObject go = Ui.Node(name, parent).gameObject;
 		go.AddComponent<Animator>();
 		Ui.Text("Label", go.transform, name);
+		ButtonWithChildTextColoring coloring = go.AddComponent<ButtonWithChildTextColoring>();
+		coloring.normalColor = Color.white;
+		coloring.highlightedColor = new Color(1f, 0.6f, 0.2f);
+		coloring.PressedColor = new Color(0.8f, 0.4f, 0.1f);
+		coloring.DisabledColor = Color.gray;
+		coloring.DefaultColor = Color.white;
 		go.SetActive(false);
 		return go;
 	}
@@ -81,6 +87,7 @@ public static class WinnerTriangleScene
 		AbilitySelectCircle circle = rect.gameObject.AddComponent<AbilitySelectCircle>();
 		circle.winner = winner;
 		circle.loser = BuildAbilityList(rect);
+		BuildAbilitySlots(rect);
 		Serialized.Set(circle, "moveUpAnim", MatchArt.Curve(0, 0, 0.5f, 1));
 		Serialized.Set(circle, "startPosition", new Vector2(0, -400));
 		Serialized.Set(circle, "targetPosition", new Vector2(0, -200));
@@ -92,6 +99,26 @@ public static class WinnerTriangleScene
 		Serialized.Set(circle, "teamColors", GameAssets.TeamColors);
 		Serialized.Set(circle, "rectTrans", rect);
 		return circle;
+	}
+
+	// The player's three ability slots: an icon (hidden until an ability is put in) and a placeholder each.
+	static void BuildAbilitySlots(Transform parent)
+	{
+		AbilitySelectCharacter slots = Ui.Node("AbilitySlots", parent).gameObject.AddComponent<AbilitySelectCharacter>();
+		Image[] icons = new Image[3];
+		GameObject[] placeholders = new GameObject[3];
+		for (int i = 0; i < 3; i++)
+		{
+			icons[i] = Ui.Image("Icon" + i, slots.transform, null, -60 + 60 * i, 0);
+			icons[i].gameObject.SetActive(false);
+			placeholders[i] = Ui.Image("UnSelected" + i, slots.transform, null, -60 + 60 * i, 0).gameObject;
+		}
+		slots.IconX = icons[0];
+		slots.IconY = icons[1];
+		slots.IconZ = icons[2];
+		slots.UnSelectedX = placeholders[0];
+		slots.UnSelectedY = placeholders[1];
+		slots.UnSelectedZ = placeholders[2];
 	}
 
 	// The loser's panel: the character, the arrow that opens the ability list, the list of three
@@ -118,6 +145,10 @@ public static class WinnerTriangleScene
 		list.ArrowL = Ui.Image("ArrowL", listRect).rectTransform;
 		list.ArrowR = Ui.Image("ArrowR", listRect).rectTransform;
 		list.ArrowImages = new[] { list.ArrowL.GetComponent<Image>(), list.ArrowR.GetComponent<Image>() };
+		AbilityListFrame frame = Ui.Node("Frame", listRect).gameObject.AddComponent<AbilityListFrame>();
+		frame.ArrowUp = Ui.Image("ArrowUp", frame.transform);
+		frame.ArrowDown = Ui.Image("ArrowDown", frame.transform);
+		frame.animation = MatchArt.Curve(0, 0, 0.1f, 10, 0.2f, 0);
 		list.AbilityIcons = GameAssets.AbilityIcons;
 		list.AbilityIcons_demo = GameAssets.AbilityIconsDemo;
 		list.lockedSprite = GameAssets.BlankSprite;

@@ -1,21 +1,28 @@
+using System.Collections.Generic;
 using BoplFixedMath;
 using UnityEngine;
 
 /// <summary>
 /// Builds a level scene (build index 6 + level) as the engine would load it: the physics world,
 /// the platforms under the Level root, the water, the session handler with its prefabs, the
-/// camera rig, the in-match exit menu and the results transition.
+/// camera rig, the in-match exit menu and the results transition; then the level's own objects
+/// (Level1: an ability spawner; Level2: platforms on a path, a crate and a bubble; Level3, a space
+/// level: a resizing, an orbiting and a rotating platform) and its look (background, cameras
+/// that render the trails, particles, reflections and motion map, water waves and rings).
 /// </summary>
 public static class LevelScene
 {
 	public const int LevelCount = 3;
+
+	// The kind of each level: the third is a space level (no water, half gravity).
+	static readonly LevelType[] levelTypes = { LevelType.normal, LevelType.normal, LevelType.space };
 
 	// Each platform: x, y, half width, half height, corner radius, rotation (radians).
 	static readonly float[][] platforms =
 	{
 		new[] { 0f, -3f, 13f, 1.5f, 1f, 0f, -12f, 6f, 3.5f, 0.5f, 0.5f, 0f, 12f, 6f, 3.5f, 0.5f, 0.5f, 0f },
 		new[] { -11f, -2f, 7f, 1f, 1f, 0f, 11f, -2f, 7f, 1f, 1f, 0f, 0f, 6f, 3f, 0.5f, 0.5f, 0f },
-		new[] { 0f, -4f, 9f, 1.2f, 1f, 0f, -15f, 2f, 3f, 0.6f, 0.5f, 0.3f, 15f, 2f, 3f, 0.6f, 0.5f, -0.3f, 0f, 7f, 4f, 0.5f, 0.5f, 0f },
+		new[] { 0f, -8f, 6f, 2.5f, 2.5f, 0f, -15f, 2f, 3f, 0.6f, 0.5f, 0.3f, 15f, 2f, 3f, 0.6f, 0.5f, -0.3f, 0f, 7f, 4f, 0.5f, 0.5f, 0f },
 	};
 
 	// The four team spawn points of each level, above its platforms.
@@ -47,21 +54,30 @@ public static class LevelScene
 		physics.crossBeamOffset = (Fix)0.5f;
 		physics.beamHitMask = LayerMask.GetMask("wall", "Player", "Projectile", "item", "RigidBodyAffector");
 
+		LevelType levelType = levelTypes[level % levelTypes.Length];
 		GameObject levelRoot = MatchPrefabs.Object("Level", null);
 		float[] p = platforms[level % platforms.Length];
+		List<GameObject> grounds = new List<GameObject>();
 		for (int i = 0; i < p.Length; i += 6)
 		{
-			BuildPlatform(levelRoot.transform, p[i], p[i + 1], p[i + 2], p[i + 3], p[i + 4], p[i + 5]);
+			grounds.Add(BuildPlatform(levelRoot.transform, p[i], p[i + 1], p[i + 2], p[i + 3], p[i + 4], p[i + 5]));
 		}
 
-		GameObject water = MatchPrefabs.Object("Water", null, "Water");
-		SetPose(water.AddComponent<FixTransform>(), new Vec2(0, SceneBounds.WaterHeight - 5), Fix.Zero);
-		Serialized.Set(water.AddComponent<DPhysicsBox>(), "startExtents", new Vec2(120, 5));
-		KillZone killZone = water.AddComponent<KillZone>();
-		killZone.effect = MatchArt.Effect();
-		killZone.WaterHeight = (float)SceneBounds.WaterHeight;
+		// A space level has no water: what falls goes on to the bottom of the camera bounds.
+		GameObject water = null;
+		if (levelType == LevelType.normal)
+		{
+			water = MatchPrefabs.Object("Water", null, "Water");
+			SetPose(water.AddComponent<FixTransform>(), new Vec2(0, SceneBounds.WaterHeight - 5), Fix.Zero);
+			Serialized.Set(water.AddComponent<DPhysicsBox>(), "startExtents", new Vec2(120, 5));
+			KillZone killZone = water.AddComponent<KillZone>();
+			killZone.effect = BuildSplash();
+			killZone.WaterHeight = (float)SceneBounds.WaterHeight;
+			BuildWaterLook(water, grounds);
+		}
 
 		BuildCamera();
+		BuildBackground(levelType);
 
 		GameObject fade = MatchPrefabs.Object("TransitionFade", null);
 		fade.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
@@ -82,7 +98,7 @@ public static class LevelScene
 		}
 		handler.playerSpawnsRoot = MatchPrefabs.Object("Players", null);
 		handler.Level = levelRoot;
-		handler.levelType = LevelType.normal;
+		handler.levelType = levelType;
 		handler.levelAnimationRadius = 40;
 		handler.MaxRandomDelay = (Fix)0.3f;
 		handler.LevelAnimationTime = Fix.One;
@@ -98,10 +114,17 @@ public static class LevelScene
 
 		BuildExitGameMenu();
 
+		GameObject objects = MatchPrefabs.Object("LevelObjects", null);
+		BuildLevelObjects(level % platforms.Length, grounds, objects.transform);
+
 		// Level objects have distinct saved numbers, as a scene saves them, in creation order.
 		int number = 1;
-		foreach (GameObject root in new[] { physics.gameObject, levelRoot, water, handlerObject })
+		foreach (GameObject root in new[] { physics.gameObject, levelRoot, water, handlerObject, objects })
 		{
+			if (root == null)
+			{
+				continue;
+			}
 			foreach (MonoUpdatable updatable in root.GetComponentsInChildren<MonoUpdatable>(true))
 			{
 				updatable.HierarchyNumber = number++;
@@ -119,7 +142,7 @@ public static class LevelScene
 		fixTrans.transform.position = (Vector3)position;
 	}
 
-	static void BuildPlatform(Transform level, float x, float y, float halfWidth, float halfHeight, float radius, float rotation)
+	static GameObject BuildPlatform(Transform level, float x, float y, float halfWidth, float halfHeight, float radius, float rotation)
 	{
 		GameObject go = MatchPrefabs.Object("Platform", level, "wall");
 		SetPose(go.AddComponent<FixTransform>(), new Vec2((Fix)x, (Fix)y), (Fix)rotation);
@@ -132,6 +155,182 @@ public static class LevelScene
 		go.AddComponent<StickyRoundedRectangle>();
 		go.AddComponent<ShakablePlatform>();
 		go.AddComponent<AnimateVelocity>().suddenDeathYSpeed = MatchArt.FixedCurve(0, 0, 2, 1);
+		// The look: the shader's scale, and the camera that renders the slime trail on it.
+		go.AddComponent<WriteScaleToShader>();
+		MatchPrefabs.Object("SlimeTrailCamera", go.transform, "effect").AddComponent<Camera>().gameObject.AddComponent<PlatformSlimeTrailCamera>();
+		return go;
+	}
+
+	// The objects of each level and what moves its platforms (grounds in the order of the platforms table).
+	static void BuildLevelObjects(int level, List<GameObject> grounds, Transform parent)
+	{
+		if (level == 0)
+		{
+			// An ability pickup appears over the big platform every 40 s, three times.
+			GameObject spawner = MatchPrefabs.Object("AbilitySpawner", parent);
+			SetPose(spawner.AddComponent<FixTransform>(), new Vec2(0, 6), Fix.Zero);
+			spawner.AddComponent<AbilitySpawner>().pickupPrefab = MatchPrefabs.AbilityPickup;
+		}
+		else if (level == 1)
+		{
+			// After 30 s the two side platforms (heavy, so that the orbit force moves them at a walk) start going
+			// round a loop outward; the top one goes from side to side.
+			for (int side = -1; side <= 1; side += 2)
+			{
+				GameObject ground = grounds[side < 0 ? 0 : 1];
+				Serialized.Set(ground.GetComponent<BoplBody>(), "mass", (Fix)20);
+				AntiLockPlatform antiLock = ground.AddComponent<AntiLockPlatform>();
+				antiLock.OrbitPath = new[] { new Vec2(11 * side, 1), new Vec2(15 * side, 1), new Vec2(15 * side, -2), new Vec2(11 * side, -2) };
+			}
+			AnimateGround path = grounds[2].AddComponent<AnimateGround>();
+			path.PathKeys = new[] { new Vec2(-6, 6), new Vec2(6, 6) };
+			path.PositionCurve = PingPong(0, 0.5f, 4, 1);
+
+			// A crate that an explosion or a projectile breaks (arrows stuck in it drop out), bobbing up and down,
+			// and a bubble that bursts at the first touch.
+			GameObject crate = MatchPrefabs.Object("Crate", parent, "wall");
+			SetPose(crate.AddComponent<FixTransform>(), new Vec2(0, 12), Fix.Zero);
+			crate.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
+			Serialized.Set(crate.AddComponent<DPhysicsBox>(), "startExtents", new Vec2(1, 1));
+			crate.AddComponent<destroyable>();
+			crate.AddComponent<Attachable>();
+			vibrate bob = crate.AddComponent<vibrate>();
+			bob.Speed = 2;
+			bob.amplitude = (Fix)0.5f;
+
+			GameObject bubble = MatchPrefabs.Object("Bubble", parent, "item");
+			SetPose(bubble.AddComponent<FixTransform>(), new Vec2(0, 2), Fix.Zero);
+			bubble.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
+			Serialized.Set(bubble.AddComponent<DPhysicsCircle>(), "startRadius", Fix.One);
+			bubble.AddComponent<Shake>().strength = (Fix)0.05f;
+			SpawnEffectOnCol burst = bubble.AddComponent<SpawnEffectOnCol>();
+			burst.nonDeterministic_collisionEffect = BuildSplash();
+			burst.soundEffectOnCol = "waterSplash";
+		}
+		else
+		{
+			// The middle platform breathes in height, the side ones go round a small circle, the top one
+			// (grown at the start) rocks from side to side with a sign on it that stays upright.
+			GameObject middle = grounds[0];
+			middle.tag = "ResizablePlatform";
+			middle.AddComponent<Attachable>();
+			ResizablePlatform resizable = middle.AddComponent<ResizablePlatform>();
+			resizable.RemoveAnimation = MatchArt.FixedCurve(0, 1, 0.5f, 0);
+			AnimatePlatformSize size = middle.AddComponent<AnimatePlatformSize>();
+			size.heightCurve = PingPong(0, 2.5f, 4, 4);
+			size.widthCurve = MatchArt.FixedCurve(0, 6, 1, 6);
+			size.radiusCurve = MatchArt.FixedCurve(0, 2.5f, 1, 2.5f);
+
+			for (int side = 1; side <= 2; side++)
+			{
+				VectorFieldPlatform field = grounds[side].AddComponent<VectorFieldPlatform>();
+				field.centerPoint = (Vec2)grounds[side].transform.position + new Vec2(0, -2);
+				field.targetRadius = 2;
+				field.orbitSpeed = 2;
+				field.expandSpeed = 1;
+			}
+
+			GameObject top = grounds[3];
+			top.AddComponent<GrowOnStart>().scaleUp = (Fix)1.2f;
+			AnimateRotation rock = top.AddComponent<AnimateRotation>();
+			rock.Rotation = PingPong(0, -0.3f, 4, 0.3f);
+			GameObject sign = MatchPrefabs.Object("Sign", top.transform, "effect");
+			sign.transform.localPosition = new Vector3(0, 1.5f, 0);
+			sign.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
+			sign.AddComponent<NullifyParentRotation>();
+		}
+	}
+
+	// A fixed-point curve that goes back and forth between its first and last key.
+	static AnimationCurveFixed PingPong(params float[] keys)
+	{
+		AnimationCurveFixed curve = MatchArt.FixedCurve(keys);
+		AnimationCurve anim = MatchArt.Curve(keys);
+		anim.postWrapMode = WrapMode.PingPong;
+		Serialized.Set(curve, "Anim", anim);
+		return curve;
+	}
+
+	// The splash where something falls in the water; it goes after a second.
+	static GameObject BuildSplash()
+	{
+		using (EngineLoop.PrefabScope())
+		{
+			GameObject go = MatchPrefabs.Object("Splash", null, "effect");
+			go.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
+			CanSelfDestruct end = go.AddComponent<CanSelfDestruct>();
+			end.TimeBasedSelfDestruct = true;
+			end.lifeSpan = 1;
+			return go;
+		}
+	}
+
+	// Waves where each platform meets the water line, and a ring on the water under the level.
+	static void BuildWaterLook(GameObject water, List<GameObject> grounds)
+	{
+		ParticleSystem wave;
+		GameObject ring;
+		using (EngineLoop.PrefabScope())
+		{
+			wave = MatchPrefabs.Object("Wave", null, "effect").AddComponent<ParticleSystem>();
+			wave.gameObject.AddComponent<ScaleParticleShape>();
+			ring = MatchPrefabs.Object("WaterRing", null, "effect");
+			ring.transform.position = new Vector3(0, (float)SceneBounds.WaterHeight, 0);
+			ring.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
+			ring.AddComponent<AnimateWaveRing>().animation = MatchArt.Curve(0, 0, 2, 1);
+		}
+		foreach (GameObject ground in grounds)
+		{
+			Serialized.Set(ground.AddComponent<WaterWaves>(), "WavePrefab", wave);
+		}
+		water.AddComponent<SpawnWaterRing>().WaterRingPrefab = ring;
+	}
+
+	// What is drawn behind the level: a sky that fills the screen, a backdrop widened on wide screens with
+	// parallax layers, decorations held at the screen's edge, on its diagonal and animated, and in space
+	// planets going round.
+	static void BuildBackground(LevelType levelType)
+	{
+		GameObject sky = MatchPrefabs.Object("Sky", null, "effect");
+		sky.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
+		sky.AddComponent<FullScreenQuad>().followMainCamera = true;
+
+		GameObject backdrop = MatchPrefabs.Object("Backdrop", null, "effect");
+		backdrop.AddComponent<ScaleBGBasedOnScreenRes>();
+		backdrop.AddComponent<HideIfLastLevel>();
+		GameObject far = MatchPrefabs.Object("FarLayer", backdrop.transform, "effect");
+		far.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
+		far.AddComponent<ParallaxLayer>();
+		GameObject near = MatchPrefabs.Object("NearLayer", backdrop.transform, "effect");
+		near.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
+		near.AddComponent<ParallaxLayer>().parallaxSpeed = 0.8f;
+		near.AddComponent<ScaleBasedOnCameraWidth>();
+
+		GameObject corner = MatchPrefabs.Object("Corner", backdrop.transform, "effect");
+		corner.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
+		corner.AddComponent<KeepInCameraCorner>();
+		GameObject rays = MatchPrefabs.Object("Rays", backdrop.transform, "effect");
+		rays.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
+		rays.AddComponent<Diagonal>();
+		GameObject clouds = MatchPrefabs.Object("Clouds", backdrop.transform, "effect");
+		clouds.AddComponent<SpriteRenderer>();
+		SimpleSpriteAnimator cloudFrames = clouds.AddComponent<SimpleSpriteAnimator>();
+		cloudFrames.animData = MatchArt.Animations(4, 8, new[] { "clouds" });
+		cloudFrames.animationToPlay = "clouds";
+		cloudFrames.autoPlay = true;
+
+		if (levelType == LevelType.space)
+		{
+			OrbitItems orbit = MatchPrefabs.Object("Planets", backdrop.transform, "effect").AddComponent<OrbitItems>();
+			orbit.items = new Transform[3];
+			for (int i = 0; i < orbit.items.Length; i++)
+			{
+				orbit.items[i] = MatchPrefabs.Object("Planet", orbit.transform, "effect").transform;
+				orbit.items[i].gameObject.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
+			}
+			orbit.rotateItems = true;
+			orbit.deltaRotation = 0.1f;
+		}
 	}
 
 	static void BuildCamera()
@@ -146,6 +345,27 @@ public static class LevelScene
 		PlayerAverageCamera average = cam.AddComponent<PlayerAverageCamera>();
 		average.UpdateX = true;
 		average.UpdateY = true;
+		PostEffectScript post = cam.AddComponent<PostEffectScript>();
+		post.PPMat = MatchArt.Material();
+		post.motionMapShader = Shader.Find("Motionblur");
+
+		// The cameras that render into the shaders' textures: the slime trails over the whole arena, and the
+		// motion map, the fire particles and the reflections of what the main camera sees.
+		MatchPrefabs.Object("SlimeTrailCamera", null).AddComponent<Camera>().gameObject.AddComponent<SlimeTrailCamera>();
+		FollowingCamera("MotionBlurCamera").AddComponent<MotionBlurCamera>();
+		FollowingCamera("ParticleCamera").AddComponent<ParticleCamera>();
+		FollowingCamera("ReflectionCamera").AddComponent<reflectiveCamera>();
+	}
+
+	static GameObject FollowingCamera(string name)
+	{
+		GameObject go = MatchPrefabs.Object(name, null);
+		go.AddComponent<Camera>();
+		FollowMainCamera follow = go.AddComponent<FollowMainCamera>();
+		follow.followX = true;
+		follow.followY = true;
+		follow.mimicCameraSize = true;
+		return go;
 	}
 
 	static void BuildExitGameMenu()

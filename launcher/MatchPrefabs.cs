@@ -13,6 +13,7 @@ public static class MatchPrefabs
 	static SlimeController player;
 	static InputUpdater inputUpdater;
 	static List<GameObject> indicators;
+	static DynamicAbilityPickup pickup;
 
 	public static SlimeController Player
 	{
@@ -41,6 +42,16 @@ public static class MatchPrefabs
 		}
 	}
 
+	// The floating ability pickup, dropped by a dying player and spawned by a level's AbilitySpawner.
+	public static DynamicAbilityPickup AbilityPickup
+	{
+		get
+		{
+			Ensure();
+			return pickup;
+		}
+	}
+
 	static void Ensure()
 	{
 		if (player != null)
@@ -54,7 +65,8 @@ public static class MatchPrefabs
 			{
 				indicators.Add(BuildIndicator(i));
 			}
-			player = BuildPlayer(BuildPickup());
+			pickup = BuildPickup();
+			player = BuildPlayer(pickup);
 			player.GetComponent<PlayerCollision>().reviveEffectPrefab = BuildReviveEffect();
 			inputUpdater = BuildInputUpdater();
 		}
@@ -92,6 +104,15 @@ public static class MatchPrefabs
 		sprite.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
 		sprite.AddComponent<SpriteAnimator>();
 
+		// The slime trail under a grounded player, in its colour, its height varying along the ground.
+		GameObject trail = Object("SlimeTrail", go.transform, "effect");
+		trail.tag = "SlimeTrailBlob";
+		trail.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
+		VaryScaleWithWorldPos vary = trail.AddComponent<VaryScaleWithWorldPos>();
+		vary.xStrength = 0.2f;
+		go.AddComponent<SlimeTrailHandler>();
+		Serialized.Set(go.AddComponent<VarySlimeTrailOnLand>(), "slimeTrail", vary);
+
 		slime.animData = MatchArt.Animations(3, 6, new[] { "spawn", "idle", "run", "stop", "runTurnAround", "land", "fallLeftLoop", "ragdollFast", "ragdollSlow", "bite", "chew", "swallow" }, "fallLeft");
 		slime.AbilityReadyIndicators = new AbilityReadyIndicator[0];
 		slime.abilityIconsFull = GameAssets.AbilityIcons;
@@ -127,10 +148,21 @@ public static class MatchPrefabs
 		DPhysicsCircle circle = go.AddComponent<DPhysicsCircle>();
 		Serialized.Set(circle, "startRadius", Fix.One);
 		circle.manuallyCallInit = true;
-		go.AddComponent<BoplBody>().gravityScale = Fix.Zero;
+		BoplBody body = go.AddComponent<BoplBody>();
+		body.gravityScale = Fix.Zero;
+		body.airFriction01 = (Fix)0.97f;
 		go.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
 		go.AddComponent<DestroyIfOutsideSceneBounds>().DestroyIfTooFarX = true;
+		// Its velocity in the motion map, and as an arrow while time is stopped.
+		go.AddComponent<MotionBlur>();
+		ForceArrow arrow = Object("ForceArrow", go.transform, "effect").AddComponent<ForceArrow>();
+		arrow.rectangle = Object("Shaft", arrow.transform, "effect").AddComponent<SpriteRenderer>();
+		arrow.Triangle = Object("Tip", arrow.transform, "effect").AddComponent<SpriteRenderer>();
+		// Its own gravity against a lift of UpForce / height: it floats about 2 units over the ground.
 		DynamicAbilityPickup pickup = go.AddComponent<DynamicAbilityPickup>();
+		pickup.gravity = 4;
+		pickup.UpForce = 8;
+		pickup.launchForce = 10;
 		pickup.abilityIcons = GameAssets.AbilityIcons;
 		pickup.abilityIcons_demo = GameAssets.AbilityIconsDemo;
 		pickup.scaleAnimOnAbilitySwap = MatchArt.FixedCurve(0, 0, 1, 0);

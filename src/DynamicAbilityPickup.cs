@@ -201,6 +201,7 @@ public class DynamicAbilityPickup : MonoUpdatable, ICollisionCallback
             {
 
                 AbilityMonoBehaviour a = FixTransform.InstantiateFixed(abilityPrefab, Vec2.zero).GetComponent<AbilityMonoBehaviour>();
+                a.gameObject.SetActive(false);
 
                 p.AddAdditionalAbility(a, spriteRen.sprite, abilityPrefab);
                 Updater.DestroyFix(this.gameObject);

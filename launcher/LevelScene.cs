@@ -83,6 +83,9 @@ public static class LevelScene
 		fade.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
 		AlphaFade alphaFade = fade.AddComponent<AlphaFade>();
 		alphaFade.fadeAnimation = MatchArt.Curve(0, 0, 0.5f, 1);
+		// While it fades in, the transition plays its start animation, then loops.
+		fade.AddComponent<SpriteAnimator>();
+		fade.AddComponent<AnimateTransitionLoop>().data = MatchArt.Animations(2, 4, new[] { "start", "loop" });
 		fade.SetActive(false);
 
 		GameObject handlerObject = MatchPrefabs.Object("GameSessionHandler", null);

@@ -35,6 +35,13 @@ public static class LevelScene
 
 	public static void Build(int level)
 	{
+		BuildSession(level, BuildWorld(level));
+	}
+
+	// The physics world, the level's platforms under the Level root, the water and the camera rig. Returns the physics,
+	// Level and water objects.
+	public static GameObject[] BuildWorld(int level)
+	{
 		DetPhysics physics = MatchPrefabs.Object("DetPhysics", null).AddComponent<DetPhysics>();
 		physics.ropeGravity = 30;
 		physics.ropeRelaxationIterations = 8;
@@ -78,7 +85,11 @@ public static class LevelScene
 
 		BuildCamera();
 		BuildBackground(levelType);
+		return new[] { physics.gameObject, levelRoot, water };
+	}
 
+	static void BuildSession(int level, GameObject[] world)
+	{
 		GameObject fade = MatchPrefabs.Object("TransitionFade", null);
 		fade.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
 		AlphaFade alphaFade = fade.AddComponent<AlphaFade>();
@@ -100,8 +111,8 @@ public static class LevelScene
 			handler.teamSpawns[i] = new Vec2((Fix)s[2 * i], (Fix)s[2 * i + 1]);
 		}
 		handler.playerSpawnsRoot = MatchPrefabs.Object("Players", null);
-		handler.Level = levelRoot;
-		handler.levelType = levelType;
+		handler.Level = world[1];
+		handler.levelType = levelTypes[level % levelTypes.Length];
 		handler.levelAnimationRadius = 40;
 		handler.MaxRandomDelay = (Fix)0.3f;
 		handler.LevelAnimationTime = Fix.One;
@@ -118,11 +129,16 @@ public static class LevelScene
 		BuildExitGameMenu();
 
 		GameObject objects = MatchPrefabs.Object("LevelObjects", null);
-		BuildLevelObjects(level % platforms.Length, grounds, objects.transform);
+		BuildLevelObjects(level % platforms.Length, world[1].transform, objects.transform);
 
-		// Level objects have distinct saved numbers, as a scene saves them, in creation order.
+		NumberUpdatables(world[0], world[1], world[2], handlerObject, objects);
+	}
+
+	// Level objects have distinct saved numbers, as a scene saves them, in creation order (a space level has no water).
+	public static void NumberUpdatables(params GameObject[] roots)
+	{
 		int number = 1;
-		foreach (GameObject root in new[] { physics.gameObject, levelRoot, water, handlerObject, objects })
+		foreach (GameObject root in roots)
 		{
 			if (root == null)
 			{
@@ -136,7 +152,7 @@ public static class LevelScene
 	}
 
 	// FixTransform's saved pose: what its Awake copies into position and rotation.
-	static void SetPose(FixTransform fixTrans, Vec2 position, Fix rotation)
+	public static void SetPose(FixTransform fixTrans, Vec2 position, Fix rotation)
 	{
 		Serialized.Set(fixTrans, "_position", position);
 		Serialized.Set(fixTrans, "_rotation", rotation);
@@ -145,7 +161,7 @@ public static class LevelScene
 		fixTrans.transform.position = (Vector3)position;
 	}
 
-	static GameObject BuildPlatform(Transform level, float x, float y, float halfWidth, float halfHeight, float radius, float rotation)
+	public static GameObject BuildPlatform(Transform level, float x, float y, float halfWidth, float halfHeight, float radius, float rotation)
 	{
 		GameObject go = MatchPrefabs.Object("Platform", level, "wall");
 		SetPose(go.AddComponent<FixTransform>(), new Vec2((Fix)x, (Fix)y), (Fix)rotation);
@@ -164,9 +180,14 @@ public static class LevelScene
 		return go;
 	}
 
-	// The objects of each level and what moves its platforms (grounds in the order of the platforms table).
-	static void BuildLevelObjects(int level, List<GameObject> grounds, Transform parent)
+	// The objects of each level and what moves its platforms (the Level root's platforms, in the order of the table).
+	static void BuildLevelObjects(int level, Transform levelRoot, Transform parent)
 	{
+		GameObject[] grounds = new GameObject[levelRoot.childCount];
+		for (int i = 0; i < grounds.Length; i++)
+		{
+			grounds[i] = levelRoot.GetChild(i).gameObject;
+		}
 		if (level == 0)
 		{
 			// An ability pickup appears over the big platform every 40 s, three times.
@@ -191,9 +212,8 @@ public static class LevelScene
 
 			// A crate that an explosion or a projectile breaks (arrows stuck in it drop out), bobbing up and down,
 			// and a bubble that bursts at the first touch.
-			GameObject crate = MatchPrefabs.Object("Crate", parent, "wall");
+			GameObject crate = Drawn("Crate", parent, "wall");
 			SetPose(crate.AddComponent<FixTransform>(), new Vec2(0, 12), Fix.Zero);
-			crate.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
 			Serialized.Set(crate.AddComponent<DPhysicsBox>(), "startExtents", new Vec2(1, 1));
 			crate.AddComponent<destroyable>();
 			crate.AddComponent<Attachable>();
@@ -201,9 +221,8 @@ public static class LevelScene
 			bob.Speed = 2;
 			bob.amplitude = (Fix)0.5f;
 
-			GameObject bubble = MatchPrefabs.Object("Bubble", parent, "item");
+			GameObject bubble = Drawn("Bubble", parent, "item");
 			SetPose(bubble.AddComponent<FixTransform>(), new Vec2(0, 2), Fix.Zero);
-			bubble.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
 			Serialized.Set(bubble.AddComponent<DPhysicsCircle>(), "startRadius", Fix.One);
 			bubble.AddComponent<Shake>().strength = (Fix)0.05f;
 			SpawnEffectOnCol burst = bubble.AddComponent<SpawnEffectOnCol>();
@@ -237,9 +256,8 @@ public static class LevelScene
 			top.AddComponent<GrowOnStart>().scaleUp = (Fix)1.2f;
 			AnimateRotation rock = top.AddComponent<AnimateRotation>();
 			rock.Rotation = PingPong(0, -0.3f, 4, 0.3f);
-			GameObject sign = MatchPrefabs.Object("Sign", top.transform, "effect");
+			GameObject sign = Drawn("Sign", top.transform);
 			sign.transform.localPosition = new Vector3(0, 1.5f, 0);
-			sign.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
 			sign.AddComponent<NullifyParentRotation>();
 		}
 	}
@@ -259,8 +277,7 @@ public static class LevelScene
 	{
 		using (EngineLoop.PrefabScope())
 		{
-			GameObject go = MatchPrefabs.Object("Splash", null, "effect");
-			go.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
+			GameObject go = Drawn("Splash", null);
 			CanSelfDestruct end = go.AddComponent<CanSelfDestruct>();
 			end.TimeBasedSelfDestruct = true;
 			end.lifeSpan = 1;
@@ -277,9 +294,8 @@ public static class LevelScene
 		{
 			wave = MatchPrefabs.Object("Wave", null, "effect").AddComponent<ParticleSystem>();
 			wave.gameObject.AddComponent<ScaleParticleShape>();
-			ring = MatchPrefabs.Object("WaterRing", null, "effect");
+			ring = Drawn("WaterRing", null);
 			ring.transform.position = new Vector3(0, (float)SceneBounds.WaterHeight, 0);
-			ring.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
 			ring.AddComponent<AnimateWaveRing>().animation = MatchArt.Curve(0, 0, 2, 1);
 		}
 		foreach (GameObject ground in grounds)
@@ -294,33 +310,21 @@ public static class LevelScene
 	// planets going round.
 	static void BuildBackground(LevelType levelType)
 	{
-		GameObject sky = MatchPrefabs.Object("Sky", null, "effect");
-		sky.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
-		sky.AddComponent<FullScreenQuad>().followMainCamera = true;
+		Drawn("Sky", null).AddComponent<FullScreenQuad>().followMainCamera = true;
 
 		GameObject backdrop = MatchPrefabs.Object("Backdrop", null, "effect");
 		backdrop.AddComponent<ScaleBGBasedOnScreenRes>();
 		backdrop.AddComponent<HideIfLastLevel>();
-		GameObject far = MatchPrefabs.Object("FarLayer", backdrop.transform, "effect");
-		far.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
-		far.AddComponent<ParallaxLayer>();
-		GameObject near = MatchPrefabs.Object("NearLayer", backdrop.transform, "effect");
-		near.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
+		Drawn("FarLayer", backdrop.transform).AddComponent<ParallaxLayer>();
+		GameObject near = Drawn("NearLayer", backdrop.transform);
 		near.AddComponent<ParallaxLayer>().parallaxSpeed = 0.8f;
 		near.AddComponent<ScaleBasedOnCameraWidth>();
-
-		GameObject corner = MatchPrefabs.Object("Corner", backdrop.transform, "effect");
-		corner.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
-		corner.AddComponent<KeepInCameraCorner>();
-		GameObject rays = MatchPrefabs.Object("Rays", backdrop.transform, "effect");
-		rays.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
-		rays.AddComponent<Diagonal>();
-		GameObject clouds = MatchPrefabs.Object("Clouds", backdrop.transform, "effect");
-		clouds.AddComponent<SpriteRenderer>();
-		SimpleSpriteAnimator cloudFrames = clouds.AddComponent<SimpleSpriteAnimator>();
-		cloudFrames.animData = MatchArt.Animations(4, 8, new[] { "clouds" });
-		cloudFrames.animationToPlay = "clouds";
-		cloudFrames.autoPlay = true;
+		Drawn("Corner", backdrop.transform).AddComponent<KeepInCameraCorner>();
+		Drawn("Rays", backdrop.transform).AddComponent<Diagonal>();
+		SimpleSpriteAnimator clouds = Drawn("Clouds", backdrop.transform).AddComponent<SimpleSpriteAnimator>();
+		clouds.animData = MatchArt.Animations(4, 8, new[] { "clouds" });
+		clouds.animationToPlay = "clouds";
+		clouds.autoPlay = true;
 
 		if (levelType == LevelType.space)
 		{
@@ -328,15 +332,22 @@ public static class LevelScene
 			orbit.items = new Transform[3];
 			for (int i = 0; i < orbit.items.Length; i++)
 			{
-				orbit.items[i] = MatchPrefabs.Object("Planet", orbit.transform, "effect").transform;
-				orbit.items[i].gameObject.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
+				orbit.items[i] = Drawn("Planet", orbit.transform).transform;
 			}
 			orbit.rotateItems = true;
 			orbit.deltaRotation = 0.1f;
 		}
 	}
 
-	static void BuildCamera()
+	// An object that only draws a blank sprite.
+	static GameObject Drawn(string name, Transform parent, string layer = "effect")
+	{
+		GameObject go = MatchPrefabs.Object(name, parent, layer);
+		go.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
+		return go;
+	}
+
+	public static void BuildCamera()
 	{
 		GameObject shake = MatchPrefabs.Object("ShakableCamera", null);
 		shake.tag = "ShakableCamera";
@@ -371,7 +382,7 @@ public static class LevelScene
 		return go;
 	}
 
-	static void BuildExitGameMenu()
+	public static void BuildExitGameMenu()
 	{
 		RectTransform menu = Ui.Node("ExitGameMenu", null);
 		RectTransform canvas = Ui.Node("Canvas", menu);

@@ -42,6 +42,7 @@ namespace Steamworks
 		int lastRequest;
 		uint lastLink;
 		volatile bool online = true;
+		bool gone;
 
 		HubConnection(TcpClient tcp, uint session)
 		{
@@ -51,6 +52,9 @@ namespace Steamworks
 		}
 
 		public bool Online => online;
+
+		// Set by the last callback that tells of the hub's loss.
+		public bool Gone => gone;
 
 		// Logs on to the hub on 127.0.0.1:port, starting the hub in this process when none answers there.
 		public static HubConnection Open(int port, ulong user, string name)
@@ -304,8 +308,15 @@ namespace Steamworks
 				return lobbies.TryGetValue(lobbyId, out LobbyState lobby) && lobby.Data.TryGetValue(key, out string value) ? value : "";
 		}
 
+		// The message SocketManager.Receive is handing to the game: its sender and the lobbies the sender was in when it came.
+		internal static (ulong sender, ulong[] lobbies) Delivering;
+
+		// A member's messages sent before it left still come from the lobby, as the lobby events and the messages reach the
+		// game in the order they were sent.
 		public bool IsIn(ulong user, ulong lobbyId)
 		{
+			if (Delivering.lobbies != null && Delivering.sender == user && Array.IndexOf(Delivering.lobbies, lobbyId) >= 0)
+				return true;
 			lock (sync)
 				return lobbies.TryGetValue(lobbyId, out LobbyState lobby) && Array.IndexOf(lobby.Members, user) >= 0;
 		}
@@ -470,7 +481,7 @@ namespace Steamworks
 					lock (sync)
 					{
 						if (links.Remove(id, out Link link))
-							Disconnected(id, link);
+							Enqueue(Disconnected(id, link));
 					}
 					break;
 				}
@@ -482,7 +493,15 @@ namespace Steamworks
 					{
 						// What reaches the opening side is never read by the game, so only the listener's side is queued.
 						if (links.TryGetValue(id, out Link link) && link.Manager == null && listener != null)
-							listener.Inbox.Enqueue((new Connection(id), link.Remote, data, ++link.Messages, clock.Elapsed.Ticks / TimeSpan.TicksPerMicrosecond));
+						{
+							var senderLobbies = new List<ulong>();
+							foreach (KeyValuePair<ulong, LobbyState> lobby in lobbies)
+							{
+								if (Array.IndexOf(lobby.Value.Members, link.Remote) >= 0)
+									senderLobbies.Add(lobby.Key);
+							}
+							listener.Inbox.Enqueue((new Connection(id), link.Remote, data, ++link.Messages, clock.Elapsed.Ticks / TimeSpan.TicksPerMicrosecond, senderLobbies.ToArray()));
+						}
 					}
 					break;
 				}
@@ -514,18 +533,15 @@ namespace Steamworks
 				CloseLink(id);
 		}
 
-		// Called under sync with a link just removed.
-		void Disconnected(uint id, Link link)
+		// Called under sync with a link just removed: the callback that tells the game.
+		Action Disconnected(uint id, Link link)
 		{
 			if (link.Manager != null)
-			{
-				Enqueue(() => link.Manager.OnDisconnected(default));
-			}
-			else if (link.Accepted)
-			{
-				SocketManager socket = listener;
-				Enqueue(() => socket?.OnDisconnected(new Connection(id), default));
-			}
+				return () => link.Manager.OnDisconnected(default);
+			SocketManager socket = listener;
+			if (link.Accepted)
+				return () => socket?.OnDisconnected(new Connection(id), default);
+			return () => { };
 		}
 
 		void LobbyEvent(BinaryReader r)
@@ -582,22 +598,30 @@ namespace Steamworks
 			}
 		}
 
-		// The hub is gone: pending answers fail, every relay connection ends, no lobby is left.
+		// The hub is gone: pending answers fail, then one callback ends every relay connection and marks the hub gone, so
+		// the game learns all of it within one RunCallbacks. No lobby is left.
 		void Lost()
 		{
 			var failed = new List<Action<BinaryReader>>();
+			var ended = new List<Action>();
 			lock (sync)
 			{
 				online = false;
 				failed.AddRange(requests.Values);
 				requests.Clear();
 				foreach (KeyValuePair<uint, Link> link in links)
-					Disconnected(link.Key, link.Value);
+					ended.Add(Disconnected(link.Key, link.Value));
 				links.Clear();
 				lobbies.Clear();
 			}
 			foreach (Action<BinaryReader> answer in failed)
 				answer(null);
+			Enqueue(() =>
+			{
+				foreach (Action end in ended)
+					end();
+				gone = true;
+			});
 		}
 	}
 }

@@ -8,7 +8,8 @@ namespace Steamworks
 {
 	public class SocketManager
 	{
-		internal readonly ConcurrentQueue<(Connection connection, SteamId sender, byte[] data, long number, long time)> Inbox = new ConcurrentQueue<(Connection, SteamId, byte[], long, long)>();
+		// Each message with the lobbies its sender was in when it came (see HubConnection.IsIn).
+		internal readonly ConcurrentQueue<(Connection connection, SteamId sender, byte[] data, long number, long time, ulong[] lobbies)> Inbox = new ConcurrentQueue<(Connection, SteamId, byte[], long, long, ulong[])>();
 
 		public virtual void OnConnecting(Connection connection, ConnectionInfo info)
 		{
@@ -32,12 +33,14 @@ namespace Steamworks
 			for (int i = 0; i < bufferSize && Inbox.TryDequeue(out var message); i++)
 			{
 				GCHandle pinned = GCHandle.Alloc(message.data, GCHandleType.Pinned);
+				HubConnection.Delivering = (message.sender, message.lobbies);
 				try
 				{
 					OnMessage(message.connection, new NetIdentity(message.sender), pinned.AddrOfPinnedObject(), message.data.Length, message.number, message.time, 0);
 				}
 				finally
 				{
+					HubConnection.Delivering = default;
 					pinned.Free();
 				}
 			}

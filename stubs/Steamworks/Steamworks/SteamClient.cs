@@ -37,9 +37,18 @@ namespace Steamworks
 			AppId = appid;
 		}
 
+		// Losing the hub (the process that ran it ended) is Steam gone: once the callbacks that tell of it have run, the
+		// client shuts down and the game goes on offline.
 		public static void RunCallbacks()
 		{
-			Hub?.RunCallbacks();
+			if (Hub == null)
+				return;
+			Hub.RunCallbacks();
+			if (Hub != null && Hub.Gone)
+			{
+				Console.Error.WriteLine("Steam stand-in: lost the hub, Steam is gone");
+				Shutdown();
+			}
 		}
 
 		public static void Shutdown()

@@ -1,4 +1,4 @@
-// Stand-in for the Steam platform's SteamFriends: generated avatars; there is no overlay to open.
+// Stand-in for the Steam platform's SteamFriends: generated avatars; there is no overlay to open (the request is logged).
 using System;
 using System.Threading.Tasks;
 using Steamworks.Data;
@@ -11,8 +11,10 @@ namespace Steamworks
 		public static event Action<Lobby, SteamId> OnGameLobbyJoinRequested;
 #pragma warning restore CS0067
 
+		// There is no overlay: the stand-in says what it was asked to open.
 		public static void OpenOverlay(string type)
 		{
+			Console.Error.WriteLine("Steam stand-in: overlay asked to open " + type);
 		}
 
 		public static Task<Image?> GetMediumAvatarAsync(SteamId steamId)

@@ -1,5 +1,9 @@
+using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
+using System.Threading;
+using Steamworks;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
@@ -15,6 +19,9 @@ public static class Launcher
 	public const float FrameTime = 1f / 60f;
 
 	static readonly Dictionary<string, InputDevice> devices = new Dictionary<string, InputDevice>();
+	static readonly Stopwatch wallClock = new Stopwatch();
+	static double lastFrameEnd;
+	static bool wallClockFrame;
 
 	// Frames run since Start.
 	public static int Frame { get; private set; }
@@ -62,14 +69,36 @@ public static class Launcher
 		InputSystem.SetControlValue(InputSystem.GetDevice(device)[control], value);
 	}
 
-	// Runs frames until count have run or the game quits.
+	// Runs frames until count have run or the game quits. While Steam is on, frames keep to the wall clock (60 a second,
+	// each passing the time that really went by), as the online game times its peers by that clock; else as fast as they can.
 	public static void RunFrames(int count)
 	{
 		for (int i = 0; i < count && !EngineLoop.QuitRequested; i++)
 		{
-			EngineLoop.RunFrame(FrameTime);
+			wallClockFrame &= SteamClient.IsValid;
+			EngineLoop.RunFrame(SteamClient.IsValid ? WaitForFrame() : FrameTime);
 			Frame++;
 		}
+	}
+
+	// Sleeps until a frame time has gone by since the last wall-clock frame; the seconds since then.
+	static float WaitForFrame()
+	{
+		if (!wallClockFrame)
+		{
+			wallClock.Restart();
+			lastFrameEnd = -FrameTime;
+			wallClockFrame = true;
+		}
+		double wait = lastFrameEnd + FrameTime - wallClock.Elapsed.TotalSeconds;
+		if (wait > 0)
+		{
+			Thread.Sleep(TimeSpan.FromSeconds(wait));
+		}
+		double now = wallClock.Elapsed.TotalSeconds;
+		float passed = (float)(now - lastFrameEnd);
+		lastFrameEnd = now;
+		return passed;
 	}
 
 	// One line per player of PlayerHandler's list.

@@ -31,13 +31,6 @@ public static class CharacterSelectScene
 		joiner.AddComponent<PlayerInputManager>();
 		joiner.AddComponent<DeviceJoiner>();
 
-		if (entryPrefab == null)
-		{
-			using (EngineLoop.PrefabScope())
-			{
-				entryPrefab = GridEntry();
-			}
-		}
 		handler.characterSelectBoxes = new CharacterSelectBox[Boxes];
 		for (int i = 0; i < Boxes; i++)
 		{
@@ -45,8 +38,16 @@ public static class CharacterSelectScene
 		}
 	}
 
-	static CharacterSelectBox Box(Transform canvas, int index)
+	// A player's box; the online select screen has one too.
+	public static CharacterSelectBox Box(Transform canvas, int index)
 	{
+		if (entryPrefab == null)
+		{
+			using (EngineLoop.PrefabScope())
+			{
+				entryPrefab = GridEntry();
+			}
+		}
 		RectTransform rt = Ui.Node("CharacterSelectBox" + index, canvas, -720 + index * 480, 0, 440, 900);
 		CharacterSelectBox box = rt.gameObject.AddComponent<CharacterSelectBox>();
 		box.RectangleIndex = index;

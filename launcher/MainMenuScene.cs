@@ -73,6 +73,41 @@ public static class MainMenuScene
 		optionsMenu.ConfiguredMenuItems = new List<GameObject> { abilities.gameObject, back.gameObject };
 
 		Ui.Node("InviteFriends", canvas, 700, 400).gameObject.AddComponent<InviteFriendsButton>();
+		LobbyFrame(canvas, steam);
+	}
+
+	// The Steam lobby frame, kept across scenes: this user's square (its button leaves the lobby), one square per member
+	// (the owner's kick buttons) and a "looking for players" circle in each free place; and the text shown while no one
+	// else is in the lobby.
+	static void LobbyFrame(Transform canvas, SteamManager steam)
+	{
+		RectTransform rt = Ui.Node("SteamFrame", null, 700, 480, 300, 80);
+		SteamFrame frame = rt.gameObject.AddComponent<SteamFrame>();
+		frame.playerColors = GameAssets.PlayerColors;
+		frame.steamState = steam;
+		frame.SelfSquare = FrameButton(rt, "SelfSquare", 0);
+		frame.SelfSquare.button.onClick.AddListener(frame.ClickLeave);
+		for (int i = 0; i < frame.lookingForPlayersCircles.Length; i++)
+		{
+			int index = i;
+			SteamFrameButton square = FrameButton(rt, "Square" + i, (i + 1) * frame.buttonSeparation);
+			square.button.onClick.AddListener(() => frame.ClickKickPlayer(index));
+			square.gameObject.SetActive(false);
+			frame.squares.Add(square);
+			frame.lookingForPlayersCircles[i] = Ui.Image("LookingForPlayers" + i, rt, null, (i + 1) * frame.buttonSeparation, 0);
+		}
+		TextMeshProUGUI empty = Ui.Text("LobbyEmptyText", canvas, "no one else is in your lobby", false, 700, 400);
+		empty.gameObject.AddComponent<ShowTextIfLobbyEmpty>().text = empty;
+	}
+
+	static SteamFrameButton FrameButton(Transform frame, string name, float x)
+	{
+		RectTransform rt = Ui.Node(name, frame, x, 0, 64, 64);
+		SteamFrameButton square = rt.gameObject.AddComponent<SteamFrameButton>();
+		square.image = rt.gameObject.AddComponent<Image>();
+		square.image.material = MatchArt.Material();
+		square.button = rt.gameObject.AddComponent<Button>();
+		return square;
 	}
 
 	// The online and replay driver with its debug text (the Replay scene has one of its own).

@@ -41,7 +41,7 @@ public class SteamFrame : MonoBehaviour
 			for (int y = 0; y < image.Height; y++)
 			{
 				var p = image.GetPixel(x, y);
-				tex.SetPixel(x, (int)image.Height-y, new UnityEngine.Color(p.r, p.g, p.b, p.a) / 255.0f);
+				tex.SetPixel(x, (int)image.Height-1-y, new UnityEngine.Color(p.r, p.g, p.b, p.a) / 255.0f);
 			}
 
 		tex.Apply();

@@ -165,6 +165,7 @@ public class SteamManager : MonoBehaviour
             {
                 isJoiningAlobbyAtm = false;
                 RegisterAllInLobbyAsRecentlyPlayed(lobby);
+                lobby.Leave();
 
 
                 string msg = "Could not join Lobby due to version mismatch\nYou are on " + Constants.version + "\nLobby is on " + version;

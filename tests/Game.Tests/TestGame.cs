@@ -34,6 +34,10 @@ public static class TestGame
 		SteamFrame.IsInitialized = false;
 		SetStatic(typeof(SettingsInitializer), "hasBeenInitialized", false);
 		SetStatic(typeof(Host), "isLoaded", false);
+		Host.disconnectedPlayerId = -1;
+		SteamManager.currentlyLookingForPlayers = false;
+		SetStatic(typeof(SteamManager), "currentlyInMatchmaking", false);
+		SetStatic(typeof(CharacterSelectHandler_online), "awaitingReadyResponse", false);
 		if (dataFolder != null)
 		{
 			Directory.Delete(dataFolder, true);

@@ -75,6 +75,18 @@ public class OnlineTests
 			return Output.Contains(line);
 		}
 
+		// Waits (up to 30 s) until the process has written the line, as the first process to start Steam, which runs the
+		// hub, must have done before this test's game starts Steam.
+		public void WaitFor(string line)
+		{
+			Stopwatch wait = Stopwatch.StartNew();
+			while (!Logged(line) && wait.Elapsed.TotalSeconds < 30)
+			{
+				System.Threading.Thread.Sleep(20);
+			}
+			Assert.True(Logged(line), line);
+		}
+
 		void Add(string line)
 		{
 			if (line != null)
@@ -114,7 +126,8 @@ public class OnlineTests
 		return port;
 	}
 
-	// Steam on for this test's game (this user, the hub on the port) for the length of the test.
+	// This test's game started with Steam on (this user, the hub on the port), in a lobby of its own, for the length of
+	// the test.
 	static void SteamOn(int port, ulong id, string name, Action test)
 	{
 		Environment.SetEnvironmentVariable("STEAM_STANDIN_PORT", port.ToString());
@@ -122,6 +135,8 @@ public class OnlineTests
 		Environment.SetEnvironmentVariable("STEAM_STANDIN_USER_NAME", name);
 		try
 		{
+			TestGame.Start("Gamepad");
+			Until(() => TestGame.Log.Contains("entered a lobby"), 60, "the own lobby is made");
 			test();
 		}
 		finally
@@ -188,16 +203,9 @@ public class OnlineTests
 		owner.AddRange(new[] { "110 Gamepad buttonSouth 1", "112 Gamepad buttonSouth 0", "150 Gamepad start 1", "152 Gamepad start 0",
 			"180 Gamepad buttonSouth 1", "182 Gamepad buttonSouth 0", "240 Gamepad leftStick/x -1" });
 		using OtherGame alice = new OtherGame(port, AliceId, "Alice", owner.ToArray(), 960);
-		Stopwatch wait = Stopwatch.StartNew();
-		while (!alice.Logged("entered a lobby") && wait.Elapsed.TotalSeconds < 30)
-		{
-			System.Threading.Thread.Sleep(20);
-		}
+		alice.WaitFor("entered a lobby");
 		SteamOn(port, BobId, "Bob", () =>
 		{
-			TestGame.Start("Gamepad");
-			Assert.True(SteamClient.IsValid);
-			Launcher.RunFrames(5);
 			Press("dpad/down", "buttonSouth");
 			Until(() => Scene == "ChSelect_online", 120, "the Online item opens ChSelect_online");
 			// Join the box and ready: alone in its own lobby, this side is the owner and ready at once.
@@ -265,24 +273,13 @@ public class OnlineTests
 		});
 	}
 
-	// This side owns a lobby on its own hub; the test runs with Steam on.
-	static void OwnLobby(int port, Action test)
-	{
-		SteamOn(port, AliceId, "Alice", () =>
-		{
-			TestGame.Start("Gamepad");
-			Until(() => TestGame.Log.Contains("entered a lobby"), 60, "the own lobby is made");
-			test();
-		});
-	}
-
 	static string[] JoinById => new[] { "+connect_lobby", SteamManager.instance.currentLobby.Id.ToString() };
 
 	[Fact]
 	public void AMemberLostAfterAMatchAbandonsTheLobby()
 	{
 		int port = FreePort();
-		OwnLobby(port, () =>
+		SteamOn(port, AliceId, "Alice", () =>
 		{
 			// The member joins by id, readies in ChSelect_online, and in the match runs right into the water.
 			List<string> member = new List<string>(ToOnlineSelect(60));
@@ -328,15 +325,9 @@ public class OnlineTests
 	{
 		int port = FreePort();
 		using OtherGame alice = new OtherGame(port, AliceId, "Alice", new string[0], 3000);
-		Stopwatch wait = Stopwatch.StartNew();
-		while (!alice.Logged("entered a lobby") && wait.Elapsed.TotalSeconds < 30)
-		{
-			System.Threading.Thread.Sleep(20);
-		}
+		alice.WaitFor("entered a lobby");
 		SteamOn(port, BobId, "Bob", () =>
 		{
-			TestGame.Start("Gamepad");
-			Until(() => TestGame.Log.Contains("entered a lobby"), 60, "the own lobby is made");
 			alice.Kill();
 			Launcher.RunFrames(30);
 			Press("dpad/down", "buttonSouth");
@@ -350,11 +341,12 @@ public class OnlineTests
 	public void TheOwnerSeesAMembersSquareAndKicksIt()
 	{
 		int port = FreePort();
-		OwnLobby(port, () =>
+		SteamOn(port, AliceId, "Alice", () =>
 		{
 			SteamFrame frame = UnityEngine.Object.FindObjectOfType<SteamFrame>();
 			TextMeshProUGUI empty = GameObject.Find("LobbyEmptyText").GetComponent<TextMeshProUGUI>();
 			Launcher.RunFrames(2);
+			Assert.NotNull(frame.MyAvatar);
 			Assert.True(empty.enabled);
 			Assert.False(frame.squares[0].gameObject.activeSelf);
 
@@ -379,7 +371,7 @@ public class OnlineTests
 	public void AJoinerOfAnotherVersionLeavesTheLobbyItCouldNotJoin()
 	{
 		int port = FreePort();
-		OwnLobby(port, () =>
+		SteamOn(port, AliceId, "Alice", () =>
 		{
 			SteamManager.instance.currentLobby.SetData("version", "0.9");
 			using OtherGame bob = new OtherGame(port, BobId, "Bob", new string[0], 300, JoinById);

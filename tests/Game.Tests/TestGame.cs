@@ -29,15 +29,15 @@ public static class TestGame
 		GameLobby.isOnlineGame = false;
 		GameLobby.isPlayingAReplay = false;
 		GameLobby.nrOfAbilities = -1;
+		Host.disconnectedPlayerId = -1;
+		SteamManager.currentlyLookingForPlayers = false;
+		SetStatic(typeof(SteamManager), "currentlyInMatchmaking", false);
+		SetStatic(typeof(CharacterSelectHandler_online), "awaitingReadyResponse", false);
 		TutorialGameHandler.isInTutorial = false;
 		TutorialGameHandler.SwapToGamePadNextUpdate = false;
 		SteamFrame.IsInitialized = false;
 		SetStatic(typeof(SettingsInitializer), "hasBeenInitialized", false);
 		SetStatic(typeof(Host), "isLoaded", false);
-		Host.disconnectedPlayerId = -1;
-		SteamManager.currentlyLookingForPlayers = false;
-		SetStatic(typeof(SteamManager), "currentlyInMatchmaking", false);
-		SetStatic(typeof(CharacterSelectHandler_online), "awaitingReadyResponse", false);
 		if (dataFolder != null)
 		{
 			Directory.Delete(dataFolder, true);

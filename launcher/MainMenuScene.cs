@@ -73,18 +73,18 @@ public static class MainMenuScene
 		optionsMenu.ConfiguredMenuItems = new List<GameObject> { abilities.gameObject, back.gameObject };
 
 		Ui.Node("InviteFriends", canvas, 700, 400).gameObject.AddComponent<InviteFriendsButton>();
-		LobbyFrame(canvas, steam);
+		LobbyFrame(canvas);
 	}
 
 	// The Steam lobby frame, kept across scenes: this user's square (its button leaves the lobby), one square per member
 	// (the owner's kick buttons) and a "looking for players" circle in each free place; and the text shown while no one
 	// else is in the lobby.
-	static void LobbyFrame(Transform canvas, SteamManager steam)
+	static void LobbyFrame(Transform canvas)
 	{
 		RectTransform rt = Ui.Node("SteamFrame", null, 700, 480, 300, 80);
 		SteamFrame frame = rt.gameObject.AddComponent<SteamFrame>();
 		frame.playerColors = GameAssets.PlayerColors;
-		frame.steamState = steam;
+		frame.steamState = Object.FindObjectOfType<SteamManager>();
 		frame.SelfSquare = FrameButton(rt, "SelfSquare", 0);
 		frame.SelfSquare.button.onClick.AddListener(frame.ClickLeave);
 		for (int i = 0; i < frame.lookingForPlayersCircles.Length; i++)

@@ -46,6 +46,7 @@ public static class LevelScene
 		physics.beamRigidBodyPushFOrce = 10;
 		physics.crossBeamOffset = (Fix)0.5f;
 		physics.beamHitMask = LayerMask.GetMask("wall", "Player", "Projectile", "item", "RigidBodyAffector");
+		AbilityPrefabs.SetBeamPrefabs(physics);
 
 		GameObject levelRoot = MatchPrefabs.Object("Level", null);
 		float[] p = platforms[level % platforms.Length];
@@ -128,6 +129,9 @@ public static class LevelScene
 		Serialized.Set(rr, "startRadius", (Fix)radius);
 		BoplBody body = go.AddComponent<BoplBody>();
 		body.gravityScale = Fix.Zero;
+		// Weighed as ResizablePlatform weighs a platform, so a blast or a landing barely tilts it.
+		Serialized.Set(body, "mass", 10 + (Fix)0.05f * rr.PlatformArea((Fix)halfWidth, (Fix)halfHeight, (Fix)radius));
+		body.momentOfInertia = rr.ApproximateMOI((Fix)halfWidth, (Fix)halfHeight, (Fix)radius);
 		go.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
 		go.AddComponent<StickyRoundedRectangle>();
 		go.AddComponent<ShakablePlatform>();

@@ -186,6 +186,7 @@ public class Missile : MonoUpdatable, ICollisionCallback
         var hurt = FixTransform.InstantiateFixed(onHitExplosionPrefab, body.position);
         // The explosion radius follows the missile's scale.
         hurt.GetComponent<IPhysicsCollider>().Scale = fixTrans.Scale;
+        hurt.PlayerOwnerId = item.OwnerId;
 
         if (soundEffectOnCol != null && soundEffectOnCol != "")
         {

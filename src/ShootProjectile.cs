@@ -21,6 +21,7 @@ public class ShootProjectile : MonoBehaviour, IGun
         BoplBody rb = item.GetComponent<BoplBody>();
 
         rb.velocity = direction * projectileSpeed;
+        rb.up = direction;
         rb.angularVelocity = projcetileAngularVelocity;
 
         hasFired = true;

@@ -84,6 +84,7 @@ public class Spike : MonoUpdatable, IAbilityComponent
 		this.shakeCam.AddTrauma(this.trauma);
 		Vec2 position = spikePosition;
 		this.currentSpike = FixTransform.InstantiateFixed<SpikeAttack>(this.spikePrefab, position);
+		this.currentSpike.GetComponent<Explosion>().PlayerOwnerId = this.playerInfo.playerId;
 		FixTransform spikeFixTrans = this.currentSpike.GetComponent<FixTransform>();
 		spikeFixTrans.up = normal;
 		// Parented to the ground so it moves with the platform; the local scale below uses the

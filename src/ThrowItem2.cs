@@ -279,8 +279,9 @@ public class ThrowItem2: MonoUpdatable, IAbilityComponent
 
 		var finalDir = dir;
 
-		// flip grenade spawn pos
-		var grenadeSpawnPosition = body.position + Vec2.ComplexMul(new Vec2(body.rotation), player.Scale * (isGroundedThrow ? gThrowPosition : aThrowPosition) * (transform.localScale.x < 0 ? -1 : 1));
+		// flip grenade spawn pos sideways, as dummyPos does
+		var throwPosition = isGroundedThrow ? gThrowPosition : aThrowPosition;
+		var grenadeSpawnPosition = body.position + Vec2.ComplexMul(new Vec2(body.rotation), player.Scale * new Vec2(throwPosition.x * (transform.localScale.x < 0 ? -1 : 1), throwPosition.y));
 
 		
 		// If the grenade is gone or was already thrown, only the caster's recoil is applied and no

@@ -37,6 +37,13 @@ namespace Steamworks
 			AppId = appid;
 		}
 
+		// Test-only: the app id a test's own call makes this client report (the full game's, for src/DLC.cs). Nothing in the
+		// game, the launcher or Init calls it; Init and Shutdown set the id again.
+		public static void SetAppIdForTest(uint appid)
+		{
+			AppId = appid;
+		}
+
 		public static void RunCallbacks()
 		{
 			Hub?.RunCallbacks();

@@ -491,7 +491,7 @@ public static class AbilityPrefabs
 		drill.drillHitbox = new Vec2((Fix)0.4f, (Fix)0.4f);
 		drill.drillables = LayerMask.GetMask("wall");
 		drill.gravityStr = 60;
-		drill.drillstr = 30;
+		drill.drillstr = 10;
 		drill.rotationSpeedAir = 6;
 		drill.SpeedToRotationSpeed01 = MatchArt.FixedCurve(0, 1, 30, 1);
 		drill.minSpeedBeforeDustCloud = 4;
@@ -559,7 +559,7 @@ public static class AbilityPrefabs
 	// Plants a staff and fires a beam from its tip while the button is held; the beam kills and pushes what it hits.
 	static GameObject Beam()
 	{
-		GameObject go = Transform("Beam", 4, Box());
+		GameObject go = Transform("Beam", 3, Box());
 		Beam beam = go.AddComponent<Beam>();
 		Serialized.Set(beam, "animData", MatchArt.Animations(2, 4, new[] { "enterFrame1", "enter", "enterUp", "enterAir", "loop", "loopUp", "loopAir", "exit", "exitUp", "exitAir" }));
 		Serialized.Set(beam, "orbAnimData", MatchArt.Animations(2, 4, new[] { "sparks", "whiteEnter", "white", "whiteExit" }));
@@ -702,6 +702,7 @@ public static class AbilityPrefabs
 		CastSpell spell = go.AddComponent<CastSpell>();
 		Serialized.Set(spell, "animData", MatchArt.Animations(2, 4, new[] { "idleToFall", "fallToLoop", "loop", "castSpell", "easeOutSpellCast" }));
 		Serialized.Set(spell, "castTime", Fix.One);
+		Serialized.Set(spell, "centerOffset", new Vec2(0, 3));
 		Serialized.Set(spell, "spell", spellPrefab);
 		Serialized.Set(spell, "cameraShake", MatchArt.Curve(0, 0, 1, 0.3f));
 		Serialized.Set(spell, "soundEffectOnCast", "castSpell");
@@ -869,13 +870,13 @@ public static class AbilityPrefabs
 		GameObject go = Transform("Sword", 2, Box());
 		Katana katana = go.AddComponent<Katana>();
 		katana.animData = MatchArt.Animations(2, 4, new[] { "charge", "attack" });
-		katana.localAttackOffset = new Vec2((Fix)1.6f, Fix.Zero);
+		katana.localAttackOffset = new Vec2(2, Fix.Zero);
 		GameObject swipe = MatchPrefabs.Object("SwordSwipe", null, "Explosion");
 		swipe.AddComponent<FixTransform>();
 		swipe.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
 		swipe.AddComponent<SpriteAnimator>();
 		DPhysicsBox box = swipe.AddComponent<DPhysicsBox>();
-		Serialized.Set(box, "startExtents", new Vec2((Fix)1.2f, (Fix)0.6f));
+		Serialized.Set(box, "startExtents", new Vec2((Fix)1.2f, (Fix)0.9f));
 		box.manuallyCallInit = true;
 		swipe.AddComponent<Explosion>().explosionAnimation = MatchArt.Animations(2, 3, new[] { "swipe" });
 		Serialized.Set(katana, "swordSwipePrefab", box);
@@ -885,7 +886,7 @@ public static class AbilityPrefabs
 	// Becomes a platform of the player's colour, turned with the aim and sized with a cursor, then jumps off it.
 	static GameObject Platform()
 	{
-		GameObject go = Form("Platform", 4, Circle((Fix)0.76f, false));
+		GameObject go = Form("Platform", 3, Circle((Fix)0.76f, false));
 		PlatformTransform platform = go.AddComponent<PlatformTransform>();
 		platform.animData = MatchArt.Animations(2, 4, new[] { "Anticipation", "Enter", "WidthLoop", "HeightLoop", "ToExit", "Exit" });
 		platform.EjectionCurve01 = MatchArt.FixedCurve(0, 0, 1, 1);

@@ -31,9 +31,10 @@ public static class GameAssets
 			BlankSprite = NewSprite();
 			Settings = ScriptableObject.CreateInstance<Settings>();
 			LocalizationTable = LoadLocalizationTable();
+			// Before the ability table: the Beam prefab holds the player colours.
+			PlayerColors = MakePlayerColors();
 			LoadAbilityTable();
 			LoadAudio();
-			PlayerColors = MakePlayerColors();
 			TeamColors = MakeTeamColors();
 		}
 	}

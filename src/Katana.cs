@@ -114,6 +114,7 @@ public class Katana : MonoUpdatable, IAbilityComponent
         dPhysicsBox.Initialize();
         dPhysicsBox.Scale = hurtbox.Scale;
         dPhysicsBox.up = newUp;
+        dPhysicsBox.GetComponent<Explosion>().PlayerOwnerId = playerInfo.playerId;
     }
 
     private Vec2 getAttackOffset()

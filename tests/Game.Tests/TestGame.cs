@@ -34,6 +34,8 @@ public static class TestGame
 		SteamFrame.IsInitialized = false;
 		SetStatic(typeof(SettingsInitializer), "hasBeenInitialized", false);
 		SetStatic(typeof(Host), "isLoaded", false);
+		SetStatic(typeof(AchievementHandler), "isInitialized", false);
+		SetStatic(typeof(AchievementHandler), "isAchieved", new bool[Enum.GetValues(typeof(AchievementHandler.AchievementEnum)).Length]);
 		if (dataFolder != null)
 		{
 			Directory.Delete(dataFolder, true);

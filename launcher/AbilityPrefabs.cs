@@ -214,7 +214,8 @@ public static class AbilityPrefabs
 		Child("Trail", go).AddComponent<SpriteRenderer>();
 		go.GetComponent<Ability>().KillPlayersOnContact = true;
 		BounceBall ball = go.AddComponent<BounceBall>();
-		ball.scaleOnEnter = MatchArt.FixedCurve(0, 1, 0.2f, 1);
+		// Added to the scale each tick: none, the ball keeps the size it enters with.
+		ball.scaleOnEnter = MatchArt.FixedCurve(0, 0, 1, 0);
 		ball.ScaleOnExit = MatchArt.FixedCurve(0, 1, 0.2f, 1);
 		ball.minRopeLength = 2;
 		ball.ropePullStr = 1;

@@ -41,6 +41,8 @@ public static class TestGame
 		POCHandler.levelToLoad = 1;
 		Launcher.FirstScene = "MainMenu";
 		Screen.SetResolution(1920, 1080, FullScreenMode.FullScreenWindow);
+		SetStatic(typeof(AchievementHandler), "isInitialized", false);
+		SetStatic(typeof(AchievementHandler), "isAchieved", new bool[Enum.GetValues(typeof(AchievementHandler.AchievementEnum)).Length]);
 		if (dataFolder != null)
 		{
 			Directory.Delete(dataFolder, true);

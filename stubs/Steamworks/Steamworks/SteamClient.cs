@@ -37,6 +37,13 @@ namespace Steamworks
 			AppId = appid;
 		}
 
+		// Test-only: the app id a test's own call makes this client report (the full game's, for src/DLC.cs). Nothing in the
+		// game, the launcher or Init calls it; Init and Shutdown set the id again.
+		public static void SetAppIdForTest(uint appid)
+		{
+			AppId = appid;
+		}
+
 		// Losing the hub (the process that ran it ended) is Steam gone: once the callbacks that tell of it have run, the
 		// client shuts down and the game goes on offline.
 		public static void RunCallbacks()

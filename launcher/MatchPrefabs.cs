@@ -153,8 +153,7 @@ public static class MatchPrefabs
 		body.airFriction01 = (Fix)0.97f;
 		go.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
 		go.AddComponent<DestroyIfOutsideSceneBounds>().DestroyIfTooFarX = true;
-		// Its velocity in the motion map, and as an arrow while time is stopped.
-		go.AddComponent<MotionBlur>();
+		// Its velocity as an arrow while time is stopped.
 		ForceArrow arrow = Object("ForceArrow", go.transform, "effect").AddComponent<ForceArrow>();
 		arrow.rectangle = Object("Shaft", arrow.transform, "effect").AddComponent<SpriteRenderer>();
 		arrow.Triangle = Object("Tip", arrow.transform, "effect").AddComponent<SpriteRenderer>();

@@ -749,9 +749,9 @@ public class Host : MonoBehaviour
         }));
 
         int currentIndex = -1;
-        // FileInfo.FullName uses backslashes on Windows, so the path is converted before
+        // FileInfo.FullName is a full path in the platform's form, so the path is converted before
         // comparing.
-        var replayPathWindows = replayPath.Replace("/", @"\");
+        var replayPathWindows = Path.GetFullPath(replayPath);
         for (int i = 0; i < replayFiles.Length; i++)
         {
             if (replayFiles[i].FullName == replayPathWindows)

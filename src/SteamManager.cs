@@ -692,7 +692,8 @@ public class SteamManager : MonoBehaviour
         startParameters.seqNum = nextStartGameSeq++;
         startParameters.nrOfPlayers = (byte)(connectedPlayers.Count + 1);
         startParameters.nrOfAbilites = (byte)Settings.Get().NumberOfAbilities;
-        startParameters.currentLevel = GameSession.CurrentLevel();
+        // A new game starts on the first level (ForceStartGame loads Level1), whatever level the last session ended on.
+        startParameters.currentLevel = 0;
 
         startParameters.seed = (uint)System.Environment.TickCount;
 

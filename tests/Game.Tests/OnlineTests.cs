@@ -20,11 +20,11 @@ using Xunit;
 /// </summary>
 public class OnlineTests
 {
-	const ulong AliceId = 76561198000000001, BobId = 76561198000000002, CarolId = 76561198000000003;
+	internal const ulong AliceId = 76561198000000001, BobId = 76561198000000002, CarolId = 76561198000000003;
 
-	// The launcher's program as another game side: Steam on the given hub port as the given user, an input file, its
-	// frames and the game's arguments; its output lines as they come.
-	sealed class OtherGame : IDisposable
+	// The launcher's program as another game side: Steam on the given hub port as the given user (port 0: no Steam), an
+	// input file, its frames and the game's arguments; its output lines as they come.
+	internal sealed class OtherGame : IDisposable
 	{
 		readonly Process process;
 		readonly List<string> output = new List<string>();
@@ -46,9 +46,12 @@ public class OnlineTests
 				start.ArgumentList.Add(arg);
 			}
 			start.Environment["GAME_DATA_PATH"] = folder;
-			start.Environment["STEAM_STANDIN_PORT"] = port.ToString();
-			start.Environment["STEAM_STANDIN_USER_ID"] = id.ToString();
-			start.Environment["STEAM_STANDIN_USER_NAME"] = name;
+			if (port != 0)
+			{
+				start.Environment["STEAM_STANDIN_PORT"] = port.ToString();
+				start.Environment["STEAM_STANDIN_USER_ID"] = id.ToString();
+				start.Environment["STEAM_STANDIN_USER_NAME"] = name;
+			}
 			process = new Process { StartInfo = start };
 			process.OutputDataReceived += (sender, e) => Add(e.Data);
 			process.ErrorDataReceived += (sender, e) => Add(e.Data);
@@ -117,7 +120,7 @@ public class OnlineTests
 	}
 
 	// A free port for a hub.
-	static int FreePort()
+	internal static int FreePort()
 	{
 		TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
 		probe.Start();
@@ -128,7 +131,7 @@ public class OnlineTests
 
 	// This test's game started with Steam on (this user, the hub on the port), in a lobby of its own, for the length of
 	// the test.
-	static void SteamOn(int port, ulong id, string name, Action test)
+	internal static void SteamOn(int port, ulong id, string name, Action test)
 	{
 		Environment.SetEnvironmentVariable("STEAM_STANDIN_PORT", port.ToString());
 		Environment.SetEnvironmentVariable("STEAM_STANDIN_USER_ID", id.ToString());
@@ -148,7 +151,7 @@ public class OnlineTests
 		}
 	}
 
-	static void Press(params string[] controls)
+	internal static void Press(params string[] controls)
 	{
 		foreach (string control in controls)
 		{
@@ -156,31 +159,31 @@ public class OnlineTests
 		}
 	}
 
-	static void Until(Func<bool> condition, int frames, string what)
+	internal static void Until(Func<bool> condition, int frames, string what)
 	{
 		Assert.True(MatchSetup.RunUntil(condition, frames), what);
 	}
 
-	static string Scene => SceneManager.GetActiveScene().name;
+	internal static string Scene => SceneManager.GetActiveScene().name;
 
 	static CharacterSelectBox LocalBox => UnityEngine.Object.FindObjectOfType<CharacterSelectHandler_online>().characterSelectBox;
 
 	static string DisconnectText => GameObject.Find("DisconnectText").GetComponent<TextMeshProUGUI>().text;
 
 	// Main menu, down to Online, take it.
-	static string[] ToOnlineSelect(int frame)
+	internal static string[] ToOnlineSelect(int frame)
 	{
 		return new[] { frame + " Gamepad dpad/down 1", frame + 2 + " Gamepad dpad/down 0", frame + 10 + " Gamepad buttonSouth 1", frame + 12 + " Gamepad buttonSouth 0" };
 	}
 
 	// A player's line at exit (Launcher.LogPlayers).
-	static bool PlayerLine(string line)
+	internal static bool PlayerLine(string line)
 	{
 		return line.StartsWith("Player ") && char.IsDigit(line[7]);
 	}
 
 	// Runs until no player has moved for half a second.
-	static void UntilStill(List<Player> players, int frames)
+	internal static void UntilStill(List<Player> players, int frames)
 	{
 		string last = null;
 		int still = 0;
@@ -233,7 +236,9 @@ public class OnlineTests
 			Assert.Equal(CharSelectMenu.select, LocalBox.menuState);
 			Until(() => !CharacterSelectHandler_online.startButtonAvailable, 5, "no start while this side is not ready");
 
-			// Ready again, then start: a suggestion the owner takes; both load Level1.
+			// Ready again, once this side's state (not ready, sent every 0.1 s) has reached the owner, or the owner takes this
+			// side's own colour for taken; then start: a suggestion the owner takes; both load Level1.
+			Launcher.RunFrames(30);
 			Press("start");
 			Until(() => CharacterSelectHandler_online.startButtonAvailable, 60, "ready again");
 			Launcher.RunFrames(2);
@@ -273,7 +278,7 @@ public class OnlineTests
 		});
 	}
 
-	static string[] JoinById => new[] { "+connect_lobby", SteamManager.instance.currentLobby.Id.ToString() };
+	internal static string[] JoinById => new[] { "+connect_lobby", SteamManager.instance.currentLobby.Id.ToString() };
 
 	[Fact]
 	public void AMemberLostAfterAMatchAbandonsTheLobby()

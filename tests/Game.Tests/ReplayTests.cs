@@ -1,10 +1,65 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Xunit;
 
 public class ReplayTests
 {
+	// An online round between this test's game, the lobby owner, and a member in another process, who runs into the
+	// water: the owner's round-end replay, played from the command line by the launcher's program without Steam, ends
+	// with the same winner and the same players where they were once the results screen is up.
+	[Fact]
+	public void AnOnlineRoundIsSavedAndPlaysBackFromTheCommandLineToTheSameEnd()
+	{
+		int port = OnlineTests.FreePort();
+		string replay = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N") + ".rep");
+		string[] recorded = null;
+		OnlineTests.SteamOn(port, OnlineTests.AliceId, "Alice", () =>
+		{
+			List<string> member = new List<string>(OnlineTests.ToOnlineSelect(60));
+			member.AddRange(new[] { "150 Gamepad buttonSouth 1", "152 Gamepad buttonSouth 0", "190 Gamepad start 1", "192 Gamepad start 0", "300 Gamepad leftStick/x 1" });
+			for (int frame = 360; frame < 500; frame += 20)
+			{
+				member.AddRange(new[] { frame + " Gamepad buttonSouth 1", frame + 2 + " Gamepad buttonSouth 0" });
+			}
+			using OnlineTests.OtherGame bob = new OnlineTests.OtherGame(port, OnlineTests.BobId, "Bob", member.ToArray(), 3000, OnlineTests.JoinById);
+			// An earlier session ended on Level3; the new game starts on Level1 all the same.
+			GameSession.Init();
+			GameSession.SetCurrentLevel(2);
+			Launcher.RunFrames(5);
+			OnlineTests.Press("dpad/down", "buttonSouth");
+			OnlineTests.Until(() => OnlineTests.Scene == "ChSelect_online", 120, "the Online item opens ChSelect_online");
+			OnlineTests.Press("buttonSouth", "start", "dpad/right");
+			OnlineTests.Until(() => CharacterSelectHandler_online.startButtonAvailable, 600, "the member is ready");
+			Launcher.RunFrames(2);
+			OnlineTests.Press("start");
+			OnlineTests.Until(() => OnlineTests.Scene == "Level1", 60, "the owner starts the match");
+			OnlineTests.Until(() => TestGame.Log.Any(l => l.StartsWith("saved replay ")), 1200, "the round ends and its replay is saved");
+			// The results screen takes the level (and the winner on it) away; then nothing moves.
+			OnlineTests.Until(() => GameSessionHandler.GameIsPaused, 600, "the results screen shows");
+			OnlineTests.UntilStill(PlayerHandler.Get().PlayerList(), 600);
+			Launcher.LogPlayers();
+			recorded = TestGame.Log.Where(OnlineTests.PlayerLine).ToArray();
+			File.Copy(TestGame.Log.First(l => l.StartsWith("saved replay ")).Substring("saved replay ".Length), replay);
+		});
+		Assert.Equal(2, recorded.Length);
+		Assert.StartsWith("Player 1 team 0 alive true won 1 ", recorded[0]);
+		Assert.StartsWith("Player 2 team 1 alive false won 0 ", recorded[1]);
+
+		using OnlineTests.OtherGame player = new OnlineTests.OtherGame(0, 0, null, new string[0], 1500, replay);
+		System.Diagnostics.Stopwatch wait = System.Diagnostics.Stopwatch.StartNew();
+		while (!player.HasExited && wait.Elapsed.TotalSeconds < 60)
+		{
+			System.Threading.Thread.Sleep(50);
+		}
+		File.Delete(replay);
+		Assert.Contains("Scene: Replay (1)", player.Output);
+		Assert.Contains("Scene: Level1 (6)", player.Output);
+		Assert.Equal(recorded, player.Output.Where(OnlineTests.PlayerLine).ToArray());
+		Assert.DoesNotContain(player.Output, l => l.StartsWith("Exception:"));
+	}
+
 	// Frames with every input of every player changing in its own rhythm, and the start request's header.
 	static List<InputPacketQuad> Frames(int count)
 	{

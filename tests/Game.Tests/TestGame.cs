@@ -23,9 +23,27 @@ public static class TestGame
 	public static void Reset()
 	{
 		EngineLoop.Reset();
+		// Steam as a new process finds it: no client, nothing on its events (an earlier start's SteamManager subscribed).
+		if (Steamworks.SteamClient.IsValid)
+		{
+			Steamworks.SteamClient.Shutdown();
+		}
+		foreach (Type type in new[] { typeof(Steamworks.SteamMatchmaking), typeof(Steamworks.SteamFriends) })
+		{
+			foreach (FieldInfo field in type.GetFields(BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public))
+			{
+				if (typeof(Delegate).IsAssignableFrom(field.FieldType))
+				{
+					field.SetValue(null, null);
+				}
+			}
+		}
 		Updater.PreLevelLoad();
 		Updater.ReInit();
 		PlayerHandler.Get().SetPlayerList(new List<Player>());
+		// Left as the results screen sets them, until a level's session handler starts.
+		GameTime.PlayerTimeScale = BoplFixedMath.Fix.One;
+		GameSessionHandler.GameIsPaused = false;
 		GameLobby.isOnlineGame = false;
 		GameLobby.isPlayingAReplay = false;
 		GameLobby.nrOfAbilities = -1;

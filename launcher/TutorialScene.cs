@@ -5,7 +5,7 @@ using UnityEngine;
 /// <summary>
 /// Builds "Tutorial", the practice level: the first level's world, the player (player 1, on the left) and the dummies
 /// as players already in the scene, each with its abilities and ability-ready indicators, the handlers that run them,
-/// one input handler for the local player and the in-match exit menu.
+/// one input handler for the local player, a label of the player's state and the in-match exit menu.
 /// </summary>
 public static class TutorialScene
 {
@@ -30,6 +30,10 @@ public static class TutorialScene
 			dummies.playerObjects[i] = BuildPlayer(i + 1, new Vec2((Fix)spawns[2 * i], (Fix)spawns[2 * i + 1]), players.transform);
 		}
 		Object.Instantiate(MatchPrefabs.InputUpdater);
+		// A label of the first player's state (the players are in the scene when it looks for one).
+		RectTransform state = Ui.Node("PlayerState", Ui.Node("Canvas", null, 0, 0, 1920, 1080), 0, 480, 300, 60);
+		state.gameObject.AddComponent<UnityEngine.UI.Text>();
+		state.gameObject.AddComponent<PlayerStateMeter>();
 		LevelScene.BuildExitGameMenu();
 		LevelScene.NumberUpdatables(world[0], world[1], world[2], players);
 	}

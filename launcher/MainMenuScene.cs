@@ -7,7 +7,8 @@ using UnityEngine.Video;
 
 /// <summary>
 /// Builds the first scene, "MainMenu": the services that start the game (settings, audio, Steam, Host, version label)
-/// and the menu (Play, Online, Tutorial, Options, Exit; the options menu; the menu extras).
+/// and the menu (Play, Online, Tutorial, Options, Language, Invite friends, Exit; the options and language menus; the
+/// menu extras).
 /// </summary>
 public static class MainMenuScene
 {
@@ -61,8 +62,9 @@ public static class MainMenuScene
 		online.startOnlineInstead = true;
 		tutorial.startTutorialInstead = true;
 		OptionsButton options = Item<OptionsButton>(items, "options", 3);
-		ExitButton exit = Item<ExitButton>(items, "exit", 5);
-		mainMenu.ConfiguredMenuItems = new List<GameObject> { play.gameObject, online.gameObject, tutorial.gameObject, options.gameObject, exit.gameObject };
+		InviteFriendsButton invite = Item<InviteFriendsButton>(items, "invite friends", 5);
+		ExitButton exit = Item<ExitButton>(items, "exit", 6);
+		mainMenu.ConfiguredMenuItems = new List<GameObject> { play.gameObject, online.gameObject, tutorial.gameObject, options.gameObject, invite.gameObject, exit.gameObject };
 
 		List<GameObject> optionRows = OptionRows(optionsMenu.transform);
 		OptionsButton back = Item<OptionsButton>(optionsMenu.transform, "back", optionRows.Count);
@@ -74,7 +76,6 @@ public static class MainMenuScene
 		LanguageMenus(canvas, mainMenu);
 		MenuLooks(canvas);
 
-		Ui.Node("InviteFriends", canvas, 700, 400).gameObject.AddComponent<InviteFriendsButton>();
 		LobbyFrame(canvas);
 	}
 
@@ -272,6 +273,7 @@ public static class MainMenuScene
 		link.normalColor = Color.white;
 		link.hoverColor = new Color(0.8f, 0.8f, 1f);
 		link.scaleAnim = Ui.Bump();
+		rt.gameObject.AddComponent<Button>().onClick.AddListener(link.OnClick);
 		AnimateInOutUI slide = Ui.Slide(rt.gameObject, rt);
 		slide.autoCallAnimateInOnStart = true;
 		return slide;

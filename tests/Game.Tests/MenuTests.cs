@@ -1,6 +1,8 @@
+using System.IO;
 using Steamworks;
 using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -105,5 +107,34 @@ public class MenuTests
 		TestGame.Press("Keyboard", "upArrow");
 		TestGame.Press("Keyboard", "enter");
 		Assert.True(EngineLoop.QuitRequested);
+	}
+
+	// The Discord button opens the link; with Steam on, the Invite friends item asks for the friends overlay.
+	[Fact]
+	public void TheDiscordButtonOpensItsLinkAndInviteFriendsOpensTheOverlay()
+	{
+		StringWriter standardError = new StringWriter();
+		TextWriter console = System.Console.Error;
+		System.Console.SetError(standardError);
+		try
+		{
+			OnlineTests.SteamOn(OnlineTests.FreePort(), OnlineTests.AliceId, "Alice", () =>
+			{
+				GameObject.Find("Discord").GetComponent<Button>().onClick.Invoke();
+				Assert.Contains("OpenURL: https://discord.gg/exampleinvite", TestGame.Log);
+				for (int i = 0; i < 5; i++)
+				{
+					TestGame.Press("Keyboard", "downArrow");
+				}
+				Assert.DoesNotContain("overlay asked", standardError.ToString());
+				TestGame.Press("Keyboard", "enter");
+				Assert.Contains("Steam stand-in: overlay asked to open friends", standardError.ToString());
+				Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);
+			});
+		}
+		finally
+		{
+			System.Console.SetError(console);
+		}
 	}
 }

@@ -94,7 +94,7 @@ public class SettingsTests
 		Press("downArrow", 3);
 		Launcher.Set("Keyboard", "enter", 1);
 		Launcher.RunFrames(1);
-		string[] french = { "jouer", "en ligne", "tutoriel", "options", "langue", "quitter" };
+		string[] french = { "jouer", "en ligne", "tutoriel", "options", "langue", "inviter des amis", "quitter" };
 		Assert.Equal(french, Labels("MainMenu"));
 		Assert.Equal("nombre de capacités", GameObject.Find("number of abilities").GetComponentInChildren<TextMeshProUGUI>().text);
 		Assert.True(Menu("MainMenu").IsEnabled);

@@ -11,32 +11,24 @@ public class LocalSelectTests
 		return GameAssets.AbilityIconsDemo.sprites.Find(s => s.sprite == icon);
 	}
 
-	static void Press(string device, params string[] controls)
-	{
-		foreach (string control in controls)
-		{
-			TestGame.Press(device, control);
-		}
-	}
-
 	[Fact]
 	public void TwoPlayersJoinPickReadyAndTheMatchStartsWithTheirChoices()
 	{
 		TestGame.Start("Gamepad");
 		Launcher.RunFrames(5);
-		Press("Keyboard", "enter");
+		TestGame.Press("Keyboard", "enter");
 		Launcher.RunFrames(70);
 		Assert.Equal("CharacterSelect", SceneManager.GetActiveScene().name);
 
-		Press("Keyboard", "space");
-		Press("Gamepad", "buttonSouth");
+		TestGame.Press("Keyboard", "space");
+		TestGame.Press("Gamepad", "buttonSouth");
 		// Keyboard: team one left, first ability one to the right in the grid, colour two to the right, ready.
-		Press("Keyboard", "leftArrow", "downArrow", "enter", "rightArrow", "enter", "downArrow", "downArrow", "downArrow", "rightArrow", "rightArrow", "downArrow", "enter");
+		TestGame.Press("Keyboard", "leftArrow", "downArrow", "enter", "rightArrow", "enter", "downArrow", "downArrow", "downArrow", "rightArrow", "rightArrow", "downArrow", "enter");
 		// Gamepad: first ability one row down in the grid, Start to ready, Start to start.
-		Press("Gamepad", "dpad/down", "buttonSouth", "dpad/down", "buttonSouth", "start");
+		TestGame.Press("Gamepad", "dpad/down", "buttonSouth", "dpad/down", "buttonSouth", "start");
 		Assert.True(CharacterSelectHandler.startButtonAvailable);
 		Assert.DoesNotContain(TestGame.Log, l => l.StartsWith("Exception:"));
-		Press("Gamepad", "start");
+		TestGame.Press("Gamepad", "start");
 		Launcher.RunFrames(2);
 
 		Assert.Equal("Level1", SceneManager.GetActiveScene().name);

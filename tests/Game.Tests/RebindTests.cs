@@ -5,40 +5,32 @@ using Xunit;
 
 public class RebindTests
 {
-	static void Press(string device, params string[] controls)
-	{
-		foreach (string control in controls)
-		{
-			TestGame.Press(device, control);
-		}
-	}
-
 	[Fact]
 	public void KeysReboundInCharacterSelectDriveThePlayerInTheMatch()
 	{
 		TestGame.Start("Gamepad");
 		Launcher.RunFrames(5);
-		Press("Keyboard", "enter");
+		TestGame.Press("Keyboard", "enter");
 		Launcher.RunFrames(70);
 		// The keyboard joins, goes up to "rebind keys" and starts rebinding.
-		Press("Keyboard", "space", "upArrow", "enter");
+		TestGame.Press("Keyboard", "space", "upArrow", "enter");
 		KeyBindButton keyBind = Object.FindObjectOfType<CharacterSelectHandler>().characterSelectBoxes[0].GetComponentInChildren<KeyBindButton>();
 		Assert.True(keyBind.RebindKeysCover.activeSelf);
 		Assert.Equal("jump", keyBind.RebindKeyText.text);
 
 		// J for jump; J again is already bound: refused with the error sound, the prompt stays on the next key.
-		Press("Keyboard", "j", "j");
+		TestGame.Press("Keyboard", "j", "j");
 		Assert.True(System.Array.Find(GameAssets.Sounds, s => s.name == "smallError").source.isPlaying);
 		Assert.Equal("ability 1", keyBind.RebindKeyText.text);
 		Assert.Equal("J", keyBind.bindingListChoices[0].text);
 		// Then the abilities (1, 3, 2) and up, left, down, right.
-		Press("Keyboard", "k", "l", "i", "t", "f", "g", "h");
+		TestGame.Press("Keyboard", "k", "l", "i", "t", "f", "g", "h");
 		Assert.False(keyBind.RebindKeysCover.activeSelf);
 
 		// Up to ready, the gamepad joins and readies, Enter starts.
-		Press("Keyboard", "upArrow", "enter");
-		Press("Gamepad", "buttonSouth", "start");
-		Press("Keyboard", "enter");
+		TestGame.Press("Keyboard", "upArrow", "enter");
+		TestGame.Press("Gamepad", "buttonSouth", "start");
+		TestGame.Press("Keyboard", "enter");
 		Assert.Equal("Level1", SceneManager.GetActiveScene().name);
 		List<Player> players = PlayerHandler.Get().PlayerList();
 		Assert.Equal(new[] { "/Keyboard/j", "/Keyboard/k", "/Keyboard/l", "/Keyboard/i", "/Keyboard/t", "/Keyboard/f", "/Keyboard/g", "/Keyboard/h" }, System.Array.ConvertAll(players[0].CustomKeyBinding, c => c.path));

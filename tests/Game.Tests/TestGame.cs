@@ -81,11 +81,14 @@ public static class TestGame
 		Launcher.Start();
 	}
 
-	// Holds the control down for two frames, then lets go for two.
-	public static void Press(string device, string control)
+	// Presses each control in turn: holds it down for two frames, then lets go for two.
+	public static void Press(string device, params string[] controls)
 	{
-		Hold(device, control, 2);
-		Launcher.RunFrames(1);
+		foreach (string control in controls)
+		{
+			Hold(device, control, 2);
+			Launcher.RunFrames(1);
+		}
 	}
 
 	// Holds the control down for the given frames, then lets go for one.

@@ -40,6 +40,8 @@ public static class TestGame
 		}
 		Updater.PreLevelLoad();
 		Updater.ReInit();
+		// The random state a new process starts with (a match seeds it only online).
+		Updater.InitSeed(0);
 		PlayerHandler.Get().SetPlayerList(new List<Player>());
 		// Left as the results screen sets them, until a level's session handler starts.
 		GameTime.PlayerTimeScale = BoplFixedMath.Fix.One;

@@ -101,6 +101,15 @@ public class OnlineTests
 			}
 		}
 
+		// Waits (up to the given seconds) for the process to end, then for the last of its output.
+		public void WaitForExit(int seconds)
+		{
+			if (process.WaitForExit(seconds * 1000))
+			{
+				process.WaitForExit();
+			}
+		}
+
 		// Ends the process at once, as a crash would.
 		public void Kill()
 		{
@@ -271,6 +280,7 @@ public class OnlineTests
 			Press("start", "dpad/right", "buttonSouth");
 			Assert.Equal("MainMenu", Scene);
 			Until(() => alice.HasExited, 1500, "the owner's process ends");
+			alice.WaitForExit(10);
 			string[] aliceOutput = alice.Output;
 			Assert.Contains("Scene: ChSelect_online (2)", aliceOutput.SkipWhile(l => l != "Scene: Level1 (6)"));
 			Assert.Equal(here, aliceOutput.Where(PlayerLine).ToArray());

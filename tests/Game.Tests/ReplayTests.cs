@@ -48,11 +48,7 @@ public class ReplayTests
 		Assert.StartsWith("Player 2 team 1 alive false won 0 ", recorded[1]);
 
 		using OnlineTests.OtherGame player = new OnlineTests.OtherGame(0, 0, null, new string[0], 1500, replay);
-		System.Diagnostics.Stopwatch wait = System.Diagnostics.Stopwatch.StartNew();
-		while (!player.HasExited && wait.Elapsed.TotalSeconds < 60)
-		{
-			System.Threading.Thread.Sleep(50);
-		}
+		player.WaitForExit(60);
 		File.Delete(replay);
 		Assert.Contains("Scene: Replay (1)", player.Output);
 		Assert.Contains("Scene: Level1 (6)", player.Output);

@@ -63,6 +63,9 @@ public static class LevelScene
 		AbilityPrefabs.SetBeamPrefabs(physics);
 
 		LevelType levelType = levelTypes[level % levelTypes.Length];
+		// This level's type, as its session handler sets it in Awake, so that what the build reads of it (the water height)
+		// is this level's and not the one played before.
+		Constants.leveltype = levelType;
 		GameObject levelRoot = MatchPrefabs.Object("Level", null);
 		float[] p = platforms[level % platforms.Length];
 		List<GameObject> grounds = new List<GameObject>();

@@ -102,6 +102,12 @@ public class LevelTests
 		Assert.True(players[3].IsAlive);
 		Assert.True(MatchSetup.RunUntil(() => !players[3].IsAlive, 300));
 		Assert.True(players[3].Position.y < SceneBounds.Camera_YMin + 2);
+
+		// A normal level after the space one has its water at a normal level's height.
+		SceneManager.LoadScene("Level1");
+		Launcher.RunFrames(1);
+		Assert.Equal(LevelType.normal, Constants.leveltype);
+		Assert.Equal((float)SceneBounds.WaterHeight, UnityEngine.Object.FindObjectOfType<KillZone>().WaterHeight);
 		Assert.DoesNotContain(TestGame.Log, l => l.StartsWith("Exception:"));
 	}
 }

@@ -621,6 +621,8 @@ public static class AbilityPrefabs
 		effect.particleFlareBOT = ParticleChain(beamObject.transform, 1);
 		BeamObject beamBody = beamObject.AddComponent<BeamObject>();
 		beamBody.baseWidth01 = Fix.One;
+		// The hitbox reaches this far past each end of the beam, so that it overlaps what the beam's ray stops at.
+		beamBody.extraLength = (Fix)0.25f;
 		beamObjectPrefab = beamBody;
 
 		GameObject hit = MatchPrefabs.Object("BeamHit", null, "effect");

@@ -138,6 +138,8 @@ public static class AbilityPrefabs
 		bow.RotationSpeed = 10;
 		bow.FirepointOffset = new Vec2(Fix.Zero, (Fix)1.3f);
 		bow.KnockBack = 5;
+		// The bow turns to the aim on the ground too, so its arrows leave from its tip along the aim.
+		Serialized.Set(go.GetComponent<PlayerPhysics>(), "SyncRotationToPlatform", false);
 		Serialized.Set(bow, "ArrowSpeed", (Fix)8);
 		bow.animData = MatchArt.Animations(2, 4, new[] { "transform", "load", "loop", "fireGround", "fireAir" });
 

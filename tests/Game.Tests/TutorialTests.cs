@@ -20,7 +20,9 @@ public class TutorialTests
 		return PlayerHandler.Get().PlayerList();
 	}
 
-	// The keyboard player walks up to the dummy and shoots an arrow at it (right mouse button, the bow).
+	// The keyboard player walks up to the dummy and shoots an arrow at it (right mouse button, the bow). The bow turns to
+	// the aim on the ground, so the arrow leaves from its tip along the aim: a little up, through the dummy's top and over
+	// the dummy further along.
 	static void ShootDummy(Player player, Player dummy)
 	{
 		Launcher.Set("Keyboard", "d", 1);
@@ -30,7 +32,7 @@ public class TutorialTests
 		Launcher.Set("Mouse", "rightButton", 1);
 		for (int i = 0; i < 40; i++)
 		{
-			MatchSetup.AimMouseAt(dummy.Position + new Vec2(0, (Fix)(-0.8f)));
+			MatchSetup.AimMouseAt(dummy.Position + new Vec2(0, (Fix)0.5f));
 			Launcher.RunFrames(1);
 		}
 		Launcher.Set("Mouse", "rightButton", 0);

@@ -73,7 +73,11 @@ public partial class POCHandler : MonoUpdatable
         List<Player> playerList = PlayerHandler.Get().PlayerList();
         for (int i = playerList.Count; i < num; i++)
         {
-            playerList.Add(new Player(i + 1, i));
+            // Only this machine's player (PLAYERID=) is local, on keyboard and mouse.
+            Player player = new Player(i + 1, i);
+            player.IsLocalPlayer = player.Id == localPlayerId;
+            player.UsesKeyboardAndMouse = player.IsLocalPlayer;
+            playerList.Add(player);
         }
         for (int i = 0; i < playerList.Count; i++)
         {

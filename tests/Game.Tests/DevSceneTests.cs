@@ -39,6 +39,10 @@ public class DevSceneTests
 		Assert.True(MatchSetup.RunUntil(() => SceneManager.GetActiveScene().buildIndex == 2, 60));
 		Assert.Contains("Scene: ChSelect_online (2)", TestGame.Log);
 		Assert.Equal(2, POCHandler.levelToLoad);
+		// The online select screen takes this machine's player (PLAYERID=, 1 by default) into its box, on keyboard and mouse.
+		Launcher.RunFrames(2);
+		Assert.DoesNotContain(TestGame.Log, l => l.StartsWith("Exception:"));
+		Assert.True(CharacterSelectBox.keyboardMouseIsOccupied);
 	}
 
 	[Fact]

@@ -384,12 +384,16 @@ public static class AbilityPrefabs
 		// Put down where the hands hold it, not thrown: its Grenade counts as thrown from the start.
 		GameObject mine = Item("MineItem", (Fix)0.5f, false);
 		mine.GetComponent<BoplBody>().gravityScale = Fix.Zero;
+		// Damps its hover force, so that it bobs in place: at 0.97 a tick within a unit of where it was put, in reach of
+		// a player beneath it.
+		mine.GetComponent<BoplBody>().airFriction01 = (Fix)0.97f;
 		mine.AddComponent<Grenade>();
 		Mine state = mine.AddComponent<Mine>();
 		state.Light = Child("Light", mine).GetComponent<SpriteRenderer>();
 		state.Igniters = LayerMask.GetMask("Explosion", "Projectile", "LethalTerrain");
 		state.ScansFor = LayerMask.GetMask("Player");
-		state.shakeForce = 1;
+		// Its shake moves it by up to 6 times this a tick: it shakes within its own size.
+		state.shakeForce = (Fix)0.05f;
 		state.Explosion = Explosion("MineExplosion", (Fix)2.5f).GetComponent<Explosion>();
 		Serialized.Set(state, "AnimateArmedFlash", MatchArt.Curve(0, 0, 0.5f, 1, 1, 0));
 		go.GetComponent<ThrowItem2>().ItemPrefab = mine.GetComponent<BoplBody>();

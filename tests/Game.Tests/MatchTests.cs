@@ -60,7 +60,7 @@ public class MatchTests
 		Launcher.Set("Keyboard", "d", 1);
 		MatchSetup.RunUntil(() => players[0].Position.x > players[2].Position.x - 4, 200);
 		Launcher.Set("Keyboard", "d", 0);
-		MatchSetup.AimMouseAt(players[2].Position + new Vec2(0, (Fix)(-0.8f)));
+		MatchSetup.AimMouseAt(players[2].Position);
 		Launcher.RunFrames(1);
 		TestGame.Hold("Mouse", "rightButton", 40);
 		Assert.True(MatchSetup.RunUntil(() => !players[2].IsAlive, 120));

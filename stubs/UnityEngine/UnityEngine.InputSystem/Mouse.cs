@@ -9,7 +9,7 @@ namespace UnityEngine.InputSystem
 
 		public Mouse()
 		{
-			AddChild<Vector2Control>("position");
+			position = AddChild<Vector2Control>("position");
 			press = AddChild<ButtonControl>("press");
 			press.synthetic = true;
 			leftButton = AddChild<ButtonControl>("leftButton");
@@ -20,6 +20,8 @@ namespace UnityEngine.InputSystem
 		}
 
 		readonly ButtonControl press;
+
+		public Vector2Control position { get; }
 
 		public ButtonControl leftButton { get; }
 

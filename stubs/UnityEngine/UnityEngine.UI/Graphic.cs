@@ -1,4 +1,5 @@
-// Stand-in for the engine's UnityEngine.UI.Graphic: keeps its colour and material; draws nothing.
+// Stand-in for the engine's UnityEngine.UI.Graphic: keeps its colour and material; draws nothing. A raycast target takes
+// the pointer where it lies on the screen (EventSystem).
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
@@ -11,6 +12,8 @@ namespace UnityEngine.UI
 		public virtual Material material { get; set; }
 
 		public virtual Material materialForRendering => material;
+
+		public bool raycastTarget { get; set; } = true;
 
 		public RectTransform rectTransform => transform as RectTransform;
 	}

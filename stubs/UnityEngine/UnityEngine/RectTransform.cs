@@ -13,5 +13,20 @@ namespace UnityEngine
 		}
 
 		public Rect rect => new Rect(-sizeDelta.x * 0.5f, -sizeDelta.y * 0.5f, sizeDelta.x, sizeDelta.y);
+
+		// Its place on the screen, in pixels from the bottom left as the mouse reads it. A canvas stands at the world's
+		// origin, which is the screen's centre, one unit a pixel: a node's world position is its centre's offset from the
+		// screen's centre, and its size is sizeDelta times its scale (rotation left aside).
+		internal Rect screenRect
+		{
+			get
+			{
+				Vector3 centre = position;
+				Vector3 scale = lossyScale;
+				float width = sizeDelta.x * Mathf.Abs(scale.x);
+				float height = sizeDelta.y * Mathf.Abs(scale.y);
+				return new Rect(Screen.width * 0.5f + centre.x - width * 0.5f, Screen.height * 0.5f + centre.y - height * 0.5f, width, height);
+			}
+		}
 	}
 }

@@ -1,5 +1,6 @@
 // Stand-in for the engine's UnityEngine.EventSystems.EventSystem: the current system, and the mouse pointer as the engine's
-// input module drives it (no selection or navigation): the topmost raycast target under Mouse.current's position (its
+// input module drives it (no selection or navigation). The pointer takes part once the mouse moves (one resting where it
+// was when this system started points at nothing); the topmost raycast target under Mouse.current's position (its
 // RectTransform.screenRect) is the one pointed at; enter and exit go to the element as the pointer moves from one to
 // another, and a click when the left button goes down and up over the same element, each to the nearest handler up the
 // parents.
@@ -16,12 +17,16 @@ namespace UnityEngine.EventSystems
 		GameObject pointerEnter;
 		GameObject pointerPress;
 		bool leftButtonWasDown;
+		Vector2 restingPosition;
+		bool moved;
 
 		protected override void OnEnable()
 		{
 			base.OnEnable();
 			if (current == null)
 				current = this;
+			if (Mouse.current != null)
+				restingPosition = Mouse.current.position.ReadValue();
 		}
 
 		protected override void OnDisable()
@@ -36,8 +41,12 @@ namespace UnityEngine.EventSystems
 			Mouse mouse = Mouse.current;
 			if (mouse == null)
 				return;
+			Vector2 position = mouse.position.ReadValue();
+			moved |= !position.Equals(restingPosition);
+			if (!moved)
+				return;
 			var eventData = new PointerEventData(this);
-			GameObject hit = Raycast(mouse.position.ReadValue());
+			GameObject hit = Raycast(position);
 			GameObject enter = ExecuteEvents.GetEventHandler<IPointerEnterHandler>(hit);
 			if (enter != pointerEnter)
 			{

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
+using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
 
@@ -27,16 +28,10 @@ public static class CharacterSelectScene
 		handler.startBorder = Ui.Image("Border", start);
 		handler.startText = Ui.Text("Label", start, "start", true);
 		handler.startButton = Ui.Slide(start.gameObject, Ui.Node("Visual", start));
-		// The pointer on the start button: hover, click and leave go to the handler.
-		CallOnHover hover = start.gameObject.AddComponent<CallOnHover>();
-		hover.onHover = new UnityEvent();
-		hover.onHover.AddListener(handler.HoverStartButton);
-		hover.onClick = new UnityEvent();
-		hover.onClick.AddListener(handler.ClickStartButton);
-		hover.onExitHover = new UnityEvent();
-		hover.onExitHover.AddListener(handler.DeHoverStartButton);
+		Ui.Pointer(start, handler.HoverStartButton, handler.ClickStartButton, handler.DeHoverStartButton);
 		Hints(canvas);
 		MainMenuScene.Circles(canvas);
+		new GameObject("EventSystem").AddComponent<MultiEventSystem>();
 
 		GameObject joiner = new GameObject("DeviceJoiner");
 		joiner.AddComponent<PlayerInputManager>();
@@ -81,6 +76,12 @@ public static class CharacterSelectScene
 			box.arrow_Separation_YPos.Add(new Vector2(170, box.selectables[s].GetComponent<RectTransform>().anchoredPosition.y));
 			box.imagesToDisable.Add(null);
 			box.animateSelectables[s] = Ui.Slide(box.selectables[s].gameObject, Ui.Node("Visual", box.selectables[s].transform));
+			// Hovering a row without pointer handlers of its own selects it, a click on an ability slot opens the grid.
+			int row = s;
+			if (!(box.selectables[s] is IPointerEnterHandler))
+			{
+				Ui.Pointer(box.selectables[s], () => box.SetSelectedHover(row), box.selectables[s] is SelectAbility ? box.ClickEnterAbilityGrid : (UnityAction)null);
+			}
 		}
 		box.AbilitySelectYPos1 = 130;
 		box.AbilitySelectYPos2 = new[] { 180f, 80f };
@@ -95,7 +96,10 @@ public static class CharacterSelectScene
 		box.readyColor = Ui.Image("ReadyColor", rt).rectTransform;
 		box.readyBorder = Ui.Image("ReadyBorder", rt).rectTransform;
 		box.readyPlayerNameText = Ui.Text("PlayerName", rt, "", false, 0, -380);
-		box.animateJoin = Ui.Slide(box.joinColor.gameObject, Ui.Node("Visual", box.joinColor));
+		// The join panel itself starts in place and slides out when the box is joined (back on leaving), so it takes the
+		// pointer only while the box waits to be joined.
+		box.animateJoin = Ui.Slide(box.joinColor.gameObject, box.joinColor);
+		box.animateJoin.startHeight = 0;
 		box.animateSelect = Ui.Slide(box.selectColor.gameObject, Ui.Node("Visual", box.selectColor));
 		box.animateReady = Ui.Slide(box.readyColor.gameObject, Ui.Node("Visual", box.readyColor));
 		box.animateReadyBox = new[] { Ui.Slide(box.readyBorder.gameObject, Ui.Node("Visual", box.readyBorder)) };
@@ -134,6 +138,16 @@ public static class CharacterSelectScene
 		ready.HoverScaleAnim = Ui.Bump();
 		ready.hoverColorAddition = new Color(0.1f, 0.1f, 0.1f, 0);
 		ready.clickColorAddition = new Color(0.2f, 0.2f, 0.2f, 0);
+		// The arrows step the selected row; the state backgrounds lie behind the rows and take no pointer.
+		Ui.Pointer(box.arrowL, null, box.ClickLeft);
+		Ui.Pointer(box.arrowR, null, box.ClickRight);
+		foreach (RectTransform back in new[] { box.joinBorder, box.selectColor, box.selectBorder, box.readyColor, box.readyBorder })
+		{
+			foreach (Image image in back.GetComponentsInChildren<Image>())
+			{
+				image.raycastTarget = false;
+			}
+		}
 		return box;
 	}
 
@@ -256,7 +270,8 @@ public static class CharacterSelectScene
 	{
 		RectTransform rt = Ui.Node("AbilityGrid", boxTransform, 0, 0, 420, 540);
 		AbilityGrid grid = rt.gameObject.AddComponent<AbilityGrid>();
-		Ui.Slide(rt.gameObject, Ui.Node("Visual", rt));
+		// The grid itself slides in when opened and out when closed; its border, put in front of the cells, takes no pointer.
+		Ui.Slide(rt.gameObject, rt);
 		grid.entryPrefab = entryPrefab;
 		grid.abilityIcons = GameAssets.AbilityIcons;
 		grid.abilityIcons_demo = GameAssets.AbilityIconsDemo;
@@ -264,6 +279,7 @@ public static class CharacterSelectScene
 		grid.selectionCircle = Ui.Image("SelectionCircle", rt).rectTransform;
 		grid.text = Ui.Text("AbilityName", rt, "", false, 0, -300);
 		grid.borderImage = Ui.Image("Border", rt);
+		grid.borderImage.raycastTarget = false;
 		grid.LockSprite = GameAssets.NewSprite();
 		grid.notAvailableInDemo = Ui.Text("NotInDemo", rt, "not available in demo", true, 0, -350);
 		return grid;
@@ -276,6 +292,12 @@ public static class CharacterSelectScene
 		Serialized.Set(entry, "iconRenderer", Ui.Image("Icon", rt));
 		Serialized.Set(entry, "borderRenderer", Ui.Image("Border", rt));
 		Serialized.Set(entry, "lockRenderer", Ui.Image("Lock", rt));
+		// Hovering a cell picks it, a click takes it: saved calls, as a prefab's are, so each copy calls its own.
+		CallOnHover pointer = rt.gameObject.AddComponent<CallOnHover>();
+		pointer.onHover = new UnityEvent();
+		pointer.onHover.AddPersistentListener(entry, "Select");
+		pointer.onClick = new UnityEvent();
+		pointer.onClick.AddPersistentListener(entry, "Click");
 		return entry;
 	}
 

@@ -398,11 +398,15 @@ public static class LevelScene
 		exit.scaleAnim = MatchArt.Curve(0, 1, 0.5f, 1.1f, 1, 1);
 		exit.yesSelectedColor = Color.green;
 		exit.noSelectedColor = Color.red;
-		exit.leaveGameButton = Ui.Image("LeaveGame", canvas).rectTransform;
-		exit.exitButton = Ui.Image("Cancel", canvas).rectTransform;
+		exit.leaveGameButton = Ui.Image("LeaveGame", canvas, null, -150, 0).rectTransform;
+		exit.exitButton = Ui.Image("Cancel", canvas, null, 150, 0).rectTransform;
+		Ui.Pointer(exit.leaveGameButton, exit.HoverLeaveGame, exit.LeaveGame);
+		Ui.Pointer(exit.exitButton, exit.HoverCancel, exit.Close);
 		Serialized.Set(exit, "vImage", Ui.Image("V", exit.leaveGameButton));
 		Serialized.Set(exit, "vCircleImage", Ui.Image("VCircle", exit.leaveGameButton));
 		Serialized.Set(exit, "xImage", Ui.Image("X", exit.exitButton));
 		Serialized.Set(exit, "xCircleImage", Ui.Image("XCircle", exit.exitButton));
+		// The event system that takes the pointer to this menu and to the results screen.
+		new GameObject("EventSystem").AddComponent<MultiEventSystem>();
 	}
 }

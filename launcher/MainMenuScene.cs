@@ -98,6 +98,8 @@ public static class MainMenuScene
 			square.gameObject.SetActive(false);
 			frame.squares.Add(square);
 			frame.lookingForPlayersCircles[i] = Ui.Image("LookingForPlayers" + i, rt, null, (i + 1) * frame.buttonSeparation, 0);
+			// A free place, shown while looking for players, opens the friends overlay to invite one.
+			Ui.Pointer(frame.lookingForPlayersCircles[i], null, frame.ClickOpenOverlay);
 		}
 		TextMeshProUGUI empty = Ui.Text("LobbyEmptyText", canvas, "no one else is in your lobby", false, 700, 400);
 		empty.gameObject.AddComponent<ShowTextIfLobbyEmpty>().text = empty;
@@ -127,17 +129,22 @@ public static class MainMenuScene
 		MainMenu menu = Ui.Node(name, canvas, -500, 0, 600, 800).gameObject.AddComponent<MainMenu>();
 		menu.startDisabled = startDisabled;
 		menu.AnimateInOptions = AnimationCurve.EaseInOut(0, -600, 0.3f, 0);
-		menu.AnimateOutOptions = AnimationCurve.EaseInOut(0, 0, 0.3f, 1200);
+		// A menu put away goes up off the screen, its lowest item too, so it takes no pointer.
+		menu.AnimateOutOptions = AnimationCurve.EaseInOut(0, 0, 0.3f, 2400);
 		return menu;
 	}
 
-	// A menu item: its component on a rect with a label (localized: the label is a key of the table), one row down per index.
+	// A menu item: its component on a rect with a label (localized: the label is a key of the table), one row down per index
+	// (its place in the menu's list). Hovering it picks it, and a click on a button item clicks it.
 	static T Item<T>(Transform menu, string label, int row, bool localized = true) where T : Component
 	{
 		RectTransform rt = Ui.Node(label, menu, 0, 300 - row * 150, 500, 120);
 		Ui.Image("Background", rt);
 		Ui.Text("Label", rt, label, localized);
-		return rt.gameObject.AddComponent<T>();
+		T item = rt.gameObject.AddComponent<T>();
+		UnityAction click = item switch { PlayButton b => b.Click, OptionsButton b => b.Click, InviteFriendsButton b => b.Click, ExitButton b => b.Click, _ => null };
+		Ui.Pointer(rt, () => menu.GetComponent<MainMenu>().Select(row), click);
+		return item;
 	}
 
 	// An OptionsButton that goes from the main menu to a submenu, or back with reverse.
@@ -274,6 +281,7 @@ public static class MainMenuScene
 		link.hoverColor = new Color(0.8f, 0.8f, 1f);
 		link.scaleAnim = Ui.Bump();
 		rt.gameObject.AddComponent<Button>().onClick.AddListener(link.OnClick);
+		Ui.Pointer(rt, link.OnHoverEnter, null, link.OnHoverExit);
 		AnimateInOutUI slide = Ui.Slide(rt.gameObject, rt);
 		slide.autoCallAnimateInOnStart = true;
 		return slide;

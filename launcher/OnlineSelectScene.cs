@@ -28,11 +28,14 @@ public static class OnlineSelectScene
 		handler.startBorder = Ui.Image("Border", start);
 		handler.startText = Ui.Text("Label", start, "start", true);
 		handler.startButton = Ui.Slide(start.gameObject, Ui.Node("Visual", start));
+		Ui.Pointer(start, handler.HoverStartButton, handler.ClickStartButton, handler.DeHoverStartButton);
 		RectTransform find = Ui.Node("FindPlayersButton", canvas, -300, -480, 400, 100);
 		handler.findPlayersBorder = Ui.Image("Border", find);
 		handler.findPlayersText = Ui.Text("Label", find, "find players");
 		handler.findPlayersStopText = Ui.Text("StopLabel", find, "stop looking");
 		handler.findPlayersButton = Ui.Slide(find.gameObject, Ui.Node("Visual", find));
+		Ui.Pointer(find, handler.HoverFindButton, handler.ClickFindButton, handler.DeHoverFindButton);
+		new GameObject("EventSystem").AddComponent<MultiEventSystem>();
 
 		handler.networkPlayerBoxes = new CSBox_online[Cards];
 		handler.loadingCircles = new Image[Cards];

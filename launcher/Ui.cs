@@ -1,9 +1,11 @@
 using TMPro;
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.UI;
 
 /// <summary>
-/// Makes the canvas pieces the scenes are built from: rect nodes, images and texts with blank art.
+/// Makes the canvas pieces the scenes are built from: rect nodes, images and texts with blank art, and what the pointer
+/// on a node calls.
 /// </summary>
 public static class Ui
 {
@@ -42,6 +44,25 @@ public static class Ui
 		AnimateInOutUI slide = holder.AddComponent<AnimateInOutUI>();
 		slide.animatedTransforms = transforms;
 		return slide;
+	}
+
+	// The pointer on a node (CallOnHover): hovering, a click and leaving call the given actions; a null one does nothing.
+	public static void Pointer(Component node, UnityAction hover, UnityAction click, UnityAction exit = null)
+	{
+		CallOnHover pointer = node.gameObject.AddComponent<CallOnHover>();
+		pointer.onHover = Event(hover);
+		pointer.onClick = Event(click);
+		pointer.onExitHover = Event(exit);
+	}
+
+	static UnityEvent Event(UnityAction action)
+	{
+		UnityEvent e = new UnityEvent();
+		if (action != null)
+		{
+			e.AddListener(action);
+		}
+		return e;
 	}
 
 	// A short bump from 1 up and back, for hover and pick animations.

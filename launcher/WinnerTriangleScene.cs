@@ -121,8 +121,9 @@ public static class WinnerTriangleScene
 		slots.UnSelectedZ = placeholders[2];
 	}
 
-	// The loser's panel: the character, the arrow that opens the ability list, the list of three
-	// ability circles with its arrows, the busy dots and the score.
+	// The loser's panel: the character, the arrow above it that opens and closes the ability list (a click),
+	// the list of three ability circles (hovering one picks it) with its arrows (a click changes its ability),
+	// the busy dots and the score.
 	static AbilitySelectController BuildAbilityList(Transform parent)
 	{
 		RectTransform rect = Ui.Node("AbilityList", parent);
@@ -131,19 +132,23 @@ public static class WinnerTriangleScene
 		{
 			Ui.Image("CharacterImage" + i, character);
 		}
-		RectTransform arrow = Ui.Image("Arrow", rect).rectTransform;
+		RectTransform arrow = Ui.Image("Arrow", rect, null, 0, 100).rectTransform;
 
 		RectTransform listRect = Ui.Node("AbilityCircles", rect);
 		MidGameAbilitySelect list = listRect.gameObject.AddComponent<MidGameAbilitySelect>();
 		list.Circles = new RectTransform[3];
 		for (int i = 0; i < 3; i++)
 		{
+			int index = i;
 			RectTransform circle = Ui.Node("Circle" + i, listRect, 0, 72 * (i + 1));
 			Ui.Image("Icon", circle).material = MatchArt.Material();
+			Ui.Pointer(circle, () => list.HoverCircle(index), null);
 			list.Circles[i] = circle;
 		}
 		list.ArrowL = Ui.Image("ArrowL", listRect).rectTransform;
 		list.ArrowR = Ui.Image("ArrowR", listRect).rectTransform;
+		Ui.Pointer(list.ArrowL, null, () => list.ClickArrow(false));
+		Ui.Pointer(list.ArrowR, null, () => list.ClickArrow(true));
 		list.ArrowImages = new[] { list.ArrowL.GetComponent<Image>(), list.ArrowR.GetComponent<Image>() };
 		AbilityListFrame frame = Ui.Node("Frame", listRect).gameObject.AddComponent<AbilityListFrame>();
 		frame.ArrowUp = Ui.Image("ArrowUp", frame.transform);
@@ -175,6 +180,7 @@ public static class WinnerTriangleScene
 		Serialized.Set(controller, "dots", dot);
 		controller.busyDotsAnimation = MatchArt.Curve(0, 0, 0.5f, 1, 1, 0);
 		controller.teamColors = GameAssets.TeamColors;
+		Ui.Pointer(arrow, null, controller.ClickArrow);
 		return controller;
 	}
 }

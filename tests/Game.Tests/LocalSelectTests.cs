@@ -52,4 +52,55 @@ public class LocalSelectTests
 		Assert.Equal(new[] { "Rock", "Bow", "Grenade" }, pad.AbilityIcons.ConvertAll(i => Entry(i).name));
 		Assert.Equal(pad.AbilityIcons.ConvertAll(i => Entry(i).associatedGameObject), pad.Abilities);
 	}
+
+	// The mouse player: Play, a box, the team's left arrow, the first ability slot and a cell of the grid (a locked one is
+	// refused; the grid slides in and out in a second), ready and start; in the match the gamepad player opens the exit
+	// menu and the mouse leaves.
+	[Fact]
+	public void TheMousePlayerGoesThroughTheMenuAndSelectToAMatchAndLeavesIt()
+	{
+		TestGame.Start("Gamepad");
+		Launcher.RunFrames(60);
+		TestGame.Click(GameObject.Find("play").transform);
+		Launcher.RunFrames(70);
+		Assert.Equal("CharacterSelect", SceneManager.GetActiveScene().name);
+
+		CharacterSelectHandler handler = Object.FindObjectOfType<CharacterSelectHandler>();
+		CharacterSelectBox box = handler.characterSelectBoxes[0];
+		TestGame.Click(box.joinColor);
+		Assert.Equal(CharSelectMenu.select, box.menuState);
+		Assert.True(box.UseskeyboardMouse);
+		TestGame.Click(handler.characterSelectBoxes[1].joinColor);
+		Assert.Equal(CharSelectMenu.join, handler.characterSelectBoxes[1].menuState);
+		TestGame.Press("Gamepad", "buttonSouth", "start");
+
+		TestGame.Click(box.selectables[1]);
+		TestGame.Click(box.arrowL);
+		TestGame.Click(box.selectables[2]);
+		Assert.Equal(CharSelectMenu.abilityGrid, box.menuState);
+		Launcher.RunFrames(60);
+		AbilityGridEntry[] cells = box.abilityGrid.GetComponentsInChildren<AbilityGridEntry>();
+		TestGame.Click(cells[GameAssets.AbilityIconsDemo.sprites.Count - 1]);
+		Assert.Equal(CharSelectMenu.abilityGrid, box.menuState);
+		TestGame.Click(cells[2]);
+		Assert.Equal(CharSelectMenu.select, box.menuState);
+		Launcher.RunFrames(60);
+		TestGame.Click(box.selectables[6]);
+		Assert.Equal(CharSelectMenu.ready, box.menuState);
+		TestGame.Click(handler.startButton);
+		Launcher.RunFrames(2);
+
+		Assert.Equal("Level1", SceneManager.GetActiveScene().name);
+		Player mouse = PlayerHandler.Get().PlayerList()[0];
+		Assert.True(mouse.UsesKeyboardAndMouse);
+		Assert.Equal(3, mouse.Team);
+		Assert.Equal("Grenade", Entry(mouse.AbilityIcons[0]).name);
+
+		Launcher.RunFrames(60);
+		TestGame.Press("Gamepad", "start");
+		TestGame.Click(GameObject.Find("LeaveGame").transform);
+		Launcher.RunFrames(2);
+		Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);
+		Assert.DoesNotContain(TestGame.Log, l => l.StartsWith("Exception:"));
+	}
 }

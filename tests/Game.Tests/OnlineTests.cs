@@ -372,7 +372,7 @@ public class OnlineTests
 			Assert.True(frame.squares[0].button.enabled);
 			Assert.False(frame.squares[1].gameObject.activeSelf);
 
-			frame.squares[0].button.onClick.Invoke();
+			TestGame.Click(frame.squares[0]);
 			Until(() => SteamManager.instance.connectedPlayers.Count == 0, 300, "the kicked member leaves");
 			Assert.Equal(1, SteamManager.instance.currentLobby.MemberCount);
 			Launcher.RunFrames(2);

@@ -93,6 +93,15 @@ public static class TestGame
 		}
 	}
 
+	// Points the mouse at a canvas node's centre (a canvas's origin is the screen's centre, one unit a pixel) and clicks it.
+	public static void Click(Component node)
+	{
+		Vector3 centre = node.transform.position;
+		Launcher.Set("Mouse", "position/x", Screen.width / 2f + centre.x);
+		Launcher.Set("Mouse", "position/y", Screen.height / 2f + centre.y);
+		Press("Mouse", "leftButton");
+	}
+
 	// Holds the control down for the given frames, then lets go for one.
 	public static void Hold(string device, string control, int frames)
 	{

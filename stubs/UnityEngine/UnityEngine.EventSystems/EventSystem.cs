@@ -1,6 +1,6 @@
 // Stand-in for the engine's UnityEngine.EventSystems.EventSystem: the current system, and the mouse pointer as the engine's
 // input module drives it (no selection or navigation). The pointer takes part once the mouse moves (one resting where it
-// was when this system started points at nothing); the topmost raycast target under Mouse.current's position (its
+// was at this system's first update points at nothing); the topmost raycast target under Mouse.current's position (its
 // RectTransform.screenRect) is the one pointed at; enter and exit go to the element as the pointer moves from one to
 // another, and a click when the left button goes down and up over the same element, each to the nearest handler up the
 // parents.
@@ -17,7 +17,7 @@ namespace UnityEngine.EventSystems
 		GameObject pointerEnter;
 		GameObject pointerPress;
 		bool leftButtonWasDown;
-		Vector2 restingPosition;
+		Vector2? restingPosition;
 		bool moved;
 
 		protected override void OnEnable()
@@ -25,8 +25,6 @@ namespace UnityEngine.EventSystems
 			base.OnEnable();
 			if (current == null)
 				current = this;
-			if (Mouse.current != null)
-				restingPosition = Mouse.current.position.ReadValue();
 		}
 
 		protected override void OnDisable()
@@ -42,7 +40,8 @@ namespace UnityEngine.EventSystems
 			if (mouse == null)
 				return;
 			Vector2 position = mouse.position.ReadValue();
-			moved |= !position.Equals(restingPosition);
+			restingPosition ??= position;
+			moved |= !position.Equals(restingPosition.Value);
 			if (!moved)
 				return;
 			var eventData = new PointerEventData(this);

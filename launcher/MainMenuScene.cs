@@ -135,10 +135,11 @@ public static class MainMenuScene
 	}
 
 	// A menu item: its component on a rect with a label (localized: the label is a key of the table), one row down per index
-	// (its place in the menu's list). Hovering it picks it, and a click on a button item clicks it.
+	// (its place in the menu's list), the longest menu's 14 rows inside the screen's height. Hovering it picks it, and a
+	// click on a button item clicks it.
 	static T Item<T>(Transform menu, string label, int row, bool localized = true) where T : Component
 	{
-		RectTransform rt = Ui.Node(label, menu, 0, 300 - row * 150, 500, 120);
+		RectTransform rt = Ui.Node(label, menu, 0, 500 - row * 76, 500, 70);
 		Ui.Image("Background", rt);
 		Ui.Text("Label", rt, label, localized);
 		T item = rt.gameObject.AddComponent<T>();

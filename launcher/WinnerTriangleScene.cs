@@ -1,5 +1,6 @@
 using TMPro;
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.UI;
 
 /// <summary>
@@ -30,8 +31,8 @@ public static class WinnerTriangleScene
 		stats.Delay = 0.5f;
 		stats.DelaySpacing = 0.2f;
 		stats.buttonsTextsDelay = 0.3f;
-		stats.nextLevelRef = Button("NextLevel", statsObject.transform);
-		stats.changeAbilitiesRef = Button("ChangeAbilities", statsObject.transform);
+		stats.nextLevelRef = Button("NextLevel", statsObject.transform, 500, stats.OnEnterHover_NextLevel, stats.OnClick_NextLevel, stats.OnExitHover_NextLevel);
+		stats.changeAbilitiesRef = Button("ChangeAbilities", statsObject.transform, -500, stats.OnEnterHover_AbilitySelect, stats.OnClick_AbilitySelect, stats.OnExitHover_AbilitySelect);
 		stats.WinnerTriangleRef = Triangle("WinnerTriangle", statsObject.transform, 1, out Image[] winner);
 		stats.WinnerRef = winner[0];
 		stats.DrawTriangleRef = Triangle("DrawTriangle", statsObject.transform, 4, out stats.winnersOfDraw);
@@ -43,12 +44,13 @@ public static class WinnerTriangleScene
 		winnerCanvas.charStatsList = stats;
 	}
 
-	// A button label that animates in: the stats list turns it on and sets "visible".
-	static GameObject Button(string name, Transform parent)
+	// A button label that animates in, below the circles: the stats list turns it on and sets "visible"; the pointer on its
+	// label calls the stats list's hover, click and exit.
+	static GameObject Button(string name, Transform parent, float x, UnityAction hover, UnityAction click, UnityAction exit)
 	{
-		GameObject go = Ui.Node(name, parent).gameObject;
+		GameObject go = Ui.Node(name, parent, x, -450, 300, 60).gameObject;
 		go.AddComponent<Animator>();
-		Ui.Text("Label", go.transform, name);
+		Ui.Pointer(Ui.Text("Label", go.transform, name), hover, click, exit);
 		ButtonWithChildTextColoring coloring = go.AddComponent<ButtonWithChildTextColoring>();
 		coloring.normalColor = Color.white;
 		coloring.highlightedColor = new Color(1f, 0.6f, 0.2f);

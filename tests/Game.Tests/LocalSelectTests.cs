@@ -54,10 +54,11 @@ public class LocalSelectTests
 	}
 
 	// The mouse player: Play, a box, the team's left arrow, the first ability slot and a cell of the grid (a locked one is
-	// refused; the grid slides in and out in a second), ready and start; in the match the gamepad player opens the exit
-	// menu and the mouse leaves.
+	// refused; the grid slides in and out in a second), ready and start; in the match it runs into the water, and on the
+	// results screen NextLevel is refused while its ability list is open and loads the next level once it is closed; there
+	// the gamepad player opens the exit menu and the mouse leaves.
 	[Fact]
-	public void TheMousePlayerGoesThroughTheMenuAndSelectToAMatchAndLeavesIt()
+	public void TheMousePlayerGoesThroughTheMenuSelectAMatchAndTheResultsAndLeaves()
 	{
 		TestGame.Start("Gamepad");
 		Launcher.RunFrames(60);
@@ -95,6 +96,25 @@ public class LocalSelectTests
 		Assert.True(mouse.UsesKeyboardAndMouse);
 		Assert.Equal(3, mouse.Team);
 		Assert.Equal("Grenade", Entry(mouse.AbilityIcons[0]).name);
+
+		MatchSetup.RunUntilReady(PlayerHandler.Get().PlayerList());
+		Launcher.Set("Keyboard", "a", 1);
+		MatchSetup.RunUntil(() => mouse.Position.x < -11, 120);
+		TestGame.Hold("Keyboard", "space", 10);
+		Launcher.Set("Keyboard", "a", 0);
+		CharacterStatsList stats = WinnerTriangleCanvas.instance.charStatsList;
+		Assert.True(MatchSetup.RunUntil(() => stats.isActiveAndEnabled, 400));
+		Launcher.RunFrames(150);
+		RectTransform arrow = System.Array.Find(stats.abilitySelectUi.circles[0].loser.GetComponentsInChildren<RectTransform>(), t => t.name == "Arrow");
+		TestGame.Click(arrow);
+		Assert.True(mouse.HasAbilitySelectOpenend);
+		TestGame.Click(stats.nextLevelRef.transform);
+		Launcher.RunFrames(2);
+		Assert.Equal("Level1", SceneManager.GetActiveScene().name);
+		TestGame.Click(arrow);
+		Assert.True(MatchSetup.RunUntil(() => !mouse.HasAbilitySelectOpenend, 60));
+		TestGame.Click(stats.nextLevelRef.transform);
+		Assert.True(MatchSetup.RunUntil(() => SceneManager.GetActiveScene().name != "Level1", 120));
 
 		Launcher.RunFrames(60);
 		TestGame.Press("Gamepad", "start");

@@ -17,7 +17,8 @@ public static class DevScenes
 		SceneManager.RegisterScene("ManualPlayerController", -1, () =>
 		{
 			Match();
-			Controller().xInput = 1;
+			// Player 1 moves by the w, a, s and d it is handed (not the stick's xInput): d held runs it right.
+			Controller().d = true;
 		});
 		SceneManager.RegisterScene("AirwaveCaster_DEBUG", -1, AirwaveCaster);
 		SceneManager.RegisterScene("PhysicsTester", -1, Tester);

@@ -46,6 +46,15 @@ public class DevSceneTests
 	}
 
 	[Fact]
+	public void TheManualPlayerControllerRunsPlayer1Right()
+	{
+		StartScene("ManualPlayerController");
+		Player player = PlayerHandler.Get().GetPlayer(1);
+		Assert.True(MatchSetup.RunUntil(() => player.Position.x > 5, 300));
+		Assert.DoesNotContain(TestGame.Log, l => l.StartsWith("Exception:"));
+	}
+
+	[Fact]
 	public void StartOnTheWinnerScreenAfterItsDelayClearsThePlayersAndLoadsTheSelectScene()
 	{
 		StartScene("SessionWinner");

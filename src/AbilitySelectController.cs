@@ -460,13 +460,15 @@ public class AbilitySelectController : MonoBehaviour, IAbilitySelectList
         timeSinceEnabled = 0;
 
         if (GameLobby.isOnlineGame){
-            // On re-enable in online games, an open or pending panel is closed, which also
-            // broadcasts the current choices; otherwise the current ready state is sent again.
-            if (isOpen || openCloseMenuNextFrame){
+            // On re-enable in online games, an open panel is closed, which also broadcasts the
+            // current choices; otherwise a pending toggle is dropped and the current ready state
+            // is sent again.
+            if (isOpen){
                 this.openCloseMenu();
                 isOpen = false;
                 openCloseMenuNextFrame = false;
             }else{
+                openCloseMenuNextFrame = false;
                 this.UpdateReadyAndAbilityChoices();
             }
         }

@@ -98,7 +98,7 @@ public class AnimateVelocity : MonoUpdatable
     public void ActivateSuddenDeath(bool activate, Fix SuddenDeathTimeStamp)
     {
         // Sudden death locks the home spot against outside moves.
-        HomeIsMovable = activate;
+        HomeIsMovable = !activate;
         inSuddenDeath = activate;
 
         if (activate)

@@ -20,8 +20,8 @@ public class CanSelfDestruct : MonoBehaviour
 
         timePassed += Time.deltaTime;
 
-        // A lifeSpan of zero or less destroys on the first Update.
-        if (timePassed > lifeSpan)
+        // When time based, a lifeSpan of zero or less destroys on the first Update.
+        if (TimeBasedSelfDestruct && timePassed > lifeSpan)
         {
             Object.Destroy(gameObject);
         }

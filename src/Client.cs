@@ -255,7 +255,7 @@ public class Client
                         outlierThreshold = System.Math.Min(outlierThreshold, HighEndGamingPingMillis);
                         outlierThreshold = System.Math.Max(outlierThreshold, LowEndGamingPingMillis);
 
-                        if (diffMillis > outlierThreshold)
+                        if (diffMillis > outlierThreshold && lagEstimateMillis != 0)
                         {
                             // An outlier is replaced by a cap of twice the one-way estimate plus
                             // at least 1 ms, so a single spike moves the average only a little.

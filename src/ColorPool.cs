@@ -49,16 +49,21 @@ public class ColorPool : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Skips taken colours; if all colours are taken this never ends.
+	/// Skips taken colours; if all colours are taken the player stays where it is.
 	/// </summary>
 	public void NextPos(int playerId)
 	{
 		int num = (playerPos[playerId] + 1) % colors.Count;
-		while (colorTaken[num])
+		int steps = 0;
+		while (colorTaken[num] && steps < colors.Count)
 		{
 			num = (num + 1) % colors.Count;
+			steps++;
 		}
-		playerPos[playerId] = num;
+		if (!colorTaken[num])
+		{
+			playerPos[playerId] = num;
+		}
 	}
 
 	public int PlayerPos(int id)
@@ -80,11 +85,16 @@ public class ColorPool : MonoBehaviour
 	public void PrevPos(int playerId)
 	{
 		int num = (playerPos[playerId] + colors.Count - 1) % colors.Count;
-		while (colorTaken[num])
+		int steps = 0;
+		while (colorTaken[num] && steps < colors.Count)
 		{
 			num = (num + colors.Count - 1) % colors.Count;
+			steps++;
 		}
-		playerPos[playerId] = num;
+		if (!colorTaken[num])
+		{
+			playerPos[playerId] = num;
+		}
 	}
 
 	private void Start()

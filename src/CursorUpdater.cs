@@ -61,7 +61,7 @@ public class CursorUpdater : MonoBehaviour
         {
             // Only the first keyboard and mouse input is used. If it has no player, the cursor is
             // left as it was.
-            if (playerInputs[i].currentControlScheme.Equals("KeyboardAndMouse"))
+            if (string.Equals(playerInputs[i].currentControlScheme, "KeyboardAndMouse"))
             {
                 //Set Cursor that player object color
                 int playerId = playerInputs[i].GetComponent<InputUpdater>().GetClaimerId();

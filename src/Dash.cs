@@ -260,9 +260,8 @@ public class Dash : MonoUpdatable, IAbilityComponent
 		SmearFrame.enabled = false;
 		spriteRen.enabled = true;
 		exitInfo.groundedSpeed = Fix.Zero;
-		// This is true when the aim has no rightward part. The sense is the opposite of the check
-		// in GunTransform.
-		exitInfo.isFacingRight = Vec2.Dot(inputVector, Vec2.right) <= Fix.Zero;
+		// This is true when the aim has a rightward part.
+		exitInfo.isFacingRight = Vec2.Dot(inputVector, Vec2.right) > Fix.Zero;
 		exitInfo.selfImposedVelocity = inputVector * leaveSpeed;
         if(Constants.isSpaceLevel)
         {

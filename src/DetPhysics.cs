@@ -666,13 +666,13 @@ public class DetPhysics : MonoBehaviour
     {
         int beamCount = beamsThisFrame + reflectedBeamsThisFrame;
 
-        // For each beam id of last frame that also exists this frame, an after-effect is spawned
+        // For each beam id of last frame that no longer exists this frame, an after-effect is spawned
         // from the pool object at last frame's index, and "beamEnd" is played.
         for (int i = 0; i < keyCountLastFrame; i++)
         {
             int ind = map_ValuesLastFrame[i];
 
-            if (lineIdtoInd.ContainsKey(map_keysLastFrame[i]))
+            if (!lineIdtoInd.ContainsKey(map_keysLastFrame[i]))
             {
                 beamAfterEffect A = Instantiate(beamAfterEffectPrefab, beamObjectPool[ind].transform.position, beamObjectPool[ind].transform.rotation);
                 A.transform.localScale = beamObjectPool[ind].beamEffect.red.transform.localScale;

@@ -120,10 +120,10 @@ public static class CharacterSelectScene
 		join.textHoverColor = Color.black;
 
 		box.abilityGrid = Grid(rt, box);
-		// A mark for each ability slot, left on where the number of abilities leaves that slot unused.
+		// A mark for each ability slot, left on only where the number of abilities uses that slot.
 		for (int k = 0; k < 3; k++)
 		{
-			Ui.Image("EmptySlot" + k, rt, null, 0, 180 - k * 100).gameObject.AddComponent<DisableIfNotEnoughAbilitesAreEnabled>().AbilityNumber = k;
+			Ui.Node("SlotMark" + k, rt, 0, 180 - k * 100).gameObject.AddComponent<DisableIfNotEnoughAbilitesAreEnabled>().AbilityNumber = k;
 		}
 		KeyBind(keyBind, box, rt);
 		Team(team, box, ready, keyBind, index);

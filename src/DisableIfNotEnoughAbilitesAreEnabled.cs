@@ -6,8 +6,8 @@ public class DisableIfNotEnoughAbilitesAreEnabled : MonoBehaviour
 
 	private void Start()
 	{
-		// Hides this slot when its number is below the configured ability count.
-		if (AbilityNumber < Settings.Get().NumberOfAbilities)
+		// Hides this slot when its number is not below the configured ability count.
+		if (AbilityNumber >= Settings.Get().NumberOfAbilities)
 		{
 			base.gameObject.SetActive(value: false);
 		}

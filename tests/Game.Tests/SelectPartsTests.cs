@@ -48,12 +48,12 @@ public class SelectPartsTests
 	}
 
 	[Fact]
-	public void AnEmptySlotMarkStaysOnlyWhereTheNumberOfAbilitiesLeavesTheSlotUnused()
+	public void ASlotMarkStaysOnlyWhereTheNumberOfAbilitiesUsesTheSlot()
 	{
 		CharacterSelectBox box = JoinWithTheKeyboard(2);
 		DisableIfNotEnoughAbilitesAreEnabled[] marks = box.GetComponentsInChildren<DisableIfNotEnoughAbilitesAreEnabled>(true);
 		Assert.Equal(new[] { 0, 1, 2 }, marks.Select(m => m.AbilityNumber));
-		Assert.Equal(new[] { false, false, true }, marks.Select(m => m.gameObject.activeSelf));
+		Assert.Equal(new[] { true, true, false }, marks.Select(m => m.gameObject.activeSelf));
 		Assert.DoesNotContain(TestGame.Log, l => l.StartsWith("Exception:"));
 	}
 }

@@ -46,10 +46,7 @@ public class Explosion : MonoUpdatable
         {
             cam = Camera.main.transform.parent.GetComponent<ShakableCamera>();
         }
-        if (hitBoxActiveOnlyFirstFrame)
-        {
-            ActivateHitBox();
-        }
+        ActivateHitBox();
         if (explosionAnimation != null)
         {
             // Self-destructs after the first animation ends. With no animation set, the object is

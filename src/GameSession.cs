@@ -58,12 +58,12 @@ public class GameSession {
             }
         }
 
-        // After reset levelsLeft stays 0, so Range(0,0) returns 0 and the first level, index 0, is
-        // chosen.
+        // After reset every level is unplayed again, so levelsLeft counts all of them.
         if (levelsLeft == 0) {
             for (int i = 0; i < playedLevelsBag.Length; i++) {
                 playedLevelsBag[i] = false;
             }
+            levelsLeft = playedLevelsBag.Length;
         }
 
         int nextLevelIndex = UnityEngine.Random.Range(0, levelsLeft);

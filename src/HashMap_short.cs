@@ -85,7 +85,7 @@ public class HashMap_short
     }
     public bool ContainsKey(int key)
     {
-        return GetIndex(key) < 0;
+        return GetIndex(key) >= 0;
     }
     public int GetIndex(int key)
     {

@@ -58,6 +58,8 @@ public class KeyBindButton : SelectableMonoBehaviour, IPointerEnterHandler, IPoi
 
 	InputControl[] newBinding_gamepad;
 	InputControl[] newBinding_keyboardMouse;
+	InputControl[] savedBinding_gamepad;
+	InputControl[] savedBinding_keyboardMouse;
 
 	/// <summary>
 	/// Sound names passed to AudioManager.Play.
@@ -171,9 +173,10 @@ public class KeyBindButton : SelectableMonoBehaviour, IPointerEnterHandler, IPoi
 		{
 			if(charSelectBox.UseskeyboardMouse)
 			{
-				// Escape cancels, so it can never be bound; slots filled so far stay in the array.
+				// Escape cancels, so it can never be bound; the binding held before rebinding is put back.
 				if(Keyboard.current.escapeKey.wasPressedThisFrame)
 				{
+					Array.Copy(savedBinding_keyboardMouse, newBinding_keyboardMouse, newBinding_keyboardMouse.Length);
 					leaveKeyRebind = true;
 					AudioManager.Get().Play(onCancel);
 					return;
@@ -256,6 +259,7 @@ public class KeyBindButton : SelectableMonoBehaviour, IPointerEnterHandler, IPoi
 				// Select cancels on a gamepad, like Escape on a keyboard.
 				if(charSelectBox.currentGamePad.selectButton.wasPressedThisFrame)
 				{
+					Array.Copy(savedBinding_gamepad, newBinding_gamepad, newBinding_gamepad.Length);
 					leaveKeyRebind = true;
 					AudioManager.Get().Play(onCancel);
 					return;
@@ -381,9 +385,15 @@ public class KeyBindButton : SelectableMonoBehaviour, IPointerEnterHandler, IPoi
 		AudioManager.Get().Play("accept");
 
 		if(newBinding_keyboardMouse != null)
+		{
+			savedBinding_keyboardMouse = (InputControl[])newBinding_keyboardMouse.Clone();
 			Array.Clear(newBinding_keyboardMouse, 0, newBinding_keyboardMouse.Length);
+		}
 		if(newBinding_gamepad != null)
+		{
+			savedBinding_gamepad = (InputControl[])newBinding_gamepad.Clone();
 			Array.Clear(newBinding_gamepad, 0, newBinding_gamepad.Length);
+		}
 
 		rebindingKeys = true;
 		// Turns off the box's own input so rebinding presses don't also move the character menu.

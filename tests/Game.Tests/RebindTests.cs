@@ -26,6 +26,9 @@ public class RebindTests
 		// Then the abilities (1, 3, 2) and up, left, down, right.
 		TestGame.Press("Keyboard", "k", "l", "i", "t", "f", "g", "h");
 		Assert.False(keyBind.RebindKeysCover.activeSelf);
+		// A second rebinding, cancelled by Escape after one key, leaves the keys bound before it.
+		TestGame.Press("Keyboard", "enter", "x", "escape");
+		Assert.False(keyBind.RebindKeysCover.activeSelf);
 
 		// Up to ready, the gamepad joins and readies, Enter starts.
 		TestGame.Press("Keyboard", "upArrow", "enter");

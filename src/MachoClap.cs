@@ -57,9 +57,8 @@ public class MachoClap : MonoUpdatable, IAbilityComponent
 
     public override void UpdateSim(BoplFixedMath.Fix SimDeltaTime)
     {
-        // Clapping needs the wind-up animation to be done and the button released. Nothing shown
-        // ever sets state to loadingClap, so the entering state set on entry does not satisfy this
-        // check.
+        // Clapping needs the wind-up animation to be done and the button released. The end of the
+        // wind-up animation sets state to loadingClap, which satisfies this check.
         if (state == MachoAttack.loadingClap && readyToClap && !player.AbilityButtonIsDown(abilityButtonIndex))
         {
             state = MachoAttack.clapping;
@@ -90,6 +89,7 @@ public class MachoClap : MonoUpdatable, IAbilityComponent
         animator.beginAnimThenDoAction(animData.GetAnimation("enterClap"), delegate
         {
             // Releasing the button before the wind-up animation ends does not clap yet.
+            state = MachoAttack.loadingClap;
             readyToClap = true;
         });
         facingRight = playerInfo.isFacingRight;

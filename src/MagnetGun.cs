@@ -551,9 +551,8 @@ public class MagnetGun : MonoUpdatable, IAbilityComponent
         for (int i = 0; i < hits; i++)
         {
             Vec2 pos = hitBuffer[i].fixTrans.position;
-            // Distance is measured against FirepointOffset, a local offset, not against the world
-            // fire point fp.
-            Fix sqrDist = Vec2.SqrMagnitude(pos - FirepointOffset);
+            // Distance is measured against the world fire point fp.
+            Fix sqrDist = Vec2.SqrMagnitude(pos - fp);
             Fix pullStrLocal = pullMul;
 
             if(hitBuffer[i].fixTrans.gameObject.layer == LayerMask.NameToLayer("Projectile"))

@@ -129,13 +129,13 @@ public class Mine : MonoUpdatable, ICollisionCallback
             if (idHolder != null)
             {
                 Player target = PlayerHandler.Get().GetPlayer(idHolder.GetPlayerId());
-                // If the owner is no longer found, item_owner is null and the dereference below
-                // throws.
+                // If the owner is no longer found, item_owner is null and only the target checks
+                // apply.
                 Player item_owner = PlayerHandler.Get().GetPlayer(item.OwnerId);
                 if (target == null
                  || target.isInvisible
-                 || idHolder.GetPlayerId() == item_owner.Id
-                 || item_owner.Team == target.Team)
+                 || (item_owner != null && idHolder.GetPlayerId() == item_owner.Id)
+                 || (item_owner != null && item_owner.Team == target.Team))
                 {
                     continue;
                 }

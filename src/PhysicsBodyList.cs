@@ -75,6 +75,9 @@ public class PhysicsBodyList<T>
 		Array.Copy(this.physicsParents, num + 1, this.physicsParents, num, this.nrOfColliders - num - 1);
 		Array.Copy(this.physicsBodies, num + 1, this.physicsBodies, num, this.nrOfColliders - num - 1);
 		this.nrOfColliders--;
+		this.colliders[this.nrOfColliders] = default(T);
+		this.physicsParents[this.nrOfColliders] = default(PhysicsParent);
+		this.physicsBodies[this.nrOfColliders] = default(PhysicsBody);
 	}
 
 	public void AddBody(PhysicsParent obj, T collider, PhysicsBody body)

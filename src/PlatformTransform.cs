@@ -256,7 +256,7 @@ public class PlatformTransform : MonoUpdatable, IAbilityComponent
 			// one huge resize step.
 			Vec2 clampedDelta = new Vec2(Fix.Min(cornerToCursor.x, maxGrowth), Fix.Min(cornerToCursor.y, maxGrowth));
 			Fix deltaMagnitude = Vec2.Magnitude(clampedDelta);
-			Vec2 growth = (deltaMagnitude == 0) ? Vec2.zero : clampedDelta;
+			Vec2 growth = (deltaMagnitude == 0) ? Vec2.zero : clampedDelta * (Fix.One / deltaMagnitude);
 			if (deltaMagnitude < 1)
 			{
 				growth = clampedDelta;

@@ -36,10 +36,10 @@ public class PlayerAverageCamera : MonoBehaviour
 
         Vector2 averagePosition = new Vector2();
 
-        float numberOfPlayers = (float) allPlayers.Count;
+        float numberOfPlayers = 0f;
 
-        float maxPosXFromCenter = 0;
-        float minPosXFromCenter = 0;
+        float maxPosXFromCenter = float.NegativeInfinity;
+        float minPosXFromCenter = float.PositiveInfinity;
 
 
 
@@ -50,6 +50,7 @@ public class PlayerAverageCamera : MonoBehaviour
                 Vector2 playerPos = (Vector2)allPlayers[i].Position;
 
                 averagePosition += playerPos;
+                numberOfPlayers++;
 
                 maxPosXFromCenter = Mathf.Max(maxPosXFromCenter, playerPos.x);
                 minPosXFromCenter = Mathf.Min(minPosXFromCenter, playerPos.x);
@@ -57,9 +58,12 @@ public class PlayerAverageCamera : MonoBehaviour
         }
         var spawns = GameSessionHandler.playerSpawns_readonly;
         
-        averagePosition /= numberOfPlayers;
+        if (numberOfPlayers > 0)
+            averagePosition /= numberOfPlayers;
+        else
+            averagePosition = (Vector2)transform.localPosition;
 
-	    if (useMinMaxForCameraX)
+	    if (useMinMaxForCameraX && numberOfPlayers > 0)
 	    {
 		    averagePosition = new Vector2((minPosXFromCenter + maxPosXFromCenter)*0.5f, averagePosition.y);
 	    }

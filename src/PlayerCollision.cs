@@ -333,7 +333,7 @@ public class PlayerCollision : MonoUpdatable, ICollisionCallback
 					if(!AchievementHandler.IsAchieved(AchievementHandler.AchievementEnum.GetAKillWithTheEngineAbility))
 					{
 						RocketEngine engine = sp.transform.GetComponentInChildren<RocketEngine>();
-						if (engine != null && !engine.IsDestroyed && engine.IsEngineOn() && engine.ownerId != thisP.Id)
+						if (thisP != null && engine != null && !engine.IsDestroyed && engine.IsEngineOn() && engine.ownerId != thisP.Id)
 						{
 							Player controllingEnginePlayer = PlayerHandler.Get().GetPlayer(engine.ownerId);
 							if (controllingEnginePlayer.IsLocalPlayer)

@@ -23,8 +23,8 @@ public class Revive : MonoUpdatable
 		if (flag)
 		{
 			this.reviveIndicator.End();
-			// Walks backwards and removes null or destroyed entries, decrementing only when
-			// nothing was removed, so removals never skip an entry.
+			// Walks backwards and removes null or destroyed entries, decrementing after every
+			// entry, so removals never skip an entry.
 			int i = this.player.RespawnPositions.Count - 1;
 			while (i >= 0 && i < this.player.RespawnPositions.Count)
 			{
@@ -33,10 +33,7 @@ public class Revive : MonoUpdatable
 				{
 					this.player.RespawnPositions.RemoveAt(i);
 				}
-				else
-				{
-					i--;
-				}
+				i--;
 			}
 		}
 		this.reviveIndicator = indicator.GetComponent<RevivePositionIndicator>();

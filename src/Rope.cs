@@ -117,7 +117,7 @@ public class Rope : MonoUpdatable
         int nr = 0;
         int smallestID = 0;
         // The lowest number is the oldest rope, because ropeNumber only ever goes up.
-        uint smallestNr = 10000;
+        uint smallestNr = uint.MaxValue;
 
         for (int i = 0; i < det.ropes.ropeBodies.Length; i++)
         {

@@ -210,6 +210,7 @@ public class ShootDuplicator : MonoBehaviour, IGun
 			if (component == null)
 			{
 				Vec2.MulByI(dir);
+				return;
 			}
 			else
 			{

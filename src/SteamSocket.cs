@@ -191,6 +191,10 @@ public class SteamSocket : SocketManager
             LobbyReadyPacket lobbyReadyPacket = NetworkTools.ReadLobbyReadyPacket(messageBuffer, ref ulongConversionArray);
             if (SteamManager.instance.currentLobby.IsOwnedBy(SteamClient.SteamId))
             {
+                if (identity.SteamId.Value != lobbyReadyPacket.steamId)
+                {
+                    return;
+                }
                 if (CharacterSelectHandler_online.IsColorTaken(lobbyReadyPacket.color, true))
                 {
                     SteamManager.instance.SendLobbyReadyReject(identity);

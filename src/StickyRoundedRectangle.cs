@@ -424,9 +424,8 @@ public class StickyRoundedRectangle : MonoUpdatable
 		{
 			Vec2 direction = forwardsDirection(body);
 			f = Fix.Min(maxMovementAllowed(playerRadius, body.position, speed * direction, deltaTime, ref hitsBuffer, out var _), Fix.Abs(speed));
-			// This overwrites the first limit rather than taking the smaller of the two, so only
-			// the second body's raycast has any effect.
-			f = Fix.Min(maxMovementAllowed(radius2, pos2, speed * direction, deltaTime, ref hitsBuffer, out var _), Fix.Abs(speed));
+			// This takes the smaller of the two limits, so both bodies' raycasts have an effect.
+			f = Fix.Min(maxMovementAllowed(radius2, pos2, speed * direction, deltaTime, ref hitsBuffer, out var _), f);
 			f *= (Fix)Fix.Sign(speed);
 		}
 		f *= deltaTime;

@@ -43,9 +43,9 @@ public class TimeStop : MonoUpdatable, IPlayerIdHolder
 	{
 		secondsElapsed += (float) simDeltaTime;
 
-		// Player time is forced to zero every tick while the effect lasts, so the caster's team
-		// keeps moving only through the protection flags.
-		GameTime.PlayerTimeScale = 0;
+		// Player time follows the time scale curve every tick while the effect lasts, and the
+		// caster's team keeps moving through the protection flags.
+		GameTime.PlayerTimeScale = (Fix) TimeScale.Evaluate(secondsElapsed);
 
 		float scale = Mathf.Max(InversionSphereScale.Evaluate(secondsElapsed), 0);
 		transform.localScale = new Vector3(scale, scale, transform.localScale.z);

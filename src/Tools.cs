@@ -53,9 +53,9 @@ public static class Tools
 		// The dead zone is checked per axis, making it a square rather than a circle.
 		if (!(Fix.Abs(input.x) >= deadZoneRadius || Fix.Abs(input.y) >= deadZoneRadius)) return;
 
-		// Input is not normalized, so Acos assumes unit-length input and upVector. The rotation is
+		// Input and upVector are normalized before Acos, so the input length does not change the angle. The rotation is
 		// stored in degrees.
-		var angle = Fix.Acos(Vec2.Dot(input, upVector));
+		var angle = Fix.Acos(Vec2.Dot(Vec2.Normalized(input), Vec2.Normalized(upVector)));
 		if (input.x > 0)
 			angle = Fix.PiTimes2 - angle;
 		

@@ -299,7 +299,7 @@ public class CharacterSelectHandler_online : MonoBehaviour
         {
             // Replay level numbers are offset by 6 to get the scene build index, so replay level 0
             // loads build index 6.
-            SceneManager.LoadScene(startPacket.currentLevel + 6);
+            SceneManager.LoadScene(startPacket.currentLevel + Constants.FirstLevelSceneIndex);
             
         }
         else

@@ -20,9 +20,8 @@ public class GameSession {
     public static void Init() {
         currentLevel = 0;
         isInitialized = true;
-        int nrOfMaps = 6;
-        // The last six build scenes are excluded from the level bag.
-        int sceneCount = SceneManager.sceneCountInBuildSettings-nrOfMaps;
+        // The build scenes before the first level are left out of the level bag.
+        int sceneCount = SceneManager.sceneCountInBuildSettings-Constants.FirstLevelSceneIndex;
         GameSessionHandler.GameIsPaused = false;
         playedLevelsBag = new bool[sceneCount];
     }
@@ -32,9 +31,8 @@ public class GameSession {
 
     public static int NextLevel() {
         
-        int nrOfMaps = 6;
         // Wraps back to level 0 after the last playable scene.
-        int sceneCount = (byte)(SceneManager.sceneCountInBuildSettings - nrOfMaps);
+        int sceneCount = SceneManager.sceneCountInBuildSettings - Constants.FirstLevelSceneIndex;
         currentLevel = (byte)((currentLevel + 1) % (sceneCount));
 
         return currentLevel;

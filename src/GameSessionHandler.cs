@@ -92,7 +92,7 @@ public class GameSessionHandler : MonoUpdatable
 
         // Scenes below build index 6 are menus, the tutorial aside. Only level scenes, loaded at
         // 6 + level, and the tutorial need the teardown below.
-        if (SceneManager.GetActiveScene().buildIndex < 6 && !TutorialGameHandler.isInTutorial)
+        if (SceneManager.GetActiveScene().buildIndex < Constants.FirstLevelSceneIndex && !TutorialGameHandler.isInTutorial)
         {
             return;
         }
@@ -465,7 +465,7 @@ public class GameSessionHandler : MonoUpdatable
         BlackHole.OnNewLevel();
         Rope.ropeNumber = 0;
         // Level scenes sit at build index 6 and up.
-        SceneManager.LoadScene(6 + GameSession.CurrentLevel());
+        SceneManager.LoadScene(Constants.FirstLevelSceneIndex + GameSession.CurrentLevel());
         if (GameLobby.isOnlineGame)
         {
             SteamManager.instance?.networkClient.ReInit();

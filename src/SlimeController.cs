@@ -578,7 +578,7 @@ public class SlimeController : MonoUpdatable, IPlayerIdHolder, ICollisionCallbac
         body.selfImposedVelocity = Vec2.up * playerPhysics.jumpStrength * (Fix)0.25f;
         suppressInput = false;
         HasSpawned = true;
-        playerCollision.SetInvulnerable(false, 4);
+        playerCollision.SetInvulnerable(false, PlayerCollision.Mask_OnSpawnBuff);
         Player p = PlayerHandler.Get().GetPlayer(playerNumber);
         p.ExtraLife = ReviveStatus.NoRevive;
         p.InSparkShot = false;
@@ -601,7 +601,7 @@ public class SlimeController : MonoUpdatable, IPlayerIdHolder, ICollisionCallbac
         body.position = respawnLocation;
         currentState = State.fall;
         PlayerHandler.Get().GetPlayer(playerNumber).ExtraLife = ReviveStatus.NoRevive;
-        playerCollision.SetInvulnerable(false, 4);
+        playerCollision.SetInvulnerable(false, PlayerCollision.Mask_OnSpawnBuff);
         BeforeSpawnInit();
     }
     public void PrepareToRevive(Vec2 respawnLocation)
@@ -609,7 +609,7 @@ public class SlimeController : MonoUpdatable, IPlayerIdHolder, ICollisionCallbac
         Player p = PlayerHandler.Get().GetPlayer(playerNumber);
         p.ExtraLife = ReviveStatus.isbeingRevived;
         hurtBox.enabled = false;
-        playerCollision.SetInvulnerable(true, 4);
+        playerCollision.SetInvulnerable(true, PlayerCollision.Mask_OnSpawnBuff);
 
         playerPhysics.UnGround();
         currentState = State.nothing;

@@ -117,9 +117,9 @@ public class Ability: AbilityMonoBehaviour, IPlayerIdHolder
 
 		PlayerHandler.Get().GetPlayer(playerInfo.playerId)?.SetPosition(potentialCollider.position, slimeController);
 
-		foreach (var component in abilityComponents)
+		foreach (var abilityComponent in abilityComponents)
 		{
-			component.OnEnterAbility();
+			abilityComponent.OnEnterAbility();
 		}
 	}
 
@@ -141,9 +141,9 @@ public class Ability: AbilityMonoBehaviour, IPlayerIdHolder
 				Fix scaleMultiplier = player.Scale / prevScale;
 				prevScale = player.Scale;
 				
-				foreach (var component in abilityComponents)
+				foreach (var abilityComponent in abilityComponents)
 				{
-					component.OnScaleChanged(scaleMultiplier);
+					abilityComponent.OnScaleChanged(scaleMultiplier);
 				}
 			}
 

@@ -53,10 +53,10 @@ public class Arrow : MonoUpdatable, IPlatformAttachable, ICollisionCallback
     {
         if (hasLanded && transform.parent != null && transform.parent.CompareTag("ResizablePlatform"))
         {
-            FixTransform component = transform.parent.GetComponent<FixTransform>();
-            if (component != null && !component.IsDestroyed)
+            FixTransform parentFixTrans = transform.parent.GetComponent<FixTransform>();
+            if (parentFixTrans != null && !parentFixTrans.IsDestroyed)
             {
-                transform.localScale *= (float)component.Scale;
+                transform.localScale *= (float)parentFixTrans.Scale;
             }
         }
     }
@@ -65,10 +65,10 @@ public class Arrow : MonoUpdatable, IPlatformAttachable, ICollisionCallback
     {
         if (!body.IsBeingHeld())
         {
-            Fix fix = Vec2.Magnitude(body.velocity);
+            Fix speed = Vec2.Magnitude(body.velocity);
             // A zero velocity would divide by zero, so the arrow points up instead.
-            Vec2 a = ((fix != 0L) ? (body.velocity / fix) : Vec2.up);
-            body.up = a;
+            Vec2 direction = ((speed != 0L) ? (body.velocity / speed) : Vec2.up);
+            body.up = direction;
         }
     }
 
@@ -155,8 +155,8 @@ public class Arrow : MonoUpdatable, IPlatformAttachable, ICollisionCallback
     {
         if ((bool)stuckToGround)
         {
-            Vec2 vec = stuckToGround.PositionFromLocalPlayerPos(LocalPlatformPosition, Fix.Zero);
-            base.transform.position = (Vector3)vec;
+            Vec2 worldPosition = stuckToGround.PositionFromLocalPlayerPos(LocalPlatformPosition, Fix.Zero);
+            base.transform.position = (Vector3)worldPosition;
         }
     }
 }

@@ -44,22 +44,22 @@ public class BeamEffect : MonoBehaviour
 		this.yellow.color = colors.yellow;
 		this.red.color = colors.red;
 		this.additiveGlow.color = colors.red;
-		ParticleSystem.MainModule main = this.particleFlareTOP.main;
-		main.startColor = colors.orange;
-		ParticleSystem.MainModule main2 = this.particleFlareBOT.main;
-		main2.startColor = colors.orange;
+		ParticleSystem.MainModule topFlareMain = this.particleFlareTOP.main;
+		topFlareMain.startColor = colors.orange;
+		ParticleSystem.MainModule botFlareMain = this.particleFlareBOT.main;
+		botFlareMain.startColor = colors.orange;
 	}
 
 	private void LateUpdate()
 	{
-		float num = this.whiteScale.Evaluate(Time.timeSinceLevelLoad);
+		float curveValue = this.whiteScale.Evaluate(Time.timeSinceLevelLoad);
 		// Adds only the change in the curve since last frame, so the base scale set elsewhere is
 		// kept; e.g. curve 0.3 then 0.5 adds 0.2.
-		float y = this.white.transform.localScale.y + num - this.prevOffset;
-		float y2 = this.yellow.transform.localScale.y + num - this.prevOffset;
-		this.prevOffset = num;
-		this.white.transform.localScale = new Vector3(this.beamLength, y);
-		this.yellow.transform.localScale = new Vector3(this.beamLength, y2);
+		float whiteHeight = this.white.transform.localScale.y + curveValue - this.prevOffset;
+		float yellowHeight = this.yellow.transform.localScale.y + curveValue - this.prevOffset;
+		this.prevOffset = curveValue;
+		this.white.transform.localScale = new Vector3(this.beamLength, whiteHeight);
+		this.yellow.transform.localScale = new Vector3(this.beamLength, yellowHeight);
 		// The orange layer is drawn 2.8 units longer than the other layers.
 		this.orange.transform.localScale = new Vector3(this.beamLength + 2.8f, this.orange.transform.localScale.y);
 		this.red.transform.localScale = new Vector3(this.beamLength, this.red.transform.localScale.y);
@@ -91,15 +91,15 @@ public class BeamEffect : MonoBehaviour
 		// systems stay stopped before size and play state are set.
 		if (this.framesAlive > 1)
 		{
-			ParticleSystem.MainModule main = this.particleFlareBOT.main;
-			float y3 = base.transform.localScale.y;
+			ParticleSystem.MainModule botFlareMain = this.particleFlareBOT.main;
+			float botBeamWidth = base.transform.localScale.y;
 			// Flare size tracks beam width (the transform's y scale); width 0.5 gives size 2.
-			main.startSizeX = 4f * y3;
-			main.startSizeY = 4f * y3;
-			ParticleSystem.MainModule main2 = this.particleFlareTOP.main;
-			float y4 = base.transform.localScale.y;
-			main2.startSizeX = 4f * y4;
-			main2.startSizeY = 4f * y4;
+			botFlareMain.startSizeX = 4f * botBeamWidth;
+			botFlareMain.startSizeY = 4f * botBeamWidth;
+			ParticleSystem.MainModule topFlareMain = this.particleFlareTOP.main;
+			float topBeamWidth = base.transform.localScale.y;
+			topFlareMain.startSizeX = 4f * topBeamWidth;
+			topFlareMain.startSizeY = 4f * topBeamWidth;
 			// Flares play only from length 8 up; each check tests the play state first so Play and
 			// Stop are not called again every frame.
 			if (this.beamLength < 8f && this.particleFlareTOP.isPlaying)

@@ -88,41 +88,41 @@ public class CharSelectClickToJoin : MonoBehaviour, IPointerClickHandler, IEvent
 
 	private void LateUpdate()
 	{
-		Keyboard current = Keyboard.current;
+		Keyboard keyboard = Keyboard.current;
 		Gamepad gamepad = null;
 		// Frees any rectangle whose gamepad is no longer connected.
 		for (int i = 0; i < CharacterSelectBox.deviceIds.Length; i++)
 		{
-			bool flag = true;
+			bool isDisconnected = true;
 			foreach (Gamepad connectedGamepad in Gamepad.all)
 			{
 				if (CharacterSelectBox.deviceIds[i] == connectedGamepad.deviceId)
 				{
-					flag = false;
+					isDisconnected = false;
 				}
 			}
-			if (flag && CharacterSelectBox.deviceIds[i] != 0)
+			if (isDisconnected && CharacterSelectBox.deviceIds[i] != 0)
 			{
 				CharacterSelectBox.deviceIds[i] = 0;
 				CharacterSelectBox.occupiedRectangles[i] = false;
 			}
 		}
-		foreach (Gamepad item in Gamepad.all)
+		foreach (Gamepad pad in Gamepad.all)
 		{
-			bool flag2 = false;
+			bool isBound = false;
 			for (int j = 0; j < CharacterSelectBox.deviceIds.Length; j++)
 			{
-				if (CharacterSelectBox.deviceIds[j] == item.deviceId)
+				if (CharacterSelectBox.deviceIds[j] == pad.deviceId)
 				{
-					flag2 = true;
+					isBound = true;
 				}
 			}
-			if (flag2)
+			if (isBound)
 			{
 				continue;
 			}
 			// Only gamepads not yet bound to a rectangle can join.
-			gamepad = item;
+			gamepad = pad;
 			if (csb.menuState != 0 || !respondsToNonMouseInput)
 			{
 				continue;
@@ -130,7 +130,7 @@ public class CharSelectClickToJoin : MonoBehaviour, IPointerClickHandler, IEvent
 			// Escape is excluded so it can still be used to leave the menu. The keyboard check
 			// sits inside the gamepad loop, so keyboard joins only work while at least one unbound
 			// gamepad is connected.
-			if (!CharacterSelectBox.keyboardMouseIsOccupied && current.anyKey.wasPressedThisFrame && !current.escapeKey.wasPressedThisFrame)
+			if (!CharacterSelectBox.keyboardMouseIsOccupied && keyboard.anyKey.wasPressedThisFrame && !keyboard.escapeKey.wasPressedThisFrame)
 			{
 				CharacterSelectBox.deviceIds[csb.RectangleIndex] = 0;
 				csb.UseskeyboardMouse = true;

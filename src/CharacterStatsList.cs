@@ -69,27 +69,27 @@ public class CharacterStatsList : MonoBehaviour
 
 	private static float deleteDelay = 5f;
 
-	private IEnumerator DelayedActivate(GameObject obj, float StartDelay)
+	private IEnumerator DelayedActivate(GameObject target, float StartDelay)
 	{
 		yield return new WaitForSeconds(StartDelay);
-		obj.SetActive(value: true);
-		obj.GetComponent<Animator>().SetBool("visible", value: true);
+		target.SetActive(value: true);
+		target.GetComponent<Animator>().SetBool("visible", value: true);
 	}
 
-	private IEnumerator DelayedRemove(GameObject obj, float StartDelay, float DestructionDelay)
+	private IEnumerator DelayedRemove(GameObject target, float StartDelay, float DestructionDelay)
 	{
 		yield return new WaitForSeconds(StartDelay);
-		obj.GetComponent<Animator>().SetBool("visible", value: false);
+		target.GetComponent<Animator>().SetBool("visible", value: false);
 		yield return new WaitForSeconds(DestructionDelay);
-		Updater.DestroyFix(obj);
+		Updater.DestroyFix(target);
 	}
 
-	private IEnumerator DelayedDeactivate(GameObject obj, float StartDelay, float DeactivationDelay)
+	private IEnumerator DelayedDeactivate(GameObject target, float StartDelay, float DeactivationDelay)
 	{
 		yield return new WaitForSeconds(StartDelay);
-		obj.GetComponent<Animator>().SetBool("visible", value: false);
+		target.GetComponent<Animator>().SetBool("visible", value: false);
 		yield return new WaitForSeconds(DeactivationDelay);
-		obj.SetActive(value: false);
+		target.SetActive(value: false);
 	}
 
 	public void OnEnterHover_NextLevel()
@@ -116,25 +116,25 @@ public class CharacterStatsList : MonoBehaviour
 		{
 			return;
 		}
-		List<Player> list = PlayerHandler.Get().PlayerList();
-		bool flag = true;
+		List<Player> players = PlayerHandler.Get().PlayerList();
+		bool allReady = true;
 		int startedId = -1;
 		// If several players use keyboard and mouse, the last one in the list is the one reported
 		// as blocked.
-		for (int i = 0; i < list.Count; i++)
+		for (int i = 0; i < players.Count; i++)
 		{
-			if (list[i].UsesKeyboardAndMouse)
+			if (players[i].UsesKeyboardAndMouse)
 			{
-				startedId = list[i].Id;
+				startedId = players[i].Id;
 			}
 		}
 		if (GameLobby.isOnlineGame)
 		{
-			for (int j = 0; j < list.Count; j++)
+			for (int j = 0; j < players.Count; j++)
 			{
-				if (list[j].IsLocalPlayer)
+				if (players[j].IsLocalPlayer)
 				{
-					flag = flag && !list[j].HasAbilitySelectOpenend;
+					allReady = allReady && !players[j].HasAbilitySelectOpenend;
 				}
 			}
 			List<SteamConnection> connectedPlayers = SteamManager.instance.connectedPlayers;
@@ -143,37 +143,37 @@ public class CharacterStatsList : MonoBehaviour
 			// lobby_isReady.
 			for (int k = 0; k < connectedPlayers.Count; k++)
 			{
-				bool flag2 = false;
-				for (int l = 0; l < list.Count; l++)
+				bool wonThisRound = false;
+				for (int l = 0; l < players.Count; l++)
 				{
-					if (list[l].steamId == connectedPlayers[k].id)
+					if (players[l].steamId == connectedPlayers[k].id)
 					{
-						flag2 = list[l].WonThisRound;
+						wonThisRound = players[l].WonThisRound;
 					}
 				}
-				flag = flag && (flag2 || connectedPlayers[k].lobby_isReady);
+				allReady = allReady && (wonThisRound || connectedPlayers[k].lobby_isReady);
 			}
 			Player player = null;
-			for (int m = 0; m < list.Count; m++)
+			for (int m = 0; m < players.Count; m++)
 			{
-				if (list[m].IsLocalPlayer)
+				if (players[m].IsLocalPlayer)
 				{
-					player = list[m];
+					player = players[m];
 				}
 			}
 			if (GameSession.IsInitialized())
 			{
 				// player is null if no local player is in the list, which would throw here.
-				TryStartNextLevel_online(flag, player.Id);
+				TryStartNextLevel_online(allReady, player.Id);
 			}
 		}
 		else
 		{
-			for (int n = 0; n < list.Count; n++)
+			for (int n = 0; n < players.Count; n++)
 			{
-				flag = flag && !list[n].HasAbilitySelectOpenend;
+				allReady = allReady && !players[n].HasAbilitySelectOpenend;
 			}
-			if (flag)
+			if (allReady)
 			{
 				AudioManager.Get().Play("startGame");
 				isLoading = true;
@@ -197,34 +197,34 @@ public class CharacterStatsList : MonoBehaviour
 		{
 			return;
 		}
-		List<Player> list = PlayerHandler.Get().PlayerList();
-		bool flag = true;
+		List<Player> players = PlayerHandler.Get().PlayerList();
+		bool allReady = true;
 		int startedId = -1;
-		for (int i = 0; i < list.Count; i++)
+		for (int i = 0; i < players.Count; i++)
 		{
-			flag = flag && !list[i].HasAbilitySelectOpenend;
-			if (list[i].UsesKeyboardAndMouse)
+			allReady = allReady && !players[i].HasAbilitySelectOpenend;
+			if (players[i].UsesKeyboardAndMouse)
 			{
-				startedId = list[i].Id;
+				startedId = players[i].Id;
 			}
 		}
 		if (GameLobby.isOnlineGame)
 		{
 			Player player = null;
-			for (int j = 0; j < list.Count; j++)
+			for (int j = 0; j < players.Count; j++)
 			{
-				if (list[j].IsLocalPlayer)
+				if (players[j].IsLocalPlayer)
 				{
-					player = list[j];
+					player = players[j];
 				}
 			}
 			if (GameSession.IsInitialized())
 			{
-				TryReturnToAbilitySelect_online(flag, player.Id);
+				TryReturnToAbilitySelect_online(allReady, player.Id);
 			}
 			return;
 		}
-		if (flag)
+		if (allReady)
 		{
 			isLoading = true;
 			Transition();
@@ -346,10 +346,10 @@ public class CharacterStatsList : MonoBehaviour
 		// the instant load.
 		if (WinnerTriangleCanvas.instance != null)
 		{
-			GameObject obj = WinnerTriangleCanvas.instance.gameObject;
-			GameObject gameObject = WinnerTriangleCanvas.instance.charStatsList.transform.parent.gameObject;
-			obj.SetActive(value: false);
-			gameObject.SetActive(value: false);
+			GameObject winnerCanvasObject = WinnerTriangleCanvas.instance.gameObject;
+			GameObject statsListParent = WinnerTriangleCanvas.instance.charStatsList.transform.parent.gameObject;
+			winnerCanvasObject.SetActive(value: false);
+			statsListParent.SetActive(value: false);
 		}
 		hostRequestsBackToAbilitySelect = false;
 		hostRequestsNextLevelLoad = false;
@@ -391,89 +391,89 @@ public class CharacterStatsList : MonoBehaviour
 		}
 		hostRequestsBackToAbilitySelect = false;
 		hostRequestsNextLevelLoad = false;
-		bool flag = true;
-		bool flag2 = false;
-		bool flag3 = false;
+		bool allReady = true;
+		bool startNextLevel = false;
+		bool returnToAbilitySelect = false;
 		// Only the lobby owner consumes suggestions; next level beats ability select if both
 		// arrived. Both flags are cleared so each suggestion is handled once.
 		if (SteamManager.LocalPlayerIsLobbyOwner)
 		{
 			if (someoneSuggestedNextLevel)
 			{
-				flag2 = true;
+				startNextLevel = true;
 			}
 			else if (someoneSuggestedBacktoAbilitySelect)
 			{
-				flag3 = true;
+				returnToAbilitySelect = true;
 			}
 			someoneSuggestedNextLevel = false;
 			someoneSuggestedBacktoAbilitySelect = false;
 		}
-		List<Player> list = PlayerHandler.Get().PlayerList();
+		List<Player> players = PlayerHandler.Get().PlayerList();
 		Player player = null;
-		for (int i = 0; i < list.Count; i++)
+		for (int i = 0; i < players.Count; i++)
 		{
-			if (list[i].IsLocalPlayer)
+			if (players[i].IsLocalPlayer)
 			{
-				player = list[i];
+				player = players[i];
 			}
 		}
-		for (int j = 0; j < list.Count; j++)
+		for (int j = 0; j < players.Count; j++)
 		{
-			if (list[j].IsLocalPlayer)
+			if (players[j].IsLocalPlayer)
 			{
-				flag = flag && !list[j].HasAbilitySelectOpenend;
+				allReady = allReady && !players[j].HasAbilitySelectOpenend;
 			}
 		}
 		List<SteamConnection> connectedPlayers = SteamManager.instance.connectedPlayers;
 		for (int k = 0; k < connectedPlayers.Count; k++)
 		{
-			bool flag4 = false;
-			for (int l = 0; l < list.Count; l++)
+			bool wonThisRound = false;
+			for (int l = 0; l < players.Count; l++)
 			{
-				if (list[l].steamId == connectedPlayers[k].id)
+				if (players[l].steamId == connectedPlayers[k].id)
 				{
-					flag4 = list[l].WonThisRound;
+					wonThisRound = players[l].WonThisRound;
 				}
 			}
-			flag = flag && (flag4 || connectedPlayers[k].lobby_isReady);
+			allReady = allReady && (wonThisRound || connectedPlayers[k].lobby_isReady);
 		}
 		// Readiness is computed before this gate, but input is only read after it.
 		if (isLoading || !(timeSinceDisabled > TimeBeforeInputsAreAllowed))
 		{
 			return;
 		}
-		if ((player.StartButton_isDown_RAW() || player.JumpButton_isDown_RAW()) && !flag2)
+		if ((player.StartButton_isDown_RAW() || player.JumpButton_isDown_RAW()) && !startNextLevel)
 		{
-			flag2 = true;
+			startNextLevel = true;
 		}
-		if (((player.AbilityButton_2_IsDown_RAW() && !player.UsesKeyboardAndMouse) || player.SelectButton_isDown_RAW()) && !flag3)
+		if (((player.AbilityButton_2_IsDown_RAW() && !player.UsesKeyboardAndMouse) || player.SelectButton_isDown_RAW()) && !returnToAbilitySelect)
 		{
-			flag3 = true;
+			returnToAbilitySelect = true;
 		}
 		// Going back to ability select takes precedence when both buttons are pressed in the same
 		// frame.
-		if (flag3 && GameSession.IsInitialized())
+		if (returnToAbilitySelect && GameSession.IsInitialized())
 		{
-			TryReturnToAbilitySelect_online(flag, player.Id);
+			TryReturnToAbilitySelect_online(allReady, player.Id);
 		}
-		else if (flag2)
+		else if (startNextLevel)
 		{
-			TryStartNextLevel_online(flag, player.Id);
+			TryStartNextLevel_online(allReady, player.Id);
 		}
 	}
 
 	private void OfflineUpdate()
 	{
-		bool flag = false;
-		bool flag2 = false;
+		bool startPressed = false;
+		bool returnPressed = false;
 		int startedId = -1;
-		int startedId2 = -1;
-		List<Player> list = PlayerHandler.Get().PlayerList();
-		bool flag3 = true;
-		for (int i = 0; i < list.Count; i++)
+		int returnStartedId = -1;
+		List<Player> players = PlayerHandler.Get().PlayerList();
+		bool allReady = true;
+		for (int i = 0; i < players.Count; i++)
 		{
-			flag3 = flag3 && !list[i].HasAbilitySelectOpenend;
+			allReady = allReady && !players[i].HasAbilitySelectOpenend;
 		}
 		if (isLoading || !(timeSinceDisabled > TimeBeforeInputsAreAllowed))
 		{
@@ -487,23 +487,23 @@ public class CharacterStatsList : MonoBehaviour
 			int id = player.Id;
 			if (player.StartButton_isDown_RAW() || player.JumpButton_isDown_RAW())
 			{
-				flag = true;
+				startPressed = true;
 				startedId = id;
 			}
 		}
 		for (int k = 0; k < PlayerHandler.Get().NumberOfPlayers(); k++)
 		{
-			Player player2 = PlayerHandler.Get().PlayerList()[k];
-			int id2 = player2.Id;
-			if ((player2.AbilityButton_2_IsDown_RAW() && !player2.UsesKeyboardAndMouse) || player2.SelectButton_isDown_RAW())
+			Player player = PlayerHandler.Get().PlayerList()[k];
+			int id = player.Id;
+			if ((player.AbilityButton_2_IsDown_RAW() && !player.UsesKeyboardAndMouse) || player.SelectButton_isDown_RAW())
 			{
-				flag2 = true;
-				startedId2 = id2;
+				returnPressed = true;
+				returnStartedId = id;
 			}
 		}
-		if (flag2 && GameSession.IsInitialized())
+		if (returnPressed && GameSession.IsInitialized())
 		{
-			if (flag3)
+			if (allReady)
 			{
 				isLoading = true;
 				Transition();
@@ -511,12 +511,12 @@ public class CharacterStatsList : MonoBehaviour
 			}
 			else
 			{
-				abilitySelectUi.NotifySomeoneIsBlockedByOpenAbilityList(startedId2);
+				abilitySelectUi.NotifySomeoneIsBlockedByOpenAbilityList(returnStartedId);
 			}
 		}
-		else if (flag)
+		else if (startPressed)
 		{
-			if (flag3)
+			if (allReady)
 			{
 				AudioManager.Get().Play("startGame");
 				isLoading = true;
@@ -583,83 +583,83 @@ public class CharacterStatsList : MonoBehaviour
 	{
 		isLoading = false;
 		playerRows = new List<GameObject>();
-		List<Player> list = PlayerHandler.Get().PlayerList();
-		List<Player> list2 = new List<Player>();
-		for (int i = 0; i < list.Count; i++)
+		List<Player> players = PlayerHandler.Get().PlayerList();
+		List<Player> sortedPlayers = new List<Player>();
+		for (int i = 0; i < players.Count; i++)
 		{
-			list2.Add(list[i]);
+			sortedPlayers.Add(players[i]);
 		}
-		int num = 0;
-		for (int j = 0; j < list2.Count; j++)
+		int winnerCount = 0;
+		for (int j = 0; j < sortedPlayers.Count; j++)
 		{
-			if (list2[j].IsMostRecentWinner)
+			if (sortedPlayers[j].IsMostRecentWinner)
 			{
-				num++;
+				winnerCount++;
 			}
 		}
 		// True only if at least two recent winners are on different teams, which is shown as a
 		// draw.
-		bool flag = false;
-		if (num > 1)
+		bool isDraw = false;
+		if (winnerCount > 1)
 		{
-			for (int k = 0; k < list2.Count; k++)
+			for (int k = 0; k < sortedPlayers.Count; k++)
 			{
-				if (!list2[k].IsMostRecentWinner)
+				if (!sortedPlayers[k].IsMostRecentWinner)
 				{
 					continue;
 				}
-				for (int l = k + 1; l < list2.Count; l++)
+				for (int l = k + 1; l < sortedPlayers.Count; l++)
 				{
-					if (list2[l].IsMostRecentWinner)
+					if (sortedPlayers[l].IsMostRecentWinner)
 					{
-						flag |= list2[l].Team != list2[k].Team;
+						isDraw |= sortedPlayers[l].Team != sortedPlayers[k].Team;
 					}
 				}
 			}
 		}
-		list2.Sort(new PlayerSorter());
+		sortedPlayers.Sort(new PlayerSorter());
 		// One winner takes the solo triangle; the sorted list is assumed to put that winner first.
-		if (num == 1)
+		if (winnerCount == 1)
 		{
 			DrawTriangleRef.gameObject.SetActive(value: false);
 			teams2v2TriangleRef.gameObject.SetActive(value: false);
 			teams3v1TriangleRef.gameObject.SetActive(value: false);
 			WinnerTriangleRef.gameObject.SetActive(value: true);
-			WinnerRef.material = list2[0].Color;
+			WinnerRef.material = sortedPlayers[0].Color;
 			WinnerTriangleRef.SetBool("visible", value: true);
 		}
-		else if (flag)
+		else if (isDraw)
 		{
 			WinnerTriangleRef.gameObject.SetActive(value: false);
 			teams2v2TriangleRef.gameObject.SetActive(value: false);
 			teams3v1TriangleRef.gameObject.SetActive(value: false);
 			DrawTriangleRef.gameObject.SetActive(value: true);
 			DrawTriangleRef.SetBool("visible", value: true);
-			int num2 = 0;
-			for (int m = 0; m < list2.Count; m++)
+			int drawSlot = 0;
+			for (int m = 0; m < sortedPlayers.Count; m++)
 			{
-				if (list2[m].IsMostRecentWinner)
+				if (sortedPlayers[m].IsMostRecentWinner)
 				{
 					// Assumes winnersOfDraw has a slot for every winner; extra slots are hidden
 					// below.
-					winnersOfDraw[num2].gameObject.SetActive(value: true);
-					winnersOfDraw[num2].material = list2[m].Color;
-					num2++;
+					winnersOfDraw[drawSlot].gameObject.SetActive(value: true);
+					winnersOfDraw[drawSlot].material = sortedPlayers[m].Color;
+					drawSlot++;
 				}
 			}
-			for (; num2 < winnersOfDraw.Length; num2++)
+			for (; drawSlot < winnersOfDraw.Length; drawSlot++)
 			{
-				winnersOfDraw[num2].gameObject.SetActive(value: false);
+				winnersOfDraw[drawSlot].gameObject.SetActive(value: false);
 			}
 		}
-		else if (num == 2)
+		else if (winnerCount == 2)
 		{
 			WinnerTriangleRef.gameObject.SetActive(value: false);
 			DrawTriangleRef.gameObject.SetActive(value: false);
 			teams3v1TriangleRef.gameObject.SetActive(value: false);
 			teams2v2TriangleRef.gameObject.SetActive(value: true);
-			teams2v2WinnersRef[0].material = list2[0].Color;
-			teams2v2WinnersRef[1].material = list2[1].Color;
+			teams2v2WinnersRef[0].material = sortedPlayers[0].Color;
+			teams2v2WinnersRef[1].material = sortedPlayers[1].Color;
 			teams2v2TriangleRef.SetBool("visible", value: true);
 		}
 		else
@@ -668,14 +668,14 @@ public class CharacterStatsList : MonoBehaviour
 			DrawTriangleRef.gameObject.SetActive(value: false);
 			teams2v2TriangleRef.gameObject.SetActive(value: false);
 			teams3v1TriangleRef.gameObject.SetActive(value: true);
-			teams3v1WinnersRef[0].material = list2[0].Color;
-			teams3v1WinnersRef[1].material = list2[1].Color;
-			teams3v1WinnersRef[2].material = list2[2].Color;
+			teams3v1WinnersRef[0].material = sortedPlayers[0].Color;
+			teams3v1WinnersRef[1].material = sortedPlayers[1].Color;
+			teams3v1WinnersRef[2].material = sortedPlayers[2].Color;
 			teams3v1TriangleRef.SetBool("visible", value: true);
 		}
 		// Buttons appear after all rows; e.g. Delay 1, spacing 0.2, 4 players and text delay 0.5
 		// gives 2.3 seconds for abilities and 2.5 for next level.
-		StartCoroutine(DelayedActivate(changeAbilitiesRef, Delay + (float)list2.Count * DelaySpacing + buttonsTextsDelay));
-		StartCoroutine(DelayedActivate(nextLevelRef, Delay + (float)(list2.Count + 1) * DelaySpacing + buttonsTextsDelay));
+		StartCoroutine(DelayedActivate(changeAbilitiesRef, Delay + (float)sortedPlayers.Count * DelaySpacing + buttonsTextsDelay));
+		StartCoroutine(DelayedActivate(nextLevelRef, Delay + (float)(sortedPlayers.Count + 1) * DelaySpacing + buttonsTextsDelay));
 	}
 }

@@ -386,19 +386,19 @@ public class Client
         {
             // history_max keeps i at or below 32; 1 << 32 on an int wraps to 1 << 0, so only a
             // diff up to 32 gives correct bits.
-            var flag = (uint)(1 << i);
+            var frameBit = (uint)(1 << i);
             InputPacket newInput = default(InputPacket);
 
-            newInput.jump = (update.jump & flag) > 0;
-            newInput.ab1 = (update.ab1 & flag) > 0;
-            newInput.ab2 = (update.ab2 & flag) > 0;
-            newInput.ab3 = (update.ab3 & flag) > 0;
-            newInput.select = (update.select & flag) > 0;
-            newInput.start = (update.start & flag) > 0;
-            newInput.w = (update.w & flag) > 0;
-            newInput.a = (update.a & flag) > 0;
-            newInput.s = (update.s & flag) > 0;
-            newInput.d = (update.d & flag) > 0;
+            newInput.jump = (update.jump & frameBit) > 0;
+            newInput.ab1 = (update.ab1 & frameBit) > 0;
+            newInput.ab2 = (update.ab2 & frameBit) > 0;
+            newInput.ab3 = (update.ab3 & frameBit) > 0;
+            newInput.select = (update.select & frameBit) > 0;
+            newInput.start = (update.start & frameBit) > 0;
+            newInput.w = (update.w & frameBit) > 0;
+            newInput.a = (update.a & frameBit) > 0;
+            newInput.s = (update.s & frameBit) > 0;
+            newInput.d = (update.d & frameBit) > 0;
 
             newInput.joystickAngle = update.joystickAngle[i];
             newInput.targetDelayBufferSize = update.targetDelayBufferSize;

@@ -22,15 +22,15 @@ public class ColorPool : MonoBehaviour
 		// Once a colour is taken, other players sitting on it are moved on unless every colour is
 		// taken.
 		colorTaken[playerPos[playerId]] = true;
-		int num = 0;
+		int takenCount = 0;
 		for (int i = 0; i < colorTaken.Length; i++)
 		{
 			if (colorTaken[i])
 			{
-				num++;
+				takenCount++;
 			}
 		}
-		if (num >= colors.Count)
+		if (takenCount >= colors.Count)
 		{
 			return;
 		}
@@ -53,16 +53,16 @@ public class ColorPool : MonoBehaviour
 	/// </summary>
 	public void NextPos(int playerId)
 	{
-		int num = (playerPos[playerId] + 1) % colors.Count;
+		int colorIndex = (playerPos[playerId] + 1) % colors.Count;
 		int steps = 0;
-		while (colorTaken[num] && steps < colors.Count)
+		while (colorTaken[colorIndex] && steps < colors.Count)
 		{
-			num = (num + 1) % colors.Count;
+			colorIndex = (colorIndex + 1) % colors.Count;
 			steps++;
 		}
-		if (!colorTaken[num])
+		if (!colorTaken[colorIndex])
 		{
-			playerPos[playerId] = num;
+			playerPos[playerId] = colorIndex;
 		}
 	}
 
@@ -84,16 +84,16 @@ public class ColorPool : MonoBehaviour
 
 	public void PrevPos(int playerId)
 	{
-		int num = (playerPos[playerId] + colors.Count - 1) % colors.Count;
+		int colorIndex = (playerPos[playerId] + colors.Count - 1) % colors.Count;
 		int steps = 0;
-		while (colorTaken[num] && steps < colors.Count)
+		while (colorTaken[colorIndex] && steps < colors.Count)
 		{
-			num = (num + colors.Count - 1) % colors.Count;
+			colorIndex = (colorIndex + colors.Count - 1) % colors.Count;
 			steps++;
 		}
-		if (!colorTaken[num])
+		if (!colorTaken[colorIndex])
 		{
-			playerPos[playerId] = num;
+			playerPos[playerId] = colorIndex;
 		}
 	}
 

@@ -15,10 +15,10 @@ public class DPhysicsRoundedRect : MonoUpdatable, ICollisionCallback, IPhysicsCo
 		// Registration happens in Awake, so Init can be called by the updater later, after other
 		// components' Awake has set up fixTrans.
 		Updater.RegisterUpdatable(this);
-		BoplBody component = base.GetComponent<BoplBody>();
-		this.body = component;
-		FixTransform component2 = base.GetComponent<FixTransform>();
-		this.fixTrans = component2;
+		BoplBody boplBody = base.GetComponent<BoplBody>();
+		this.body = boplBody;
+		FixTransform fixTransform = base.GetComponent<FixTransform>();
+		this.fixTrans = fixTransform;
         pp_local = new PhysicsParent()
         {
             fixTrans = fixTrans,
@@ -93,10 +93,10 @@ public class DPhysicsRoundedRect : MonoUpdatable, ICollisionCallback, IPhysicsCo
 	{
 		if (this.initHasBeenCalled)
 		{
-			Vec2 vec2 = DetPhysics.Get().roundedRects.colliders[DetPhysics.Get().roundedRects.ColliderIndex(this.pp.instanceId)].box.inverseExtents;
-			vec2.x = BoplFixedMath.Fix.One / vec2.x;
-			vec2.y = BoplFixedMath.Fix.One / vec2.y;
-			return vec2;
+			Vec2 extents = DetPhysics.Get().roundedRects.colliders[DetPhysics.Get().roundedRects.ColliderIndex(this.pp.instanceId)].box.inverseExtents;
+			extents.x = BoplFixedMath.Fix.One / extents.x;
+			extents.y = BoplFixedMath.Fix.One / extents.y;
+			return extents;
 		}
 		return this.startExtents;
 	}
@@ -235,30 +235,30 @@ public class DPhysicsRoundedRect : MonoUpdatable, ICollisionCallback, IPhysicsCo
 			DetPhysics.Get().SynCompositeToFixTransAndRelativeValues(roundedRects.physicsBodies[roundedRects.ColliderIndex(this.pp.instanceId)].compositeParent);
 			return;
 		}
-		int num = roundedRects.ColliderIndex(this.pp_local.instanceId);
-		roundedRects.colliders[num].SetRotation(this.fixTrans.rotation);
+		int index = roundedRects.ColliderIndex(this.pp_local.instanceId);
+		roundedRects.colliders[index].SetRotation(this.fixTrans.rotation);
 		// The offset is rotated by right, so it is expressed in local axes. ComplexMul's argument
 		// order here is the reverse of RoundedRect(); that is only equivalent if the product is
 		// commutative.
-		roundedRects.colliders[num].box.center = this.fixTrans.position + Vec2.ComplexMul(this.fixTrans.right, this.fixTrans.offset);
-		roundedRects.physicsBodies[num].orientation = this.fixTrans.rotation;
+		roundedRects.colliders[index].box.center = this.fixTrans.position + Vec2.ComplexMul(this.fixTrans.right, this.fixTrans.offset);
+		roundedRects.physicsBodies[index].orientation = this.fixTrans.rotation;
 	}
 
 	private RoundedRect RoundedRect()
 	{
-		Vec2 vec = this.fixTrans.right * this.startExtents.x;
-		Vec2 vec2 = this.fixTrans.up * this.startExtents.y;
+		Vec2 rightExtent = this.fixTrans.right * this.startExtents.x;
+		Vec2 upExtent = this.fixTrans.up * this.startExtents.y;
 		// A zero extent yields an inverse of 0 instead of dividing by zero. Abs keeps the inverses
 		// positive even when an extent is negative.
-		BoplFixedMath.Fix fix = (this.startExtents.x == BoplFixedMath.Fix.Zero) ? BoplFixedMath.Fix.Zero : (BoplFixedMath.Fix.One / this.startExtents.x);
-		BoplFixedMath.Fix fix2 = (this.startExtents.y == BoplFixedMath.Fix.Zero) ? BoplFixedMath.Fix.Zero : (BoplFixedMath.Fix.One / this.startExtents.y);
-		Vec2 vec3 = new Vec2(BoplFixedMath.Fix.Abs(fix), BoplFixedMath.Fix.Abs(fix2));
+		BoplFixedMath.Fix inverseX = (this.startExtents.x == BoplFixedMath.Fix.Zero) ? BoplFixedMath.Fix.Zero : (BoplFixedMath.Fix.One / this.startExtents.x);
+		BoplFixedMath.Fix inverseY = (this.startExtents.y == BoplFixedMath.Fix.Zero) ? BoplFixedMath.Fix.Zero : (BoplFixedMath.Fix.One / this.startExtents.y);
+		Vec2 absInverseExtents = new Vec2(BoplFixedMath.Fix.Abs(inverseX), BoplFixedMath.Fix.Abs(inverseY));
 		Box box = new Box
 		{
 			center = this.fixTrans.position + Vec2.ComplexMul(this.fixTrans.offset, this.fixTrans.right),
-			right = vec,
-			up = vec2,
-			inverseExtents = vec3,
+			right = rightExtent,
+			up = upExtent,
+			inverseExtents = absInverseExtents,
             layer = gameObject.layer,
 		};
 		return new RoundedRect
@@ -276,16 +276,16 @@ public class DPhysicsRoundedRect : MonoUpdatable, ICollisionCallback, IPhysicsCo
 	public RoundedRect AsRoundedRect()
 	{
 		Vec2 vec = this.CalcExtents();
-		Vec2 vec2 = this.fixTrans.right * vec.x;
-		Vec2 vec3 = this.fixTrans.up * vec.y;
-		BoplFixedMath.Fix fix = (vec.x == BoplFixedMath.Fix.Zero) ? BoplFixedMath.Fix.Zero : (BoplFixedMath.Fix.One / vec.x);
-		BoplFixedMath.Fix fix2 = (vec.y == BoplFixedMath.Fix.Zero) ? BoplFixedMath.Fix.Zero : (BoplFixedMath.Fix.One / vec.y);
-		vec = new Vec2(BoplFixedMath.Fix.Abs(fix), BoplFixedMath.Fix.Abs(fix2));
+		Vec2 rightExtent = this.fixTrans.right * vec.x;
+		Vec2 upExtent = this.fixTrans.up * vec.y;
+		BoplFixedMath.Fix inverseX = (vec.x == BoplFixedMath.Fix.Zero) ? BoplFixedMath.Fix.Zero : (BoplFixedMath.Fix.One / vec.x);
+		BoplFixedMath.Fix inverseY = (vec.y == BoplFixedMath.Fix.Zero) ? BoplFixedMath.Fix.Zero : (BoplFixedMath.Fix.One / vec.y);
+		vec = new Vec2(BoplFixedMath.Fix.Abs(inverseX), BoplFixedMath.Fix.Abs(inverseY));
 		Box box = new Box
 		{
 			center = this.fixTrans.position + Vec2.ComplexMul(this.fixTrans.offset, this.fixTrans.right),
-			right = vec2,
-			up = vec3,
+			right = rightExtent,
+			up = upExtent,
 			inverseExtents = vec,
             layer = gameObject.layer,
 		};
@@ -357,27 +357,27 @@ public class DPhysicsRoundedRect : MonoUpdatable, ICollisionCallback, IPhysicsCo
     /// <summary>
     /// Appends the new callback, then rotates it back in front of every earlier callback with a
     /// higher HierarchyNumber. This keeps the list sorted ascending, and equal numbers stay in
-    /// insertion order. For example, with numbers [1,3,5], inserting 2 gives num=2 and a shift
+    /// insertion order. For example, with numbers [1,3,5], inserting 2 gives higherCount=2 and a shift
     /// starting at index 1, producing [1,2,3,5].
     /// </summary>
     public void RegisterCollisionCallback(ICollisionCallback callback)
     {
         this.OnCollisionCallbackers.Add(callback);
-		int num = 0;
+		int higherCount = 0;
 		for (int i = OnCollisionCallbackers.Count - 2; i >= 0; i--)
 		{
 			if (this.OnCollisionCallbackers[i].HierarchyNumber > callback.HierarchyNumber)
 			{
-				num++;
+				higherCount++;
 			}
 		}
-		int num2 = this.OnCollisionCallbackers.Count - num - 1;
-		ICollisionCallback icollisionCallback = callback;
-		for (int j = num2; j < this.OnCollisionCallbackers.Count; j++)
+		int insertIndex = this.OnCollisionCallbackers.Count - higherCount - 1;
+		ICollisionCallback carried = callback;
+		for (int j = insertIndex; j < this.OnCollisionCallbackers.Count; j++)
 		{
-			ICollisionCallback icollisionCallback2 = this.OnCollisionCallbackers[j];
-			this.OnCollisionCallbackers[j] = icollisionCallback;
-			icollisionCallback = icollisionCallback2;
+			ICollisionCallback displaced = this.OnCollisionCallbackers[j];
+			this.OnCollisionCallbackers[j] = carried;
+			carried = displaced;
 		}
     }
 
@@ -401,44 +401,44 @@ public class DPhysicsRoundedRect : MonoUpdatable, ICollisionCallback, IPhysicsCo
 	{
 		// Before init, the gizmo previews the size after GrowOnStart by multiplying by its
 		// scaleUp.
-		BoplFixedMath.Fix fix = BoplFixedMath.Fix.One;
+		BoplFixedMath.Fix previewScale = BoplFixedMath.Fix.One;
 		if (!this.initHasBeenCalled)
 		{
-			GrowOnStart component = base.GetComponent<GrowOnStart>();
-			if (component != null)
+			GrowOnStart growOnStart = base.GetComponent<GrowOnStart>();
+			if (growOnStart != null)
 			{
-				fix = component.scaleUp;
+				previewScale = growOnStart.scaleUp;
 			}
 		}
-		Vec2 vec = this.CalcExtents() * fix;
-		Vector3 vector = base.transform.right * ((float)vec.x + (float)this.radius * (float)fix);
-		Vector3 vector2 = base.transform.up * ((float)vec.y + (float)this.radius * (float)fix);
-		Vector3 vector3 = base.transform.right * (float)vec.x;
-		Vector3 vector4 = base.transform.up * (float)vec.y;
-		FixTransform component2 = base.GetComponent<FixTransform>();
-		Vector3 vector5 = (component2 == null) ? base.transform.position : (base.transform.position + base.transform.up * (float)component2.offset.y + base.transform.right * (float)component2.offset.x);
+		Vec2 extents = this.CalcExtents() * previewScale;
+		Vector3 outerRight = base.transform.right * ((float)extents.x + (float)this.radius * (float)previewScale);
+		Vector3 outerUp = base.transform.up * ((float)extents.y + (float)this.radius * (float)previewScale);
+		Vector3 innerRight = base.transform.right * (float)extents.x;
+		Vector3 innerUp = base.transform.up * (float)extents.y;
+		FixTransform fixTransform = base.GetComponent<FixTransform>();
+		Vector3 center = (fixTransform == null) ? base.transform.position : (base.transform.position + base.transform.up * (float)fixTransform.offset.y + base.transform.right * (float)fixTransform.offset.x);
 		// The first pair of lines are the top and bottom edges, pushed out by the radius along up.
 		// The second pair are the sides, pushed out along right. The spheres mark the corner arcs.
-		Vector3 vector6 = vector5 + vector3 + vector2;
-		Vector3 vector7 = vector5 - vector3 + vector2;
-		Vector3 vector8 = vector5 + vector3 - vector2;
-		Vector3 vector9 = vector5 - vector3 - vector2;
-		Gizmos.DrawLine(vector6, vector7);
-		Gizmos.DrawLine(vector8, vector9);
-		vector6 = vector5 + vector + vector4;
-		vector7 = vector5 - vector + vector4;
-		vector8 = vector5 + vector - vector4;
-		vector9 = vector5 - vector - vector4;
-		Gizmos.DrawLine(vector7, vector9);
-		Gizmos.DrawLine(vector6, vector8);
-		vector6 = vector5 + vector3 + vector4;
-		vector7 = vector5 - vector3 + vector4;
-		vector8 = vector5 + vector3 - vector4;
-		vector9 = vector5 - vector3 - vector4;
-		Gizmos.DrawWireSphere(vector6, (float)this.radius * (float)fix);
-		Gizmos.DrawWireSphere(vector8, (float)this.radius * (float)fix);
-		Gizmos.DrawWireSphere(vector7, (float)this.radius * (float)fix);
-		Gizmos.DrawWireSphere(vector9, (float)this.radius * (float)fix);
+		Vector3 topRight = center + innerRight + outerUp;
+		Vector3 topLeft = center - innerRight + outerUp;
+		Vector3 bottomRight = center + innerRight - outerUp;
+		Vector3 bottomLeft = center - innerRight - outerUp;
+		Gizmos.DrawLine(topRight, topLeft);
+		Gizmos.DrawLine(bottomRight, bottomLeft);
+		topRight = center + outerRight + innerUp;
+		topLeft = center - outerRight + innerUp;
+		bottomRight = center + outerRight - innerUp;
+		bottomLeft = center - outerRight - innerUp;
+		Gizmos.DrawLine(topLeft, bottomLeft);
+		Gizmos.DrawLine(topRight, bottomRight);
+		topRight = center + innerRight + innerUp;
+		topLeft = center - innerRight + innerUp;
+		bottomRight = center + innerRight - innerUp;
+		bottomLeft = center - innerRight - innerUp;
+		Gizmos.DrawWireSphere(topRight, (float)this.radius * (float)previewScale);
+		Gizmos.DrawWireSphere(bottomRight, (float)this.radius * (float)previewScale);
+		Gizmos.DrawWireSphere(topLeft, (float)this.radius * (float)previewScale);
+		Gizmos.DrawWireSphere(bottomLeft, (float)this.radius * (float)previewScale);
 	}
 
 	public Vec2 position
@@ -593,16 +593,16 @@ public class DPhysicsRoundedRect : MonoUpdatable, ICollisionCallback, IPhysicsCo
 		{
 			f *= (BoplFixedMath.Fix)60L;
 		}
-		Vec2 pos2 = Vec2.NormalizedSafe(pos - this.position);
+		Vec2 direction = Vec2.NormalizedSafe(pos - this.position);
 		PhysicsBody physicsBody = DetPhysics.Get().roundedRects.physicsBodies[DetPhysics.Get().roundedRects.ColliderIndex(this.pp.instanceId)];
 		if (physicsBody.IsComposite())
 		{
 			// For a composite, the combined body of the parent is updated through the ref rather
 			// than a copy.
-			PhysTools.ApplyImpulseToBody(f, pos2, ref physicsBody.compositeParent.combinedBody);
+			PhysTools.ApplyImpulseToBody(f, direction, ref physicsBody.compositeParent.combinedBody);
 			return;
 		}
-		PhysTools.ApplyImpulseToBody(f, pos2, ref DetPhysics.Get().roundedRects.physicsBodies[DetPhysics.Get().roundedRects.ColliderIndex(this.pp.instanceId)]);
+		PhysTools.ApplyImpulseToBody(f, direction, ref DetPhysics.Get().roundedRects.physicsBodies[DetPhysics.Get().roundedRects.ColliderIndex(this.pp.instanceId)]);
 	}
 
 	public PhysicsBody GetBody()
@@ -617,27 +617,27 @@ public class DPhysicsRoundedRect : MonoUpdatable, ICollisionCallback, IPhysicsCo
 
 	public void SetGravityScale(BoplFixedMath.Fix newGravityScale)
 	{
-		int num = DetPhysics.Get().roundedRects.ColliderIndex(this.pp.instanceId);
+		int index = DetPhysics.Get().roundedRects.ColliderIndex(this.pp.instanceId);
 		PhysicsBodyList<RoundedRect> roundedRects = DetPhysics.Get().roundedRects;
 		// The member's own gravity scale is always set, and the composite's combined body is also
 		// set when one exists.
-		roundedRects.physicsBodies[num].gravityScale = newGravityScale;
-		if (roundedRects.physicsBodies[num].IsComposite())
+		roundedRects.physicsBodies[index].gravityScale = newGravityScale;
+		if (roundedRects.physicsBodies[index].IsComposite())
 		{
-			roundedRects.physicsBodies[num].compositeParent.combinedBody.gravityScale = newGravityScale;
+			roundedRects.physicsBodies[index].compositeParent.combinedBody.gravityScale = newGravityScale;
 		}
 	}
 
 	public void AddForce(Vec2 force)
 	{
-		int num = DetPhysics.Get().roundedRects.ColliderIndex(this.pp.instanceId);
+		int index = DetPhysics.Get().roundedRects.ColliderIndex(this.pp.instanceId);
 		PhysicsBodyList<RoundedRect> roundedRects = DetPhysics.Get().roundedRects;
-		if (roundedRects.physicsBodies[num].IsComposite())
+		if (roundedRects.physicsBodies[index].IsComposite())
 		{
-			roundedRects.physicsBodies[num].compositeParent.combinedBody.force += force;
+			roundedRects.physicsBodies[index].compositeParent.combinedBody.force += force;
 			return;
 		}
-		roundedRects.physicsBodies[num].force += force;
+		roundedRects.physicsBodies[index].force += force;
 	}
 
 	public BoplFixedMath.Fix PlatformArea()
@@ -671,8 +671,8 @@ public class DPhysicsRoundedRect : MonoUpdatable, ICollisionCallback, IPhysicsCo
 	{
 		w += r;
 		h += r;
-		BoplFixedMath.Fix b = BoplFixedMath.Fix.Max(w, h);
-		return BoplFixedMath.Fix.Min(w, h) * b * b * (BoplFixedMath.Fix)0.2f + (BoplFixedMath.Fix)40L;
+		BoplFixedMath.Fix longSide = BoplFixedMath.Fix.Max(w, h);
+		return BoplFixedMath.Fix.Min(w, h) * longSide * longSide * (BoplFixedMath.Fix)0.2f + (BoplFixedMath.Fix)40L;
 	}
 
 	public bool IsComposite()

@@ -41,13 +41,13 @@ public class DestroyIfOutsideSceneBounds : MonoUpdatable
 	{
 		if (UsePlayerMaterialForXEffect)
 		{
-			IPlayerIdHolder component = GetComponent<IPlayerIdHolder>();
-			if (component != null)
+			IPlayerIdHolder playerIdHolder = GetComponent<IPlayerIdHolder>();
+			if (playerIdHolder != null)
 			{
-				SpriteRenderer component2 = inst.GetComponent<SpriteRenderer>();
-				if (component2 != null)
+				SpriteRenderer spriteRenderer = inst.GetComponent<SpriteRenderer>();
+				if (spriteRenderer != null)
 				{
-					component2.material = component.GetPlayerMaterial();
+					spriteRenderer.material = playerIdHolder.GetPlayerMaterial();
 				}
 			}
 		}
@@ -65,9 +65,9 @@ public class DestroyIfOutsideSceneBounds : MonoUpdatable
 				// The splash is set just below the water line and scaled with the object, so a
 				// scale of 2 puts it 2.94 under the water.
 				position.y = SceneBounds.WaterHeight - (Fix)1.47f * fixTrans.Scale;
-				GameObject gameObject = FixTransform.InstantiateFixed(DownEffect, position);
-				gameObject.transform.localScale *= (float)fixTrans.Scale;
-				ColorIfPlayerObject(UsePlayerMaterialForDownEffect, ref gameObject);
+				GameObject splash = FixTransform.InstantiateFixed(DownEffect, position);
+				splash.transform.localScale *= (float)fixTrans.Scale;
+				ColorIfPlayerObject(UsePlayerMaterialForDownEffect, ref splash);
 			}
 			selfDestruct();
 		}
@@ -75,9 +75,9 @@ public class DestroyIfOutsideSceneBounds : MonoUpdatable
 		{
 			if (UpEffect != null)
 			{
-				Vec2 position2 = fixTrans.position + UpEffect.GetComponent<FixTransform>().position;
-				position2.y = SceneBounds.Camera_YMin;
-				GameObject inst = FixTransform.InstantiateFixed(UpEffect, position2);
+				Vec2 bottomPosition = fixTrans.position + UpEffect.GetComponent<FixTransform>().position;
+				bottomPosition.y = SceneBounds.Camera_YMin;
+				GameObject inst = FixTransform.InstantiateFixed(UpEffect, bottomPosition);
 				ColorIfPlayerObject(UsePlayerMaterialForUpEffect, ref inst);
 			}
 			selfDestruct();
@@ -86,10 +86,10 @@ public class DestroyIfOutsideSceneBounds : MonoUpdatable
 		{
 			if (UpEffect != null)
 			{
-				Vec2 position3 = fixTrans.position + UpEffect.GetComponent<FixTransform>().position;
-				position3.y = SceneBounds.BlastZone_YMax;
-				GameObject inst2 = FixTransform.InstantiateFixed(UpEffect, position3);
-				ColorIfPlayerObject(UsePlayerMaterialForUpEffect, ref inst2);
+				Vec2 topPosition = fixTrans.position + UpEffect.GetComponent<FixTransform>().position;
+				topPosition.y = SceneBounds.BlastZone_YMax;
+				GameObject topInst = FixTransform.InstantiateFixed(UpEffect, topPosition);
+				ColorIfPlayerObject(UsePlayerMaterialForUpEffect, ref topInst);
 			}
 			selfDestruct();
 		}
@@ -97,19 +97,19 @@ public class DestroyIfOutsideSceneBounds : MonoUpdatable
 		{
 			if (XEffect != null)
 			{
-				Vec2 vec = fixTrans.position;
+				Vec2 sidePosition = fixTrans.position;
 				if (fixTrans.position.x < SceneBounds.BlastZone_XMin)
 				{
-					vec.x = SceneBounds.BlastZone_XMin;
+					sidePosition.x = SceneBounds.BlastZone_XMin;
 				}
 				else
 				{
-					vec.x = SceneBounds.BlastZone_XMax;
+					sidePosition.x = SceneBounds.BlastZone_XMax;
 				}
 				// The prefab's FixTransform position is an offset added to the clamped edge point.
-				vec += XEffect.GetComponent<FixTransform>().position;
-				GameObject inst3 = FixTransform.InstantiateFixed(XEffect, vec);
-				ColorIfPlayerObject(UsePlayerMaterialForXEffect, ref inst3);
+				sidePosition += XEffect.GetComponent<FixTransform>().position;
+				GameObject sideInst = FixTransform.InstantiateFixed(XEffect, sidePosition);
+				ColorIfPlayerObject(UsePlayerMaterialForXEffect, ref sideInst);
 			}
 			selfDestruct();
 		}
@@ -123,29 +123,29 @@ public class DestroyIfOutsideSceneBounds : MonoUpdatable
 			Updater.DestroyFix(base.gameObject);
 			return;
 		}
-		IPlayerIdHolder component = GetComponent<IPlayerIdHolder>();
-		if (component != null)
+		IPlayerIdHolder playerIdHolder = GetComponent<IPlayerIdHolder>();
+		if (playerIdHolder != null)
 		{
-			IAbilityComponent component2 = GetComponent<IAbilityComponent>();
-			if (component2 != null)
+			IAbilityComponent abilityComponent = GetComponent<IAbilityComponent>();
+			if (abilityComponent != null)
 			{
 				AbilityExitInfo abilityExitInfo = default(AbilityExitInfo);
 				abilityExitInfo.position = fixTrans.position;
 				abilityExitInfo.isDead = true;
 				abilityExitInfo.killerId = Constants.ENVIRONMENTAL_PLAYER_ID;
-				component2.ExitAbility(abilityExitInfo);
+				abilityComponent.ExitAbility(abilityExitInfo);
 				return;
 			}
 			else
 			{
-				int playerId = component.GetPlayerId();
+				int playerId = playerIdHolder.GetPlayerId();
 				Player player = PlayerHandler.Get().GetPlayer(playerId);
-				PlayerCollision component3 = GetComponent<PlayerCollision>();
-				if (component3 != null)
+				PlayerCollision playerCollision = GetComponent<PlayerCollision>();
+				if (playerCollision != null)
 				{
 					// PlayerCollision handles the kill and the object, so this returns before
 					// DestroyFix.
-					component3.killPlayer(Constants.ENVIRONMENTAL_PLAYER_ID, false, true, CauseOfDeath.Accident);
+					playerCollision.killPlayer(Constants.ENVIRONMENTAL_PLAYER_ID, false, true, CauseOfDeath.Accident);
 					return;
 				}
 				else if (player != null)
@@ -161,13 +161,13 @@ public class DestroyIfOutsideSceneBounds : MonoUpdatable
 
 	private void OnDrawGizmosSelected()
 	{
-		Vector3 vector = new Vector2((float)SceneBounds.BlastZone_XMin, (float)SceneBounds.BlastZone_YMax);
-		Vector3 vector2 = new Vector2((float)SceneBounds.BlastZone_XMax, (float)SceneBounds.BlastZone_YMax);
-		Vector3 pointB = new Vector2((float)SceneBounds.BlastZone_XMin, (float)SceneBounds.WaterHeight);
-		Vector3 pointB2 = new Vector2((float)SceneBounds.BlastZone_XMax, (float)SceneBounds.WaterHeight);
-		Gizmos.DrawLine(vector, pointB);
-		Gizmos.DrawLine(pointB, pointB2);
-		Gizmos.DrawLine(pointB2, vector2);
-		Gizmos.DrawLine(vector2, vector);
+		Vector3 topLeft = new Vector2((float)SceneBounds.BlastZone_XMin, (float)SceneBounds.BlastZone_YMax);
+		Vector3 topRight = new Vector2((float)SceneBounds.BlastZone_XMax, (float)SceneBounds.BlastZone_YMax);
+		Vector3 bottomLeft = new Vector2((float)SceneBounds.BlastZone_XMin, (float)SceneBounds.WaterHeight);
+		Vector3 bottomRight = new Vector2((float)SceneBounds.BlastZone_XMax, (float)SceneBounds.WaterHeight);
+		Gizmos.DrawLine(topLeft, bottomLeft);
+		Gizmos.DrawLine(bottomLeft, bottomRight);
+		Gizmos.DrawLine(bottomRight, topRight);
+		Gizmos.DrawLine(topRight, topLeft);
 	}
 }

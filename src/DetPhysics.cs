@@ -674,11 +674,11 @@ public class DetPhysics : MonoBehaviour
 
             if (!lineIdtoInd.ContainsKey(map_keysLastFrame[i]))
             {
-                beamAfterEffect A = Instantiate(beamAfterEffectPrefab, beamObjectPool[ind].transform.position, beamObjectPool[ind].transform.rotation);
-                A.transform.localScale = beamObjectPool[ind].beamEffect.red.transform.localScale;
+                beamAfterEffect afterEffect = Instantiate(beamAfterEffectPrefab, beamObjectPool[ind].transform.position, beamObjectPool[ind].transform.rotation);
+                afterEffect.transform.localScale = beamObjectPool[ind].beamEffect.red.transform.localScale;
                 
-                A.SetColors(beamObjectPool[ind].beamEffect.orangeCol, beamObjectPool[ind].beamEffect.redCol);
-                A.spriteRen.material.SetFloat("_Scale", beamObjectPool[ind].beamEffect.red.transform.localScale.x);
+                afterEffect.SetColors(beamObjectPool[ind].beamEffect.orangeCol, beamObjectPool[ind].beamEffect.redCol);
+                afterEffect.spriteRen.material.SetFloat("_Scale", beamObjectPool[ind].beamEffect.red.transform.localScale.x);
 
                 AudioManager.Get().Play("beamEnd");
                 if (beamHitEffectPool[ind] != null)
@@ -687,17 +687,17 @@ public class DetPhysics : MonoBehaviour
                     // a child, leave hit particles.
                     if (!(beamRolesLastFrame[ind] == BeamRole.MaybeChild || beamRolesLastFrame[ind] == BeamRole.Child || beamRolesLastFrame[ind] == BeamRole.ParentAndChild))
                     {
-                        ParticleSystem E = Instantiate(beamAfterHitEffectPrefab, beamHitEffectPool[ind].transform.position, beamHitEffectPool[ind].transform.rotation);
-                        E.transform.localScale = beamHitEffectPool[ind].transform.localScale;
+                        ParticleSystem hitParticles = Instantiate(beamAfterHitEffectPrefab, beamHitEffectPool[ind].transform.position, beamHitEffectPool[ind].transform.rotation);
+                        hitParticles.transform.localScale = beamHitEffectPool[ind].transform.localScale;
 
-                        var dd = E.colorOverLifetime;
-                        Color c1 = beamHitEffectPool[ind].orange.spriteRen.color;
-                        Color c2 = beamHitEffectPool[ind].red.spriteRen.color;
-                        c1.a = 0.25f;
-                        c2.a = 0.25f; 
-                        dd.color = new ParticleSystem.MinMaxGradient(
-                            c1,
-                            c2);
+                        var colorModule = hitParticles.colorOverLifetime;
+                        Color orangeColor = beamHitEffectPool[ind].orange.spriteRen.color;
+                        Color redColor = beamHitEffectPool[ind].red.spriteRen.color;
+                        orangeColor.a = 0.25f;
+                        redColor.a = 0.25f; 
+                        colorModule.color = new ParticleSystem.MinMaxGradient(
+                            orangeColor,
+                            redColor);
                     }
                 }
             }
@@ -836,24 +836,24 @@ public class DetPhysics : MonoBehaviour
                     {
                         if (!GameTime.IsTimeStoppedFor(beamBodies[i].ownerId))
                         {
-                            var bH = beamRaycastHitRRs[i].GetComponent<BlackHole>();
-                            if (bH != null && !bH.IsDestroyed)
+                            var blackHole = beamRaycastHitRRs[i].GetComponent<BlackHole>();
+                            if (blackHole != null && !blackHole.IsDestroyed)
                             {
 
                                 Fix cappedScale = Fix.Min(beamBodies[i].scale, 40);
-                                bH.AddForceLessMassInfluence(endDirection * beamBlackHolePushForce * cappedScale);
+                                blackHole.AddForceLessMassInfluence(endDirection * beamBlackHolePushForce * cappedScale);
                             }
                         }
                     }
                     else if (beamRaycastHitRRs[i].gameObject.layer == playerLayer)
                     {
-                        var bH = beamRaycastHitRRs[i].GetComponent<BoplBody>();
+                        var hitBody = beamRaycastHitRRs[i].GetComponent<BoplBody>();
                         //We are indiscriminate of timestop here, as it makes the impact of the beam look better when they freeze in place in midair. Otherwise the push is applied immediately after timestop.
-                        if (bH != null && !bH.IsDestroyed)
+                        if (hitBody != null && !hitBody.IsDestroyed)
                         {
                             
                             Fix cappedScale = Fix.Min(beamBodies[i].scale, 40);
-                            bH.AddForce(endDirection * beamRigidBodyPushFOrce * cappedScale, ForceMode2D.Force);
+                            hitBody.AddForce(endDirection * beamRigidBodyPushFOrce * cappedScale, ForceMode2D.Force);
                         }
                     }
 
@@ -2066,16 +2066,16 @@ public class DetPhysics : MonoBehaviour
     public int CollideBox(Box b, ref PhysicsParent[] hitObjects, LayerMask mask)
     {
         // b.right and b.up are half-extent vectors, so these four sums are the box's corners.
-        Vector3 vec1 = (Vector3)b.right, vec2 = (Vector3)b.up, center = (Vector3)b.center;
-        var end1 = center+vec1+vec2;
-        var end2 = center-vec1+vec2;
-        var end3 = center + vec1 - vec2;
-        var end4 = center - vec1 - vec2;
+        Vector3 halfRight = (Vector3)b.right, halfUp = (Vector3)b.up, center = (Vector3)b.center;
+        var topRight = center+halfRight+halfUp;
+        var topLeft = center-halfRight+halfUp;
+        var bottomRight = center + halfRight - halfUp;
+        var bottomLeft = center - halfRight - halfUp;
         
-        Debug.DrawLine(end1, end2, Color.green, (float)GameTime.FixedTimeStep);
-        Debug.DrawLine(end3, end4, Color.green, (float)GameTime.FixedTimeStep);
-        Debug.DrawLine(end2, end4, Color.green, (float)GameTime.FixedTimeStep);
-        Debug.DrawLine(end1, end3, Color.green, (float)GameTime.FixedTimeStep);
+        Debug.DrawLine(topRight, topLeft, Color.green, (float)GameTime.FixedTimeStep);
+        Debug.DrawLine(bottomRight, bottomLeft, Color.green, (float)GameTime.FixedTimeStep);
+        Debug.DrawLine(topLeft, bottomLeft, Color.green, (float)GameTime.FixedTimeStep);
+        Debug.DrawLine(topRight, bottomRight, Color.green, (float)GameTime.FixedTimeStep);
 
         int count = 0;
 

@@ -96,12 +96,12 @@ public class Drill : MonoUpdatable, IAbilityComponent
 	private void OnDrawGizmos()
 	{
 		// Falls back to scale 1 before a player is assigned, such as in the editor.
-		float num = (this.player == null) ? 1f : ((float)this.player.Scale);
-		Gizmos.DrawWireCube(base.transform.position + (Vector3)this.drillOffset, (Vector3)this.drillHitbox * 2f * num);
+		float playerScale = (this.player == null) ? 1f : ((float)this.player.Scale);
+		Gizmos.DrawWireCube(base.transform.position + (Vector3)this.drillOffset, (Vector3)this.drillHitbox * 2f * playerScale);
 		if (this.isUnderground)
 		{
-			Vec2 vec = this.body.externalVelocity;
-			Debug.DrawLine(base.transform.position, base.transform.position + (Vector3)vec, Color.magenta);
+			Vec2 externalVelocity = this.body.externalVelocity;
+			Debug.DrawLine(base.transform.position, base.transform.position + (Vector3)externalVelocity, Color.magenta);
 		}
 	}
 
@@ -139,24 +139,24 @@ public class Drill : MonoUpdatable, IAbilityComponent
 			if (this.currentPlatformType == PlatformType.slime && this.currentPlatform != null && !this.currentPlatform.IsDestroyed)
 			{
 				Color color = this.currentPlatform.GetSpriteRenderer().color;
-				ParticleSystem.MainModule main = particleSystem.main;
-				main.startColor = color;
-				ParticleSystem component = particleSystem.transform.GetChild(0).GetComponent<ParticleSystem>();
-				ParticleSystem.MainModule main2 = component.main;
-				main2.startColor = Color.Lerp(color, Color.black, 0.4f);
-				ParticleSystem.MainModule main3 = component.transform.GetChild(0).GetComponent<ParticleSystem>().main;
-				main3.startColor = color;
+				ParticleSystem.MainModule rootMain = particleSystem.main;
+				rootMain.startColor = color;
+				ParticleSystem childParticles = particleSystem.transform.GetChild(0).GetComponent<ParticleSystem>();
+				ParticleSystem.MainModule childMain = childParticles.main;
+				childMain.startColor = Color.Lerp(color, Color.black, 0.4f);
+				ParticleSystem.MainModule grandchildMain = childParticles.transform.GetChild(0).GetComponent<ParticleSystem>().main;
+				grandchildMain.startColor = color;
 				return;
 			}
 			if (this.platformDependentColors[i].type == this.currentPlatformType)
 			{
-				ParticleSystem.MainModule main4 = particleSystem.main;
-				main4.startColor = this.platformDependentColors[i].light;
-				ParticleSystem component2 = particleSystem.transform.GetChild(0).GetComponent<ParticleSystem>();
-				ParticleSystem.MainModule main5 = component2.main;
-				main5.startColor = this.platformDependentColors[i].dark;
-				ParticleSystem.MainModule main6 = component2.transform.GetChild(0).GetComponent<ParticleSystem>().main;
-				main6.startColor = this.platformDependentColors[i].light;
+				ParticleSystem.MainModule rootMain = particleSystem.main;
+				rootMain.startColor = this.platformDependentColors[i].light;
+				ParticleSystem childParticles = particleSystem.transform.GetChild(0).GetComponent<ParticleSystem>();
+				ParticleSystem.MainModule childMain = childParticles.main;
+				childMain.startColor = this.platformDependentColors[i].dark;
+				ParticleSystem.MainModule grandchildMain = childParticles.transform.GetChild(0).GetComponent<ParticleSystem>().main;
+				grandchildMain.startColor = this.platformDependentColors[i].light;
 				return;
 			}
 		}
@@ -229,58 +229,58 @@ public class Drill : MonoUpdatable, IAbilityComponent
 		// 1.
 		box.inverseExtents = new Vec2(Fix.One / (this.drillHitbox.x * this.player.Scale), Fix.One / (this.drillHitbox.y * this.player.Scale));
 		box.layer = LayerMask.NameToLayer("Player");
-		int num = 0;
+		int hitCount = 0;
 		this.stuckInGround = false;
 		if (this.isDrilling)
 		{
-			num = DetPhysics.Get().CollideBox(box, ref Drill.collisionBuffer, this.drillables);
+			hitCount = DetPhysics.Get().CollideBox(box, ref Drill.collisionBuffer, this.drillables);
 		}
 		else
 		{
 			// Same query as the drilling branch. Before the enter animation finishes, or after
 			// release, any overlap counts as stuck and zeroes self-imposed velocity.
-			num = DetPhysics.Get().CollideBox(box, ref Drill.collisionBuffer, this.drillables);
-			if (num > 0)
+			hitCount = DetPhysics.Get().CollideBox(box, ref Drill.collisionBuffer, this.drillables);
+			if (hitCount > 0)
 			{
 				this.stuckInGround = true;
 			}
 		}
-		if (num > 0)
+		if (hitCount > 0)
 		{
 			// The shared static buffer holds one entry, so only the first overlapping drillable
 			// sets the current platform. With no StickyRoundedRectangle on it, the previous
 			// platform stays current.
-			StickyRoundedRectangle component = Drill.collisionBuffer[0].fixTrans?.GetComponent<StickyRoundedRectangle>();
-			if (component != null)
+			StickyRoundedRectangle hitPlatform = Drill.collisionBuffer[0].fixTrans?.GetComponent<StickyRoundedRectangle>();
+			if (hitPlatform != null)
 			{
-				this.currentPlatform = component;
-				this.currentPlatformType = component.platformType;
+				this.currentPlatform = hitPlatform;
+				this.currentPlatformType = hitPlatform.platformType;
 			}
 		}
 		this.player.CustomAimAbilityPosition = this.body.position;
-		Vec2 a = this.player.AimVector();
-		if (a != Vec2.zero)
+		Vec2 aimDirection = this.player.AimVector();
+		if (aimDirection != Vec2.zero)
 		{
-			Fix t = this.SpeedToRotationSpeed01.Evaluate(Vec2.Magnitude(this.body.selfImposedVelocity));
+			Fix turnRateFactor = this.SpeedToRotationSpeed01.Evaluate(Vec2.Magnitude(this.body.selfImposedVelocity));
 			// In air the full turn rate applies. Underground it is scaled by the curve value taken
 			// at the current speed.
-			Fix maxRadiansDelta = (!this.isUnderground) ? (this.rotationSpeedAir * SimDeltaTime) : (this.rotationSpeedAir * t * SimDeltaTime);
+			Fix maxRadiansDelta = (!this.isUnderground) ? (this.rotationSpeedAir * SimDeltaTime) : (this.rotationSpeedAir * turnRateFactor * SimDeltaTime);
 			// The steering direction is -up, so the approached vector is negated back into up.
-			Vec2 vec2 = Vec2.ApproachNormalizedVector(-this.body.up, a, maxRadiansDelta);
-			this.body.up = -vec2;
+			Vec2 tipDirection = Vec2.ApproachNormalizedVector(-this.body.up, aimDirection, maxRadiansDelta);
+			this.body.up = -tipDirection;
 		}
 		if (this.stuckInGround)
 		{
 			this.body.selfImposedVelocity = Vec2.zero;
 		}
-		bool flag = false;
-		if (num > 0 && !this.stuckInGround)
+		bool leftGroundThisTick = false;
+		if (hitCount > 0 && !this.stuckInGround)
 		{
 			// Remembers the previous state so the entry effects run only on the tick that goes
 			// from air to ground.
-			bool flag2 = this.isUnderground;
+			bool wasUnderground = this.isUnderground;
 			this.isUnderground = true;
-			if (!flag2 && this.isUnderground)
+			if (!wasUnderground && this.isUnderground)
 			{
 				if (Drill.collisionBuffer[0].fixTrans != null)
 				{
@@ -327,13 +327,13 @@ public class Drill : MonoUpdatable, IAbilityComponent
 				// Squared speed again, against minSpeedBeforeDustCloud.
 				if (Vec2.SqrMagnitude(this.body.selfImposedVelocity) > this.minSpeedBeforeDustCloud)
 				{
-					Vector3 normal2 = base.transform.up;
-					Vector3 pos2 = base.transform.position + base.transform.up * (this.dustCloudParticlePrefab.transform.position.y * (float)this.player.Scale);
-					this.spawnDustCloud(pos2, normal2);
+					Vector3 exitNormal = base.transform.up;
+					Vector3 exitPos = base.transform.position + base.transform.up * (this.dustCloudParticlePrefab.transform.position.y * (float)this.player.Scale);
+					this.spawnDustCloud(exitPos, exitNormal);
 					AudioManager.Get().Play("drill_underground_exit", false);
 					AudioManager.Get().Play("debris", false);
 				}
-				flag = true;
+				leftGroundThisTick = true;
 			}
 			if (this.burrowParticle != null)
 			{
@@ -362,49 +362,49 @@ public class Drill : MonoUpdatable, IAbilityComponent
 				this.body.selfImposedVelocity += Vec2.down * this.gravityStr * SimDeltaTime;
 			}
 		}
-		if (num > 0 && this.currentPlatform != null)
+		if (hitCount > 0 && this.currentPlatform != null)
 		{
-			StickyRoundedRectangle stickyRoundedRectangle2 = this.currentPlatform;
+			StickyRoundedRectangle platform = this.currentPlatform;
 			// Moves the player with the platform's motion at its position, so a drill inside a
 			// moving platform is carried along.
-			this.body.position += stickyRoundedRectangle2.VelocityAtPos(this.body.position) * SimDeltaTime;
+			this.body.position += platform.VelocityAtPos(this.body.position) * SimDeltaTime;
 			if (this.burrowParticle != null)
 			{
 				int i = 0;
 				while (i < this.platformDependentColors.Count)
 				{
-					if (stickyRoundedRectangle2.platformType == this.platformDependentColors[i].type)
+					if (platform.platformType == this.platformDependentColors[i].type)
 					{
 						this.slimeTrail_dark.color = this.platformDependentColors[i].dark;
 						this.slimeTrail_medium.color = this.platformDependentColors[i].medium;
 						this.slimeTrail_light.color = this.platformDependentColors[i].light;
-						ParticleSystem.MainModule main = this.burrowParticle.main;
-						main.startColor = this.platformDependentColors[i].light;
-						ParticleSystem.MainModule main2 = this.burrowParticle_child.main;
-						main2.startColor = this.platformDependentColors[i].light;
-						ParticleSystem.MainModule main3 = this.burrowParticle_childchild.main;
+						ParticleSystem.MainModule burrowMain = this.burrowParticle.main;
+						burrowMain.startColor = this.platformDependentColors[i].light;
+						ParticleSystem.MainModule childMain = this.burrowParticle_child.main;
+						childMain.startColor = this.platformDependentColors[i].light;
+						ParticleSystem.MainModule childchildMain = this.burrowParticle_childchild.main;
 						Color light = this.platformDependentColors[i].light;
 						// The colour comes from the table, but the prefab's own alpha is kept.
-						light.a = main3.startColor.color.a;
-						main3.startColor = light;
+						light.a = childchildMain.startColor.color.a;
+						childchildMain.startColor = light;
 						break;
 					}
 					// This check runs only for an entry whose type did not match. Slime takes its
 					// sprite colour, with the trail darkened by 40% and 80% toward black. An empty
 					// colour list leaves the colours unchanged.
-					if (stickyRoundedRectangle2.platformType == PlatformType.slime)
+					if (platform.platformType == PlatformType.slime)
 					{
-						this.slimeTrail_light.color = stickyRoundedRectangle2.GetSpriteRenderer().color;
+						this.slimeTrail_light.color = platform.GetSpriteRenderer().color;
 						this.slimeTrail_medium.color = Color.Lerp(this.slimeTrail_light.color, Color.black, 0.4f);
 						this.slimeTrail_dark.color = Color.Lerp(this.slimeTrail_light.color, Color.black, 0.8f);
-						ParticleSystem.MainModule main4 = this.burrowParticle.main;
-						main4.startColor = this.slimeTrail_light.color;
-						ParticleSystem.MainModule main5 = this.burrowParticle_child.main;
-						main5.startColor = this.slimeTrail_light.color;
-						ParticleSystem.MainModule main6 = this.burrowParticle_childchild.main;
+						ParticleSystem.MainModule burrowMain = this.burrowParticle.main;
+						burrowMain.startColor = this.slimeTrail_light.color;
+						ParticleSystem.MainModule childMain = this.burrowParticle_child.main;
+						childMain.startColor = this.slimeTrail_light.color;
+						ParticleSystem.MainModule childchildMain = this.burrowParticle_childchild.main;
 						Color color = this.slimeTrail_medium.color;
-						color.a = main6.startColor.color.a;
-						main6.startColor = color;
+						color.a = childchildMain.startColor.color.a;
+						childchildMain.startColor = color;
 						break;
 					}
 					else
@@ -424,7 +424,7 @@ public class Drill : MonoUpdatable, IAbilityComponent
 		{
 			// If the drill left the ground on this same tick, the form ends immediately, with no
 			// exit animation and no offset correction.
-			if (flag)
+			if (leftGroundThisTick)
 			{
 				this.exitAbility(false);
 				return;

@@ -128,15 +128,15 @@ public class DuplicatePlatformEffect : MonoUpdatable
 		uv = (Vector2)(Quaternion.Inverse(origRotation) * uv);
 		uv.x /= platformShaderEffect.sprite.texture.width;
 		uv.y /= platformShaderEffect.sprite.texture.height;
-		Vector2 vector = uv.normalized;
+		Vector2 direction = uv.normalized;
 		// Divided by the shape's scale so the offset stays in unscaled UV space.
-		float num = uv.magnitude / (float)srr.DPhysicsShape().Scale;
+		float uvOffset = uv.magnitude / (float)srr.DPhysicsShape().Scale;
 		platformShaderEffect.transform.localScale = srr.transform.localScale;
 		effectOrigScale = srr.transform.localScale;
 		DPhysicsRoundedRect dPhysicsShape = srr.DPhysicsShape();
-		float num2 = (float)(dPhysicsShape.CalcExtents().x + dPhysicsShape.radius) * flashScale;
-		float num3 = (float)(dPhysicsShape.CalcExtents().y + dPhysicsShape.radius) * flashScale;
-		base.transform.localScale = new Vector3(num2, num3, 1f);
+		float flashScaleX = (float)(dPhysicsShape.CalcExtents().x + dPhysicsShape.radius) * flashScale;
+		float flashScaleY = (float)(dPhysicsShape.CalcExtents().y + dPhysicsShape.radius) * flashScale;
+		base.transform.localScale = new Vector3(flashScaleX, flashScaleY, 1f);
 		if (resizable)
 		{
 			platformShaderEffect.transform.localScale = srr.transform.localScale;
@@ -147,13 +147,13 @@ public class DuplicatePlatformEffect : MonoUpdatable
 			platformShaderEffect.color = srr.GetSpriteRenderer().color;
 			effectOrigScale = srr.transform.localScale;
 			DPhysicsRoundedRect dPhysicsShape2 = srr.DPhysicsShape();
-			float num4 = (float)(dPhysicsShape2.CalcExtents().x + dPhysicsShape2.radius) * flashScale;
-			float num5 = (float)(dPhysicsShape2.CalcExtents().y + dPhysicsShape2.radius) * flashScale;
-			base.transform.localScale = new Vector3(num4, num5, 1f);
+			float resizableFlashScaleX = (float)(dPhysicsShape2.CalcExtents().x + dPhysicsShape2.radius) * flashScale;
+			float resizableFlashScaleY = (float)(dPhysicsShape2.CalcExtents().y + dPhysicsShape2.radius) * flashScale;
+			base.transform.localScale = new Vector3(resizableFlashScaleX, resizableFlashScaleY, 1f);
 			fixTrans.rotation = dPhysicsShape2.rotation;
 		}
-		platformShaderEffect.material.SetVector("_Direction", new Vector4(vector.x, vector.y, 0f, 0f));
-		platformShaderEffect.material.SetFloat("_UVOffset", num);
+		platformShaderEffect.material.SetVector("_Direction", new Vector4(direction.x, direction.y, 0f, 0f));
+		platformShaderEffect.material.SetFloat("_UVOffset", uvOffset);
 		dP.Scale = scale;
 	}
 
@@ -200,9 +200,9 @@ public class DuplicatePlatformEffect : MonoUpdatable
 			platformShaderEffect.color = srr.GetSpriteRenderer().color;
 			effectOrigScale = srr.transform.localScale;
 			DPhysicsRoundedRect dPhysicsShape2 = srr.DPhysicsShape();
-			float num = (float)(dPhysicsShape2.CalcExtents().x + dPhysicsShape2.radius) * flashScale;
-			float num2 = (float)(dPhysicsShape2.CalcExtents().y + dPhysicsShape2.radius) * flashScale;
-			base.transform.localScale = new Vector3(num, num2, 1f);
+			float flashScaleX = (float)(dPhysicsShape2.CalcExtents().x + dPhysicsShape2.radius) * flashScale;
+			float flashScaleY = (float)(dPhysicsShape2.CalcExtents().y + dPhysicsShape2.radius) * flashScale;
+			base.transform.localScale = new Vector3(flashScaleX, flashScaleY, 1f);
 			fixTrans.rotation = dPhysicsShape2.rotation;
 		}
 		else
@@ -213,18 +213,18 @@ public class DuplicatePlatformEffect : MonoUpdatable
 			uv = Quaternion.Inverse(srr.transform.rotation) * uv;
 			uv.x /= platformShaderEffect.sprite.texture.width;
 			uv.y /= platformShaderEffect.sprite.texture.height;
-			Vector2 vector = uv.normalized;
-			float num3 = uv.magnitude / (float)srr.DPhysicsShape().Scale;
+			Vector2 direction = uv.normalized;
+			float uvOffset = uv.magnitude / (float)srr.DPhysicsShape().Scale;
 			platformShaderEffect.transform.localScale = srr.transform.localScale;
 			effectOrigScale = srr.transform.localScale;
 			DPhysicsRoundedRect dPhysicsShape3 = srr.DPhysicsShape();
-			float num4 = (float)(dPhysicsShape3.CalcExtents().x + dPhysicsShape3.radius) * flashScale;
-			float num5 = (float)(dPhysicsShape3.CalcExtents().y + dPhysicsShape3.radius) * flashScale;
-			base.transform.localScale = new Vector3(num4, num5, 1f);
+			float flashScaleX = (float)(dPhysicsShape3.CalcExtents().x + dPhysicsShape3.radius) * flashScale;
+			float flashScaleY = (float)(dPhysicsShape3.CalcExtents().y + dPhysicsShape3.radius) * flashScale;
+			base.transform.localScale = new Vector3(flashScaleX, flashScaleY, 1f);
 			fixTrans.rotation = dPhysicsShape3.rotation;
-			Tools.Debug_DrawPos((Vec2)vector, Color.blue, 10f);
-			platformShaderEffect.material.SetVector("_Direction", new Vector4(vector.x, vector.y, 0f, 0f));
-			platformShaderEffect.material.SetFloat("_UVOffset", num3);
+			Tools.Debug_DrawPos((Vec2)direction, Color.blue, 10f);
+			platformShaderEffect.material.SetVector("_Direction", new Vector4(direction.x, direction.y, 0f, 0f));
+			platformShaderEffect.material.SetFloat("_UVOffset", uvOffset);
 		}
 	}
 
@@ -262,37 +262,37 @@ public class DuplicatePlatformEffect : MonoUpdatable
 			dPhysicsRoundedRect.Scale = Fix.Min(dPhysicsRoundedRect.Scale, Fix.Lerp(dPhysicsRoundedRect.Scale, Fix.One, scaleLossSpeed));
 		}
 		time += SimDeltaTime;
-		float num = progressAnim01.Evaluate((float)time);
+		float progress = progressAnim01.Evaluate((float)time);
 		Color color = flashSpriteRen.color;
 		color.a = flashAlphaAnim.Evaluate((float)time);
-		float num2 = 1f;
+		float fadeMultiplier = 1f;
 		if (!srrStillAlive)
 		{
 			// Fades linearly from 1 at destruction to 0 at duration, e.g. destroyed at 0.5 with
 			// duration 1.5 gives 0.5 at time 1.0.
-			num2 = 1f - (float)(time - srrDestroyedTimestamp) / (float)(duration - srrDestroyedTimestamp);
-			color.a *= num2;
+			fadeMultiplier = 1f - (float)(time - srrDestroyedTimestamp) / (float)(duration - srrDestroyedTimestamp);
+			color.a *= fadeMultiplier;
 		}
 		flashSpriteRen.color = color;
 		if (platformShaderEffect != null)
 		{
-			Color color2 = platformShaderEffect.color;
+			Color shaderEffectColor = platformShaderEffect.color;
 			if (resizable)
 			{
-				platformShaderEffect.transform.position = Vector3.Lerp(fixTrans.transform.position, (Vector3)newPlatformPos, num);
+				platformShaderEffect.transform.position = Vector3.Lerp(fixTrans.transform.position, (Vector3)newPlatformPos, progress);
 			}
 			else
 			{
-				platformShaderEffect.material.SetFloat("_Progress01", num);
+				platformShaderEffect.material.SetFloat("_Progress01", progress);
 			}
-			color2.a = alphaAnim.Evaluate(num) * num2;
-			platformShaderEffect.color = color2;
+			shaderEffectColor.a = alphaAnim.Evaluate(progress) * fadeMultiplier;
+			platformShaderEffect.color = shaderEffectColor;
 			if (time < duration)
 			{
 				// The previous shake offset is removed before a new one is added so the jitter
 				// never accumulates; its size grows with progress.
 				platformShaderEffect.transform.position -= effectShake;
-				effectShake = num * (Vector3)UnityEngine.Random.insideUnitCircle * 0.3f;
+				effectShake = progress * (Vector3)UnityEngine.Random.insideUnitCircle * 0.3f;
 				platformShaderEffect.transform.position += effectShake;
 			}
 		}
@@ -306,19 +306,19 @@ public class DuplicatePlatformEffect : MonoUpdatable
 			// One unit of extra radius makes bodies just outside the clone area get pushed away
 			// too.
 			roundedRect.radius += Fix.One;
-			int num3 = DetPhysics.Get().roundedRectCastRoundedRects(newPlatformPos, roundedRect, ref hitBuffer);
-			for (int i = 0; i < num3; i++)
+			int hitCount = DetPhysics.Get().roundedRectCastRoundedRects(newPlatformPos, roundedRect, ref hitBuffer);
+			for (int i = 0; i < hitCount; i++)
 			{
-				Vec2 vec = Vec2.NormalizedSafe(hitBuffer[i].fixTrans.position - srr.DPhysicsShape().position);
-				BoplBody component = hitBuffer[i].fixTrans.GetComponent<BoplBody>();
-				if (component != null)
+				Vec2 pushDir = Vec2.NormalizedSafe(hitBuffer[i].fixTrans.position - srr.DPhysicsShape().position);
+				BoplBody body = hitBuffer[i].fixTrans.GetComponent<BoplBody>();
+				if (body != null)
 				{
 					// Force is divided by inverse mass, i.e. multiplied by mass, so every body
 					// gets the same acceleration; zero inverse mass uses one instead.
-					component.AddForce(vec * platformOverlapForce / ((component.InverseMass != 0) ? component.InverseMass : Fix.One));
+					body.AddForce(pushDir * platformOverlapForce / ((body.InverseMass != 0) ? body.InverseMass : Fix.One));
 				}
 				hitBuffer[i].fixTrans.GetComponent<AnimateVelocity>()?.ActAsFloatingPlatformForAFrame();
-				Tools.Debug_DrawLine_fu(hitBuffer[i].fixTrans.position, hitBuffer[i].fixTrans.position + vec * platformOverlapForce, Color.yellow);
+				Tools.Debug_DrawLine_fu(hitBuffer[i].fixTrans.position, hitBuffer[i].fixTrans.position + pushDir * platformOverlapForce, Color.yellow);
 			}
 			DebugRR();
 		}
@@ -341,27 +341,27 @@ public class DuplicatePlatformEffect : MonoUpdatable
 				// Set so the duplicate's shape is not initialized automatically; it is initialized
 				// by hand below after its radius and extents are set.
 				dPhysicsShape.manuallyCallInit = true;
-				List<Transform> list = new List<Transform>();
-				Transform transform = srr.gameObject.transform;
-				for (int j = 0; j < transform.childCount; j++)
+				List<Transform> terrainChildren = new List<Transform>();
+				Transform platformTransform = srr.gameObject.transform;
+				for (int j = 0; j < platformTransform.childCount; j++)
 				{
-					Transform child = transform.GetChild(j);
+					Transform child = platformTransform.GetChild(j);
 					if (child.gameObject.layer == LayerMask.NameToLayer("LethalTerrain") || child.gameObject.layer == LayerMask.NameToLayer("NonLethalTerrain"))
 					{
-						list.Add(child);
+						terrainChildren.Add(child);
 					}
 				}
 				// Terrain children are detached so they are not duplicated with the platform and
 				// are reattached right after.
-				for (int k = 0; k < list.Count; k++)
+				for (int k = 0; k < terrainChildren.Count; k++)
 				{
-					list[k].parent = null;
+					terrainChildren[k].parent = null;
 				}
 				DetPhysics.Get().DeleteObjectFromDuplicateListWithId(hierarchyNumberOfGunTransform, 20);
-				GameObject gameObject = ShootDuplicator.DuplicateObject(newPlatformPos, srr.gameObject, 1800, allowOnlyASingleCopyWithInifinteLifespan: true, hierarchyNumberOfGunTransform);
-				for (int l = 0; l < list.Count; l++)
+				GameObject clone = ShootDuplicator.DuplicateObject(newPlatformPos, srr.gameObject, 1800, allowOnlyASingleCopyWithInifinteLifespan: true, hierarchyNumberOfGunTransform);
+				for (int l = 0; l < terrainChildren.Count; l++)
 				{
-					list[l].parent = transform;
+					terrainChildren[l].parent = platformTransform;
 				}
 				dPhysicsShape.manuallyCallInit = false;
 				if (!isBoulder)
@@ -370,12 +370,12 @@ public class DuplicatePlatformEffect : MonoUpdatable
 				}
 				if (!isBoulder)
 				{
-					Camera component2 = gameObject.transform.GetChild(0).GetComponent<PlatformSlimeTrailCamera>().GetComponent<Camera>();
-					Graphics.CopyTexture(camera.targetTexture, component2.targetTexture);
+					Camera cloneCamera = clone.transform.GetChild(0).GetComponent<PlatformSlimeTrailCamera>().GetComponent<Camera>();
+					Graphics.CopyTexture(camera.targetTexture, cloneCamera.targetTexture);
 				}
-				StickyRoundedRectangle component3 = gameObject.GetComponent<StickyRoundedRectangle>();
-				component3.GetGroundBody();
-				DPhysicsRoundedRect dPhysicsShape2 = component3.DPhysicsShape();
+				StickyRoundedRectangle cloneSrr = clone.GetComponent<StickyRoundedRectangle>();
+				cloneSrr.GetGroundBody();
+				DPhysicsRoundedRect dPhysicsShape2 = cloneSrr.DPhysicsShape();
 				// Extents and radius are divided by the stored scale because Scale is reapplied on
 				// the next lines, giving back the original size.
 				dPhysicsShape2.radius = originalRadius / srrScaleOnInitialize;
@@ -388,42 +388,42 @@ public class DuplicatePlatformEffect : MonoUpdatable
 			{
 				DPhysicsRoundedRect dPhysicsShape3 = srr.DPhysicsShape();
 				dPhysicsShape3.manuallyCallInit = true;
-				List<Transform> list2 = new List<Transform>();
-				Transform transform2 = srr.gameObject.transform;
-				for (int m = 0; m < transform2.childCount; m++)
+				List<Transform> terrainChildren = new List<Transform>();
+				Transform platformTransform = srr.gameObject.transform;
+				for (int m = 0; m < platformTransform.childCount; m++)
 				{
-					Transform child2 = transform2.GetChild(m);
-					if (child2.gameObject.layer == LayerMask.NameToLayer("LethalTerrain") || child2.gameObject.layer == LayerMask.NameToLayer("NonLethalTerrain"))
+					Transform child = platformTransform.GetChild(m);
+					if (child.gameObject.layer == LayerMask.NameToLayer("LethalTerrain") || child.gameObject.layer == LayerMask.NameToLayer("NonLethalTerrain"))
 					{
-						list2.Add(child2);
+						terrainChildren.Add(child);
 					}
 				}
-				for (int n = 0; n < list2.Count; n++)
+				for (int n = 0; n < terrainChildren.Count; n++)
 				{
-					list2[n].parent = null;
+					terrainChildren[n].parent = null;
 				}
 				DetPhysics.Get().DeleteObjectFromDuplicateListWithId(hierarchyNumberOfGunTransform, 20);
-				GameObject gameObject2 = ShootDuplicator.DuplicateObject(newPlatformPos, srr.gameObject, 1800, allowOnlyASingleCopyWithInifinteLifespan: true, hierarchyNumberOfGunTransform);
-				for (int num4 = 0; num4 < list2.Count; num4++)
+				GameObject clone = ShootDuplicator.DuplicateObject(newPlatformPos, srr.gameObject, 1800, allowOnlyASingleCopyWithInifinteLifespan: true, hierarchyNumberOfGunTransform);
+				for (int i = 0; i < terrainChildren.Count; i++)
 				{
-					list2[num4].parent = transform2;
+					terrainChildren[i].parent = platformTransform;
 				}
 				dPhysicsShape3.manuallyCallInit = false;
-				StickyRoundedRectangle component4 = gameObject2.GetComponent<StickyRoundedRectangle>();
-				BoplBody groundBody = component4.GetGroundBody();
-				DPhysicsRoundedRect dPhysicsShape4 = component4.DPhysicsShape();
-				FixTransform component5 = groundBody.GetComponent<FixTransform>();
+				StickyRoundedRectangle cloneSrr = clone.GetComponent<StickyRoundedRectangle>();
+				BoplBody groundBody = cloneSrr.GetGroundBody();
+				DPhysicsRoundedRect dPhysicsShape4 = cloneSrr.DPhysicsShape();
+				FixTransform cloneFixTrans = groundBody.GetComponent<FixTransform>();
 				// The clone's transform uses the platform's starting local scale, so the resize
 				// below starts from the original size.
-				component5.startScale = effectOrigScale;
+				cloneFixTrans.startScale = effectOrigScale;
 				dPhysicsShape4.Initialize();
 				dPhysicsShape4.Scale = srrScaleOnInitialize;
 				dPhysicsShape4.rotation = srrRotationOnInitialize;
-				component5.SyncTransform();
+				cloneFixTrans.SyncTransform();
 				// The spawn particles follow the clone from here; spawnInEffect exists because the
 				// 0.35 s branch always runs first while the platform is alive.
 				FollowTransform followTransform = spawnInEffect.gameObject.AddComponent<FollowTransform>();
-				followTransform.Leader = gameObject2.transform;
+				followTransform.Leader = clone.transform;
 				followTransform.DestroyWhenLeaderIsDestroyed = false;
 				followTransform.transform.position = Vector3.zero;
 				followTransform.Init();
@@ -460,21 +460,21 @@ public class DuplicatePlatformEffect : MonoUpdatable
 	{
 		spawnInEffect = UnityEngine.Object.Instantiate(platformSpawnInEffectPrefab, (Vector3)newPlatformPos, srr.transform.rotation);
 		spawnInEffect.transform.localScale = new Vector3(2.5f * effectOrigScale.x, 2.5f * effectOrigScale.y, 1f);
-		ParticleSystem component = spawnInEffect.transform.GetChild(1).GetComponent<ParticleSystem>();
-		ParticleSystem.ShapeModule shape = component.shape;
-		Vector2 vector = (Vector2)(originalExtents + originalRadius * new Vec2(Fix.One, Fix.One));
+		ParticleSystem burstParticles = spawnInEffect.transform.GetChild(1).GetComponent<ParticleSystem>();
+		ParticleSystem.ShapeModule shape = burstParticles.shape;
+		Vector2 halfSize = (Vector2)(originalExtents + originalRadius * new Vec2(Fix.One, Fix.One));
 		// Divided by the effect's own scale so the particle area matches the platform's world
 		// size.
-		shape.scale = 2f * (new Vector3((float)vector.x, (float)vector.y, 1f) / spawnInEffect.transform.localScale.x);
-		ParticleSystem.EmissionModule emission = component.emission;
+		shape.scale = 2f * (new Vector3((float)halfSize.x, (float)halfSize.y, 1f) / spawnInEffect.transform.localScale.x);
+		ParticleSystem.EmissionModule emission = burstParticles.emission;
 		ParticleSystem.Burst burst = emission.GetBurst(0);
 		// Burst count grows with the square root of the larger side, so large platforms do not
 		// emit in proportion.
 		burst.count = (ParticleSystem.MinMaxCurve)Mathf.Sqrt(Mathf.Max(shape.scale.y, shape.scale.x));
 		emission.SetBurst(0, burst);
 		ParticleSystem.MainModule main = spawnInEffect.transform.GetChild(0).GetComponent<ParticleSystem>().main;
-		main.startSizeX = (ParticleSystem.MinMaxCurve)(vector.x * platformSpawnFlashScale / effectOrigScale.x);
-		main.startSizeY = (ParticleSystem.MinMaxCurve)(vector.y * platformSpawnFlashScale / effectOrigScale.y);
+		main.startSizeX = (ParticleSystem.MinMaxCurve)(halfSize.x * platformSpawnFlashScale / effectOrigScale.x);
+		main.startSizeY = (ParticleSystem.MinMaxCurve)(halfSize.y * platformSpawnFlashScale / effectOrigScale.y);
 		// Particle rotation is in radians and opposite to the transform's z angle.
 		main.startRotation = (ParticleSystem.MinMaxCurve)((0f - spawnInEffect.transform.rotation.eulerAngles.z) * ((float)Math.PI / 180f));
 		spawnInEffect.Play();
@@ -484,22 +484,22 @@ public class DuplicatePlatformEffect : MonoUpdatable
 	{
 		spawnInEffect = UnityEngine.Object.Instantiate(platformSpawnInEffectPrefab, (Vector3)newPlatformPos, srr.transform.rotation);
 		spawnInEffect.transform.localScale = new Vector3(1f, 1f, 1f);
-		ParticleSystem component = spawnInEffect.transform.GetChild(1).GetComponent<ParticleSystem>();
-		ParticleSystem.ShapeModule shape = component.shape;
-		Vector2 vector = (Vector2)(srr.DPhysicsShape().CalcExtents() + srr.DPhysicsShape().radius * new Vec2(Fix.One, Fix.One));
-		shape.scale = 2f * new Vector3((float)vector.x, (float)vector.y, 1f);
-		ParticleSystem.EmissionModule emission = component.emission;
+		ParticleSystem burstParticles = spawnInEffect.transform.GetChild(1).GetComponent<ParticleSystem>();
+		ParticleSystem.ShapeModule shape = burstParticles.shape;
+		Vector2 halfSize = (Vector2)(srr.DPhysicsShape().CalcExtents() + srr.DPhysicsShape().radius * new Vec2(Fix.One, Fix.One));
+		shape.scale = 2f * new Vector3((float)halfSize.x, (float)halfSize.y, 1f);
+		ParticleSystem.EmissionModule emission = burstParticles.emission;
 		ParticleSystem.Burst burst = emission.GetBurst(0);
 		burst.count = (ParticleSystem.MinMaxCurve)Mathf.Sqrt(Mathf.Max(shape.scale.y, shape.scale.x));
 		emission.SetBurst(0, burst);
-		ParticleSystem.MainModule main = component.main;
+		ParticleSystem.MainModule main = burstParticles.main;
 		main.startSize = main.startSize.constant * 2f;
-		ParticleSystem component2 = spawnInEffect.transform.GetChild(0).GetComponent<ParticleSystem>();
-		float num = (float)srr.DPhysicsShape().Scale;
-		ParticleSystem.MainModule main2 = component2.main;
-		main2.startSizeX = (ParticleSystem.MinMaxCurve)(num * 50f * vector.x * platformSpawnFlashScale / effectOrigScale.x);
-		main2.startSizeY = (ParticleSystem.MinMaxCurve)(num * 50f * vector.y * platformSpawnFlashScale / effectOrigScale.y);
-		main2.startRotation = (ParticleSystem.MinMaxCurve)((0f - spawnInEffect.transform.rotation.eulerAngles.z) * ((float)Math.PI / 180f));
+		ParticleSystem flashParticles = spawnInEffect.transform.GetChild(0).GetComponent<ParticleSystem>();
+		float platformScale = (float)srr.DPhysicsShape().Scale;
+		ParticleSystem.MainModule flashMain = flashParticles.main;
+		flashMain.startSizeX = (ParticleSystem.MinMaxCurve)(platformScale * 50f * halfSize.x * platformSpawnFlashScale / effectOrigScale.x);
+		flashMain.startSizeY = (ParticleSystem.MinMaxCurve)(platformScale * 50f * halfSize.y * platformSpawnFlashScale / effectOrigScale.y);
+		flashMain.startRotation = (ParticleSystem.MinMaxCurve)((0f - spawnInEffect.transform.rotation.eulerAngles.z) * ((float)Math.PI / 180f));
 		spawnInEffect.Play();
 	}
 
@@ -511,23 +511,23 @@ public class DuplicatePlatformEffect : MonoUpdatable
 		}
 		DPhysicsRoundedRect dPhysicsRoundedRect = srr.DPhysicsShape();
 		Fix one = Fix.One;
-		Vec2 vec = dPhysicsRoundedRect.CalcExtents() * one;
-		Vector3 vector = srr.transform.right * ((float)vec.x + (float)dPhysicsRoundedRect.radius * (float)one);
-		Vector3 vector2 = srr.transform.up * ((float)vec.y + (float)dPhysicsRoundedRect.radius * (float)one);
-		Vector3 vector3 = srr.transform.right * (float)vec.x;
-		Vector3 vector4 = srr.transform.up * (float)vec.y;
-		Vector3 vector5 = (Vector3)newPlatformPos;
-		Vector3 vector6 = vector5 + vector3 + vector2;
-		Vector3 vector7 = vector5 - vector3 + vector2;
-		Vector3 vector8 = vector5 + vector3 - vector2;
-		Vector3 vector9 = vector5 - vector3 - vector2;
-		Debug.DrawLine(vector6, vector7);
-		Debug.DrawLine(vector8, vector9);
-		vector6 = vector5 + vector + vector4;
-		vector7 = vector5 - vector + vector4;
-		vector8 = vector5 + vector - vector4;
-		vector9 = vector5 - vector - vector4;
-		Debug.DrawLine(vector7, vector9);
-		Debug.DrawLine(vector6, vector8);
+		Vec2 extents = dPhysicsRoundedRect.CalcExtents() * one;
+		Vector3 outerRight = srr.transform.right * ((float)extents.x + (float)dPhysicsRoundedRect.radius * (float)one);
+		Vector3 outerUp = srr.transform.up * ((float)extents.y + (float)dPhysicsRoundedRect.radius * (float)one);
+		Vector3 innerRight = srr.transform.right * (float)extents.x;
+		Vector3 innerUp = srr.transform.up * (float)extents.y;
+		Vector3 center = (Vector3)newPlatformPos;
+		Vector3 topRight = center + innerRight + outerUp;
+		Vector3 topLeft = center - innerRight + outerUp;
+		Vector3 bottomRight = center + innerRight - outerUp;
+		Vector3 bottomLeft = center - innerRight - outerUp;
+		Debug.DrawLine(topRight, topLeft);
+		Debug.DrawLine(bottomRight, bottomLeft);
+		topRight = center + outerRight + innerUp;
+		topLeft = center - outerRight + innerUp;
+		bottomRight = center + outerRight - innerUp;
+		bottomLeft = center - outerRight - innerUp;
+		Debug.DrawLine(topLeft, bottomLeft);
+		Debug.DrawLine(topRight, bottomRight);
 	}
 }

@@ -100,13 +100,13 @@ public class FixTransform : MonoBehaviour, ISerializationCallbackReceiver
 	/// </summary>
 	public void SetScale_DPhysicsOnly(BoplFixedMath.Fix scale)
 	{
-		BoplFixedMath.Fix fix = this.scale;
-		this.offset *= scale / fix;
+		BoplFixedMath.Fix previousScale = this.scale;
+		this.offset *= scale / previousScale;
 		this.scale = scale;
-		float num = (float)scale;
-		float num2 = Mathf.Sign(base.transform.localScale.x);
-		float num3 = Mathf.Sign(base.transform.localScale.y);
-		base.transform.localScale = new Vector3((float)this.startScale.x * num * num2, (float)(this.startScale.y * num * num3), 1f);
+		float scaleFactor = (float)scale;
+		float signX = Mathf.Sign(base.transform.localScale.x);
+		float signY = Mathf.Sign(base.transform.localScale.y);
+		base.transform.localScale = new Vector3((float)this.startScale.x * scaleFactor * signX, (float)(this.startScale.y * scaleFactor * signY), 1f);
 	}
 	public bool IsDestroyed {get;set;}
 	public bool IsDuplicated {get;set;}
@@ -126,63 +126,63 @@ public class FixTransform : MonoBehaviour, ISerializationCallbackReceiver
 		// Instantiation is wrapped in Begin/EndRegisterPrefab, so updatables registering during
 		// Awake are bracketed by this spawn.
 		Updater.BeginRegisterPrefab();
-		var x = Instantiate(prefab, (Vector3)pos, Quaternion.AngleAxis((float)rotation * 57.29578f, Vector3.forward));
+		var instance = Instantiate(prefab, (Vector3)pos, Quaternion.AngleAxis((float)rotation * 57.29578f, Vector3.forward));
 		Updater.EndRegisterPrefab();
-		var fixTrans = x.GetComponent<FixTransform>();
+		var fixTrans = instance.GetComponent<FixTransform>();
 		// Overwrites the serialized pose loaded in Awake with the exact fixed-point values; the
 		// float Instantiate pose is only approximate.
 		fixTrans.position = pos;
 		fixTrans.rotation = rotation;
-		return x;
+		return instance;
 	}
 
 	public static GameObject InstantiateFixed(GameObject prefab, Vec2 pos, BoplFixedMath.Fix rotation)
 	{
 		Updater.BeginRegisterPrefab();
-		GameObject x = Instantiate(prefab, (Vector3)pos, Quaternion.AngleAxis((float)rotation * 57.29578f, Vector3.forward));
+		GameObject instance = Instantiate(prefab, (Vector3)pos, Quaternion.AngleAxis((float)rotation * 57.29578f, Vector3.forward));
 		// An inactive prefab is toggled on and off, so Awake runs inside the registration bracket
 		// while the object ends up inactive.
-		if (!x.activeSelf) {
-			x.SetActive(true);
-			x.SetActive(false);
+		if (!instance.activeSelf) {
+			instance.SetActive(true);
+			instance.SetActive(false);
 		}
 		Updater.EndRegisterPrefab();
-		var fixTrans = x.GetComponent<FixTransform>();
+		var fixTrans = instance.GetComponent<FixTransform>();
 		fixTrans.position = pos;
 		fixTrans.rotation = rotation;
-		return x;
+		return instance;
 	}
 	
 	public static T InstantiateFixed<T>(T prefab, Vec2 pos) where T : MonoBehaviour
 	{
 		Updater.BeginRegisterPrefab();
-		var x = Instantiate(prefab, (Vector3)pos, Quaternion.identity);
+		var instance = Instantiate(prefab, (Vector3)pos, Quaternion.identity);
 		Updater.EndRegisterPrefab();
-		var fixTrans = x.GetComponent<FixTransform>();
+		var fixTrans = instance.GetComponent<FixTransform>();
 		fixTrans.position = pos;
 		// Inner fields are set directly, which is equivalent to rotation 0 but skips recomputing
 		// the vectors.
 		fixTrans.rotationInner = BoplFixedMath.Fix.Zero;
 		fixTrans.upInner = Vec2.up;
 		fixTrans.rightInner = Vec2.right;
-		return x;
+		return instance;
 	}
 	
 	public static GameObject InstantiateFixed(GameObject prefab, Vec2 pos)
 	{
 		Updater.BeginRegisterPrefab();
-		GameObject x = Instantiate(prefab, (Vector3)pos, Quaternion.identity);
-		if (!x.activeSelf) {
-			x.SetActive(true);
-			x.SetActive(false);
+		GameObject instance = Instantiate(prefab, (Vector3)pos, Quaternion.identity);
+		if (!instance.activeSelf) {
+			instance.SetActive(true);
+			instance.SetActive(false);
 		}
 		Updater.EndRegisterPrefab();
-		var fixTrans = x.GetComponent<FixTransform>();
+		var fixTrans = instance.GetComponent<FixTransform>();
 		fixTrans.position = pos;
 		fixTrans.rotationInner = BoplFixedMath.Fix.Zero;
 		fixTrans.upInner = Vec2.up;
 		fixTrans.rightInner = Vec2.right;
-		return x;
+		return instance;
 	}
 
 	/// <summary>

@@ -72,8 +72,8 @@ public class Katana : MonoUpdatable, IAbilityComponent
         body.rotation = playerInfo.rotation;
         // Facing is stored only in the sign of the x scale, so the magnitude is kept and only the
         // sign is set.
-        float num = (playerInfo.isFacingRight ? 1 : (-1));
-        base.transform.localScale = new Vector3(Mathf.Abs(base.transform.localScale.x) * num, base.transform.localScale.y, base.transform.localScale.z);
+        float facingSign = (playerInfo.isFacingRight ? 1 : (-1));
+        base.transform.localScale = new Vector3(Mathf.Abs(base.transform.localScale.x) * facingSign, base.transform.localScale.y, base.transform.localScale.z);
         // In the air, both velocities drop to 5% so the player nearly hangs while charging, e.g.
         // 10 becomes 0.5.
         if (!playerInfo.isGrounded)
@@ -96,21 +96,21 @@ public class Katana : MonoUpdatable, IAbilityComponent
     {
         // The ability exits only when the attack animation finishes, not when the swipe spawns.
         animator.beginAnimThenDoAction(animData.GetAnimation("attack"), ExitAbility);
-        Vec2 vec = getAttackOffset();
+        Vec2 swipePosition = getAttackOffset();
         Vec2 newUp;
         // With an aim, the swipe sits at the same distance from the body as the default offset,
         // but along the aim direction.
         if (player.AimVector() != Vec2.zero)
         {
             newUp = player.AimVector();
-            vec = body.position + newUp * Vec2.Magnitude(vec - body.position);
+            swipePosition = body.position + newUp * Vec2.Magnitude(swipePosition - body.position);
         }
         else
         {
             // Without an aim, the swipe points from the body toward the default offset.
-            newUp = Vec2.NormalizedSafe(vec - body.position);
+            newUp = Vec2.NormalizedSafe(swipePosition - body.position);
         }
-        DPhysicsBox dPhysicsBox = FixTransform.InstantiateFixed(swordSwipePrefab, vec);
+        DPhysicsBox dPhysicsBox = FixTransform.InstantiateFixed(swordSwipePrefab, swipePosition);
         dPhysicsBox.Initialize();
         dPhysicsBox.Scale = hurtbox.Scale;
         dPhysicsBox.up = newUp;
@@ -119,21 +119,21 @@ public class Katana : MonoUpdatable, IAbilityComponent
 
     private Vec2 getAttackOffset()
     {
-        Vec2 vec = localAttackOffset;
+        Vec2 offset = localAttackOffset;
         // Mirrors the offset's x when the sprite is flipped.
-        vec.x *= ((base.transform.localScale.x < 0f) ? (-BoplFixedMath.Fix.One) : BoplFixedMath.Fix.One);
+        offset.x *= ((base.transform.localScale.x < 0f) ? (-BoplFixedMath.Fix.One) : BoplFixedMath.Fix.One);
         // Rotates the offset by the body's rotation.
-        vec = Vec2.ComplexMul(body.right, vec);
+        offset = Vec2.ComplexMul(body.right, offset);
         // The offset grows with body scale divided by 3, kept within 1 to 2; scale 4.5 gives 1.5,
         // scale 9 gives 2.
-        BoplFixedMath.Fix b = BoplFixedMath.Fix.Clamp(body.fixtrans.Scale / (BoplFixedMath.Fix)3L, BoplFixedMath.Fix.One, (BoplFixedMath.Fix)2L);
-        return body.position + b * vec;
+        BoplFixedMath.Fix scaleFactor = BoplFixedMath.Fix.Clamp(body.fixtrans.Scale / (BoplFixedMath.Fix)3L, BoplFixedMath.Fix.One, (BoplFixedMath.Fix)2L);
+        return body.position + scaleFactor * offset;
     }
 
     private void OnDrawGizmos()
     {
-        Vec2 vec = localAttackOffset;
-        Gizmos.DrawWireSphere(base.transform.position + (Vector3)vec, 0.5f);
+        Vec2 offset = localAttackOffset;
+        Gizmos.DrawWireSphere(base.transform.position + (Vector3)offset, 0.5f);
     }
 
     private void ExitAbility()

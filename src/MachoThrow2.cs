@@ -156,18 +156,18 @@ public class MachoThrow2 : MonoUpdatable, IAbilityComponent
 		{
 			return;
 		}
-		Vec2 lhs = stickyRoundedRectangle.forwardsDirection(body);
+		Vec2 groundForward = stickyRoundedRectangle.forwardsDirection(body);
 		Vector3 localScale = base.transform.localScale;
-		Fix fix = Vec2.Dot(lhs, direction);
+		Fix forwardDot = Vec2.Dot(groundForward, direction);
 		// A zero dot product, meaning the aim is straight up or down relative to the ground,
 		// leaves the facing direction unchanged.
-		if (fix > 0L)
+		if (forwardDot > 0L)
 		{
 			facingRight = true;
 			localScale.x = Mathf.Abs(localScale.x);
 			base.transform.localScale = localScale;
 		}
-		else if (fix < 0L)
+		else if (forwardDot < 0L)
 		{
 			facingRight = false;
 			localScale.x = 0f - Mathf.Abs(localScale.x);
@@ -205,15 +205,15 @@ public class MachoThrow2 : MonoUpdatable, IAbilityComponent
 		{
 			return;
 		}
-		Vec2 lhs = currentDummyPos * body.fixtrans.Scale;
-		lhs.x = (facingRight ? lhs.x : (-lhs.x));
-		boulderDummy.transform.position = base.transform.position + (Vector3)Vec2.ComplexMul(body.right, lhs);
+		Vec2 handOffset = currentDummyPos * body.fixtrans.Scale;
+		handOffset.x = (facingRight ? handOffset.x : (-handOffset.x));
+		boulderDummy.transform.position = base.transform.position + (Vector3)Vec2.ComplexMul(body.right, handOffset);
 		// The dummy is kept at or above the boulder hitbox's minimum scale, so it never looks
 		// smaller than any boulder that could be spawned.
 		if (Mathf.Abs(boulderDummy.transform.lossyScale.x) < (float)boulderPrefab.hitbox.MinScale)
 		{
-			float d = Mathf.Abs((float)boulderPrefab.hitbox.MinScale / base.transform.localScale.x);
-			boulderDummy.transform.localScale = new Vector3(base.transform.localScale.x * d, d, 1f);
+			float dummyScale = Mathf.Abs((float)boulderPrefab.hitbox.MinScale / base.transform.localScale.x);
+			boulderDummy.transform.localScale = new Vector3(base.transform.localScale.x * dummyScale, dummyScale, 1f);
 		}
 		Vector3 localScale = boulderDummy.transform.localScale;
 		localScale.x = Mathf.Sign(base.transform.localScale.x) * Mathf.Abs(localScale.x);
@@ -242,11 +242,11 @@ public class MachoThrow2 : MonoUpdatable, IAbilityComponent
 
 	public override void UpdateSim(Fix SimDeltaTime)
 	{
-		Vec2 vec = Vec2.zero;
-		Vec2 vec2 = player.InputVector();
-		Fix fix = physics.InputGroundAlignment(vec2);
-		bool flag = fix > 0L;
-		bool flag2 = Fix.Abs(fix) >= Constants.GROUNDALIGNMENTDEADZONE;
+		Vec2 moveVector = Vec2.zero;
+		Vec2 inputVector = player.InputVector();
+		Fix groundAlignment = physics.InputGroundAlignment(inputVector);
+		bool inputFacesRight = groundAlignment > 0L;
+		bool hasMoveInput = Fix.Abs(groundAlignment) >= Constants.GROUNDALIGNMENTDEADZONE;
 		player.CustomAimAbilityPosition = heldPos();
 		// The button is usually still down from activating the ability. A throw is only triggered
 		// after it has been released once, so the activating press never fires by itself.
@@ -325,52 +325,52 @@ public class MachoThrow2 : MonoUpdatable, IAbilityComponent
 				StickyRoundedRectangle stickyRoundedRectangle = physics.getAttachedGround();
 				if (stickyRoundedRectangle != null && !stickyRoundedRectangle.IsDestroyed && stickyRoundedRectangle.CompareTag("boulder"))
 				{
-					Boulder component = stickyRoundedRectangle.GetComponent<Boulder>();
-					if (component != null && !component.IsDestroyed && !component.HasBeenDropped())
+					Boulder boulder = stickyRoundedRectangle.GetComponent<Boulder>();
+					if (boulder != null && !boulder.IsDestroyed && !boulder.HasBeenDropped())
 					{
 						AchievementHandler.TryAwardAchievement(AchievementHandler.AchievementEnum.BuildATowerOfMachoSlime);
 					}
 				}
 			}
-			if (Fix.Abs(fix) >= Constants.DEADZONE)
+			if (Fix.Abs(groundAlignment) >= Constants.DEADZONE)
 			{
 				state = ThrowState.walk;
 				animator.beginAnimThenPlayAnim(animData.GetAnimation("idleToWalk"), animData.GetAnimation("walk"));
 			}
 			break;
 		case ThrowState.walk:
-			if (!flag2)
+			if (!hasMoveInput)
 			{
 				state = ThrowState.idle;
 				animator.beginAnim(animData.GetAnimation("idle"), null);
 			}
-			else if ((flag && !facingRight) || (!flag && facingRight))
+			else if ((inputFacesRight && !facingRight) || (!inputFacesRight && facingRight))
 			{
 				facingRight = !facingRight;
 				state = ThrowState.turn;
 				animator.beginAnimThenDoAction(animData.GetAnimation("turn"), delegate
 				{
-					Vector3 localScale3 = base.transform.localScale;
-					localScale3.x *= -1f;
-					base.transform.localScale = localScale3;
+					Vector3 turnedScale = base.transform.localScale;
+					turnedScale.x *= -1f;
+					base.transform.localScale = turnedScale;
 					state = ThrowState.walk;
 					animator.beginAnim(animData.GetAnimation("walk"), null);
 				});
 			}
-			vec = vec2;
+			moveVector = inputVector;
 			break;
 		// If input stops partway through a turn, the direction was already toggled, so the scale
 		// is flipped here because the turn callback will not run.
 		case ThrowState.turn:
-			if (!flag2)
+			if (!hasMoveInput)
 			{
 				state = ThrowState.idle;
-				Vector3 localScale2 = base.transform.localScale;
-				localScale2.x *= -1f;
-				base.transform.localScale = localScale2;
+				Vector3 flippedScale = base.transform.localScale;
+				flippedScale.x *= -1f;
+				base.transform.localScale = flippedScale;
 				animator.beginAnim(animData.GetAnimation("idle"), null);
 			}
-			vec = vec2;
+			moveVector = inputVector;
 			break;
 		case ThrowState.exit:
 			// Moving and jumping after a throw are each blocked until their own number of exit
@@ -378,7 +378,7 @@ public class MachoThrow2 : MonoUpdatable, IAbilityComponent
 			// exit animation.
 			if (animator.getNumberOfPassedSprites() > framesBeforeYouCanMoveAfterThrowing)
 			{
-				vec = vec2;
+				moveVector = inputVector;
 			}
 			if (animator.getNumberOfPassedSprites() > framesBeforeYouCanJumpAfterThrowing && player.jumpButton_PressedThisFrame())
 			{
@@ -394,14 +394,14 @@ public class MachoThrow2 : MonoUpdatable, IAbilityComponent
 		// In a corner of a small platform, the move speed factor is the platform radius times
 		// playerRadiusHack, capped at 10 and divided by 10, so it lies between 0 and 1. For
 		// example, a radius of 4 with the hack set to 1 gives 0.4.
-		Fix right = Fix.One;
+		Fix speedFactor = Fix.One;
 		if (physics.getAttachedGround() != null && !physics.getAttachedGround().IsDestroyed && physics.getAttachedGround().inCorner(body.position))
 		{
 			// Rounded radius. Because it is capped at 10 and divided by 10, the factor is never
 			// above 1.
-			right = Fix.Min(physics.getAttachedGround().rr.radius * playerRadiusHack, (Fix)10L) / (Fix)10L;
+			speedFactor = Fix.Min(physics.getAttachedGround().rr.radius * playerRadiusHack, (Fix)10L) / (Fix)10L;
 		}
-		physics.MachoMove(vec, SimDeltaTime, right);
+		physics.MachoMove(moveVector, SimDeltaTime, speedFactor);
 	}
 
 	public void OnEnterAbility()
@@ -449,8 +449,8 @@ public class MachoThrow2 : MonoUpdatable, IAbilityComponent
 		// shown.
 		animator.beginAnimThenDoAction(animData.GetAnimation("enter"), delegate
 		{
-			GameObject gameObject = FixTransform.InstantiateFixed(smokeEffectPrefab.gameObject, body.position - body.up * physics.radius, body.rotation);
-			smokeEffect = gameObject.GetComponent<SpriteRenderer>();
+			GameObject smokeObject = FixTransform.InstantiateFixed(smokeEffectPrefab.gameObject, body.position - body.up * physics.radius, body.rotation);
+			smokeEffect = smokeObject.GetComponent<SpriteRenderer>();
 			smokeEffect.transform.localScale = base.transform.localScale;
 			AudioManager.Get().Play("pickupBoulder");
 			if (boulderType == PlatformType.slime)
@@ -481,51 +481,51 @@ public class MachoThrow2 : MonoUpdatable, IAbilityComponent
 			});
 		});
 		facingRight = playerInfo.isFacingRight;
-		float num = (facingRight ? 1 : (-1));
-		base.transform.localScale = new Vector3(Mathf.Abs(base.transform.localScale.x) * num, base.transform.localScale.y, base.transform.localScale.z);
+		float facingSign = (facingRight ? 1 : (-1));
+		base.transform.localScale = new Vector3(Mathf.Abs(base.transform.localScale.x) * facingSign, base.transform.localScale.y, base.transform.localScale.z);
 		UpdateDirection(player.AimVector());
 	}
 
 	private void pickUpNearbyAttachables(StickyRoundedRectangle srr)
 	{
 		srr.UpdateBounds();
-		Fix fix = srr.Circumference();
-		GameObject gameObject = null;
-		Fix right = Fix.MaxValue;
+		Fix circumference = srr.Circumference();
+		GameObject closestAttachable = null;
+		Fix closestDistance = Fix.MaxValue;
 		for (int i = 0; i < srr.transform.childCount; i++)
 		{
-			GameObject gameObject2 = srr.transform.GetChild(i).gameObject;
-			if (gameObject2.layer != LayerMask.NameToLayer("LethalTerrain") && gameObject2.layer != LayerMask.NameToLayer("NonLethalTerrain"))
+			GameObject childObject = srr.transform.GetChild(i).gameObject;
+			if (childObject.layer != LayerMask.NameToLayer("LethalTerrain") && childObject.layer != LayerMask.NameToLayer("NonLethalTerrain"))
 			{
 				continue;
 			}
 			// Platform positions are fractions of the perimeter that wrap around, so the distance
 			// takes the shorter way round. For example, 0.95 and 0.05 give 0.9, reduced to 0.1;
 			// multiplied by the circumference it is compared with maxDistToPickupAttachable.
-			Fix a = Fix.Abs(gameObject2.GetComponent<IPlatformAttachable>().LocalPlatformPosition - physics.LocalPlatformPos);
-			a = Fix.Min(a, Fix.One - a);
-			if (a * fix < maxDistToPickupAttachable && a < right)
+			Fix distance = Fix.Abs(childObject.GetComponent<IPlatformAttachable>().LocalPlatformPosition - physics.LocalPlatformPos);
+			distance = Fix.Min(distance, Fix.One - distance);
+			if (distance * circumference < maxDistToPickupAttachable && distance < closestDistance)
 			{
-				right = a;
-				gameObject = gameObject2;
+				closestDistance = distance;
+				closestAttachable = childObject;
 			}
 		}
 		// Ropes are searched after the terrain children, using the same closest-distance bound, so
 		// a rope wins only when it is nearer than the best attachable found so far.
-		int num = LayerMask.NameToLayer("Rope");
+		int ropeLayer = LayerMask.NameToLayer("Rope");
 		pickedUpRope = false;
 		for (int j = 0; j < Updater.updatables.Count; j++)
 		{
-			if (Updater.updatables[j].gameObject.layer != num)
+			if (Updater.updatables[j].gameObject.layer != ropeLayer)
 			{
 				continue;
 			}
-			RopeAttachment component = Updater.updatables[j].GetComponent<RopeAttachment>();
-			if (!(component != null) || !component.IsPlatformAttachment())
+			RopeAttachment ropeAttachment = Updater.updatables[j].GetComponent<RopeAttachment>();
+			if (!(ropeAttachment != null) || !ropeAttachment.IsPlatformAttachment())
 			{
 				continue;
 			}
-			StickyRoundedRectangle platformParent = component.GetPlatformParent();
+			StickyRoundedRectangle platformParent = ropeAttachment.GetPlatformParent();
 			StickyRoundedRectangle stickyRoundedRectangle = physics.getAttachedGround();
 			// A rope counts only if its platform parent shares the HierarchyNumber of the ground
 			// the player stands on.
@@ -533,12 +533,12 @@ public class MachoThrow2 : MonoUpdatable, IAbilityComponent
 			{
 				continue;
 			}
-			Fix a2 = Fix.Abs(component.LocalPlatformPosition - physics.LocalPlatformPos);
-			a2 = Fix.Min(a2, Fix.One - a2);
-			if (a2 * fix < maxDistToPickupAttachable && a2 < right)
+			Fix ropeDistance = Fix.Abs(ropeAttachment.LocalPlatformPosition - physics.LocalPlatformPos);
+			ropeDistance = Fix.Min(ropeDistance, Fix.One - ropeDistance);
+			if (ropeDistance * circumference < maxDistToPickupAttachable && ropeDistance < closestDistance)
 			{
-				right = a2;
-				gameObject = component.gameObject;
+				closestDistance = ropeDistance;
+				closestAttachable = ropeAttachment.gameObject;
 				pickedUpRope = true;
 			}
 		}
@@ -547,36 +547,36 @@ public class MachoThrow2 : MonoUpdatable, IAbilityComponent
 		// the dummy.
 		if (pickedUpRope)
 		{
-			pickedupAttachable = gameObject;
+			pickedupAttachable = closestAttachable;
 			return;
 		}
-		if (gameObject != null)
+		if (closestAttachable != null)
 		{
-			pickedupAttachable = gameObject;
-			SimpleSparkNode component2 = gameObject.GetComponent<SimpleSparkNode>();
-			SpikeAttack component3 = gameObject.GetComponent<SpikeAttack>();
-			RocketEngine component4 = gameObject.GetComponent<RocketEngine>();
+			pickedupAttachable = closestAttachable;
+			SimpleSparkNode sparkNode = closestAttachable.GetComponent<SimpleSparkNode>();
+			SpikeAttack spikeAttack = closestAttachable.GetComponent<SpikeAttack>();
+			RocketEngine rocketEngine = closestAttachable.GetComponent<RocketEngine>();
 			// The attachable is unparented and deactivated before its collider is removed from the
 			// platform's composite body, so it does not shrink or get destroyed along with the
 			// ground.
 			pickedupAttachable.transform.parent = null;
 			pickedupAttachable.SetActive(value: false);
             pickedupAttachable.GetComponent<FixTransform>().startScale = Vector3.one;
-			if ((bool)component2)
+			if ((bool)sparkNode)
 			{
-				int instanceID = gameObject.GetComponent<DPhysicsCircle>().GetPhysicsParent().instanceId;
+				int instanceID = closestAttachable.GetComponent<DPhysicsCircle>().GetPhysicsParent().instanceId;
 				CompositeBody compositeParent = DetPhysics.Get().circles.physicsBodies[DetPhysics.Get().circles.ColliderIndex(instanceID)].compositeParent;
 				DetPhysics.Get().RemoveCircleFromComposite(instanceID, compositeParent);
 			}
-			else if ((bool)component3)
+			else if ((bool)spikeAttack)
 			{
-				int instanceID2 = gameObject.GetComponent<DPhysicsBox>().GetPhysicsParent().instanceId;
+				int instanceID2 = closestAttachable.GetComponent<DPhysicsBox>().GetPhysicsParent().instanceId;
 				CompositeBody compositeParent2 = DetPhysics.Get().boxes.physicsBodies[DetPhysics.Get().boxes.ColliderIndex(instanceID2)].compositeParent;
 				DetPhysics.Get().RemoveBoxFromComposite(instanceID2, compositeParent2);
 			}
-			else if ((bool)component4)
+			else if ((bool)rocketEngine)
 			{
-				int instanceID3 = gameObject.GetComponent<DPhysicsBox>().GetPhysicsParent().instanceId;
+				int instanceID3 = closestAttachable.GetComponent<DPhysicsBox>().GetPhysicsParent().instanceId;
 				CompositeBody compositeParent3 = DetPhysics.Get().boxes.physicsBodies[DetPhysics.Get().boxes.ColliderIndex(instanceID3)].compositeParent;
 				DetPhysics.Get().RemoveBoxFromComposite(instanceID3, compositeParent3);
 			}
@@ -585,17 +585,17 @@ public class MachoThrow2 : MonoUpdatable, IAbilityComponent
 			// The dummy child sits under the player's transform, so the player's scale is divided
 			// out to keep the attachable at its own world size.
 			child.localScale = (float)pickedupAttachable.GetComponent<FixTransform>().Scale / base.transform.localScale.y * Vector3.one;
-			if ((bool)component2)
+			if ((bool)sparkNode)
 			{
 				child.transform.rotation = base.transform.rotation;
 				child.localPosition = new Vector3(0f, 2.5f + (float)pickedupAttachable.GetComponent<IPlatformAttachable>().SurfaceOffset / base.transform.localScale.y, 1f);
 			}
-			else if ((bool)component3)
+			else if ((bool)spikeAttack)
 			{
 				child.transform.rotation = Quaternion.Euler(0f, 0f, 180f) * base.transform.rotation;
 				child.localPosition = new Vector3(0f, 1.05f + (float)pickedupAttachable.GetComponent<IPlatformAttachable>().SurfaceOffset / base.transform.localScale.y, 1f);
 			}
-			else if ((bool)component4)
+			else if ((bool)rocketEngine)
 			{
 				if (facingRight)
 				{
@@ -621,11 +621,11 @@ public class MachoThrow2 : MonoUpdatable, IAbilityComponent
 		StickyRoundedRectangle stickyRoundedRectangle = physics.getAttachedGround();
 		if (stickyRoundedRectangle != null && !stickyRoundedRectangle.IsDestroyed)
 		{
-			Fix fix = stickyRoundedRectangle.rr.PlatformArea();
+			Fix platformArea = stickyRoundedRectangle.rr.PlatformArea();
 			// The shrink rate is divided by the platform area, so large platforms lose a smaller
 			// fraction per step. Once the scale reaches MinScale, the platform is destroyed and
 			// not clamped.
-			stickyRoundedRectangle.rr.Scale -= stickyRoundedRectangle.rr.Scale * deltaTime * scaleReductionOnGroundPlatform / fix;
+			stickyRoundedRectangle.rr.Scale -= stickyRoundedRectangle.rr.Scale * deltaTime * scaleReductionOnGroundPlatform / platformArea;
 			if (stickyRoundedRectangle.rr.Scale <= stickyRoundedRectangle.rr.MinScale)
 			{
 				Updater.DestroyFix(stickyRoundedRectangle.gameObject);
@@ -639,28 +639,28 @@ public class MachoThrow2 : MonoUpdatable, IAbilityComponent
 		{
 			return;
 		}
-		SimpleSparkNode component = pickedupAttachable.GetComponent<SimpleSparkNode>();
-		SpikeAttack component2 = pickedupAttachable.GetComponent<SpikeAttack>();
-		RocketEngine component3 = pickedupAttachable.GetComponent<RocketEngine>();
-		RopeAttachment component4 = pickedupAttachable.GetComponent<RopeAttachment>();
+		SimpleSparkNode sparkNode = pickedupAttachable.GetComponent<SimpleSparkNode>();
+		SpikeAttack spikeAttack = pickedupAttachable.GetComponent<SpikeAttack>();
+		RocketEngine rocketEngine = pickedupAttachable.GetComponent<RocketEngine>();
+		RopeAttachment ropeAttachment = pickedupAttachable.GetComponent<RopeAttachment>();
 		pickedupAttachable.gameObject.SetActive(value: true);
 		// A rope is re-attached at the middle of the boulder's perimeter, then the first half of
 		// its segments is shifted by the same offset as the attachment point, so the attached end
 		// moves without stretching the rope across the gap.
-		if ((bool)component4)
+		if ((bool)ropeAttachment)
 		{
-			Vec2 position = component4.GetComponent<FixTransform>().position - body.up * (Fix)100L;
-			Vec2 position2 = component4.GetFixTrans().position;
+			Vec2 attachPoint = ropeAttachment.GetComponent<FixTransform>().position - body.up * (Fix)100L;
+			Vec2 previousEndPosition = ropeAttachment.GetFixTrans().position;
 			boulderSrr.UpdateBounds();
-			component4.AttachToPlatform(position, boulderSrr, component4.GetInitializedRopeBody(), component4.topAttachment);
-			component4.LocalPlatformPosition = Fix.One / (Fix)2L;
-			component4.RepositionOnParent();
-			Vec2 position3 = component4.GetFixTrans().position;
-			RopeBody initializedRopeBody = component4.GetInitializedRopeBody();
-			Vec2 vec = position3 - position2;
+			ropeAttachment.AttachToPlatform(attachPoint, boulderSrr, ropeAttachment.GetInitializedRopeBody(), ropeAttachment.topAttachment);
+			ropeAttachment.LocalPlatformPosition = Fix.One / (Fix)2L;
+			ropeAttachment.RepositionOnParent();
+			Vec2 newEndPosition = ropeAttachment.GetFixTrans().position;
+			RopeBody initializedRopeBody = ropeAttachment.GetInitializedRopeBody();
+			Vec2 shift = newEndPosition - previousEndPosition;
 			for (int i = 0; i < initializedRopeBody.segmentCount / 2; i++)
 			{
-				initializedRopeBody.segment[i] += vec;
+				initializedRopeBody.segment[i] += shift;
 			}
 			// Setting previous positions equal to current ones removes the jump from the
 			// Verlet-style step, so the shift does not turn into rope velocity.
@@ -670,33 +670,33 @@ public class MachoThrow2 : MonoUpdatable, IAbilityComponent
 			}
 			DetPhysics.Get().SimulateRope(initializedRopeBody, null);
 		}
-		else if ((bool)component)
+		else if ((bool)sparkNode)
 		{
-			component.transform.parent = boulderSrr.transform;
-			FixTransform component5 = component.GetComponent<FixTransform>();
-			Fix scale = component5.Scale;
-			component5.rotation = Fix.Zero;
-			int key = DetPhysics.Get().circles.ColliderIndex(component.gameObject.GetInstanceID());
-			DetPhysics.Get().circles.physicsBodies[key].orientation = Fix.Zero;
-			component.Initialize(component.GetPlayerId(), component.childNode, component.SurfaceOffset / scale, Fix.Zero, boulderSrr, scale, skipInit: true);
+			sparkNode.transform.parent = boulderSrr.transform;
+			FixTransform sparkFixTrans = sparkNode.GetComponent<FixTransform>();
+			Fix scale = sparkFixTrans.Scale;
+			sparkFixTrans.rotation = Fix.Zero;
+			int sparkColliderIndex = DetPhysics.Get().circles.ColliderIndex(sparkNode.gameObject.GetInstanceID());
+			DetPhysics.Get().circles.physicsBodies[sparkColliderIndex].orientation = Fix.Zero;
+			sparkNode.Initialize(sparkNode.GetPlayerId(), sparkNode.childNode, sparkNode.SurfaceOffset / scale, Fix.Zero, boulderSrr, scale, skipInit: true);
 		}
-		else if ((bool)component2)
+		else if ((bool)spikeAttack)
 		{
-			component2.transform.parent = boulderSrr.transform;
-			FixTransform component6 = component2.GetComponent<FixTransform>();
-			Fix scale2 = component6.Scale;
-			component6.rotation = boulderSrr.GetGroundBody().rotation + Fix.Pi;
-			component2.Initialize(component6.position - component6.up * (Fix)1000L, component2.SurfaceOffset / scale2, boulderSrr, scale2, init: true, init2: true);
+			spikeAttack.transform.parent = boulderSrr.transform;
+			FixTransform spikeFixTrans = spikeAttack.GetComponent<FixTransform>();
+			Fix spikeScale = spikeFixTrans.Scale;
+			spikeFixTrans.rotation = boulderSrr.GetGroundBody().rotation + Fix.Pi;
+			spikeAttack.Initialize(spikeFixTrans.position - spikeFixTrans.up * (Fix)1000L, spikeAttack.SurfaceOffset / spikeScale, boulderSrr, spikeScale, init: true, init2: true);
 		}
-		else if ((bool)component3)
+		else if ((bool)rocketEngine)
 		{
-			component3.transform.parent = boulderSrr.transform;
-			FixTransform component7 = component3.GetComponent<FixTransform>();
-			Fix scale3 = component7.Scale;
-			component7.rotation = boulderSrr.GetGroundBody().rotation + Fix.PiOver2 + (facingRight ? Fix.Zero : Fix.Pi);
-			int key2 = DetPhysics.Get().boxes.ColliderIndex(component3.gameObject.GetInstanceID());
-			DetPhysics.Get().boxes.physicsBodies[key2].orientation = component7.rotation;
-			component3.RocketEngineInit(boulderSrr, component3.SurfaceOffset / scale3, component7.position + component7.up * (Fix)1000L, scale3, component3.ownerId, true, true);
+			rocketEngine.transform.parent = boulderSrr.transform;
+			FixTransform rocketFixTrans = rocketEngine.GetComponent<FixTransform>();
+			Fix rocketScale = rocketFixTrans.Scale;
+			rocketFixTrans.rotation = boulderSrr.GetGroundBody().rotation + Fix.PiOver2 + (facingRight ? Fix.Zero : Fix.Pi);
+			int rocketColliderIndex = DetPhysics.Get().boxes.ColliderIndex(rocketEngine.gameObject.GetInstanceID());
+			DetPhysics.Get().boxes.physicsBodies[rocketColliderIndex].orientation = rocketFixTrans.rotation;
+			rocketEngine.RocketEngineInit(boulderSrr, rocketEngine.SurfaceOffset / rocketScale, rocketFixTrans.position + rocketFixTrans.up * (Fix)1000L, rocketScale, rocketEngine.ownerId, true, true);
 		}
 	}
 
@@ -705,15 +705,15 @@ public class MachoThrow2 : MonoUpdatable, IAbilityComponent
 		Vec2 position = heldPos();
 		heldBoulder = FixTransform.InstantiateFixed(boulderPrefab, position);
 		heldBoulder.hitbox.position = heldPos();
-		StickyRoundedRectangle component = heldBoulder.GetComponent<StickyRoundedRectangle>();
-		component.platformType = boulderType;
-		SpriteRenderer component2 = heldBoulder.GetComponent<SpriteRenderer>();
-		component2.sprite = boulderDummy.sprite;
-		component2.color = boulderDummy.color;
+		StickyRoundedRectangle boulderPlatform = heldBoulder.GetComponent<StickyRoundedRectangle>();
+		boulderPlatform.platformType = boulderType;
+		SpriteRenderer boulderRenderer = heldBoulder.GetComponent<SpriteRenderer>();
+		boulderRenderer.sprite = boulderDummy.sprite;
+		boulderRenderer.color = boulderDummy.color;
 		heldBoulder.hitbox.Scale = body.fixtrans.Scale;
 		ringBuffer.Add(heldBoulder);
 		heldBoulder.hitbox.ManualInit();
-		attachPickupedAttachableToBoulder(component);
+		attachPickupedAttachableToBoulder(boulderPlatform);
 	}
 
 	private void Fire(bool quickThrow)
@@ -730,12 +730,12 @@ public class MachoThrow2 : MonoUpdatable, IAbilityComponent
 			dPhysicsRoundedRect.ManualInit();
 			// Scale is set again after ManualInit, which may reset it during initialization.
 			dPhysicsRoundedRect.Scale = body.fixtrans.Scale;
-			StickyRoundedRectangle component = dPhysicsRoundedRect.GetComponent<StickyRoundedRectangle>();
-			component.platformType = boulderType;
-			SpriteRenderer component2 = dPhysicsRoundedRect.GetComponent<SpriteRenderer>();
-			component2.sprite = boulderDummy.sprite;
-			component2.color = boulderDummy.color;
-			attachPickupedAttachableToBoulder(component);
+			StickyRoundedRectangle boulderPlatform = dPhysicsRoundedRect.GetComponent<StickyRoundedRectangle>();
+			boulderPlatform.platformType = boulderType;
+			SpriteRenderer boulderRenderer = dPhysicsRoundedRect.GetComponent<SpriteRenderer>();
+			boulderRenderer.sprite = boulderDummy.sprite;
+			boulderRenderer.color = boulderDummy.color;
+			attachPickupedAttachableToBoulder(boulderPlatform);
 		}
 		else
 		{
@@ -750,36 +750,36 @@ public class MachoThrow2 : MonoUpdatable, IAbilityComponent
 		}
 		boulder.Drop();
 		AudioManager.Get().Play("throwBoulder");
-		Vec2 vec = (quickThrow ? Vec2.right : Vec2.NormalizedSafe(minThrowVector));
-		Vec2 vec2 = player.AimVector();
+		Vec2 minThrowDir = (quickThrow ? Vec2.right : Vec2.NormalizedSafe(minThrowVector));
+		Vec2 throwDir = player.AimVector();
 		// With no aim input, the throw goes forward along the ground in the direction the player
 		// faces.
-		if (vec2 == Vec2.zero)
+		if (throwDir == Vec2.zero)
 		{
-			vec2 = body.right * (facingRight ? Fix.One : (-Fix.One));
+			throwDir = body.right * (facingRight ? Fix.One : (-Fix.One));
 		}
-		if (Vec2.Dot(body.up, vec2) < Vec2.Dot(vec, Vec2.up))
+		if (Vec2.Dot(body.up, throwDir) < Vec2.Dot(minThrowDir, Vec2.up))
 		{
-			if (Vec2.Dot(body.right, vec2) < Fix.Zero)
+			if (Vec2.Dot(body.right, throwDir) < Fix.Zero)
 			{
-				vec.x *= -Fix.One;
-				vec2 = Vec2.ComplexMul(vec, body.right);
+				minThrowDir.x *= -Fix.One;
+				throwDir = Vec2.ComplexMul(minThrowDir, body.right);
 			}
 			else
 			{
-				vec2 = Vec2.ComplexMul(vec, body.right);
+				throwDir = Vec2.ComplexMul(minThrowDir, body.right);
 			}
 		}
 		// The quick throw grows stronger with each pickup sprite already played. For example, with
 		// quickThrowStr 5, quickThrowChargeScaling 1 and 3 sprites, the strength is 8. The charged
 		// throw always uses throwSpeed.
-		Fix right = (quickThrow ? (quickThrowStr + (Fix)(long)animator.getNumberOfPassedSprites() * quickThrowChargeScaling) : throwSpeed);
+		Fix throwStrength = (quickThrow ? (quickThrowStr + (Fix)(long)animator.getNumberOfPassedSprites() * quickThrowChargeScaling) : throwSpeed);
 		// The scale bonus is (scale + p - 1) / p, which equals 1 at scale 1. A larger p makes it
 		// depend less on scale. For example, with p 2 and scale 3, the bonus is 2.
-		Fix fix = (hurtbox.Scale + (proportionOfExtraStrFromScale - Fix.One)) / proportionOfExtraStrFromScale;
+		Fix scaleBonus = (hurtbox.Scale + (proportionOfExtraStrFromScale - Fix.One)) / proportionOfExtraStrFromScale;
 		// Multiplying by inverseMass makes the result a velocity for the given impulse-like
 		// strength.
-		dPhysicsRoundedRect.velocity = vec2 * right * fix * dPhysicsRoundedRect.inverseMass;
+		dPhysicsRoundedRect.velocity = throwDir * throwStrength * scaleBonus * dPhysicsRoundedRect.inverseMass;
 		dPhysicsRoundedRect.angularVelocity = ((!facingRight) ? rotationVelOnThrow : (-rotationVelOnThrow));
 		boulderDummy.gameObject.SetActive(value: false);
 		heldBoulder = null;
@@ -787,23 +787,23 @@ public class MachoThrow2 : MonoUpdatable, IAbilityComponent
 
 	private void OnDrawGizmos()
 	{
-		Vec2 lhs = Vec2.NormalizedSafe(minThrowVector);
+		Vec2 minThrowDir = Vec2.NormalizedSafe(minThrowVector);
 		if (player != null)
 		{
-			Vec2 rhs = player.AimVector();
-			if (Vec2.Dot(body.up, rhs) < Vec2.Dot(lhs, Vec2.up))
+			Vec2 throwDir = player.AimVector();
+			if (Vec2.Dot(body.up, throwDir) < Vec2.Dot(minThrowDir, Vec2.up))
 			{
-				if (Vec2.Dot(body.right, rhs) < Fix.Zero)
+				if (Vec2.Dot(body.right, throwDir) < Fix.Zero)
 				{
-					lhs.x *= -Fix.One;
-					rhs = Vec2.ComplexMul(lhs, body.right);
+					minThrowDir.x *= -Fix.One;
+					throwDir = Vec2.ComplexMul(minThrowDir, body.right);
 				}
 				else
 				{
-					rhs = Vec2.ComplexMul(lhs, body.right);
+					throwDir = Vec2.ComplexMul(minThrowDir, body.right);
 				}
 			}
-			UnityEngine.Debug.DrawLine((Vector3)heldPos(), (Vector3)heldPos() + (Vector3)rhs * 10f);
+			UnityEngine.Debug.DrawLine((Vector3)heldPos(), (Vector3)heldPos() + (Vector3)throwDir * 10f);
 		}
 		for (int i = 0; i < dummyPositionsPrepareThrow.Length; i++)
 		{
@@ -813,37 +813,37 @@ public class MachoThrow2 : MonoUpdatable, IAbilityComponent
 
 	private Vec2 firePos()
 	{
-		Vec2 lhs = projectileSpawnPos * body.fixtrans.Scale;
-		lhs.x = (facingRight ? lhs.x : (-lhs.x));
-		return body.position + Vec2.ComplexMul(body.right, lhs);
+		Vec2 spawnOffset = projectileSpawnPos * body.fixtrans.Scale;
+		spawnOffset.x = (facingRight ? spawnOffset.x : (-spawnOffset.x));
+		return body.position + Vec2.ComplexMul(body.right, spawnOffset);
 	}
 
 	private Vec2 quickThrowFirePos()
 	{
 		int numberOfPassedSprites = animator.getNumberOfPassedSprites();
-		Vec2 lhs = projectileSpawnPos_low * body.fixtrans.Scale;
+		Vec2 spawnOffset = projectileSpawnPos_low * body.fixtrans.Scale;
 		// Early in the quick throw, the boulder spawns low, at projectileSpawnPos_low. Later it
 		// spawns at the current hand position. That position is not multiplied by scale here.
 		if (numberOfPassedSprites > spritesBeforeWeSwapToDummyPosition)
 		{
-			lhs = currentDummyPos;
+			spawnOffset = currentDummyPos;
 		}
-		lhs.x = (facingRight ? lhs.x : (-lhs.x));
-		return body.position + Vec2.ComplexMul(body.right, lhs);
+		spawnOffset.x = (facingRight ? spawnOffset.x : (-spawnOffset.x));
+		return body.position + Vec2.ComplexMul(body.right, spawnOffset);
 	}
 
 	private Vec2 heldPos()
 	{
-		Vec2 vec = currentDummyPos * body.fixtrans.Scale;
-		vec.x = (facingRight ? vec.x : (-vec.x));
+		Vec2 holdOffset = currentDummyPos * body.fixtrans.Scale;
+		holdOffset.x = (facingRight ? holdOffset.x : (-holdOffset.x));
 		if (heldBoulder != null)
 		{
 			// When a boulder is held, the hold point is raised to allow for its extra size and for
 			// the longer reach of a scaled player, so the boulder rests on the hands and not
 			// inside the body.
-			vec.y += boulderPrefab.hitbox.radius * (heldBoulder.hitbox.Scale - Fix.One) + distfromGroundToHands * (body.fixtrans.Scale - Fix.One);
+			holdOffset.y += boulderPrefab.hitbox.radius * (heldBoulder.hitbox.Scale - Fix.One) + distfromGroundToHands * (body.fixtrans.Scale - Fix.One);
 		}
-		return body.position + Vec2.ComplexMul(body.right, vec);
+		return body.position + Vec2.ComplexMul(body.right, holdOffset);
 	}
 
 	public void ExitAbility(AbilityExitInfo exitInfo)

@@ -1751,7 +1751,7 @@ public class NetworkTools
             compressedReplay.Add(data[2]);
             compressedReplay.Add(data[3]);
         }
-        uint test2 = 0;
+        uint joystickChangeMask = 0;
         byte lastV = current.p1.joystickAngle;
         // A bit is set where the angle differs from the frame before, or from current for frame 0.
         // For example, current 5 and angles 5, 5, 9, 9, 3 set bits 2 and 4.
@@ -1760,15 +1760,15 @@ public class NetworkTools
             if (replay[i + replayIndex].p1.joystickAngle != lastV)
             {
                 uint pot = (uint)1 << i;
-                test2 |= pot;
+                joystickChangeMask |= pot;
                 lastV = replay[i + replayIndex].p1.joystickAngle;
             }
         }
-        byte[] data2 = BitConverter.GetBytes(test2);
-        compressedReplay.Add(data2[0]);
-        compressedReplay.Add(data2[1]);
-        compressedReplay.Add(data2[2]);
-        compressedReplay.Add(data2[3]);
+        byte[] joystickMaskBytes = BitConverter.GetBytes(joystickChangeMask);
+        compressedReplay.Add(joystickMaskBytes[0]);
+        compressedReplay.Add(joystickMaskBytes[1]);
+        compressedReplay.Add(joystickMaskBytes[2]);
+        compressedReplay.Add(joystickMaskBytes[3]);
         // Resetting lastV makes this pass find the same changes as the mask pass. It therefore
         // emits exactly one byte per set bit, in frame order.
         lastV = current.p1.joystickAngle;
@@ -1958,7 +1958,7 @@ public class NetworkTools
             compressedReplay.Add(data[2]);
             compressedReplay.Add(data[3]);
         }
-        uint test2 = 0;
+        uint joystickChangeMask = 0;
         // Change detection for p2's angle starts from the previous block's last value, as for p1.
         byte lastV = current.p2.joystickAngle;
         for (int i = 0; i < 32; i++)
@@ -1966,15 +1966,15 @@ public class NetworkTools
             if (replay[i + replayIndex].p2.joystickAngle != lastV)
             {
                 uint pot = (uint)1 << i;
-                test2 |= pot;
+                joystickChangeMask |= pot;
                 lastV = replay[i + replayIndex].p2.joystickAngle;
             }
         }
-        byte[] data2 = BitConverter.GetBytes(test2);
-        compressedReplay.Add(data2[0]);
-        compressedReplay.Add(data2[1]);
-        compressedReplay.Add(data2[2]);
-        compressedReplay.Add(data2[3]);
+        byte[] joystickMaskBytes = BitConverter.GetBytes(joystickChangeMask);
+        compressedReplay.Add(joystickMaskBytes[0]);
+        compressedReplay.Add(joystickMaskBytes[1]);
+        compressedReplay.Add(joystickMaskBytes[2]);
+        compressedReplay.Add(joystickMaskBytes[3]);
         lastV = current.p2.joystickAngle;
         for (int i = 0; i < 32; i++)
         {
@@ -2162,7 +2162,7 @@ public class NetworkTools
             compressedReplay.Add(data[2]);
             compressedReplay.Add(data[3]);
         }
-        uint test2 = 0;
+        uint joystickChangeMask = 0;
         // Change detection for p3's angle starts from the previous block's last value, as for p1.
         byte lastV = current.p3.joystickAngle;
         for (int i = 0; i < 32; i++)
@@ -2170,15 +2170,15 @@ public class NetworkTools
             if (replay[i + replayIndex].p3.joystickAngle != lastV)
             {
                 uint pot = (uint)1 << i;
-                test2 |= pot;
+                joystickChangeMask |= pot;
                 lastV = replay[i + replayIndex].p3.joystickAngle;
             }
         }
-        byte[] data2 = BitConverter.GetBytes(test2);
-        compressedReplay.Add(data2[0]);
-        compressedReplay.Add(data2[1]);
-        compressedReplay.Add(data2[2]);
-        compressedReplay.Add(data2[3]);
+        byte[] joystickMaskBytes = BitConverter.GetBytes(joystickChangeMask);
+        compressedReplay.Add(joystickMaskBytes[0]);
+        compressedReplay.Add(joystickMaskBytes[1]);
+        compressedReplay.Add(joystickMaskBytes[2]);
+        compressedReplay.Add(joystickMaskBytes[3]);
         lastV = current.p3.joystickAngle;
         for (int i = 0; i < 32; i++)
         {
@@ -2366,7 +2366,7 @@ public class NetworkTools
             compressedReplay.Add(data[2]);
             compressedReplay.Add(data[3]);
         }
-        uint test2 = 0;
+        uint joystickChangeMask = 0;
         // Change detection for p4's angle starts from the previous block's last value, as for p1.
         byte lastV = current.p4.joystickAngle;
         for (int i = 0; i < 32; i++)
@@ -2374,15 +2374,15 @@ public class NetworkTools
             if (replay[i + replayIndex].p4.joystickAngle != lastV)
             {
                 uint pot = (uint)1 << i;
-                test2 |= pot;
+                joystickChangeMask |= pot;
                 lastV = replay[i + replayIndex].p4.joystickAngle;
             }
         }
-        byte[] data2 = BitConverter.GetBytes(test2);
-        compressedReplay.Add(data2[0]);
-        compressedReplay.Add(data2[1]);
-        compressedReplay.Add(data2[2]);
-        compressedReplay.Add(data2[3]);
+        byte[] joystickMaskBytes = BitConverter.GetBytes(joystickChangeMask);
+        compressedReplay.Add(joystickMaskBytes[0]);
+        compressedReplay.Add(joystickMaskBytes[1]);
+        compressedReplay.Add(joystickMaskBytes[2]);
+        compressedReplay.Add(joystickMaskBytes[3]);
         lastV = current.p4.joystickAngle;
         for (int i = 0; i < 32; i++)
         {

@@ -33,45 +33,45 @@ public partial class POCHandler : MonoUpdatable
     {
         Updater.RegisterUpdatable(this);
         Shader.SetGlobalFloat("_Timestop01", 1f);
-        string[] array = Environment.GetCommandLineArgs();
+        string[] args = Environment.GetCommandLineArgs();
         localPlayerId = 1;
         // Counts the IPn= arguments, one player each; zero falls back to a four-player local default
         // with player 1.
-        int num = 0;
-        for (int i = 0; i < array.Length; i++)
+        int playerCount = 0;
+        for (int i = 0; i < args.Length; i++)
         {
-            if (array[i].StartsWith("IP1="))
+            if (args[i].StartsWith("IP1="))
             {
-                num++;
+                playerCount++;
             }
-            else if (array[i].StartsWith("IP2="))
+            else if (args[i].StartsWith("IP2="))
             {
-                num++;
+                playerCount++;
             }
-            else if (array[i].StartsWith("IP3="))
+            else if (args[i].StartsWith("IP3="))
             {
-                num++;
+                playerCount++;
             }
-            else if (array[i].StartsWith("IP4="))
+            else if (args[i].StartsWith("IP4="))
             {
-                num++;
+                playerCount++;
             }
-            else if (array[i].StartsWith("PLAYERID="))
+            else if (args[i].StartsWith("PLAYERID="))
             {
                 // Throws on a non-numeric PLAYERID value, since int.Parse is used.
-                localPlayerId = int.Parse(array[i].Substring("PLAYERID=".Length));
+                localPlayerId = int.Parse(args[i].Substring("PLAYERID=".Length));
             }
         }
-        if (num == 0)
+        if (playerCount == 0)
         {
-            num = 4;
+            playerCount = 4;
             localPlayerId = 1;
         }
 
         // Colors are assigned by list position, so more than four players would index past the
         // four-slot colors array.
         List<Player> playerList = PlayerHandler.Get().PlayerList();
-        for (int i = playerList.Count; i < num; i++)
+        for (int i = playerList.Count; i < playerCount; i++)
         {
             // Only this machine's player (PLAYERID=) is local, on keyboard and mouse.
             Player player = new Player(i + 1, i);
@@ -166,16 +166,16 @@ public partial class POCHandler : MonoUpdatable
     /// </summary>
     public static List<FixTransform> FindPlayerSpawns(GameObject playerSpawnRoot)
     {
-        List<FixTransform> list = new List<FixTransform>();
+        List<FixTransform> spawns = new List<FixTransform>();
         FixTransform[] componentsInChildren = playerSpawnRoot.GetComponentsInChildren<FixTransform>();
         for (int i = 0; i < componentsInChildren.Length; i++)
         {
             if (componentsInChildren[i].CompareTag("PlayerSpawn"))
             {
-                list.Add(componentsInChildren[i]);
+                spawns.Add(componentsInChildren[i]);
             }
         }
-        return list;
+        return spawns;
     }
 
     /// <summary>
@@ -184,26 +184,26 @@ public partial class POCHandler : MonoUpdatable
     /// </summary>
     public static List<SlimeController> Spawnplayers(GameObject playerSpawnsRoot, GameObject playerPrefab, GameObject abilityRootObject, List<GameObject> AbilityReadyIndicators)
     {
-        List<FixTransform> list = FindPlayerSpawns(playerSpawnsRoot);
-        List<Player> list2 = new List<Player>();
+        List<FixTransform> spawns = FindPlayerSpawns(playerSpawnsRoot);
+        List<Player> sortedPlayers = new List<Player>();
 
         for (int i = 0; i < PlayerHandler.Get().PlayerList().Count; i++)
         {
-            list2.Add(PlayerHandler.Get().PlayerList()[i]);
+            sortedPlayers.Add(PlayerHandler.Get().PlayerList()[i]);
         }
-        list2.Sort(new TeamSorter());
+        sortedPlayers.Sort(new TeamSorter());
 
-        List<SlimeController> list3 = new List<SlimeController>();
-        for (int j = 0; j < list2.Count && j < list.Count; j++)
+        List<SlimeController> spawnedSlimes = new List<SlimeController>();
+        for (int j = 0; j < sortedPlayers.Count && j < spawns.Count; j++)
         {
-            GameObject gameObject = FixTransform.InstantiateFixed(playerPrefab, list[j].position);
-            gameObject.transform.parent = playerSpawnsRoot.transform;
-            list2[j].SpawnPosition = list[j].position;
-            SlimeController component = gameObject.GetComponent<SlimeController>();
-            int id = list2[j].Id;
-            component.playerNumber = id;
+            GameObject slimeObject = FixTransform.InstantiateFixed(playerPrefab, spawns[j].position);
+            slimeObject.transform.parent = playerSpawnsRoot.transform;
+            sortedPlayers[j].SpawnPosition = spawns[j].position;
+            SlimeController slimeController = slimeObject.GetComponent<SlimeController>();
+            int id = sortedPlayers[j].Id;
+            slimeController.playerNumber = id;
 
-            component.GetPlayerSprite().material = list2[j].Color;
+            slimeController.GetPlayerSprite().material = sortedPlayers[j].Color;
 
             // Ability and indicator storage is fixed at three slots, matching the three icon slots
             // filled with null below.
@@ -211,39 +211,39 @@ public partial class POCHandler : MonoUpdatable
             var abilityReadyIndicators = new AbilityReadyIndicator[3];
 
             List<AbilityMonoBehaviour> abilitiesOfCurrentPlayer = new List<AbilityMonoBehaviour>();
-            list2[j].AbilityIcons = new List<Sprite>(3);
+            sortedPlayers[j].AbilityIcons = new List<Sprite>(3);
             for (int i = 0; i < 3; i++)
             {
-                list2[j].AbilityIcons.Add(null);
+                sortedPlayers[j].AbilityIcons.Add(null);
             }
 
-            list2[j].CurrentAbilities = new List<GameObject>();
-            for (int k = 0; k < list2[j].Abilities.Count; k++)
+            sortedPlayers[j].CurrentAbilities = new List<GameObject>();
+            for (int k = 0; k < sortedPlayers[j].Abilities.Count; k++)
             {
                 // A RandomAbility entry is replaced by a freshly rolled ability; its icon and
                 // spawned instance are recorded instead of the prefab.
-                var randomAbility = list2[j].Abilities[k].GetComponent<RandomAbility>();
+                var randomAbility = sortedPlayers[j].Abilities[k].GetComponent<RandomAbility>();
                 if (randomAbility != null)
                 {
                     var rndAbility = RandomAbility.GetRandomAbilityPrefab(randomAbility.abilityIcons, randomAbility.abilityIcons_demo);
-                    list2[j].AbilityIcons[k] = rndAbility.sprite;
+                    sortedPlayers[j].AbilityIcons[k] = rndAbility.sprite;
                     GameObject prefab = FixTransform.InstantiateFixed(rndAbility.associatedGameObject, Vec2.zero);
                     prefab.transform.parent = abilityRootObject.transform;
                     // Ability instances start inactive and parented under the ability root until
                     // the slime activates them.
                     prefab.SetActive(value: false);
-                    list2[j].CurrentAbilities.Add(prefab);
+                    sortedPlayers[j].CurrentAbilities.Add(prefab);
                     abilitiesOfCurrentPlayer.Add(prefab.GetComponent<AbilityMonoBehaviour>());
                 }
                 else
                 {
-                    GameObject prefab = FixTransform.InstantiateFixed(list2[j].Abilities[k], Vec2.zero);
+                    GameObject prefab = FixTransform.InstantiateFixed(sortedPlayers[j].Abilities[k], Vec2.zero);
                     prefab.transform.parent = abilityRootObject.transform;
                     prefab.SetActive(value: false);
                     abilityMonoBehaviours.Add(prefab.GetComponent<AbilityMonoBehaviour>());
                     // Unlike the random branch, this stores the prefab itself in CurrentAbilities,
                     // not the spawned instance.
-                    list2[j].CurrentAbilities.Add(list2[j].Abilities[k]);
+                    sortedPlayers[j].CurrentAbilities.Add(sortedPlayers[j].Abilities[k]);
                     abilitiesOfCurrentPlayer.Add(abilityMonoBehaviours[abilityMonoBehaviours.Count - 1]);
                 }
             }
@@ -255,23 +255,23 @@ public partial class POCHandler : MonoUpdatable
                 // new slime and starts hidden.
                 abilityReadyIndicators[l] = Instantiate(AbilityReadyIndicators[l].GetComponent<AbilityReadyIndicator>(), playerSpawnsRoot.transform);
                 abilityReadyIndicators[l].Init();
-                abilityReadyIndicators[l].GetComponent<FollowTransform>().Leader = gameObject.transform;
+                abilityReadyIndicators[l].GetComponent<FollowTransform>().Leader = slimeObject.transform;
                 abilityReadyIndicators[l].gameObject.SetActive(false);
 
-                if (l < list2[j].AbilityIcons.Count)
+                if (l < sortedPlayers[j].AbilityIcons.Count)
                 {
-                    abilityReadyIndicators[l].SetSprite(list2[j].AbilityIcons[l], true);
+                    abilityReadyIndicators[l].SetSprite(sortedPlayers[j].AbilityIcons[l], true);
                 }
             }
 
-            component.abilities = abilitiesOfCurrentPlayer;
-            component.AbilityReadyIndicators = abilityReadyIndicators;
+            slimeController.abilities = abilitiesOfCurrentPlayer;
+            slimeController.AbilityReadyIndicators = abilityReadyIndicators;
 
-            list3.Add(component);
+            spawnedSlimes.Add(slimeController);
             // Each spawned player starts the round with one living body and no clones.
             PlayerHandler.Get().GetPlayer(id).playersAndClonesStillAlive = 1;
         }
-        return list3;
+        return spawnedSlimes;
     }
 
     public class TeamSorter : IComparer<Player>

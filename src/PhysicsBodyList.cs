@@ -61,19 +61,19 @@ public class PhysicsBodyList<T>
 	/// </summary>
 	public void RemoveCollider(PhysicsParent obj)
 	{
-		int num = this.instanceIdToColliderIndex[obj.instanceId];
+		int removedIndex = this.instanceIdToColliderIndex[obj.instanceId];
 		this.instanceIdToColliderIndex.Remove(obj.instanceId);
-		if (this.nrOfColliders - num - 1 < 0)
+		if (this.nrOfColliders - removedIndex - 1 < 0)
 		{
 			return;
 		}
-		for (int i = num + 1; i < this.nrOfColliders; i++)
+		for (int i = removedIndex + 1; i < this.nrOfColliders; i++)
 		{
 			this.instanceIdToColliderIndex[this.physicsParents[i].instanceId] -= 1;
 		}
-		Array.Copy(this.colliders, num + 1, this.colliders, num, this.nrOfColliders - num - 1);
-		Array.Copy(this.physicsParents, num + 1, this.physicsParents, num, this.nrOfColliders - num - 1);
-		Array.Copy(this.physicsBodies, num + 1, this.physicsBodies, num, this.nrOfColliders - num - 1);
+		Array.Copy(this.colliders, removedIndex + 1, this.colliders, removedIndex, this.nrOfColliders - removedIndex - 1);
+		Array.Copy(this.physicsParents, removedIndex + 1, this.physicsParents, removedIndex, this.nrOfColliders - removedIndex - 1);
+		Array.Copy(this.physicsBodies, removedIndex + 1, this.physicsBodies, removedIndex, this.nrOfColliders - removedIndex - 1);
 		this.nrOfColliders--;
 		this.colliders[this.nrOfColliders] = default(T);
 		this.physicsParents[this.nrOfColliders] = default(PhysicsParent);
@@ -90,9 +90,9 @@ public class PhysicsBodyList<T>
 
 	public void UpdateBody(PhysicsParent obj, T collider, PhysicsBody body)
 	{
-		int num = this.instanceIdToColliderIndex[obj.instanceId];
-		this.colliders[num] = collider;
-		this.physicsBodies[num] = body;
+		int index = this.instanceIdToColliderIndex[obj.instanceId];
+		this.colliders[index] = collider;
+		this.physicsBodies[index] = body;
 	}
 
 	public bool ContainsParent(int instanceId)

@@ -41,13 +41,13 @@ public class Player
 		}
 		// A negative result means the caller ranks below the current setter, so the write is
 		// dropped.
-		int num = comparePriority(controller, positionSetterThisFrame);
-		if (num <= 0 && num != 0)
+		int priorityDiff = comparePriority(controller, positionSetterThisFrame);
+		if (priorityDiff <= 0 && priorityDiff != 0)
 		{
 			return;
 		}
-		bool num2 = positionSetterLastFrame == controller;
-		if (num > 0 || num2)
+		bool wasSetterLastFrame = positionSetterLastFrame == controller;
+		if (priorityDiff > 0 || wasSetterLastFrame)
 		{
 			positionSetterThisFrame = controller;
 			Position = pos;
@@ -60,19 +60,19 @@ public class Player
 	/// </summary>
 	private int comparePriority(SlimeController a, SlimeController b)
 	{
-		bool num = a != null && !a.IsDestroyed;
-		bool flag = b != null && !b.IsDestroyed;
-		if (!num)
+		bool aIsValid = a != null && !a.IsDestroyed;
+		bool bIsValid = b != null && !b.IsDestroyed;
+		if (!aIsValid)
 		{
 			return -1;
 		}
-		if (!flag && num)
+		if (!bIsValid && aIsValid)
 		{
 			return 1;
 		}
-		int count = a.abilities.Count;
-		int count2 = b.abilities.Count;
-		return count - count2;
+		int aCount = a.abilities.Count;
+		int bCount = b.abilities.Count;
+		return aCount - bCount;
 	}
 
 	private Fix scale = Fix.One;
@@ -285,9 +285,9 @@ public class Player
 		{
 			return true;
 		}
-		foreach (Gamepad item in Gamepad.all)
+		foreach (Gamepad gamepad in Gamepad.all)
 		{
-			if (item.deviceId == inputDevice.deviceId)
+			if (gamepad.deviceId == inputDevice.deviceId)
 			{
 				return true;
 			}
@@ -623,28 +623,28 @@ public class Player
 			{
 				if (UsesMouse)
 				{
-					Vec2 zero = Vec2.zero;
+					Vec2 wasdVector = Vec2.zero;
 					if (w_IS_DOWN)
 					{
-						zero.y += Fix.One;
+						wasdVector.y += Fix.One;
 					}
 					if (s_IS_DOWN)
 					{
-						zero.y -= Fix.One;
+						wasdVector.y -= Fix.One;
 					}
 					if (d_IS_DOWN)
 					{
-						zero.x += Fix.One;
+						wasdVector.x += Fix.One;
 					}
 					if (a_IS_DOWN)
 					{
-						zero.x -= Fix.One;
+						wasdVector.x -= Fix.One;
 					}
-					if (zero.x == 0L && zero.y == 0L)
+					if (wasdVector.x == 0L && wasdVector.y == 0L)
 					{
 						return Vec2.zero;
 					}
-					return zero;
+					return wasdVector;
 				}
 				return inputVectors[(int)joystickAngleByte];
 			}
@@ -677,9 +677,9 @@ public class Player
 			inputVectors[0] = Vec2.zero;
 			for (int i = 1; i < inputVectors.Length; i++)
 			{
-				int num = i - 1;
-				Fix fix = Fix.PiTimes2 * ((Fix)num / 255f);
-				inputVectors[i] = new Vec2(Fix.Cos(fix), Fix.Sin(fix));
+				int step = i - 1;
+				Fix angle = Fix.PiTimes2 * ((Fix)step / 255f);
+				inputVectors[i] = new Vec2(Fix.Cos(angle), Fix.Sin(angle));
 			}
 		}
 

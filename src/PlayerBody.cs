@@ -160,14 +160,14 @@ public class PlayerBody : MonoUpdatable
 		{
 			// Only the change since the last step is sent, so a constant velocity adds no extra
 			// pull.
-			Vec2 vec = selfImposedVelocity - prevImposedVel;
-			vec += Vec2.down * DetPhysics.Get().playerGravity;
-			Vec2 vec2 = externalVelocity - prevExternalVel;
+			Vec2 imposedChange = selfImposedVelocity - prevImposedVel;
+			imposedChange += Vec2.down * DetPhysics.Get().playerGravity;
+			Vec2 externalChange = externalVelocity - prevExternalVel;
 			if (ignoreGravityWhenRoped)
 			{
-				vec.y = Fix.Zero;
+				imposedChange.y = Fix.Zero;
 			}
-			ropeBody.SetForce(vec + vec2 + extraSwingForce, topAttachment);
+			ropeBody.SetForce(imposedChange + externalChange + extraSwingForce, topAttachment);
 			extraSwingForce = Vec2.zero;
 		}
 		prevPosition = fixtrans.position;
@@ -184,8 +184,8 @@ public class PlayerBody : MonoUpdatable
 			Player player = PlayerHandler.Get().GetPlayer(idHolder.GetPlayerId());
 			if (player.Id == ropeBody.ownerId && ((physics != null && !physics.IsGrounded() && !physics.jumpedThisFrame) || physics == null) && player.jumpButton_PressedThisFrame())
 			{
-				int num = (topAttachment ? 0 : (ropeBody.segmentCount - 1));
-				selfImposedVelocity = (ropeBody.segment[num] - ropeBody.segmentPrev[num]) / GameTime.FixedTimeStep;
+				int endIndex = (topAttachment ? 0 : (ropeBody.segmentCount - 1));
+				selfImposedVelocity = (ropeBody.segment[endIndex] - ropeBody.segmentPrev[endIndex]) / GameTime.FixedTimeStep;
 				AttachRope(null, topAttachment);
 				AudioManager.Get().Play("hookshotLetGo");
 			}
@@ -199,14 +199,14 @@ public class PlayerBody : MonoUpdatable
 			position += Velocity * GameTime.FixedDeltaTime(idHolder, SimDeltaTime);
 			if (ropeBody.hasBeenDettached)
 			{
-				int num2 = (topAttachment ? 0 : (ropeBody.segmentCount - 1));
-				ropeBody.segment[num2] = position;
+				int endIndex = (topAttachment ? 0 : (ropeBody.segmentCount - 1));
+				ropeBody.segment[endIndex] = position;
 				AttachRope(null, topAttachment);
 			}
 			else if (!ropeBody.hookHasArrived)
 			{
-				int num3 = (topAttachment ? 0 : (ropeBody.segmentCount - 1));
-				ropeBody.segment[num3] = position;
+				int endIndex = (topAttachment ? 0 : (ropeBody.segmentCount - 1));
+				ropeBody.segment[endIndex] = position;
 				ropeBody.SetTimeInAir(Fix.Zero, topAttachment);
 				ropeBody.SetMass01(Fix.One, topAttachment, Fix.One);
 				ropeBody.SetForce(Vec2.zero, topAttachment);
@@ -222,28 +222,28 @@ public class PlayerBody : MonoUpdatable
 			}
 			else
 			{
-				int num4 = (topAttachment ? 0 : (ropeBody.segmentCount - 1));
+				int endIndex = (topAttachment ? 0 : (ropeBody.segmentCount - 1));
 				// Adds the step to the air-time counter of whichever rope end this is.
-				Fix fix = ((!topAttachment) ? (ropeBody.timeInAir_end += SimDeltaTime) : (ropeBody.timeInAir_start += SimDeltaTime));
+				Fix airTime = ((!topAttachment) ? (ropeBody.timeInAir_end += SimDeltaTime) : (ropeBody.timeInAir_start += SimDeltaTime));
 				ropeBody.SetMass01((RopePlayerMass01 == Fix.Zero) ? 0.5 : RopePlayerMass01, topAttachment, Fix.One);
 				// The player's share of the length correction grows from 0 to 1 over half a second
 				// of air time. When gravity is ignored on the rope, that share is fixed at one
 				// minus the rope mass.
-				Fix fix2 = Fix.Clamp01(fix * 2L);
+				Fix playerShare = Fix.Clamp01(airTime * 2L);
 				if (ignoreGravityWhenRoped)
 				{
-					fix2 = Fix.One - RopePlayerMass01;
+					playerShare = Fix.One - RopePlayerMass01;
 				}
-				Vec2 vec = ropeBody.segment[num4] - position;
-				Fix fix3 = Vec2.Magnitude(vec);
-				if (fix3 != Fix.Zero)
+				Vec2 toSegment = ropeBody.segment[endIndex] - position;
+				Fix distance = Vec2.Magnitude(toSegment);
+				if (distance != Fix.Zero)
 				{
 					// Splits the gap between the segment separation and the current distance. The
 					// rope end moves by the other part and the player by this share.
-					Fix fix4 = ropeBody.segmentSeparation - fix3;
-					Vec2 vec2 = vec / fix3;
-					ropeBody.segment[num4] += fix4 * vec2 * (Fix.One - fix2);
-					position -= fix4 * vec2 * fix2;
+					Fix lengthError = ropeBody.segmentSeparation - distance;
+					Vec2 direction = toSegment / distance;
+					ropeBody.segment[endIndex] += lengthError * direction * (Fix.One - playerShare);
+					position -= lengthError * direction * playerShare;
 				}
 			}
 			prevPlayerVel = Velocity;

@@ -40,8 +40,8 @@ public class QuickSpell : MonoUpdatable, IAbilityComponent
 		this.body.externalVelocity = Vec2.zero;
 		// Cast runs when the castAir animation ends; it then queues the exit animation.
 		this.animator.beginAnimThenDoAction(this.animData.GetAnimation("castAir"), new Action(this.Cast));
-		bool flag = !string.IsNullOrEmpty(this.AudioToPlayOnEnter);
-		if (flag)
+		bool hasEnterAudio = !string.IsNullOrEmpty(this.AudioToPlayOnEnter);
+		if (hasEnterAudio)
 		{
 			AudioManager.Get().Play(this.AudioToPlayOnEnter);
 		}
@@ -66,36 +66,36 @@ public class QuickSpell : MonoUpdatable, IAbilityComponent
 
 	private void Cast()
 	{
-		GameObject gameObject = null;
-		Revive component = base.GetComponent<Revive>();
-		bool flag = this.spell != null;
-		if (flag)
+		GameObject spellInstance = null;
+		Revive revive = base.GetComponent<Revive>();
+		bool hasSpell = this.spell != null;
+		if (hasSpell)
 		{
-			Vec2 vec = this.body.position + this.shockwaveOffset * this.player.Scale;
-			bool flag2 = component != null;
-			if (flag2)
+			Vec2 spawnPosition = this.body.position + this.shockwaveOffset * this.player.Scale;
+			bool clampToCamera = revive != null;
+			if (clampToCamera)
 			{
 				// Revive markers are kept at least 2 units inside the camera bounds so the respawn
 				// point stays reachable.
-				vec = SceneBounds.ClampInsideCameraMaxBounds(vec, new Vec2((Fix)2L, (Fix)2L));
+				spawnPosition = SceneBounds.ClampInsideCameraMaxBounds(spawnPosition, new Vec2((Fix)2L, (Fix)2L));
 			}
-			gameObject = FixTransform.InstantiateFixed(this.spell, vec);
-			IPlayerIdHolder component2 = gameObject.GetComponent<IPlayerIdHolder>();
-			if (component2 != null)
+			spellInstance = FixTransform.InstantiateFixed(this.spell, spawnPosition);
+			IPlayerIdHolder playerIdHolder = spellInstance.GetComponent<IPlayerIdHolder>();
+			if (playerIdHolder != null)
 			{
-				component2.SetPlayerId(this.playerInfo.playerId);
+				playerIdHolder.SetPlayerId(this.playerInfo.playerId);
 			}
-			IPhysicsCollider component3 = gameObject.GetComponent<IPhysicsCollider>();
+			IPhysicsCollider physicsCollider = spellInstance.GetComponent<IPhysicsCollider>();
 			// Revive spells keep their own collider scale instead of taking the player's scale.
-			bool flag3 = component3 != null && !base.GetComponent<Revive>();
-			if (flag3)
+			bool scaleCollider = physicsCollider != null && !base.GetComponent<Revive>();
+			if (scaleCollider)
 			{
-				component3.Scale = this.player.Scale;
+				physicsCollider.Scale = this.player.Scale;
 			}
-			Shockwave component4 = gameObject.GetComponent<Shockwave>();
-			if (component4 != null)
+			Shockwave shockwave = spellInstance.GetComponent<Shockwave>();
+			if (shockwave != null)
 			{
-				component4.SetScale(this.player.Scale);
+				shockwave.SetScale(this.player.Scale);
 			}
 		}
 		UnityEvent unityEvent = this.spellFunc;
@@ -103,21 +103,21 @@ public class QuickSpell : MonoUpdatable, IAbilityComponent
 		{
 			unityEvent.Invoke();
 		}
-		bool flag4 = component != null;
-		if (flag4)
+		bool hasRevive = revive != null;
+		if (hasRevive)
 		{
 			// Called even when no spell prefab is set, in which case it receives null.
-			component.SetReviveFlag(gameObject);
+			revive.SetReviveFlag(spellInstance);
 		}
 		// Uses base.transform, not body.position, so the particles follow the rendered position.
 		this.ParticleOnCast = Instantiate<ParticleSystem>(this.ParticleCastPrefab, base.transform.position + (Vector3)(this.player.Scale * this.shockwaveOffset), Quaternion.identity);
-		bool flag5 = this.ParticleOnCast != null && this.scaleParticleSize;
-		if (flag5)
+		bool scaleParticles = this.ParticleOnCast != null && this.scaleParticleSize;
+		if (scaleParticles)
 		{
 			this.ParticleOnCast.transform.localScale = this.ParticleCastPrefab.transform.localScale * (float)this.player.Scale;
 		}
-		bool flag6 = !string.IsNullOrEmpty(this.AudioToPlayOnCast);
-		if (flag6)
+		bool hasCastAudio = !string.IsNullOrEmpty(this.AudioToPlayOnCast);
+		if (hasCastAudio)
 		{
 			AudioManager.Get().Play(this.AudioToPlayOnCast);
 		}

@@ -19,8 +19,8 @@ public class Revive : MonoUpdatable
 
 	public void SetReviveFlag(GameObject indicator)
 	{
-		bool flag = this.reviveIndicator != null && !this.reviveIndicator.IsDestroyed;
-		if (flag)
+		bool hasLiveIndicator = this.reviveIndicator != null && !this.reviveIndicator.IsDestroyed;
+		if (hasLiveIndicator)
 		{
 			this.reviveIndicator.End();
 			// Walks backwards and removes null or destroyed entries, decrementing after every
@@ -28,8 +28,8 @@ public class Revive : MonoUpdatable
 			int i = this.player.RespawnPositions.Count - 1;
 			while (i >= 0 && i < this.player.RespawnPositions.Count)
 			{
-				bool flag2 = this.player.RespawnPositions[i] == null || (this.player.RespawnPositions[i] != null && this.player.RespawnPositions[i].IsDestroyed);
-				if (flag2)
+				bool isStaleEntry = this.player.RespawnPositions[i] == null || (this.player.RespawnPositions[i] != null && this.player.RespawnPositions[i].IsDestroyed);
+				if (isStaleEntry)
 				{
 					this.player.RespawnPositions.RemoveAt(i);
 				}

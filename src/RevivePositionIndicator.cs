@@ -35,8 +35,8 @@ public class RevivePositionIndicator : MonoUpdatable, IPlayerIdHolder, ISpell
 	{
 		this.id = id;
 		Player player = PlayerHandler.Get().GetPlayer(id);
-		bool flag = player != null && this.particle != null;
-		if (flag)
+		bool canTint = player != null && this.particle != null;
+		if (canTint)
 		{
 			ParticleSystem.MainModule main = this.particle.main;
 			// The particle colour comes from the player's _ShadowColor.
@@ -55,8 +55,8 @@ public class RevivePositionIndicator : MonoUpdatable, IPlayerIdHolder, ISpell
 		// Held 2 units inside the camera bounds, like the position chosen at cast time.
 		pos = SceneBounds.ClampInsideCameraMaxBounds(pos, inset);
 		// Space levels have no water floor, so the clamp is skipped there.
-		bool flag = pos.y < SceneBounds.WaterHeight && !Constants.isSpaceLevel;
-		if (flag)
+		bool isBelowWater = pos.y < SceneBounds.WaterHeight && !Constants.isSpaceLevel;
+		if (isBelowWater)
 		{
 			pos.y = SceneBounds.WaterHeight;
 		}
@@ -67,11 +67,11 @@ public class RevivePositionIndicator : MonoUpdatable, IPlayerIdHolder, ISpell
 	{
 		// Unity's overloaded == makes this true for an already-destroyed object, so End can be
 		// called twice.
-		bool flag = this == null || base.gameObject == null;
-		if (!flag)
+		bool alreadyDestroyed = this == null || base.gameObject == null;
+		if (!alreadyDestroyed)
 		{
-			bool flag2 = this.particle == null;
-			if (flag2)
+			bool hasNoParticle = this.particle == null;
+			if (hasNoParticle)
 			{
 				Updater.DestroyFix(base.gameObject);
 			}

@@ -102,15 +102,15 @@ public class RopeAttachment : MonoUpdatable, IPlatformAttachable
 		}
 		// The top end is segment 0 and its neighbour 1; the bottom end is the last segment and its
 		// neighbour the one before it.
-		int n = (topAttachment ? 0 : (ropeBody.segmentCount - 1));
-		int num = (topAttachment ? 1 : (ropeBody.segmentCount - 2));
+		int endIndex = (topAttachment ? 0 : (ropeBody.segmentCount - 1));
+		int neighbourIndex = (topAttachment ? 1 : (ropeBody.segmentCount - 2));
 		if (ropeBody != null && ropeBody.enabled && ropeBody.hookHasArrived && !ropeBody.hasBeenDettached && !GameTime.IsTimeStopped())
 		{
 			if (body != null)
 			{
 				// Force grows with the gap between the end segment and its neighbour, so a slack
 				// rope barely pulls.
-				Vec2 force = (ropeBody.segment[n] - ropeBody.segment[num]) * ((!isPlatformAttachment) ? pullStr : effectivePlatformPullStr);
+				Vec2 force = (ropeBody.segment[endIndex] - ropeBody.segment[neighbourIndex]) * ((!isPlatformAttachment) ? pullStr : effectivePlatformPullStr);
 				body.AddForceAtPosition(force, fixTrans.position);
 			}
 			if (blackHole != null && !blackHole.IsDestroyed)
@@ -125,8 +125,8 @@ public class RopeAttachment : MonoUpdatable, IPlatformAttachable
 					{
 						fixTrans.position = blackHole.dCircle.position;
 						// This is the opposite end from the one this attachment holds.
-						int num2 = (topAttachment ? (ropeBody.segmentCount - 1) : 0);
-						ropeBody.segment[num2] = blackHole.dCircle.position;
+						int oppositeEndIndex = (topAttachment ? (ropeBody.segmentCount - 1) : 0);
+						ropeBody.segment[oppositeEndIndex] = blackHole.dCircle.position;
 					}
 				}
 				else
@@ -146,8 +146,8 @@ public class RopeAttachment : MonoUpdatable, IPlatformAttachable
 			ropeBody.SetForce(Vec2.zero, topAttachment);
 			RepositionOnParent();
 			// Recomputed because RepositionOnParent may have moved the attachment this step.
-			n = (topAttachment ? 0 : (ropeBody.segmentCount - 1));
-			ropeBody.segment[n] = fixTrans.position;
+			endIndex = (topAttachment ? 0 : (ropeBody.segmentCount - 1));
+			ropeBody.segment[endIndex] = fixTrans.position;
 		}
 		else
 		{
@@ -157,11 +157,11 @@ public class RopeAttachment : MonoUpdatable, IPlatformAttachable
 		}
 		// The limit is compared with squared segment lengths, so a limit of 4 breaks at a segment
 		// length over 2.
-		Fix fix = (isPlatformAttachment ? stretchBeforeBreak_platform : stretchBeforeBreak);
+		Fix maxSqrSegmentLength = (isPlatformAttachment ? stretchBeforeBreak_platform : stretchBeforeBreak);
 		// The last segment pair is not checked.
 		for (int i = 0; i < ropeBody.segmentCount - 2; i++)
 		{
-			if (Vec2.SqrMagnitude(ropeBody.segment[i] - ropeBody.segment[i + 1]) > fix)
+			if (Vec2.SqrMagnitude(ropeBody.segment[i] - ropeBody.segment[i + 1]) > maxSqrSegmentLength)
 			{
 				Deattach();
 				break;
@@ -195,8 +195,8 @@ public class RopeAttachment : MonoUpdatable, IPlatformAttachable
 		{
 			fixTrans.position = parentObject.position + parentObject.up * unscaledParentOffset.y * parentObject.Scale + parentObject.right * unscaledParentOffset.x * parentObject.Scale;
 		}
-		int n = (topAttachment ? 0 : (ropeBody.segmentCount - 1));
-		ropeBody.segment[n] = fixTrans.position;
+		int endIndex = (topAttachment ? 0 : (ropeBody.segmentCount - 1));
+		ropeBody.segment[endIndex] = fixTrans.position;
 	}
 
 	public RopeBody GetInitializedRopeBody()
@@ -252,9 +252,9 @@ public class RopeAttachment : MonoUpdatable, IPlatformAttachable
 		// the last position in place.
 		if (!(platform == null) && !platform.IsDestroyed && !(platform.GetGroundBody() == null) && platform.GetGroundBody().HasBeenInitialized)
 		{
-			Vec2 vec = platform.PositionFromLocalPlayerPos(LocalPlatformPosition, Fix.Zero);
-			fixTrans.position = vec;
-			base.transform.position = (Vector3)vec;
+			Vec2 worldPosition = platform.PositionFromLocalPlayerPos(LocalPlatformPosition, Fix.Zero);
+			fixTrans.position = worldPosition;
+			base.transform.position = (Vector3)worldPosition;
 		}
 	}
 }

@@ -49,14 +49,14 @@ public class RopeHook : MonoUpdatable, ICollisionCallback
 			return;
 		}
 		ropeBody.SetTimeInAir(Fix.Zero, topAttachment);
-		Fix fix = segmentSpeedFalloff01;
+		Fix falloff = segmentSpeedFalloff01;
 		// Segments from the second-to-last back to segment count minus segmentsAffectedBySpeed
 		// minus one follow the hook with falloff powers; with falloff 0.5 they move by 0.5, 0.25,
 		// 0.125 of the hook step.
 		for (int i = 2; i < ropeBody.segmentCount && i < segmentsAffectedBySpeed; i++)
 		{
-			ropeBody.segment[ropeBody.segmentCount - i] += velocity * SimDeltaTime * fix;
-			fix *= segmentSpeedFalloff01;
+			ropeBody.segment[ropeBody.segmentCount - i] += velocity * SimDeltaTime * falloff;
+			falloff *= segmentSpeedFalloff01;
 		}
 		timePassed += SimDeltaTime;
 		// Timing out destroys the whole rope and disables the rope body so attachments clean
@@ -100,14 +100,14 @@ public class RopeHook : MonoUpdatable, ICollisionCallback
 		{
 			return;
 		}
-		Vec2 vec = collision.collider.Pos();
+		Vec2 attachPoint = collision.collider.Pos();
 		if (collision.layer == LayerMask.NameToLayer("LethalTerrain") || collision.layer == LayerMask.NameToLayer("NonLethalTerrain") || collision.layer == LayerMask.NameToLayer("wall"))
 		{
 			// Terrain only counts when the hook's centre is inside it, so grazing contacts are
 			// ignored and the attach point is the hook position.
 			if (collision.collider.OverlapPoint(fixTrans.position))
 			{
-				vec = fixTrans.position;
+				attachPoint = fixTrans.position;
 			}
 			else
 			{
@@ -123,14 +123,14 @@ public class RopeHook : MonoUpdatable, ICollisionCallback
 		}
 		if (collision.layer == LayerMask.NameToLayer("Player"))
 		{
-			IPlayerIdHolder component = collision.colliderPP.fixTrans.GetComponent<IPlayerIdHolder>();
-			if (component == null)
+			IPlayerIdHolder playerIdHolder = collision.colliderPP.fixTrans.GetComponent<IPlayerIdHolder>();
+			if (playerIdHolder == null)
 			{
 				return;
 			}
 			// The hook passes through the player who fired it and the player at the other rope
 			// end.
-			if (component.GetPlayerId() == endPlayerId || component.GetPlayerId() == ropeBody.ownerId)
+			if (playerIdHolder.GetPlayerId() == endPlayerId || playerIdHolder.GetPlayerId() == ropeBody.ownerId)
 			{
 				return;
 			}
@@ -156,16 +156,16 @@ public class RopeHook : MonoUpdatable, ICollisionCallback
 		else if (collision.layer == LayerMask.NameToLayer("Player"))
 		{
 			AudioManager.Get().Play("hookshotHitPlayer");
-			PlayerBody component2 = collision.colliderPP.fixTrans.GetComponent<PlayerBody>();
-			if (component2 == null)
+			PlayerBody playerBody = collision.colliderPP.fixTrans.GetComponent<PlayerBody>();
+			if (playerBody == null)
 			{
 				ropeBody.mass_start = Fix.One;
 				ropeBody.force_start = Vec2.zero;
-				Vec2 unScaledOffset = vec - collision.colliderPP.fixTrans.position;
+				Vec2 unScaledOffset = attachPoint - collision.colliderPP.fixTrans.position;
 				// Rotating by the negated rotation and dividing by scale stores the offset in the
 				// parent's local frame, which RopeAttachment rebuilds every step.
-				Vec2 vec2 = new Vec2(-collision.colliderPP.fixTrans.rotation);
-				unScaledOffset = Vec2.ComplexMul(unScaledOffset, vec2) / collision.colliderPP.fixTrans.Scale;
+				Vec2 inverseRotation = new Vec2(-collision.colliderPP.fixTrans.rotation);
+				unScaledOffset = Vec2.ComplexMul(unScaledOffset, inverseRotation) / collision.colliderPP.fixTrans.Scale;
 				ropeAttachment.AttachToNonPlatform(collision.colliderPP.fixTrans, unScaledOffset, ropeBody, true);
 				if (ropeBody.timeSinceHookArrived < 0L)
 				{
@@ -176,13 +176,13 @@ public class RopeHook : MonoUpdatable, ICollisionCallback
 			{
 				// A player already holding another rope has both its ends released first, so a
 				// player never holds two ropes.
-				if (component2.ropeBody != null && component2.ropeBody.number != ropeBody.number)
+				if (playerBody.ropeBody != null && playerBody.ropeBody.number != ropeBody.number)
 				{
-					component2.ropeBody.Dettach(true);
-					component2.ropeBody.Dettach(false);
-					component2.ropeBody = null;
+					playerBody.ropeBody.Dettach(true);
+					playerBody.ropeBody.Dettach(false);
+					playerBody.ropeBody = null;
 				}
-				component2.AttachRope(ropeBody, true);
+				playerBody.AttachRope(ropeBody, true);
 				if (ropeBody.timeSinceHookArrived < 0L)
 				{
 					ropeBody.timeSinceHookArrived = Fix.Zero;
@@ -197,10 +197,10 @@ public class RopeHook : MonoUpdatable, ICollisionCallback
 			ropeBody.mass_start = Fix.One;
 			ropeBody.force_start = Vec2.zero;
 			AudioManager.Get().Play("hookshotOnHit");
-			Vec2 unScaledOffset2 = vec - collision.colliderPP.fixTrans.position;
-			Vec2 vec3 = new Vec2(-collision.colliderPP.fixTrans.rotation);
-			unScaledOffset2 = Vec2.ComplexMul(unScaledOffset2, vec3) / collision.colliderPP.fixTrans.Scale;
-			ropeAttachment.AttachToNonPlatform(collision.colliderPP.fixTrans, unScaledOffset2, ropeBody, true);
+			Vec2 unScaledOffset = attachPoint - collision.colliderPP.fixTrans.position;
+			Vec2 inverseRotation = new Vec2(-collision.colliderPP.fixTrans.rotation);
+			unScaledOffset = Vec2.ComplexMul(unScaledOffset, inverseRotation) / collision.colliderPP.fixTrans.Scale;
+			ropeAttachment.AttachToNonPlatform(collision.colliderPP.fixTrans, unScaledOffset, ropeBody, true);
 			// Is null unless the hit object is a black hole, which enables reeling in
 			// RopeAttachment.
 			ropeAttachment.blackHole = collision.colliderPP.fixTrans.GetComponent<BlackHole>();

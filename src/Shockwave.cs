@@ -106,8 +106,8 @@ public class Shockwave : MonoUpdatable, IPlayerIdHolder
             // later.
             if (hits[i].fixTrans.gameObject.layer == LayerMask.NameToLayer("Player"))
             {
-                Ability componentInBodyChildred = hits[i].fixTrans.gameObject.GetComponent<Ability>();
-                if (componentInBodyChildred != null && !componentInBodyChildred.isPushable)
+                Ability hitAbility = hits[i].fixTrans.gameObject.GetComponent<Ability>();
+                if (hitAbility != null && !hitAbility.isPushable)
                 {
                     continue;
                 }
@@ -115,28 +115,28 @@ public class Shockwave : MonoUpdatable, IPlayerIdHolder
                 if (hitPlayer == null && hits[i].fixTrans.gameObject.layer == LayerMask.NameToLayer("Player"))
                 {
                     PlayerBody playerBody = hits[i].fixTrans.GetComponent<PlayerBody>();
-                    Fix r = Fix.One;
+                    Fix bodyDivisor = Fix.One;
                     // A one-shot wave pushes with the divisor set to 7; a wave that also runs
                     // every frame uses 1 here.
                     if (!CallEveryFrame)
                     {
-                        r = (Fix)7L;
+                        bodyDivisor = (Fix)7L;
                     }
                     // Scale is averaged toward 1, so scale 3 gives 2 and scale 1 gives 1.
                     Fix eff = (scale + Fix.One) / 2L;
                     Vec2 direction = hits[i].fixTrans.position - fixTrans.position;
                     // Squared distance over 10, floored at 3. At distance 10 this is 100/10 = 10,
-                    // so the push is defaultForce*eff/(10*r); anything closer than about 5.5 units
+                    // so the push is defaultForce*eff/(10*bodyDivisor); anything closer than about 5.5 units
                     // uses the floor.
                     Fix sqrMagnitude = Fix.Max(Vec2.SqrMagnitude(direction) / 10L, (Fix)3L);
-                    Fix a = defaultForce;
-                    a = eff * a;
-                    a = a / (sqrMagnitude * r);
+                    Fix bodyForce = defaultForce;
+                    bodyForce = eff * bodyForce;
+                    bodyForce = bodyForce / (sqrMagnitude * bodyDivisor);
                     if (playerBody != null)
                     {
                         // Direction is not normalised, so the applied force also grows linearly
                         // with distance, partly offsetting the inverse-square falloff.
-                        playerBody.AddForce(direction * a);
+                        playerBody.AddForce(direction * bodyForce);
                     }
                     else
                     {
@@ -145,7 +145,7 @@ public class Shockwave : MonoUpdatable, IPlayerIdHolder
                         {
                             // BoplBody takes forces on a much larger scale than the player body,
                             // hence the 9000 factor.
-                            boplBody.AddForce(direction * a * 9000L, ForceMode2D.Force);
+                            boplBody.AddForce(direction * bodyForce * 9000L, ForceMode2D.Force);
                         }
 
                         continue;
@@ -154,52 +154,52 @@ public class Shockwave : MonoUpdatable, IPlayerIdHolder
                     continue;
                 }
 
-                Fix f = Fix.One;
+                Fix playerDivisor = Fix.One;
                 if (!CallEveryFrame)
                 {
-                    f = (Fix)7L;
+                    playerDivisor = (Fix)7L;
                 }
 
                 Fix eff2 = (scale + Fix.One) / 2L;
                 Vec2 direction2 = hits[i].fixTrans.position - fixTrans.position;
                 Fix sqrMagnitude2 = Fix.Max(Vec2.SqrMagnitude(direction2) / 10L, (Fix)3L);
-                Fix a2 = defaultForce;
-                a2 = (eff2 * a2);
-                a2 = a2 / (sqrMagnitude2 * f);
+                Fix playerForce = defaultForce;
+                playerForce = (eff2 * playerForce);
+                playerForce = playerForce / (sqrMagnitude2 * playerDivisor);
 
                 // hitPlayer is non-null here, because the null case always returned above.
                 if (hitPlayer.IsGrounded())
                 {
                     // Grounded players can be pushed harder or softer than airborne ones through
                     // this multiplier.
-                    hitPlayer.AddForce(groundedPlayerForceMultiplier * direction2 * a2);
+                    hitPlayer.AddForce(groundedPlayerForceMultiplier * direction2 * playerForce);
                     continue;
                 }
 
-                hitPlayer.AddForce(direction2 * a2);
+                hitPlayer.AddForce(direction2 * playerForce);
                 continue;
             }
             else if (hits[i].fixTrans.gameObject.layer == LayerMask.NameToLayer("LethalTerrain"))
             {
-                IPlatformAttachable component_light = hits[i].fixTrans.GetComponent<IPlatformAttachable>();
+                IPlatformAttachable platformAttachable = hits[i].fixTrans.GetComponent<IPlatformAttachable>();
                 // Hazards attached to a platform are skipped; they move with the platform instead.
-                if(component_light == null)
+                if(platformAttachable == null)
                 {
-                    Fix num = Fix.One;
+                    Fix divisor = Fix.One;
                     if (!CallEveryFrame)
                     {
-                        num = (Fix)7L;
+                        divisor = (Fix)7L;
                     }
-                    Fix num2 = (scale + Fix.One) / 2L;
-                    Vec2 vec = hits[i].fixTrans.position - fixTrans.position;
-                    Fix fix = Fix.Max(Vec2.SqrMagnitude(vec) / 10L, (Fix)3L);
-                    Fix fix2 = defaultForce;
-                    fix2 = num2 * fix2;
-                    fix2 /= fix * num;
-                    BoplBody component = hits[i].fixTrans.GetComponent<BoplBody>();
-                    if (component != null)
+                    Fix scaleFactor = (scale + Fix.One) / 2L;
+                    Vec2 offset = hits[i].fixTrans.position - fixTrans.position;
+                    Fix distanceFactor = Fix.Max(Vec2.SqrMagnitude(offset) / 10L, (Fix)3L);
+                    Fix pushForce = defaultForce;
+                    pushForce = scaleFactor * pushForce;
+                    pushForce /= distanceFactor * divisor;
+                    BoplBody hazardBody = hits[i].fixTrans.GetComponent<BoplBody>();
+                    if (hazardBody != null)
                     {
-                        component.AddForce(vec * fix2 * 9000L, ForceMode2D.Force);
+                        hazardBody.AddForce(offset * pushForce * 9000L, ForceMode2D.Force);
                         continue;
                     }
                 }

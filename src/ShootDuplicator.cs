@@ -86,36 +86,36 @@ public class ShootDuplicator : MonoBehaviour, IGun
 	public static Vec2 PlatformSpawnPos(Vec2 dir, Vec2 r, Vec2 u, Vec2 startPos, StickyRoundedRectangle srr)
 	{
 		DPhysicsRoundedRect rr = srr.rr;
-		Vec2 vec = rr.CalcExtents();
-		Fix fix = Fix.One / 20;
-		if (vec.x < fix && vec.y < fix)
+		Vec2 extents = rr.CalcExtents();
+		Fix sizeThreshold = Fix.One / 20;
+		if (extents.x < sizeThreshold && extents.y < sizeThreshold)
 		{
 			r = Vec2.right;
 			u = Vec2.up;
 		}
-		Fix lhs = Vec2.Dot(u, dir);
-		Fix rhs = Vec2.Dot(r, dir);
+		Fix upDot = Vec2.Dot(u, dir);
+		Fix rightDot = Vec2.Dot(r, dir);
 		Vec2 result;
-		if (Fix.Abs(lhs) > Fix.Abs(rhs))
+		if (Fix.Abs(upDot) > Fix.Abs(rightDot))
 		{
-			Fix lhs2 = Fix.Sign(lhs);
-			result = startPos + lhs2 * 2 * u * (rr.radius + vec.y + rr.Scale);
+			Fix upSign = Fix.Sign(upDot);
+			result = startPos + upSign * 2 * u * (rr.radius + extents.y + rr.Scale);
 		}
 		else
 		{
-			Fix lhs3 = Fix.Sign(rhs);
-			result = startPos + lhs3 * 2 * r * (rr.radius + vec.x + rr.Scale);
+			Fix rightSign = Fix.Sign(rightDot);
+			result = startPos + rightSign * 2 * r * (rr.radius + extents.x + rr.Scale);
 		}
 		return result;
 	}
 
 	public void Shoot(Vec2 firepointFIX, Vec2 directionFIX, ref bool hasFired, int playerId, bool alreadyHitWater = false)
 	{
-		Vec2 vec = firepointFIX;
-		Vec2 vec2 = directionFIX;
+		Vec2 rayStart = firepointFIX;
+		Vec2 rayDir = directionFIX;
 		AudioManager.Get().PlayWithRandomPitchVariation("fireRaygun", 0.2f);
 		AudioManager.Get().PlayRandomWithPrefix("beamSparks", 0f);
-		Debug.DrawRay(vec, (float)this.maxDistance * (Vector2)vec2, new Color(255f, 255f, 0f));
+		Debug.DrawRay(rayStart, (float)this.maxDistance * (Vector2)rayDir, new Color(255f, 255f, 0f));
 		LayerMask layerMask = this.collisionMask;
 		if (alreadyHitWater)
 		{
@@ -123,7 +123,7 @@ public class ShootDuplicator : MonoBehaviour, IGun
 		}
 		// A point check runs first, so a firepoint already inside a rounded rect counts as a hit
 		// at the muzzle. The beam raycast only runs when that check finds nothing.
-		RaycastInformation raycastInformation = DetPhysics.Get().PointCheckAllRoundedRects(vec);
+		RaycastInformation raycastInformation = DetPhysics.Get().PointCheckAllRoundedRects(rayStart);
 		// The shooter's own GameObject is switched off for the queries so the beam cannot hit it.
 		// A reflected call leaves it active, because the outer call has already restored it.
 		if (!alreadyHitWater)
@@ -132,7 +132,7 @@ public class ShootDuplicator : MonoBehaviour, IGun
 		}
 		if (!raycastInformation)
 		{
-			raycastInformation = DetPhysics.Get().RaycastToClosestTriple(vec, vec2, this.maxDistance, layerMask, this.tripleRaycastRadius);
+			raycastInformation = DetPhysics.Get().RaycastToClosestTriple(rayStart, rayDir, this.maxDistance, layerMask, this.tripleRaycastRadius);
 		}
 		if (!alreadyHitWater)
 		{
@@ -155,9 +155,9 @@ public class ShootDuplicator : MonoBehaviour, IGun
 			raycastInformation.farPos = raycastInformation.pp.fixTrans.position;
 			if (!alreadyHitWater)
 			{
-				vec2 = Vec2.up;
+				rayDir = Vec2.up;
 				directionFIX = Vec2.up;
-				vec = raycastInformation.nearPos;
+				rayStart = raycastInformation.nearPos;
 				firepointFIX = raycastInformation.nearPos;
 			}
 		}
@@ -169,28 +169,28 @@ public class ShootDuplicator : MonoBehaviour, IGun
 			// only once.
 			if (raycastInformation.layer == LayerMask.NameToLayer("Water"))
 			{
-				this.spawnRayCastEffect(vec, vec2, (float)raycastInformation.nearDist, false, true);
+				this.spawnRayCastEffect(rayStart, rayDir, (float)raycastInformation.nearDist, false, true);
 				this.rayParticle.Stop();
-				vec2 = new Vec2(vec2.x, -vec2.y);
-				this.Shoot(raycastInformation.nearPos, vec2, ref hasFired, playerId, true);
-				Debug.DrawRay(raycastInformation.nearPos, vec2 * this.maxDistance, Color.magenta);
+				rayDir = new Vec2(rayDir.x, -rayDir.y);
+				this.Shoot(raycastInformation.nearPos, rayDir, ref hasFired, playerId, true);
+				Debug.DrawRay(raycastInformation.nearPos, rayDir * this.maxDistance, Color.magenta);
 				GameObject reflectedWaterRing = UnityEngine.Object.Instantiate<GameObject>(this.WaterRing);
 				AudioManager.Get().Play("waterExplosion");
 				reflectedWaterRing.transform.position = new Vector3(this.WaterRing.transform.position.x + (float)raycastInformation.nearPos.x, this.WaterRing.transform.position.y, this.WaterRing.transform.position.z);
 				return;
 			}
-			this.spawnRayCastEffect(vec, vec2, (float)raycastInformation.nearDist, true, false);
+			this.spawnRayCastEffect(rayStart, rayDir, (float)raycastInformation.nearDist, true, false);
 			hasFired = true;
 			Vec2 objPos = raycastInformation.pp.fixTrans.position;
 			Vec2 hitPos = raycastInformation.nearPos;
 			GameObject go = raycastInformation.pp.fixTrans.gameObject;
-			Vec2 dir = vec2;
+			Vec2 dir = rayDir;
 			int layer = raycastInformation.layer;
 			this.ApplyDuplicationEffect(raycastInformation, objPos, hitPos, go, dir, firepointFIX, layer, playerId, ref hasFired, false);
 		}
 		else
 		{
-			this.spawnRayCastEffect(vec, vec2, (float)this.maxDistance, false, false);
+			this.spawnRayCastEffect(rayStart, rayDir, (float)this.maxDistance, false, false);
 		}
 		// hasFired is set on every path that reaches the end of Shoot, hit or miss. The water
 		// reflection returns early, after the recursive call has already set it.
@@ -206,131 +206,131 @@ public class ShootDuplicator : MonoBehaviour, IGun
 	{
 		if (layer == LayerMask.NameToLayer("Projectile"))
 		{
-			BoplBody component = obj.GetComponent<BoplBody>();
-			if (component == null)
+			BoplBody projectileBody = obj.GetComponent<BoplBody>();
+			if (projectileBody == null)
 			{
 				Vec2.MulByI(dir);
 				return;
 			}
 			else
 			{
-				Vec2.MulByI(Vec2.NormalizedSafe(component.velocity));
+				Vec2.MulByI(Vec2.NormalizedSafe(projectileBody.velocity));
 			}
 			// Fan radius is 7 × the projectile's scale. A scale-1 bullet therefore gets four
 			// clones 7 units from its centre, at ±f032 and ±3×f032 turns from dir.
-			Fix fix = 7 * component.Scale;
-			Vec2 vec = hitPos;
+			Fix fanRadius = 7 * projectileBody.Scale;
+			Vec2 clonePos = hitPos;
 			// ForceArrowPrefab is detached for the whole loop and restored after it.
 			// DuplicateObject also saves and restores it on each clone.
-			ForceArrow forceArrowPrefab = component.ForceArrowPrefab;
-			component.ForceArrowPrefab = null;
-			int num = 4;
+			ForceArrow forceArrowPrefab = projectileBody.ForceArrowPrefab;
+			projectileBody.ForceArrowPrefab = null;
+			int cloneCount = 4;
 			if (forceSingleClone)
 			{
-				num = 1;
+				cloneCount = 1;
 			}
-			for (int i = 0; i < num; i++)
+			for (int i = 0; i < cloneCount; i++)
 			{
-				vec = this.FanOut(num, dir, objPos, fix, this.f032, i);
-				Vec2 vec2 = component.velocity;
+				clonePos = this.FanOut(cloneCount, dir, objPos, fanRadius, this.f032, i);
+				Vec2 cloneVelocity = projectileBody.velocity;
 				// Each clone leaves outward from the original's centre toward its own spawn point,
 				// 10 units/s faster than the original.
-				vec2 = Vec2.NormalizedSafe(vec - objPos) * (Vec2.Magnitude(vec2) + 10);
-				BoplBody boplBody = this.duplicateBoplBody(vec, obj, vec2, i, component.Scale);
+				cloneVelocity = Vec2.NormalizedSafe(clonePos - objPos) * (Vec2.Magnitude(cloneVelocity) + 10);
+				BoplBody cloneBody = this.duplicateBoplBody(clonePos, obj, cloneVelocity, i, projectileBody.Scale);
 				if (forceSingleClone)
 				{
-					boplBody.velocity = Vec2.MulByNegI(boplBody.StartVelocity) * 1;
+					cloneBody.velocity = Vec2.MulByNegI(cloneBody.StartVelocity) * 1;
 				}
 			}
-			component.ForceArrowPrefab = forceArrowPrefab;
+			projectileBody.ForceArrowPrefab = forceArrowPrefab;
 			return;
 		}
 		if (layer == LayerMask.NameToLayer("item") || layer == LayerMask.NameToLayer("Smoke"))
 		{
-			BoplBody component2 = obj.GetComponent<BoplBody>();
-			Item component3 = obj.GetComponent<Item>();
-			Vec2 dir2 = Vec2.MulByI(Vec2.NormalizedSafe(component2.velocity));
-			Fix fix2 = component3.duplicate_spacing * component2.Scale;
-			Vec2 vec3 = hitPos;
-			ForceArrow forceArrowPrefab2 = component2.ForceArrowPrefab;
-			component2.ForceArrowPrefab = null;
-			int nrOfClonesWhenDuplicated = component3.nrOfClonesWhenDuplicated;
+			BoplBody itemBody = obj.GetComponent<BoplBody>();
+			Item item = obj.GetComponent<Item>();
+			Vec2 perpDir = Vec2.MulByI(Vec2.NormalizedSafe(itemBody.velocity));
+			Fix spacing = item.duplicate_spacing * itemBody.Scale;
+			Vec2 clonePos = hitPos;
+			ForceArrow forceArrowPrefab = itemBody.ForceArrowPrefab;
+			itemBody.ForceArrowPrefab = null;
+			int nrOfClonesWhenDuplicated = item.nrOfClonesWhenDuplicated;
 			if (forceSingleClone)
 			{
 				nrOfClonesWhenDuplicated = 1;
 			}
 			for (int j = 0; j < nrOfClonesWhenDuplicated; j++)
 			{
-				Vec2 vec4 = component2.velocity;
-				if (component3.duplicatePattern == DuplicatePattern.line)
+				Vec2 cloneVelocity = itemBody.velocity;
+				if (item.duplicatePattern == DuplicatePattern.line)
 				{
 					// In a line pattern the offset grows with j and the side alternates. Because
-					// vec3 accumulates, the clones land at +1s, −1s, +2s, −2s… times spacing s
-					// along dir2.
-					Fix lhs = fix2 * ((Fix)j + Fix.One);
+					// clonePos accumulates, the clones land at +1s, −1s, +2s, −2s… times spacing s
+					// along perpDir.
+					Fix lineOffset = spacing * ((Fix)j + Fix.One);
 					if (j % 2 == 0)
 					{
-						vec3 += dir2 * lhs;
+						clonePos += perpDir * lineOffset;
 					}
 					else
 					{
-						vec3 -= dir2 * lhs;
+						clonePos -= perpDir * lineOffset;
 					}
 				}
-				else if (component3.duplicatePattern == DuplicatePattern.circle)
+				else if (item.duplicatePattern == DuplicatePattern.circle)
 				{
 					// Evenly spaced around the hit object. For example, 4 clones sit at 90°, 180°,
 					// 270° and 360° around it.
-					Fix rhs = (Fix)(j + 1) / nrOfClonesWhenDuplicated;
-					Fix lhs2 = Fix.PiTimes2 * rhs;
-					vec3 = hit.pp.fixTrans.position + new Vec2(lhs2) * fix2;
+					Fix circleFraction = (Fix)(j + 1) / nrOfClonesWhenDuplicated;
+					Fix angle = Fix.PiTimes2 * circleFraction;
+					clonePos = hit.pp.fixTrans.position + new Vec2(angle) * spacing;
 				}
-				else if (component3.duplicatePattern == DuplicatePattern.randomCircle)
+				else if (item.duplicatePattern == DuplicatePattern.randomCircle)
 				{
-					Vec2 rhs2 = Updater.RandomUnitVector();
-					vec3 = hit.pp.fixTrans.position + rhs2 * fix2;
+					Vec2 randomDir = Updater.RandomUnitVector();
+					clonePos = hit.pp.fixTrans.position + randomDir * spacing;
 				}
-				else if (component3.duplicatePattern == DuplicatePattern.fan)
+				else if (item.duplicatePattern == DuplicatePattern.fan)
 				{
-					vec3 = this.FanOut(nrOfClonesWhenDuplicated, dir, objPos, fix2, component3.duplicate_angle, j);
-					vec4 = Vec2.NormalizedSafe(vec3 - objPos) * (Vec2.Magnitude(vec4) + 10);
+					clonePos = this.FanOut(nrOfClonesWhenDuplicated, dir, objPos, spacing, item.duplicate_angle, j);
+					cloneVelocity = Vec2.NormalizedSafe(clonePos - objPos) * (Vec2.Magnitude(cloneVelocity) + 10);
 				}
-				BoplBody boplBody2 = this.duplicateBoplBody(vec3, obj, vec4, j, component2.Scale);
-				boplBody2.up = component2.up;
-				Item component4 = boplBody2.GetComponent<Item>();
-				Grenade component5 = boplBody2.GetComponent<Grenade>();
-				if (component5 != null)
+				BoplBody cloneBody = this.duplicateBoplBody(clonePos, obj, cloneVelocity, j, itemBody.Scale);
+				cloneBody.up = itemBody.up;
+				Item cloneItem = cloneBody.GetComponent<Item>();
+				Grenade grenade = cloneBody.GetComponent<Grenade>();
+				if (grenade != null)
 				{
-					component5.Initialize(null);
-					component5.DelayedEnableHurtOwner(Fix.Zero);
-					component5.hasBeenThrown = false;
-					component5.DetonatesOnOwner = true;
-					component5.timedExplosion = false;
+					grenade.Initialize(null);
+					grenade.DelayedEnableHurtOwner(Fix.Zero);
+					grenade.hasBeenThrown = false;
+					grenade.DetonatesOnOwner = true;
+					grenade.timedExplosion = false;
 					// Clone grenades go off in sequence, each 0.1 s before the base
 					// detonationTime, with j=0 at 0.1 s less. With many clones this value can drop
 					// to zero or below.
-					component5.selfDestructDelay = component5.detonationTime - (Fix)(j + 1) * (Fix)0.1;
+					grenade.selfDestructDelay = grenade.detonationTime - (Fix)(j + 1) * (Fix)0.1;
 				}
-				else if (boplBody2.GetComponent<Missile>() != null)
+				else if (cloneBody.GetComponent<Missile>() != null)
 				{
-					boplBody2.up = Vec2.NormalizedSafe(vec4);
+					cloneBody.up = Vec2.NormalizedSafe(cloneVelocity);
 				}
-				if (component4 != null)
+				if (cloneItem != null)
 				{
-					component4.OwnerId = component3.OwnerId;
+					cloneItem.OwnerId = item.OwnerId;
 				}
 				if (forceSingleClone)
 				{
-					boplBody2.velocity = Vec2.MulByNegI(boplBody2.StartVelocity) * 1;
+					cloneBody.velocity = Vec2.MulByNegI(cloneBody.StartVelocity) * 1;
 				}
 			}
-			component2.ForceArrowPrefab = forceArrowPrefab2;
+			itemBody.ForceArrowPrefab = forceArrowPrefab;
 			return;
 		}
 		if (layer == LayerMask.NameToLayer("RigidBodyAffector"))
 		{
-			BlackHole component6 = obj.GetComponent<BlackHole>();
-			if (component6 == null || component6.IsDestroyed)
+			BlackHole blackHole = obj.GetComponent<BlackHole>();
+			if (blackHole == null || blackHole.IsDestroyed)
 			{
 				return;
 			}
@@ -338,10 +338,10 @@ public class ShootDuplicator : MonoBehaviour, IGun
 			// The black-hole copy spawns two radii ahead along dir at 0.75 of the original radius.
 			// It is deleted after 480 frames instead of the default 1800, takes the original's
 			// mass and gets a push along dir.
-			Vec2 currPos = objPos + dir * component6.dCircle.radius * 2;
-			BlackHole component7 = this.duplicateObjectWithEffect(currPos, obj, 0, component6.dCircle.radius * (Fix)0.75, 480).GetComponent<BlackHole>();
-			component7.SetMass(component6.GetMass());
-			component7.AddForce(component6.GetMass() * dir * 6);
+			Vec2 currPos = objPos + dir * blackHole.dCircle.radius * 2;
+			BlackHole blackHoleClone = this.duplicateObjectWithEffect(currPos, obj, 0, blackHole.dCircle.radius * (Fix)0.75, 480).GetComponent<BlackHole>();
+			blackHoleClone.SetMass(blackHole.GetMass());
+			blackHoleClone.AddForce(blackHole.GetMass() * dir * 6);
 			return;
 		}
 		else
@@ -350,27 +350,27 @@ public class ShootDuplicator : MonoBehaviour, IGun
 			{
 				// Weapons fan into 3 copies 2 × scale apart. The middle one goes straight along
 				// dir, and the other two are turned by new Vec2(1).
-				int num2 = 3;
+				int cloneCount = 3;
 				if (forceSingleClone)
 				{
-					num2 = 1;
+					cloneCount = 1;
 				}
-				for (int k = 0; k < num2; k++)
+				for (int k = 0; k < cloneCount; k++)
 				{
-					BoplBody component8 = obj.GetComponent<BoplBody>();
-					Fix lhs3 = 2 * component8.Scale;
-					Fix rhs3 = 1;
-					Vec2 pos = this.FanOut(num2, dir, objPos, lhs3, rhs3, k);
-					Vec2 vec5 = Vec2.NormalizedSafe(pos - objPos) * (Vec2.Magnitude(component8.velocity) + 15);
-					BoplBody boplBody3 = this.duplicateBoplBody(pos, obj, vec5, k, hit.pp.fixTrans.Scale);
-					DynamicAbilityPickup component9 = boplBody3.GetComponent<DynamicAbilityPickup>();
-					if (component9 != null && !component9.IsDestroyed && !component9.initSelf)
+					BoplBody weaponBody = obj.GetComponent<BoplBody>();
+					Fix fanRadius = 2 * weaponBody.Scale;
+					Fix fanAngle = 1;
+					Vec2 pos = this.FanOut(cloneCount, dir, objPos, fanRadius, fanAngle, k);
+					Vec2 cloneVelocity = Vec2.NormalizedSafe(pos - objPos) * (Vec2.Magnitude(weaponBody.velocity) + 15);
+					BoplBody cloneBody = this.duplicateBoplBody(pos, obj, cloneVelocity, k, hit.pp.fixTrans.Scale);
+					DynamicAbilityPickup pickup = cloneBody.GetComponent<DynamicAbilityPickup>();
+					if (pickup != null && !pickup.IsDestroyed && !pickup.initSelf)
 					{
-						component9.initSelf = true;
+						pickup.initSelf = true;
 					}
 					if (forceSingleClone)
 					{
-						boplBody3.velocity = Vec2.MulByNegI(boplBody3.StartVelocity) * 1;
+						cloneBody.velocity = Vec2.MulByNegI(cloneBody.StartVelocity) * 1;
 					}
 				}
 				return;
@@ -378,224 +378,224 @@ public class ShootDuplicator : MonoBehaviour, IGun
 			if (layer == LayerMask.NameToLayer("wall"))
 			{
 				AudioManager.Get().PlayWithRandomPitchVariation("fireDuplicatorOnPlatform", 0.2f);
-				StickyRoundedRectangle component10 = obj.GetComponent<StickyRoundedRectangle>();
-				this.SpawnWallEffect(hitPos, component10);
+				StickyRoundedRectangle platform = obj.GetComponent<StickyRoundedRectangle>();
+				this.SpawnWallEffect(hitPos, platform);
 				// Any effect still running from an earlier duplicator hit on this platform is
 				// ended, so a platform has at most one active effect.
-				if (component10.currentDuplicatePlatformEffect != null && !component10.currentDuplicatePlatformEffect.IsDestroyed)
+				if (platform.currentDuplicatePlatformEffect != null && !platform.currentDuplicatePlatformEffect.IsDestroyed)
 				{
-					component10.currentDuplicatePlatformEffect.SelfDestruct();
+					platform.currentDuplicatePlatformEffect.SelfDestruct();
 				}
 				// The old behaviour shakes the platform and places a DuplicatePlatformEffect one
 				// platform-width off the side whose axis lines up best with dir. The same rule is
 				// in PlatformSpawnPos.
 				if (this.useOldPlatformBehaviour)
 				{
-					component10.GetComponent<ShakablePlatform>().AddShake(this.PlatformShakeDuration, this.platformShake, 30, null, null);
-					Vec2 vec6 = hitPos;
-					DPhysicsRoundedRect rr = component10.rr;
-					Vec2 vec7 = rr.CalcExtents();
+					platform.GetComponent<ShakablePlatform>().AddShake(this.PlatformShakeDuration, this.platformShake, 30, null, null);
+					Vec2 effectPos = hitPos;
+					DPhysicsRoundedRect rr = platform.rr;
+					Vec2 extents = rr.CalcExtents();
 					Vec2 right = rr.right;
 					Vec2 up = rr.up;
-					if (vec7.x < this.f005 && vec7.y < this.f005)
+					if (extents.x < this.f005 && extents.y < this.f005)
 					{
 						right = Vec2.right;
 						up = Vec2.up;
 					}
-					Fix lhs4 = Vec2.Dot(up, dir);
-					Fix rhs4 = Vec2.Dot(right, dir);
-					if (Fix.Abs(lhs4) > Fix.Abs(rhs4))
+					Fix upDot = Vec2.Dot(up, dir);
+					Fix rightDot = Vec2.Dot(right, dir);
+					if (Fix.Abs(upDot) > Fix.Abs(rightDot))
 					{
-						Fix lhs5 = Fix.Sign(lhs4);
-						vec6 = rr.position + lhs5 * 2 * up * (rr.radius + vec7.y + rr.Scale);
+						Fix upSign = Fix.Sign(upDot);
+						effectPos = rr.position + upSign * 2 * up * (rr.radius + extents.y + rr.Scale);
 					}
 					else
 					{
-						Fix lhs6 = Fix.Sign(rhs4);
-						vec6 = rr.position + lhs6 * 2 * right * (rr.radius + vec7.x + rr.Scale);
+						Fix rightSign = Fix.Sign(rightDot);
+						effectPos = rr.position + rightSign * 2 * right * (rr.radius + extents.x + rr.Scale);
 					}
-					Tools.Debug_DrawPos(vec6, Color.red, 10f);
-					DuplicatePlatformEffect duplicatePlatformEffect = FixTransform.InstantiateFixed<DuplicatePlatformEffect>(this.platformEffect, vec6);
+					Tools.Debug_DrawPos(effectPos, Color.red, 10f);
+					DuplicatePlatformEffect duplicatePlatformEffect = FixTransform.InstantiateFixed<DuplicatePlatformEffect>(this.platformEffect, effectPos);
 					// The spawner id comes from the GunTransform, or from the Orb when there is no
 					// GunTransform.
 					int spawnerId = -1;
-					GunTransform component11 = base.GetComponent<GunTransform>();
-					if (component11 != null)
+					GunTransform gunTransform = base.GetComponent<GunTransform>();
+					if (gunTransform != null)
 					{
-						spawnerId = component11.HierarchyNumber;
+						spawnerId = gunTransform.HierarchyNumber;
 					}
 					else
 					{
 						spawnerId = base.GetComponent<Orb>().HierarchyNumber;
 					}
-					duplicatePlatformEffect.Initialize(component10, dir, this.PlatformShakeDuration, spawnerId);
+					duplicatePlatformEffect.Initialize(platform, dir, this.PlatformShakeDuration, spawnerId);
 				}
 				else
 				{
 					// Boulders take a sprite chosen by platform type, wrapped around the sprite
 					// count, and the platform's tint.
-					Sprite sprite = this.boulderSprites.GetSprite((int)component10.platformType % this.boulderSprites.sprites.Count);
-					Color color = component10.GetComponent<SpriteRenderer>().color;
-					Vec2 vec8 = hitPos;
-					Vec2 rhs5 = component10.currentNormal(vec8);
-					RoundedRect roundedRect = DetPhysics.Get().roundedRects.colliders[DetPhysics.Get().roundedRects.ColliderIndex(component10.rr.pp.instanceId)];
-					Fix fix3 = 1000000;
-					Fix value = 2000000;
+					Sprite sprite = this.boulderSprites.GetSprite((int)platform.platformType % this.boulderSprites.sprites.Count);
+					Color color = platform.GetComponent<SpriteRenderer>().color;
+					Vec2 boulderPos = hitPos;
+					Vec2 surfaceNormal = platform.currentNormal(boulderPos);
+					RoundedRect roundedRect = DetPhysics.Get().roundedRects.colliders[DetPhysics.Get().roundedRects.ColliderIndex(platform.rr.pp.instanceId)];
+					Fix distNear = 1000000;
+					Fix distFar = 2000000;
 					// The ray is re-cast from 100 units behind the firepoint so the boulder starts
 					// on the platform's front surface and moves off along that point's normal. If
 					// this cast misses, the beam hit point and its normal are used.
 					Vec2 start = firepointFIX - dir * 100;
-					if (Raycast.RayCastRoundedRect(start, dir, roundedRect, out fix3, out value))
+					if (Raycast.RayCastRoundedRect(start, dir, roundedRect, out distNear, out distFar))
 					{
-						vec8 = start + dir * fix3;
-						rhs5 = component10.currentNormal(vec8);
+						boulderPos = start + dir * distNear;
+						surfaceNormal = platform.currentNormal(boulderPos);
 					}
-					Boulder boulder = FixTransform.InstantiateFixed<Boulder>(this.boulderPrefab, vec8);
-					SpriteRenderer component12 = boulder.GetComponent<SpriteRenderer>();
-					component12.sprite = sprite;
-					component12.color = color;
-					FixTransform component13 = boulder.GetComponent<FixTransform>();
-					StickyRoundedRectangle component14 = boulder.GetComponent<StickyRoundedRectangle>();
-					component14.pickupPlayerFrames = 3;
-					component14.platformType = component10.platformType;
-					BoplBody component15 = boulder.GetComponent<BoplBody>();
-					component15.velocity = rhs5 * this.boulderSpeed;
+					Boulder boulder = FixTransform.InstantiateFixed<Boulder>(this.boulderPrefab, boulderPos);
+					SpriteRenderer boulderRenderer = boulder.GetComponent<SpriteRenderer>();
+					boulderRenderer.sprite = sprite;
+					boulderRenderer.color = color;
+					FixTransform boulderTransform = boulder.GetComponent<FixTransform>();
+					StickyRoundedRectangle boulderPlatform = boulder.GetComponent<StickyRoundedRectangle>();
+					boulderPlatform.pickupPlayerFrames = 3;
+					boulderPlatform.platformType = platform.platformType;
+					BoplBody boulderBody = boulder.GetComponent<BoplBody>();
+					boulderBody.velocity = surfaceNormal * this.boulderSpeed;
 					boulder.hitbox.ManualInit();
 					boulder.hitbox.Scale = this.fixTrans.Scale;
 					if (forceSingleClone)
 					{
-						component15.velocity = Vec2.MulByNegI(component15.StartVelocity) * 1;
+						boulderBody.velocity = Vec2.MulByNegI(boulderBody.StartVelocity) * 1;
 					}
 					// A boulder is deleted after the same 1800 frames as lifespanFrames.
-					DetPhysics.Get().AddObjectToDeleteList(component13, 1800);
+					DetPhysics.Get().AddObjectToDeleteList(boulderTransform, 1800);
 				}
 			}
 			else if (layer == LayerMask.NameToLayer("LethalTerrain") || layer == LayerMask.NameToLayer("NonLethalTerrain"))
 			{
-				BoplBody boplBody4 = this.duplicateBoplBody(hitPos, obj, Vec2.zero, -1, hit.pp.fixTrans.Scale);
-				RocketEngine component16 = boplBody4.GetComponent<RocketEngine>();
+				BoplBody cloneBody = this.duplicateBoplBody(hitPos, obj, Vec2.zero, -1, hit.pp.fixTrans.Scale);
+				RocketEngine rocketEngine = cloneBody.GetComponent<RocketEngine>();
 				SpikeAttack spikeAttack = null;
 				SimpleSparkNode simpleSparkNode = null;
-				// fix4 is the distance along the platform edge, and fix5 flips the side. An engine
+				// edgeDistance is the distance along the platform edge, and sideSign flips the side. An engine
 				// is moved 7 units with normal up, a spike 7 units with the normal flipped, and a
 				// spark node 5 units. Any other terrain body, such as an explosion, is instead
 				// thrown outward like a projectile.
-				Fix fix4 = 7;
-				Fix fix5 = Fix.One;
-				if (component16 == null)
+				Fix edgeDistance = 7;
+				Fix sideSign = Fix.One;
+				if (rocketEngine == null)
 				{
-					spikeAttack = boplBody4.GetComponent<SpikeAttack>();
-					fix4 = 7;
-					fix5 = -Fix.One;
+					spikeAttack = cloneBody.GetComponent<SpikeAttack>();
+					edgeDistance = 7;
+					sideSign = -Fix.One;
 					if (spikeAttack == null)
 					{
-						simpleSparkNode = boplBody4.GetComponent<SimpleSparkNode>();
-						fix4 = 5;
-						fix5 = Fix.One;
+						simpleSparkNode = cloneBody.GetComponent<SimpleSparkNode>();
+						edgeDistance = 5;
+						sideSign = Fix.One;
 						if (simpleSparkNode == null)
 						{
-							BoplBody component17 = hit.pp.fixTrans.GetComponent<BoplBody>();
+							BoplBody hitBody = hit.pp.fixTrans.GetComponent<BoplBody>();
 							hasFired = true;
-							if (component17 != null)
+							if (hitBody != null)
 							{
-								Explosion component18 = boplBody4.GetComponent<Explosion>();
-								Explosion component19 = component17.GetComponent<Explosion>();
-								if (component19 != null && !component19.IsDestroyed && component18 != null && !component18.IsDestroyed)
+								Explosion cloneExplosion = cloneBody.GetComponent<Explosion>();
+								Explosion hitExplosion = hitBody.GetComponent<Explosion>();
+								if (hitExplosion != null && !hitExplosion.IsDestroyed && cloneExplosion != null && !cloneExplosion.IsDestroyed)
 								{
-									component18.PlayerOwnerId = component19.PlayerOwnerId;
+									cloneExplosion.PlayerOwnerId = hitExplosion.PlayerOwnerId;
 								}
-								boplBody4.position = objPos + dir * 4 * component17.Scale;
-								boplBody4.velocity = Vec2.NormalizedSafe(boplBody4.position - objPos) * (Vec2.Magnitude(component17.velocity) + 15);
-								this.onSpawnParticle[0].transform.localScale = this.onSpawnParticlePrefab.transform.localScale * (float)component17.Scale;
-								this.onSpawnParticle[0].transform.position = boplBody4.position;
+								cloneBody.position = objPos + dir * 4 * hitBody.Scale;
+								cloneBody.velocity = Vec2.NormalizedSafe(cloneBody.position - objPos) * (Vec2.Magnitude(hitBody.velocity) + 15);
+								this.onSpawnParticle[0].transform.localScale = this.onSpawnParticlePrefab.transform.localScale * (float)hitBody.Scale;
+								this.onSpawnParticle[0].transform.position = cloneBody.position;
 								this.onSpawnParticle[0].Play();
 							}
 							return;
 						}
 					}
 				}
-				StickyRoundedRectangle component20 = obj.transform.parent.GetComponent<StickyRoundedRectangle>();
-				FixTransform component21 = obj.GetComponent<FixTransform>();
-				boplBody4.GetFixTransform().startScale = component21.startScale;
-				boplBody4.GetFixTransform().offset = component21.offset;
+				StickyRoundedRectangle platform = obj.transform.parent.GetComponent<StickyRoundedRectangle>();
+				FixTransform originalTransform = obj.GetComponent<FixTransform>();
+				cloneBody.GetFixTransform().startScale = originalTransform.startScale;
+				cloneBody.GetFixTransform().offset = originalTransform.offset;
 				Fix scale = hit.pp.fixTrans.Scale;
 				// Sign2 of the right axis against dir chooses the direction around the platform.
 				// The shift, 7 divided by the circumference, is a fraction of the loop.
-				Fix lhs7 = (Fix)Fix.Sign2(Vec2.Dot(hit.pp.fixTrans.right * fix5, dir));
-				Fix fix6 = component20.LocalPlayerPosFromPos(hit.pp.fixTrans.position, Fix.Zero);
-				Fix fix7 = component20.Circumference();
-				Fix fix8 = fix4 * lhs7 / fix7;
+				Fix loopDirection = (Fix)Fix.Sign2(Vec2.Dot(hit.pp.fixTrans.right * sideSign, dir));
+				Fix localPlatformPos = platform.LocalPlayerPosFromPos(hit.pp.fixTrans.position, Fix.Zero);
+				Fix circumference = platform.Circumference();
+				Fix positionShift = edgeDistance * loopDirection / circumference;
 				// Adding 1000 before % One keeps the position in [0,1) even when the shift is
 				// negative.
-				fix6 = (fix6 + fix8 + 1000) % Fix.One;
-				Vec2 vec9 = component20.PositionFromLocalPlayerPos(fix6, Fix.Zero);
-				boplBody4.up = fix5 * component20.currentNormal(vec9);
-				boplBody4.transform.parent = component20.transform;
-				Fix fix9 = Fix.Zero;
+				localPlatformPos = (localPlatformPos + positionShift + 1000) % Fix.One;
+				Vec2 spawnPos = platform.PositionFromLocalPlayerPos(localPlatformPos, Fix.Zero);
+				cloneBody.up = sideSign * platform.currentNormal(spawnPos);
+				cloneBody.transform.parent = platform.transform;
+				Fix surfaceOffset = Fix.Zero;
 				if (spikeAttack != null)
 				{
-					fix9 = (Fix)0.75;
-					spikeAttack.Initialize(vec9, fix9, component20, scale, false, false);
+					surfaceOffset = (Fix)0.75;
+					spikeAttack.Initialize(spawnPos, surfaceOffset, platform, scale, false, false);
 				}
-				else if (component16 != null)
+				else if (rocketEngine != null)
 				{
-					fix9 = this.f03;
-					component16.RocketEngineInit(component20, fix9, vec9, scale, playerId, false, false);
+					surfaceOffset = this.f03;
+					rocketEngine.RocketEngineInit(platform, surfaceOffset, spawnPos, scale, playerId, false, false);
 				}
 				else if (simpleSparkNode != null)
 				{
-					fix9 = (Fix)2.2;
-					simpleSparkNode.Initialize(playerId, null, fix9, fix6, component20, scale, false);
+					surfaceOffset = (Fix)2.2;
+					simpleSparkNode.Initialize(playerId, null, surfaceOffset, localPlatformPos, platform, scale, false);
 				}
 				this.onSpawnParticle[0].transform.localScale = this.onSpawnParticlePrefab.transform.localScale * (float)scale;
-				this.onSpawnParticle[0].transform.position = vec9 + boplBody4.up * fix9;
+				this.onSpawnParticle[0].transform.position = spawnPos + cloneBody.up * surfaceOffset;
 				this.onSpawnParticle[0].Play();
 				return;
 			}
 			else if (layer == LayerMask.NameToLayer("Player"))
 			{
-				SlimeController component22 = obj.GetComponent<SlimeController>();
-				AbilityMonoBehaviour component23 = obj.GetComponent<AbilityMonoBehaviour>();
+				SlimeController targetSlime = obj.GetComponent<SlimeController>();
+				AbilityMonoBehaviour ability = obj.GetComponent<AbilityMonoBehaviour>();
 				// The original player's id is read before the ability branch, which can replace
-				// component22 with the owning slime.
-				int playerId2 = obj.GetComponent<IPlayerIdHolder>().GetPlayerId();
-				if (component23 != null)
+				// targetSlime with the owning slime.
+				int hitPlayerId = obj.GetComponent<IPlayerIdHolder>().GetPlayerId();
+				if (ability != null)
 				{
-					component22 = component23.GetSlimeController();
+					targetSlime = ability.GetSlimeController();
 					// A bounce-ball ability is copied as a fresh bounceBallPrefab that keeps the
 					// ability's material and owner, and a player clone is not made.
 					if (obj.GetComponent<BounceBall>() != null)
 					{
-						BoplBody component24 = hit.pp.fixTrans.GetComponent<BoplBody>();
+						BoplBody hitBody = hit.pp.fixTrans.GetComponent<BoplBody>();
 						hasFired = true;
-						if (component24 != null)
+						if (hitBody != null)
 						{
-							BoplBody boplBody5 = FixTransform.InstantiateFixed<BoplBody>(this.bounceBallPrefab, objPos, hit.pp.fixTrans.rotation);
-							boplBody5.position = objPos + dir * 4 * component24.Scale;
-							boplBody5.velocity = Vec2.NormalizedSafe(boplBody5.position - objPos) * (Vec2.Magnitude(component24.velocity) + 15);
-							boplBody5.Scale = component24.Scale;
-							DetPhysics.Get().AddObjectToDeleteList(boplBody5.GetFixTransform(), 1800);
-							boplBody5.GetComponent<SpriteRenderer>().material = component24.GetComponent<SpriteRenderer>().material;
-							boplBody5.GetComponent<Explosion>().PlayerOwnerId = component22.GetPlayerId();
-							this.onSpawnParticle[0].transform.localScale = this.onSpawnParticlePrefab.transform.localScale * (float)component24.Scale;
-							this.onSpawnParticle[0].transform.position = boplBody5.position;
+							BoplBody bounceBall = FixTransform.InstantiateFixed<BoplBody>(this.bounceBallPrefab, objPos, hit.pp.fixTrans.rotation);
+							bounceBall.position = objPos + dir * 4 * hitBody.Scale;
+							bounceBall.velocity = Vec2.NormalizedSafe(bounceBall.position - objPos) * (Vec2.Magnitude(hitBody.velocity) + 15);
+							bounceBall.Scale = hitBody.Scale;
+							DetPhysics.Get().AddObjectToDeleteList(bounceBall.GetFixTransform(), 1800);
+							bounceBall.GetComponent<SpriteRenderer>().material = hitBody.GetComponent<SpriteRenderer>().material;
+							bounceBall.GetComponent<Explosion>().PlayerOwnerId = targetSlime.GetPlayerId();
+							this.onSpawnParticle[0].transform.localScale = this.onSpawnParticlePrefab.transform.localScale * (float)hitBody.Scale;
+							this.onSpawnParticle[0].transform.position = bounceBall.position;
 							this.onSpawnParticle[0].Play();
 						}
 						return;
 					}
 				}
-				if (component22 == null)
+				if (targetSlime == null)
 				{
 					hasFired = true;
 					return;
 				}
-				PlayerCollision playerCollision = component22.GetActivePlayerCollision();
+				PlayerCollision playerCollision = targetSlime.GetActivePlayerCollision();
 				if (playerCollision == null)
 				{
-					playerCollision = component22.GetPlayerCollision();
+					playerCollision = targetSlime.GetPlayerCollision();
 				}
-				Player player = PlayerHandler.Get().GetPlayer(playerId2);
-				SlimeController slimeController = playerCollision.SpawnAbilityLessClone(player, component22, objPos);
+				Player player = PlayerHandler.Get().GetPlayer(hitPlayerId);
+				SlimeController slimeController = playerCollision.SpawnAbilityLessClone(player, targetSlime, objPos);
 				if (slimeController == null)
 				{
 					hasFired = true;
@@ -604,7 +604,7 @@ public class ShootDuplicator : MonoBehaviour, IGun
 				slimeController.isAbilitylessClone = true;
 				slimeController.ReSpawn(objPos);
 				slimeController.Spawn();
-				Vec2 normal = component22.CurrentNormal();
+				Vec2 normal = targetSlime.CurrentNormal();
 				Vec2 pushDir;
 				// When dir already equals the surface normal, the clone is launched straight along
 				// it. Otherwise it is pushed along dir bent 0.3 of the way toward the normal.
@@ -621,10 +621,10 @@ public class ShootDuplicator : MonoBehaviour, IGun
 			}
 			else if (layer == LayerMask.NameToLayer("orb"))
 			{
-				Orb component25 = obj.GetComponent<Orb>();
-				if (component25 != null)
+				Orb orb = obj.GetComponent<Orb>();
+				if (orb != null)
 				{
-					component25.SetOrbType(Orb.OrbType.duplicator);
+					orb.SetOrbType(Orb.OrbType.duplicator);
 				}
 			}
 			return;
@@ -637,7 +637,7 @@ public class ShootDuplicator : MonoBehaviour, IGun
 	/// </summary>
 	private Vec2 FanOut(int cloneCount, Vec2 direction, Vec2 pos, Fix offset, Fix angle, int i)
 	{
-		Vec2 lhs = direction;
+		Vec2 fanDir = direction;
 		switch (cloneCount)
 		{
 		case 2:
@@ -645,61 +645,61 @@ public class ShootDuplicator : MonoBehaviour, IGun
 			{
 				// new Vec2(angle) is multiplied as a complex number, so it turns direction by that
 				// angle.
-				lhs = Vec2.ComplexMul(direction, new Vec2(angle));
+				fanDir = Vec2.ComplexMul(direction, new Vec2(angle));
 			}
 			else if (i == 1)
 			{
-				lhs = Vec2.ComplexMul(direction, new Vec2(-angle));
+				fanDir = Vec2.ComplexMul(direction, new Vec2(-angle));
 			}
 			break;
 		case 3:
 			if (i == 1)
 			{
-				lhs = Vec2.ComplexMul(direction, new Vec2(angle));
+				fanDir = Vec2.ComplexMul(direction, new Vec2(angle));
 			}
 			else if (i == 2)
 			{
-				lhs = Vec2.ComplexMul(direction, new Vec2(-angle));
+				fanDir = Vec2.ComplexMul(direction, new Vec2(-angle));
 			}
 			break;
 		case 4:
 			if (i == 0)
 			{
-				lhs = Vec2.ComplexMul(direction, new Vec2(angle));
+				fanDir = Vec2.ComplexMul(direction, new Vec2(angle));
 			}
 			else if (i == 1)
 			{
-				lhs = Vec2.ComplexMul(direction, new Vec2(-angle));
+				fanDir = Vec2.ComplexMul(direction, new Vec2(-angle));
 			}
 			else if (i == 2)
 			{
-				lhs = Vec2.ComplexMul(direction, new Vec2(angle * 3));
+				fanDir = Vec2.ComplexMul(direction, new Vec2(angle * 3));
 			}
 			else if (i == 3)
 			{
-				lhs = Vec2.ComplexMul(direction, new Vec2(-angle * 3));
+				fanDir = Vec2.ComplexMul(direction, new Vec2(-angle * 3));
 			}
 			break;
 		}
-		return pos + lhs * offset;
+		return pos + fanDir * offset;
 	}
 
 	private void SpawnWallEffect(Vector3 pos, StickyRoundedRectangle srr)
 	{
 		SpriteRenderer spriteRenderer = srr.GetSpriteRenderer();
 		ParticleSystem particleSystem = UnityEngine.Object.Instantiate<ParticleSystem>(this.wallSparkParticlePrefab, pos, Quaternion.identity);
-		Vector2 one = Vector2.one;
-		bool flag = srr.CompareTag("ResizablePlatform");
-		float num = 1f;
-		if (flag)
+		Vector2 sizeFactor = Vector2.one;
+		bool isResizable = srr.CompareTag("ResizablePlatform");
+		float aspectRatio = 1f;
+		if (isResizable)
 		{
 			// Resizable platforms have their local scale divided out, so sparks keep their size.
 			// The emitter shape is squashed along its shorter side to match the platform's aspect
 			// ratio.
-			one = new Vector2(1f / srr.transform.localScale.x, 1f / srr.transform.localScale.y);
-			Vec2 vec = srr.rr.CalcExtents();
-			vec += new Vec2(srr.rr.radius, srr.rr.radius);
-			num = (float)vec.x / (float)vec.y;
+			sizeFactor = new Vector2(1f / srr.transform.localScale.x, 1f / srr.transform.localScale.y);
+			Vec2 extents = srr.rr.CalcExtents();
+			extents += new Vec2(srr.rr.radius, srr.rr.radius);
+			aspectRatio = (float)extents.x / (float)extents.y;
 		}
 		ParticleSystem.ShapeModule shape = particleSystem.shape;
 		shape.spriteRenderer = spriteRenderer;
@@ -707,48 +707,48 @@ public class ShootDuplicator : MonoBehaviour, IGun
 		ParticleSystem.MainModule main = particleSystem.main;
 		main.duration = (float)this.PlatformShakeDuration;
 		main.loop = false;
-		ParticleSystem.MinMaxCurve startSizeX = main.startSizeX;
-		main.startSizeX = startSizeX.constant * one.x;
-		startSizeX = main.startSizeY;
-		main.startSizeY = startSizeX.constant * one.y;
-		if (flag)
+		ParticleSystem.MinMaxCurve startSize = main.startSizeX;
+		main.startSizeX = startSize.constant * sizeFactor.x;
+		startSize = main.startSizeY;
+		main.startSizeY = startSize.constant * sizeFactor.y;
+		if (isResizable)
 		{
 			Vector3 scale = shape.scale;
-			if (num > 1f)
+			if (aspectRatio > 1f)
 			{
-				scale.y /= num;
+				scale.y /= aspectRatio;
 			}
 			else
 			{
-				scale.x *= num;
+				scale.x *= aspectRatio;
 			}
 			shape.scale = scale;
 		}
 		// The first child system gets the same sprite shape, duration and size setup as the
 		// parent.
-		ParticleSystem particleSystem2 = particleSystem.transform.GetChild(0).GetComponent<ParticleSystem>();
-		ParticleSystem.ShapeModule shape2 = particleSystem2.shape;
-		shape2.spriteRenderer = spriteRenderer;
-		shape2.shapeType = ParticleSystemShapeType.SpriteRenderer;
-		ParticleSystem.MainModule main2 = particleSystem2.main;
-		main2.duration = (float)this.PlatformShakeDuration;
-		main2.loop = false;
-		startSizeX = main2.startSizeX;
-		main2.startSizeX = startSizeX.constant * one.x;
-		startSizeX = main2.startSizeY;
-		main2.startSizeY = startSizeX.constant * one.y;
-		if (flag)
+		ParticleSystem childParticleSystem = particleSystem.transform.GetChild(0).GetComponent<ParticleSystem>();
+		ParticleSystem.ShapeModule childShape = childParticleSystem.shape;
+		childShape.spriteRenderer = spriteRenderer;
+		childShape.shapeType = ParticleSystemShapeType.SpriteRenderer;
+		ParticleSystem.MainModule childMain = childParticleSystem.main;
+		childMain.duration = (float)this.PlatformShakeDuration;
+		childMain.loop = false;
+		startSize = childMain.startSizeX;
+		childMain.startSizeX = startSize.constant * sizeFactor.x;
+		startSize = childMain.startSizeY;
+		childMain.startSizeY = startSize.constant * sizeFactor.y;
+		if (isResizable)
 		{
-			Vector3 scale2 = shape2.scale;
-			if (num > 1f)
+			Vector3 childScale = childShape.scale;
+			if (aspectRatio > 1f)
 			{
-				scale2.y /= num;
+				childScale.y /= aspectRatio;
 			}
 			else
 			{
-				scale2.x *= num;
+				childScale.x *= aspectRatio;
 			}
-			shape2.scale = scale2;
+			childShape.scale = childScale;
 		}
 		particleSystem.Play();
 	}
@@ -766,25 +766,25 @@ public class ShootDuplicator : MonoBehaviour, IGun
 			this.onSpawnParticle[index].transform.position = pos;
 			this.onSpawnParticle[index].Play();
 		}
-		GameObject gameObject = ShootDuplicator.DuplicateObject(pos, original, 1800, false, -1);
-		BoplBody component = gameObject.GetComponent<BoplBody>();
-		DPhysicsCircle component2 = gameObject.GetComponent<DPhysicsCircle>();
-		DPhysicsBox component3 = gameObject.GetComponent<DPhysicsBox>();
-		if (component2 != null)
+		GameObject clone = ShootDuplicator.DuplicateObject(pos, original, 1800, false, -1);
+		BoplBody cloneBody = clone.GetComponent<BoplBody>();
+		DPhysicsCircle cloneCircle = clone.GetComponent<DPhysicsCircle>();
+		DPhysicsBox cloneBox = clone.GetComponent<DPhysicsBox>();
+		if (cloneCircle != null)
 		{
-			DPhysicsCircle component4 = original.GetComponent<DPhysicsCircle>();
-			component2.radius = component4.radius / component4.Scale;
+			DPhysicsCircle originalCircle = original.GetComponent<DPhysicsCircle>();
+			cloneCircle.radius = originalCircle.radius / originalCircle.Scale;
 		}
-		else if (component3 != null)
+		else if (cloneBox != null)
 		{
-			DPhysicsBox component5 = original.GetComponent<DPhysicsBox>();
-			Vec2 vec = component5.CalcExtents();
-			component3.SetExtents(vec / component5.Scale);
+			DPhysicsBox originalBox = original.GetComponent<DPhysicsBox>();
+			Vec2 originalExtents = originalBox.CalcExtents();
+			cloneBox.SetExtents(originalExtents / originalBox.Scale);
 		}
-		component.velocity = velocity;
-		component.Scale = scale;
-		component.rotation = original.GetComponent<BoplBody>().rotation;
-		return component;
+		cloneBody.velocity = velocity;
+		cloneBody.Scale = scale;
+		cloneBody.rotation = original.GetComponent<BoplBody>().rotation;
+		return cloneBody;
 	}
 
 	private GameObject duplicateObjectWithEffect(Vec2 pos, GameObject obj, int index, Fix scale, int lifespan = 1800)
@@ -806,55 +806,55 @@ public class ShootDuplicator : MonoBehaviour, IGun
 		// Each updatable is renumbered 1, 2, 3… in Updater.updateComparer order before
 		// instantiating, so the copy's components get the same sequence of numbers every time. The
 		// previous numbers are parked in updatableIdBuffer.
-		MonoUpdatable[] componentsInChildren = obj.GetComponentsInChildren<MonoUpdatable>();
-		Array.Sort<MonoUpdatable>(componentsInChildren, Updater.updateComparer);
-		int num = 1;
-		foreach (MonoUpdatable monoUpdatable in componentsInChildren)
+		MonoUpdatable[] updatables = obj.GetComponentsInChildren<MonoUpdatable>();
+		Array.Sort<MonoUpdatable>(updatables, Updater.updateComparer);
+		int counter = 1;
+		foreach (MonoUpdatable updatable in updatables)
 		{
-			ShootDuplicator.updatableIdBuffer.Add(monoUpdatable.HierarchyNumber);
-			monoUpdatable.HierarchyNumber = num;
-			num++;
+			ShootDuplicator.updatableIdBuffer.Add(updatable.HierarchyNumber);
+			updatable.HierarchyNumber = counter;
+			counter++;
 		}
 		// ForceArrowPrefab is cleared on the source during the instantiate and put back on both
 		// the source and the copy afterwards.
 		ForceArrow forceArrow = null;
-		BoplBody component = obj.GetComponent<BoplBody>();
-		if (component != null)
+		BoplBody sourceBody = obj.GetComponent<BoplBody>();
+		if (sourceBody != null)
 		{
-			forceArrow = component.ForceArrowPrefab;
-			component.ForceArrowPrefab = null;
+			forceArrow = sourceBody.ForceArrowPrefab;
+			sourceBody.ForceArrowPrefab = null;
 		}
-		GameObject gameObject = FixTransform.InstantiateFixed(obj, pos);
-		if (component != null)
+		GameObject clone = FixTransform.InstantiateFixed(obj, pos);
+		if (sourceBody != null)
 		{
-			component.ForceArrowPrefab = forceArrow;
-			gameObject.GetComponent<BoplBody>().ForceArrowPrefab = forceArrow;
+			sourceBody.ForceArrowPrefab = forceArrow;
+			clone.GetComponent<BoplBody>().ForceArrowPrefab = forceArrow;
 		}
 		Vector3 startScale = obj.GetComponent<FixTransform>().startScale;
-		FixTransform component2 = gameObject.GetComponent<FixTransform>();
-		component2.startScale = startScale;
-		if (component2 != null)
+		FixTransform cloneTransform = clone.GetComponent<FixTransform>();
+		cloneTransform.startScale = startScale;
+		if (cloneTransform != null)
 		{
 			if (allowOnlyASingleCopyWithInifinteLifespan)
 			{
-				DetPhysics.Get().AddObjectToDeleteList_lifespanUntilCalledAgain(component2, spawnerHierarchyNumber);
+				DetPhysics.Get().AddObjectToDeleteList_lifespanUntilCalledAgain(cloneTransform, spawnerHierarchyNumber);
 			}
 			else
 			{
-				DetPhysics.Get().AddObjectToDeleteList(component2, lifespan);
+				DetPhysics.Get().AddObjectToDeleteList(cloneTransform, lifespan);
 			}
 		}
 		// This restore has to run after InstantiateFixed. Otherwise the source keeps the temporary
 		// 1..n numbers, and because updatableIdBuffer is shared and static, it must be cleared
 		// before the next call.
-		num = 0;
-		foreach (MonoUpdatable monoUpdatable2 in componentsInChildren)
+		counter = 0;
+		foreach (MonoUpdatable updatable in updatables)
 		{
-			monoUpdatable2.HierarchyNumber = ShootDuplicator.updatableIdBuffer[num];
-			num++;
+			updatable.HierarchyNumber = ShootDuplicator.updatableIdBuffer[counter];
+			counter++;
 		}
 		ShootDuplicator.updatableIdBuffer.Clear();
-		return gameObject;
+		return clone;
 	}
 
 	/// <summary>

@@ -154,48 +154,48 @@ public class StickyRoundedRectangle : MonoUpdatable
 	/// </summary>
 	private ZoneNormal currentNormalZoned(Vec2 p)
 	{
-		Fix fix = extents.y;
-		Fix fix2 = extents.x;
+		Fix halfHeight = extents.y;
+		Fix halfWidth = extents.x;
 		Vec2 position = groundBody.position;
 		Vec2 up = groundBody.up;
 		Vec2 right = groundBody.right;
-		Vec2 a = up * fix;
-		Vec2 a2 = right * fix2;
-		Fix a3 = Vec2.Dot(p - position, right);
-		Fix fix3 = Vec2.Dot(p - position, up);
+		Vec2 upOffset = up * halfHeight;
+		Vec2 rightOffset = right * halfWidth;
+		Fix localX = Vec2.Dot(p - position, right);
+		Fix localY = Vec2.Dot(p - position, up);
 		// Points exactly on a boundary fall into the corner or side zone, because the checks use
 		// inclusive comparisons.
-		if (a3 <= -fix2)
+		if (localX <= -halfWidth)
 		{
-			if (fix3 >= fix)
+			if (localY >= halfHeight)
 			{
-				Vec2 from = position - a2 + a;
-				return new ZoneNormal(Vec2.NormalizedSafe(p - from), Zone.TOP_LEFT);
+				Vec2 topLeftCenter = position - rightOffset + upOffset;
+				return new ZoneNormal(Vec2.NormalizedSafe(p - topLeftCenter), Zone.TOP_LEFT);
 			}
-			if (fix3 <= -fix)
+			if (localY <= -halfHeight)
 			{
-				Vec2 from2 = position - a2 - a;
-				return new ZoneNormal(Vec2.NormalizedSafe(p - from2), Zone.BOT_LEFT);
+				Vec2 bottomLeftCenter = position - rightOffset - upOffset;
+				return new ZoneNormal(Vec2.NormalizedSafe(p - bottomLeftCenter), Zone.BOT_LEFT);
 			}
 			return new ZoneNormal(-right, Zone.LEFT);
 		}
-		if (a3 >= fix2)
+		if (localX >= halfWidth)
 		{
-			if (fix3 >= fix)
+			if (localY >= halfHeight)
 			{
-				Vec2 from3 = position + a2 + a;
-				return new ZoneNormal(Vec2.NormalizedSafe(p - from3), Zone.TOP_RIGHT);
+				Vec2 topRightCenter = position + rightOffset + upOffset;
+				return new ZoneNormal(Vec2.NormalizedSafe(p - topRightCenter), Zone.TOP_RIGHT);
 			}
-			if (fix3 <= -fix)
+			if (localY <= -halfHeight)
 			{
-				Vec2 from4 = position + a2 - a;
-				return new ZoneNormal(Vec2.NormalizedSafe(p - from4), Zone.BOT_RIGHT);
+				Vec2 bottomRightCenter = position + rightOffset - upOffset;
+				return new ZoneNormal(Vec2.NormalizedSafe(p - bottomRightCenter), Zone.BOT_RIGHT);
 			}
 			return new ZoneNormal(right, Zone.RIGHT);
 		}
 		// Points inside the inner rectangle are sorted by which side of the centre line they are
 		// on, so the normal is only ever up or down.
-		if (fix3 >= Fix.Zero)
+		if (localY >= Fix.Zero)
 		{
 			return new ZoneNormal(up, Zone.UP);
 		}
@@ -232,12 +232,12 @@ public class StickyRoundedRectangle : MonoUpdatable
 
 	public Vec2 VelocityAtPos(Vec2 pos)
 	{
-		Vec2 vec = pos - groundBody.position;
+		Vec2 fromCenter = pos - groundBody.position;
 		// This is the velocity of a rigid body at a point: linear velocity plus the angular
 		// velocity times the radius, taken along the perpendicular.
-		Fix f = Vec2.Magnitude(vec) * groundBody.angularVelocity;
-		Vec2 vec2 = Vec2.MulByI(Vec2.NormalizedSafe(vec));
-		return f * vec2 + groundBody.velocity;
+		Fix tangentialSpeed = Vec2.Magnitude(fromCenter) * groundBody.angularVelocity;
+		Vec2 tangent = Vec2.MulByI(Vec2.NormalizedSafe(fromCenter));
+		return tangentialSpeed * tangent + groundBody.velocity;
 	}
 
 	/// <summary>
@@ -248,24 +248,24 @@ public class StickyRoundedRectangle : MonoUpdatable
 	public Vec2 PositionFromLocalPlayerPos(Fix localPlayerPos, Fix playerRadius = default)
 	{
 		localPlayerPos *= totalCircum + playerRadius * Fix.PiTimes2;
-		Fix fix = Fix.Zero;
+		Fix runningTotal = Fix.Zero;
 		for (int i = 0; i < circumferences.Length; i++)
 		{
-			// a is the distance already covered within zone i.
-			Fix a = localPlayerPos - fix;
-			fix += circumferences[i];
+			// distanceInZone is the distance already covered within zone i.
+			Fix distanceInZone = localPlayerPos - runningTotal;
+			runningTotal += circumferences[i];
 			switch ((Zone)i)
 			{
 			case Zone.TOP_RIGHT:
 			case Zone.BOT_RIGHT:
 			case Zone.BOT_LEFT:
 			case Zone.TOP_LEFT:
-				fix += playerRadius * Fix.PiOver2;
+				runningTotal += playerRadius * Fix.PiOver2;
 				break;
 			}
 			// Zones are skipped until the running total passes the position. A value of 1 or more
 			// finds no zone and returns zero.
-			if (!(localPlayerPos < fix))
+			if (!(localPlayerPos < runningTotal))
 			{
 				continue;
 			}
@@ -273,33 +273,33 @@ public class StickyRoundedRectangle : MonoUpdatable
 			Vec2 up = groundBody.up;
 			Vec2 right = groundBody.right;
 			// Corner arcs are traced at the corner radius plus the player radius.
-			Fix fix2 = rr.radius + playerRadius;
-			Fix a2 = Fix.Zero;
-			Fix fix3 = extents.y;
-			Fix fix4 = extents.x;
+			Fix arcRadius = rr.radius + playerRadius;
+			Fix angle = Fix.Zero;
+			Fix halfHeight = extents.y;
+			Fix halfWidth = extents.x;
 			switch ((Zone)i)
 			{
 			case Zone.UP:
-				return position - right * fix4 + up * (fix3 + fix2) + right * a;
+				return position - right * halfWidth + up * (halfHeight + arcRadius) + right * distanceInZone;
 			case Zone.TOP_RIGHT:
 				// The arc starts pointing up and turns clockwise toward right.
-				a2 = Fix.PiOver2 - a / fix2;
-				return position + right * fix4 + up * fix3 + (right * Fix.Cos(a2) + up * Fix.Sin(a2)) * fix2;
+				angle = Fix.PiOver2 - distanceInZone / arcRadius;
+				return position + right * halfWidth + up * halfHeight + (right * Fix.Cos(angle) + up * Fix.Sin(angle)) * arcRadius;
 			case Zone.RIGHT:
-				return position + right * (fix4 + fix2) + up * (fix3 - a);
+				return position + right * (halfWidth + arcRadius) + up * (halfHeight - distanceInZone);
 			case Zone.BOT_RIGHT:
-				a2 = -a / fix2;
-				return position + right * fix4 - up * fix3 + (right * Fix.Cos(a2) + up * Fix.Sin(a2)) * fix2;
+				angle = -distanceInZone / arcRadius;
+				return position + right * halfWidth - up * halfHeight + (right * Fix.Cos(angle) + up * Fix.Sin(angle)) * arcRadius;
 			case Zone.DOWN:
-				return position + right * fix4 - up * (fix3 + fix2) - right * a;
+				return position + right * halfWidth - up * (halfHeight + arcRadius) - right * distanceInZone;
 			case Zone.BOT_LEFT:
-				a2 = Fix.PiOver2 - a / fix2 + Fix.Pi;
-				return position - right * fix4 - up * fix3 + (right * Fix.Cos(a2) + up * Fix.Sin(a2)) * fix2;
+				angle = Fix.PiOver2 - distanceInZone / arcRadius + Fix.Pi;
+				return position - right * halfWidth - up * halfHeight + (right * Fix.Cos(angle) + up * Fix.Sin(angle)) * arcRadius;
 			case Zone.LEFT:
-				return position - right * (fix4 + fix2) + up * (a - fix3);
+				return position - right * (halfWidth + arcRadius) + up * (distanceInZone - halfHeight);
 			case Zone.TOP_LEFT:
-				a2 = Fix.Pi - a / fix2;
-				return position - right * fix4 + up * fix3 + (right * Fix.Cos(a2) + up * Fix.Sin(a2)) * fix2;
+				angle = Fix.Pi - distanceInZone / arcRadius;
+				return position - right * halfWidth + up * halfHeight + (right * Fix.Cos(angle) + up * Fix.Sin(angle)) * arcRadius;
 			default:
 				return Vec2.zero;
 			}
@@ -314,87 +314,87 @@ public class StickyRoundedRectangle : MonoUpdatable
 	public Fix LocalPlayerPosFromPos(Vec2 pos, Fix playerRadius = default)
 	{
 		ZoneNormal zoneNormal = currentNormalZoned(pos);
-		Fix fix = Fix.Zero;
+		Fix zoneStart = Fix.Zero;
 		for (int i = 0; i < (int)zoneNormal.zone; i++)
 		{
-			fix += circumferences[i];
+			zoneStart += circumferences[i];
 			switch ((Zone)i)
 			{
 			case Zone.TOP_RIGHT:
 			case Zone.BOT_RIGHT:
 			case Zone.BOT_LEFT:
 			case Zone.TOP_LEFT:
-				fix += playerRadius * Fix.PiOver2;
+				zoneStart += playerRadius * Fix.PiOver2;
 				break;
 			}
 		}
 		Vec2 position = groundBody.position;
 		Vec2 up = groundBody.up;
 		Vec2 right = groundBody.right;
-		Fix fix2 = rr.radius + playerRadius;
-		Fix fix3 = extents.y;
-		Fix fix4 = extents.x;
+		Fix arcRadius = rr.radius + playerRadius;
+		Fix halfHeight = extents.y;
+		Fix halfWidth = extents.x;
 		// Offsets are measured from the closest point on the platform's own outline, not from the
 		// player's centre.
 		Vec2 closestPoint = GetClosestPoint(pos);
-		Fix f;
+		Fix distanceAlong;
 		switch (zoneNormal.zone)
 		{
 		case Zone.UP:
 		{
-			Vec2 b2 = position + up * (fix3 + rr.radius) - right * fix4;
-			f = fix + Vec2.Distance(b2, closestPoint);
+			Vec2 edgeStart = position + up * (halfHeight + rr.radius) - right * halfWidth;
+			distanceAlong = zoneStart + Vec2.Distance(edgeStart, closestPoint);
 			break;
 		}
 		case Zone.TOP_RIGHT:
 		{
-			Vec2 b3 = position + up * fix3 + right * fix4;
+			Vec2 cornerCenter = position + up * halfHeight + right * halfWidth;
 			// On a corner arc, the angle from the arc's starting direction is multiplied by the
 			// grown radius, so the result stays on the same scale as the forward mapping.
-			f = fix + Fix.Abs(Tools.Angle2(up, closestPoint - b3) * fix2);
+			distanceAlong = zoneStart + Fix.Abs(Tools.Angle2(up, closestPoint - cornerCenter) * arcRadius);
 			break;
 		}
 		case Zone.RIGHT:
 		{
-			Vec2 b6 = position + up * fix3 + right * (fix4 + rr.radius);
-			f = fix + Vec2.Distance(b6, closestPoint);
+			Vec2 edgeStart = position + up * halfHeight + right * (halfWidth + rr.radius);
+			distanceAlong = zoneStart + Vec2.Distance(edgeStart, closestPoint);
 			break;
 		}
 		case Zone.BOT_RIGHT:
 		{
-			Vec2 b5 = position - up * fix3 + right * fix4;
-			f = fix + Fix.Abs(Tools.Angle2(right, closestPoint - b5) * fix2);
+			Vec2 cornerCenter = position - up * halfHeight + right * halfWidth;
+			distanceAlong = zoneStart + Fix.Abs(Tools.Angle2(right, closestPoint - cornerCenter) * arcRadius);
 			break;
 		}
 		case Zone.DOWN:
 		{
-			Vec2 b2 = position - up * (fix3 + rr.radius) + right * fix4;
-			f = fix + Vec2.Distance(b2, closestPoint);
+			Vec2 edgeStart = position - up * (halfHeight + rr.radius) + right * halfWidth;
+			distanceAlong = zoneStart + Vec2.Distance(edgeStart, closestPoint);
 			break;
 		}
 		case Zone.BOT_LEFT:
 		{
-			Vec2 b3 = position - up * fix3 - right * fix4;
-			f = fix + Fix.Abs(Tools.Angle2(-up, closestPoint - b3) * fix2);
+			Vec2 cornerCenter = position - up * halfHeight - right * halfWidth;
+			distanceAlong = zoneStart + Fix.Abs(Tools.Angle2(-up, closestPoint - cornerCenter) * arcRadius);
 			break;
 		}
 		case Zone.LEFT:
 		{
-			Vec2 b4 = position - up * fix3 - right * (fix4 + rr.radius);
-			f = fix + Vec2.Distance(b4, closestPoint);
+			Vec2 edgeStart = position - up * halfHeight - right * (halfWidth + rr.radius);
+			distanceAlong = zoneStart + Vec2.Distance(edgeStart, closestPoint);
 			break;
 		}
 		case Zone.TOP_LEFT:
 		{
-			Vec2 v2 = position + up * fix3 - right * fix4;
-			f = fix + Fix.Abs(Tools.Angle2(-right, closestPoint - v2) * fix2);
+			Vec2 cornerCenter = position + up * halfHeight - right * halfWidth;
+			distanceAlong = zoneStart + Fix.Abs(Tools.Angle2(-right, closestPoint - cornerCenter) * arcRadius);
 			break;
 		}
 		default:
 			return Fix.Zero;
 		}
 		// Gives a fraction of the loop in [0, 1).
-		return f / (totalCircum + playerRadius * Fix.PiTimes2);
+		return distanceAlong / (totalCircum + playerRadius * Fix.PiTimes2);
 	}
 
 	/// <summary>
@@ -403,40 +403,40 @@ public class StickyRoundedRectangle : MonoUpdatable
 	/// </summary>
 	public Fix moveAlongSurface(PlayerBody body, Fix playerRadius, Fix speed, Fix deltaTime, Fix localPlatFormPos, ref RaycastHit2D[] hitsBuffer)
 	{
-		Fix f = speed;
+		Fix movement = speed;
 		if (hitsBuffer != null)
 		{
 			Vec2 direction = forwardsDirection(body);
-			f = Fix.Min(maxMovementAllowed(playerRadius, body.position, speed * direction, deltaTime, ref hitsBuffer, out var _), Fix.Abs(speed));
-			f *= (Fix)Fix.Sign(speed);
+			movement = Fix.Min(maxMovementAllowed(playerRadius, body.position, speed * direction, deltaTime, ref hitsBuffer, out var _), Fix.Abs(speed));
+			movement *= (Fix)Fix.Sign(speed);
 		}
-		f *= deltaTime;
-		Fix y = totalCircum + playerRadius * Fix.PiTimes2;
+		movement *= deltaTime;
+		Fix loopLength = totalCircum + playerRadius * Fix.PiTimes2;
 		// One is added before the modulo so that backward moves wrap into [0, 1) instead of going
 		// negative.
-		return Fix.SlowMod(Fix.One + localPlatFormPos + f / y, Fix.One);
+		return Fix.SlowMod(Fix.One + localPlatFormPos + movement / loopLength, Fix.One);
 	}
 
 	public Fix moveAlongSurfaceMultiple(PlayerBody body, Fix playerRadius, Fix speed, Fix deltaTime, Fix localPlatFormPos, Vec2 pos2, Fix radius2, ref RaycastHit2D[] hitsBuffer)
 	{
-		Fix f = speed;
+		Fix movement = speed;
 		if (hitsBuffer != null)
 		{
 			Vec2 direction = forwardsDirection(body);
-			f = Fix.Min(maxMovementAllowed(playerRadius, body.position, speed * direction, deltaTime, ref hitsBuffer, out var _), Fix.Abs(speed));
+			movement = Fix.Min(maxMovementAllowed(playerRadius, body.position, speed * direction, deltaTime, ref hitsBuffer, out var _), Fix.Abs(speed));
 			// This takes the smaller of the two limits, so both bodies' raycasts have an effect.
-			f = Fix.Min(maxMovementAllowed(radius2, pos2, speed * direction, deltaTime, ref hitsBuffer, out var _), f);
-			f *= (Fix)Fix.Sign(speed);
+			movement = Fix.Min(maxMovementAllowed(radius2, pos2, speed * direction, deltaTime, ref hitsBuffer, out var _), movement);
+			movement *= (Fix)Fix.Sign(speed);
 		}
-		f *= deltaTime;
-		Fix y = totalCircum + playerRadius * Fix.PiTimes2;
-		return Fix.SlowMod(Fix.One + localPlatFormPos + f / y, Fix.One);
+		movement *= deltaTime;
+		Fix loopLength = totalCircum + playerRadius * Fix.PiTimes2;
+		return Fix.SlowMod(Fix.One + localPlatFormPos + movement / loopLength, Fix.One);
 	}
 
 	public Fix externalForceAlongSurface(PlayerBody body)
 	{
-		Vec2 b = forwardsDirection(body);
-		return Vec2.Dot(body.externalVelocity, b);
+		Vec2 forward = forwardsDirection(body);
+		return Vec2.Dot(body.externalVelocity, forward);
 	}
 
 	/// <summary>
@@ -447,25 +447,25 @@ public class StickyRoundedRectangle : MonoUpdatable
 	public Fix PlatformHopMove(PlayerBody body, Fix playerRadius, Fix speed, Fix deltaTime, Fix localPlatFormPos, ref RaycastHit2D[] hitsBuffer, ref int[] disAllowedPlatformIds, out StickyRoundedRectangle blockingPlatform, out Fix remainingMovement)
 	{
 		speed *= deltaTime;
-		Fix fix = speed;
+		Fix movement = speed;
 		remainingMovement = Fix.Zero;
 		blockingPlatform = null;
 		if (hitsBuffer != null)
 		{
 			Vec2 direction = forwardsDirection(body);
 			Vec2 position = PositionFromLocalPlayerPos(localPlatFormPos, playerRadius);
-			Fix fix2 = MaxPlatformHoppingMovemementAllowed(playerRadius, position, speed * direction, deltaTime, ref disAllowedPlatformIds, out blockingPlatform);
+			Fix maxAllowed = MaxPlatformHoppingMovemementAllowed(playerRadius, position, speed * direction, deltaTime, ref disAllowedPlatformIds, out blockingPlatform);
 			// A platform beyond the full step does not block.
-			if (Fix.Abs(fix) < fix2)
+			if (Fix.Abs(movement) < maxAllowed)
 			{
 				blockingPlatform = null;
 			}
-			fix = Fix.Min(Fix.Abs(speed), fix2);
-			remainingMovement = Fix.Abs(fix - Fix.Abs(speed)) * (Fix)Fix.Sign(speed);
-			fix *= (Fix)Fix.Sign(speed);
+			movement = Fix.Min(Fix.Abs(speed), maxAllowed);
+			remainingMovement = Fix.Abs(movement - Fix.Abs(speed)) * (Fix)Fix.Sign(speed);
+			movement *= (Fix)Fix.Sign(speed);
 		}
-		Fix y = totalCircum + playerRadius * Fix.PiTimes2;
-		return Fix.SlowMod(localPlatFormPos + fix / y + Fix.One, Fix.One);
+		Fix loopLength = totalCircum + playerRadius * Fix.PiTimes2;
+		return Fix.SlowMod(localPlatFormPos + movement / loopLength + Fix.One, Fix.One);
 	}
 
 	public void DropAllAttachedPlayers(int dontDropPlayerId, Fix dropForce)
@@ -489,74 +489,74 @@ public class StickyRoundedRectangle : MonoUpdatable
 
 	public Fix moveAlongSurface(PlayerBody body, Fix playerRadius, Fix speed, Fix deltaTime, Fix localPlatFormPos)
 	{
-		Fix f = speed;
-		f *= deltaTime;
-		Fix y = totalCircum + playerRadius * Fix.PiTimes2;
-		return Fix.SlowMod(Fix.One + localPlatFormPos + f / y, Fix.One);
+		Fix movement = speed;
+		movement *= deltaTime;
+		Fix loopLength = totalCircum + playerRadius * Fix.PiTimes2;
+		return Fix.SlowMod(Fix.One + localPlatFormPos + movement / loopLength, Fix.One);
 	}
 
 	private Fix MaxPlatformHoppingMovemementAllowed(Fix playerRadius, Vec2 pos, Vec2 velocity, Fix deltaTime, ref int[] disAllowedPlatformIds, out StickyRoundedRectangle blockingPlatform)
 	{
 		// This large value stands for "nothing hit"; it is never smaller than a real step.
-		Fix y = (Fix)1000000000L;
+		Fix closestDistance = (Fix)1000000000L;
 		blockingPlatform = null;
 		Vec2 dir = Vec2.NormalizedSafe(velocity);
 		for (int i = 0; i < DetPhysics.Get().roundedRects.Length; i++)
 		{
 			Fix distance = Fix.Zero;
-			Fix fix = Fix.Zero;
-			if (Raycast.RayCastRoundedRect(pos, dir, DetPhysics.Get().roundedRects.colliders[i], out distance, out fix))
+			Fix farDistance = Fix.Zero;
+			if (Raycast.RayCastRoundedRect(pos, dir, DetPhysics.Get().roundedRects.colliders[i], out distance, out farDistance))
 			{
-				bool flag = true;
+				bool allowed = true;
 				for (int j = 0; j < disAllowedPlatformIds.Length; j++)
 				{
 					FixTransform fixTransform = DetPhysics.Get().roundedRects.physicsParents[i].fixTrans;
 					// A platform counts only if it is active, not destroyed, and not in the
 					// disallowed list. With an empty list, every platform is skipped.
-					flag &= DetPhysics.Get().roundedRects.physicsParents[i].instanceId != disAllowedPlatformIds[j] && fixTransform != null && !fixTransform.IsDestroyed && fixTransform.gameObject.activeSelf;
+					allowed &= DetPhysics.Get().roundedRects.physicsParents[i].instanceId != disAllowedPlatformIds[j] && fixTransform != null && !fixTransform.IsDestroyed && fixTransform.gameObject.activeSelf;
 				}
-				if (flag && distance < y)
+				if (allowed && distance < closestDistance)
 				{
-					y = distance;
+					closestDistance = distance;
 					blockingPlatform = DetPhysics.Get().roundedRects.physicsParents[i].fixTrans.GetComponent<StickyRoundedRectangle>();
 				}
 			}
 		}
-		return y;
+		return closestDistance;
 	}
 
 	private Fix maxMovementAllowed(Fix playerRadius, Vec2 pos, Vec2 velocity, Fix deltaTime, ref RaycastHit2D[] hitsBuffer, out StickyRoundedRectangle blockingPlatform)
 	{
-		Fix y = (Fix)10000000000L;
+		Fix closestDistance = (Fix)10000000000L;
 		// This platform's collider is turned off during the raycasts so they cannot hit itself,
 		// then turned back on before returning.
 		rr.enabled = false;
-		Vec2 v = Vec2.NormalizedSafe(velocity);
+		Vec2 direction = Vec2.NormalizedSafe(velocity);
 		Fix distance = Vec2.Magnitude(velocity) * deltaTime;
-		Vec2 vec = playerRadius * v;
+		Vec2 leadOffset = playerRadius * direction;
 		// Three parallel rays are cast from the player's leading edge, from its centre and from
 		// each side offset by playerRadius, and the nearest hit wins.
-		RaycastInformation raycastInformation = DetPhysics.Get().RaycastToClosestRoundedRect(pos + vec, v, distance);
-		RaycastInformation raycastInformation2 = DetPhysics.Get().RaycastToClosestRoundedRect(pos + vec + Vec2.MulByI(vec), v, distance);
-		RaycastInformation raycastInformation3 = DetPhysics.Get().RaycastToClosestRoundedRect(pos + vec + Vec2.MulByNegI(vec), v, distance);
+		RaycastInformation centerHit = DetPhysics.Get().RaycastToClosestRoundedRect(pos + leadOffset, direction, distance);
+		RaycastInformation leftHit = DetPhysics.Get().RaycastToClosestRoundedRect(pos + leadOffset + Vec2.MulByI(leadOffset), direction, distance);
+		RaycastInformation rightHit = DetPhysics.Get().RaycastToClosestRoundedRect(pos + leadOffset + Vec2.MulByNegI(leadOffset), direction, distance);
 		blockingPlatform = null;
-		if ((bool)raycastInformation)
+		if ((bool)centerHit)
 		{
-			y = raycastInformation.nearDist;
-			blockingPlatform = raycastInformation.pp.fixTrans.GetComponent<StickyRoundedRectangle>();
+			closestDistance = centerHit.nearDist;
+			blockingPlatform = centerHit.pp.fixTrans.GetComponent<StickyRoundedRectangle>();
 		}
-		if ((bool)raycastInformation2 && raycastInformation2.nearDist < y)
+		if ((bool)leftHit && leftHit.nearDist < closestDistance)
 		{
-			y = raycastInformation2.nearDist;
-			blockingPlatform = raycastInformation2.pp.fixTrans.GetComponent<StickyRoundedRectangle>();
+			closestDistance = leftHit.nearDist;
+			blockingPlatform = leftHit.pp.fixTrans.GetComponent<StickyRoundedRectangle>();
 		}
-		if ((bool)raycastInformation3 && raycastInformation3.nearDist < y)
+		if ((bool)rightHit && rightHit.nearDist < closestDistance)
 		{
-			y = raycastInformation3.nearDist;
-			blockingPlatform = raycastInformation3.pp.fixTrans.GetComponent<StickyRoundedRectangle>();
+			closestDistance = rightHit.nearDist;
+			blockingPlatform = rightHit.pp.fixTrans.GetComponent<StickyRoundedRectangle>();
 		}
 		rr.enabled = true;
-		return y;
+		return closestDistance;
 	}
 
 	private Fix VectorAngle(Vec2 normal)
@@ -578,71 +578,71 @@ public class StickyRoundedRectangle : MonoUpdatable
 		Vec2 position = groundBody.position;
 		Vec2 up = groundBody.up;
 		Vec2 right = groundBody.right;
-		Fix x = extents.x;
-		Fix y = extents.y;
-		Vec2 vec = up * y;
-		Vec2 vec2 = right * x;
-		Fix a = Vec2.Dot(p - position, right);
-		Fix fix = Vec2.Dot(p - position, up);
-		if (a <= -x)
+		Fix halfWidth = extents.x;
+		Fix halfHeight = extents.y;
+		Vec2 upOffset = up * halfHeight;
+		Vec2 rightOffset = right * halfWidth;
+		Fix localX = Vec2.Dot(p - position, right);
+		Fix localY = Vec2.Dot(p - position, up);
+		if (localX <= -halfWidth)
 		{
-			if (fix >= y)
+			if (localY >= halfHeight)
 			{
-				Vec2 from = position - vec2 + vec;
+				Vec2 topLeftCenter = position - rightOffset + upOffset;
 				// Normalized here is not the safe version, so a point exactly at a corner centre
 				// has no defined direction.
-				return from + Vec2.Normalized(p - from) * rr.radius;
+				return topLeftCenter + Vec2.Normalized(p - topLeftCenter) * rr.radius;
 			}
-			if (fix <= -y)
+			if (localY <= -halfHeight)
 			{
-				Vec2 from2 = position - vec2 - vec;
-				return from2 + Vec2.Normalized(p - from2) * rr.radius;
+				Vec2 bottomLeftCenter = position - rightOffset - upOffset;
+				return bottomLeftCenter + Vec2.Normalized(p - bottomLeftCenter) * rr.radius;
 			}
-			Vec2 vec3 = -right * (x + rr.radius);
-			Vec2 vec4 = up * fix;
-			return position + vec3 + vec4;
+			Vec2 toLeftEdge = -right * (halfWidth + rr.radius);
+			Vec2 alongLeftEdge = up * localY;
+			return position + toLeftEdge + alongLeftEdge;
 		}
-		if (a >= x)
+		if (localX >= halfWidth)
 		{
-			if (fix >= y)
+			if (localY >= halfHeight)
 			{
-				Vec2 from3 = position + vec2 + vec;
-				return from3 + Vec2.Normalized(p - from3) * rr.radius;
+				Vec2 topRightCenter = position + rightOffset + upOffset;
+				return topRightCenter + Vec2.Normalized(p - topRightCenter) * rr.radius;
 			}
-			if (fix <= -y)
+			if (localY <= -halfHeight)
 			{
-				Vec2 from4 = position + vec2 - vec;
-				return from4 + Vec2.Normalized(p - from4) * rr.radius;
+				Vec2 bottomRightCenter = position + rightOffset - upOffset;
+				return bottomRightCenter + Vec2.Normalized(p - bottomRightCenter) * rr.radius;
 			}
-			Vec2 vec5 = right * (x + rr.radius);
-			Vec2 vec6 = up * fix;
-			return position + vec5 + vec6;
+			Vec2 toRightEdge = right * (halfWidth + rr.radius);
+			Vec2 alongRightEdge = up * localY;
+			return position + toRightEdge + alongRightEdge;
 		}
-		if (fix >= Fix.Zero)
+		if (localY >= Fix.Zero)
 		{
-			Vec2 vec7 = right * a;
-			Vec2 vec8 = up * (y + rr.radius);
-			return position + vec7 + vec8;
+			Vec2 alongTopEdge = right * localX;
+			Vec2 toTopEdge = up * (halfHeight + rr.radius);
+			return position + alongTopEdge + toTopEdge;
 		}
-		Vec2 vec9 = right * a;
-		Vec2 vec10 = -up * (y + rr.radius);
-		return position + vec9 + vec10;
+		Vec2 alongBottomEdge = right * localX;
+		Vec2 toBottomEdge = -up * (halfHeight + rr.radius);
+		return position + alongBottomEdge + toBottomEdge;
 	}
 
 	public bool ContainsPoint(Vec2 point)
 	{
-		Fix x = extents.x;
-		Fix y = extents.y;
+		Fix halfWidth = extents.x;
+		Fix halfHeight = extents.y;
 		Vec2 position = groundBody.position;
-		Vec2 vec = groundBody.up * y;
-		Vec2 vec2 = groundBody.right * x;
-		Vec2 vec3 = position + vec2 + vec;
-		Vec2 vec4 = position + vec2 - vec;
-		Vec2 vec5 = position - vec2 - vec;
-		Vec2 vec6 = position - vec2 + vec;
+		Vec2 upOffset = groundBody.up * halfHeight;
+		Vec2 rightOffset = groundBody.right * halfWidth;
+		Vec2 topRightCenter = position + rightOffset + upOffset;
+		Vec2 bottomRightCenter = position + rightOffset - upOffset;
+		Vec2 bottomLeftCenter = position - rightOffset - upOffset;
+		Vec2 topLeftCenter = position - rightOffset + upOffset;
 		// A point is inside if it lies within any corner circle or within either of the two inner
 		// cross rectangles.
-		if (Vec2.Distance(point, vec3) <= rr.radius || Vec2.Distance(point, vec4) <= rr.radius || Vec2.Distance(point, vec5) <= rr.radius || Vec2.Distance(point, vec6) <= rr.radius)
+		if (Vec2.Distance(point, topRightCenter) <= rr.radius || Vec2.Distance(point, bottomRightCenter) <= rr.radius || Vec2.Distance(point, bottomLeftCenter) <= rr.radius || Vec2.Distance(point, topLeftCenter) <= rr.radius)
 		{
 			return true;
 		}
@@ -654,19 +654,19 @@ public class StickyRoundedRectangle : MonoUpdatable
 		Vec2 position = groundBody.position;
 		Vec2 up = groundBody.up;
 		Vec2 right = groundBody.right;
-		Fix x = extents.x;
-		Fix y = extents.y;
-		Fix a = Vec2.Dot(position - point, right);
-		Fix fix = Vec2.Dot(position - point, up);
+		Fix halfWidth = extents.x;
+		Fix halfHeight = extents.y;
+		Fix offsetX = Vec2.Dot(position - point, right);
+		Fix offsetY = Vec2.Dot(position - point, up);
 		// The cross is the full width by the core height plus the core width by the full height.
 		// The rounded corners outside the circles are excluded.
-		if (Fix.Abs(a) <= totalWidth() * (Fix)0.5f && Fix.Abs(fix) <= totalHeight() * (Fix)0.5f)
+		if (Fix.Abs(offsetX) <= totalWidth() * (Fix)0.5f && Fix.Abs(offsetY) <= totalHeight() * (Fix)0.5f)
 		{
-			if (Fix.Abs(a) <= x)
+			if (Fix.Abs(offsetX) <= halfWidth)
 			{
 				return true;
 			}
-			if (Fix.Abs(fix) <= y)
+			if (Fix.Abs(offsetY) <= halfHeight)
 			{
 				return true;
 			}
@@ -676,15 +676,15 @@ public class StickyRoundedRectangle : MonoUpdatable
 
 	public Corners GetBoundingRect()
 	{
-		Fix x = extents.x;
-		Fix y = extents.y;
+		Fix halfWidth = extents.x;
+		Fix halfHeight = extents.y;
 		Vec2 position = groundBody.position;
-		Vec2 vec = groundBody.up * (y + rr.radius);
-		Vec2 vec2 = groundBody.right * (x + rr.radius);
-		Vec2 tl = position - vec2 + vec;
-		Vec2 tr = position + vec2 + vec;
-		Vec2 bl = position - vec2 - vec;
-		Vec2 br = position + vec2 - vec;
+		Vec2 outerUp = groundBody.up * (halfHeight + rr.radius);
+		Vec2 outerRight = groundBody.right * (halfWidth + rr.radius);
+		Vec2 tl = position - outerRight + outerUp;
+		Vec2 tr = position + outerRight + outerUp;
+		Vec2 bl = position - outerRight - outerUp;
+		Vec2 br = position + outerRight - outerUp;
 		return new Corners(tl, tr, bl, br);
 	}
 
@@ -718,16 +718,16 @@ public class StickyRoundedRectangle : MonoUpdatable
 
 	public void alignRotation(PlayerBody body)
 	{
-		Vec2 a = currentNormal(body);
-		body.up = a;
+		Vec2 normal = currentNormal(body);
+		body.up = normal;
 		// 57.29578 converts radians to degrees.
 		body.transform.rotation = Quaternion.AngleAxis((float)body.rotation * 57.29578f, Vector3.forward);
 	}
 
 	public void alignRotation(BoplBody body)
 	{
-		Vec2 a = currentNormal(body.position);
-		body.up = a;
+		Vec2 normal = currentNormal(body.position);
+		body.up = normal;
 		body.transform.rotation = Quaternion.AngleAxis((float)body.rotation * 57.29578f, Vector3.forward);
 	}
 }

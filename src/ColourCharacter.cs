@@ -25,16 +25,16 @@ public class ColourCharacter : MonoBehaviour
 
 	private void Start()
 	{
-		List<Player> list = PlayerHandler.Get().PlayerList();
+		List<Player> players = PlayerHandler.Get().PlayerList();
 		// Hides this placing and its ripple when there are fewer players than placings.
-		if (list.Count <= placing)
+		if (players.Count <= placing)
 		{
 			base.transform.parent.gameObject.SetActive(value: false);
 			correspondingRipple.gameObject.SetActive(value: false);
 			return;
 		}
-		Image component = GetComponent<Image>();
-		list.Sort(new WinnerDecider());
-		component.material = list[placing].Color;
+		Image image = GetComponent<Image>();
+		players.Sort(new WinnerDecider());
+		image.material = players[placing].Color;
 	}
 }

@@ -19,12 +19,12 @@ public class GrowOnStart : MonoUpdatable
 	public override void Init()
 	{
 		physCollider.Scale = scaleUp;
-		StickyRoundedRectangle component = GetComponent<StickyRoundedRectangle>();
-		if (component != null)
+		StickyRoundedRectangle roundedRect = GetComponent<StickyRoundedRectangle>();
+		if (roundedRect != null)
 		{
 			// Also kept as the platform's base scale, so a platform's later scaling is measured
 			// from this value.
-			component.baseScaleForPlatform = scaleUp;
+			roundedRect.baseScaleForPlatform = scaleUp;
 		}
 		Updater.DestroyFix(this);
 	}

@@ -16,9 +16,9 @@ public class KeepInCameraCorner : MonoBehaviour
     {
         // Half the view width for an orthographic camera, e.g. size 5 at aspect 16:9 gives about
         // 8.9.
-        float num = main.orthographicSize * main.aspect;
+        float halfViewWidth = main.orthographicSize * main.aspect;
         Vector3 position = base.transform.position;
-        position.x = num + main.transform.position.x;
+        position.x = halfViewWidth + main.transform.position.x;
         base.transform.position = position;
     }
 }

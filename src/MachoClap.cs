@@ -93,8 +93,8 @@ public class MachoClap : MonoUpdatable, IAbilityComponent
             readyToClap = true;
         });
         facingRight = playerInfo.isFacingRight;
-        float num = (facingRight ? 1 : (-1));
-        base.transform.localScale = new Vector3(Mathf.Abs(base.transform.localScale.x) * num, base.transform.localScale.y, base.transform.localScale.z);
+        float facingSign = (facingRight ? 1 : (-1));
+        base.transform.localScale = new Vector3(Mathf.Abs(base.transform.localScale.x) * facingSign, base.transform.localScale.y, base.transform.localScale.z);
         // Rotation is reset to upright both on entering and on exiting.
         body.rotation = BoplFixedMath.Fix.Zero;
     }

@@ -26,9 +26,9 @@ public class ScaleBasedOnCameraWidth : MonoBehaviour
 		{
 			float aspect = main.aspect;
 			// Lerp clamps its factor, so at aspect 16:9 with speed 0.7 the factor exceeds 1 and
-			// num is max.
-			float num = Mathf.Lerp(min, max, aspect * scaleSpeed);
-			base.transform.localScale = new Vector3(baseSize + num, base.transform.localScale.y, base.transform.localScale.z);
+			// extraSize is max.
+			float extraSize = Mathf.Lerp(min, max, aspect * scaleSpeed);
+			base.transform.localScale = new Vector3(baseSize + extraSize, base.transform.localScale.y, base.transform.localScale.z);
 		}
 	}
 }

@@ -64,13 +64,13 @@ public class TeleportIndicator : MonoUpdatable, ISpell
 		}
 		for (int i = 0; i < length2; i++)
 		{
-			bool flag = false;
+			bool caughtByBoth = false;
 			for (int j = 0; j < length; j++)
 			{
 				// Things caught in both circles move only once, with the player-side offset.
-				flag |= (indicatorObjectsBuffer[i].instanceId == playerObjectsBuffer[j].instanceId);
+				caughtByBoth |= (indicatorObjectsBuffer[i].instanceId == playerObjectsBuffer[j].instanceId);
 			}
-			if (!flag)
+			if (!caughtByBoth)
 			{
 				this.teleportObject(indicatorObjectsBuffer[i].fixTrans, -diff);
 			}

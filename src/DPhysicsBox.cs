@@ -313,7 +313,7 @@ public class DPhysicsBox : MonoUpdatable, ICollisionCallback, IPhysicsCollider
         Vector2 extents = (Vector2)CalcExtents();
         Vector3 right = transform.right * (float)extents.x;
         Vector3 up = transform.up * (float)extents.y;
-        Vector3 pos = fixTrans == null ? transform.position : transform.position + transform.up * (float)(float)fixTrans.offset.y + transform.right * (float)(float)fixTrans.offset.x;
+        Vector3 pos = fixTrans == null ? transform.position : transform.position + transform.up * (float)fixTrans.offset.y + transform.right * (float)fixTrans.offset.x;
         Vector3 cnr1 = pos + right + up;
         Vector3 cnr2 = pos + right - up;
         Vector3 cnr3 = pos - right + up;

@@ -184,7 +184,7 @@ public class DPhysicsCircle : MonoUpdatable, ICollisionCallback, IPhysicsCollide
         FixTransform fixTrans = this.GetComponent<FixTransform>();
         if (fixTrans != null)
         {
-            Gizmos.DrawWireSphere(transform.position + transform.up * (float)(float)fixTrans.offset.y + transform.right * (float)(float)fixTrans.offset.x, (float)(float)radius);
+            Gizmos.DrawWireSphere(transform.position + transform.up * (float)fixTrans.offset.y + transform.right * (float)fixTrans.offset.x, (float)radius);
         }
     }
 

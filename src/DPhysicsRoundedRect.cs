@@ -184,7 +184,7 @@ public class DPhysicsRoundedRect : MonoUpdatable, ICollisionCallback, IPhysicsCo
 			// SetScale_DPhysicsOnly starts from the compensated size.
 			if (stickyRR != null) {
 				int childCount = base.transform.childCount;
-				float unfixScale = (float)(float)1 / (float)(float)inScale;
+				float unfixScale = (float)1 / (float)inScale;
 				for (int i = 0; i < childCount; i++) {
 					Transform childTrans = base.transform.GetChild(i);
 					if (childTrans.gameObject.layer == lethalTerrainLayer || childTrans.gameObject.layer == nonLethalTerrainLayer || childTrans.gameObject.layer == projectileLayer) {

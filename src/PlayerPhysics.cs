@@ -211,7 +211,7 @@ public class PlayerPhysics : MonoUpdatable
     public void AddGravityFactor()
     {
         // On space levels gravity is halved.
-        Fix g = Constants.isSpaceLevel ? (gravity_modifier * (Fix)(float)0.5f) : gravity_modifier;
+        Fix g = Constants.isSpaceLevel ? (gravity_modifier * (Fix)0.5f) : gravity_modifier;
         body.selfImposedVelocity += Vec2.down * gravity_accel * g;
         Fix a = (gravity_accel * g) / gravity_maxFallSpeed;
         // Drag proportional to vertical velocity. Terminal speed is where the two terms cancel.

@@ -551,11 +551,11 @@ public static class AbilityPrefabs
 	{
 		GameObject go = Transform("Punch", 3, Box());
 		Machoman macho = go.AddComponent<Machoman>();
-		macho.animData = MatchArt.Animations(2, 4, new[] { "transform", "idle", "run", "turn", "land", "runLand", "airLoop", "block", "punch1", "punch2", "punch3", "recovery1", "recovery2", "recovery3" }, "air");
+		macho.animData = MatchArt.Animations(4, 4, new[] { "transform", "idle", "run", "turn", "land", "runLand", "airLoop", "block", "punch1", "punch2", "punch3", "recovery1", "recovery2", "recovery3" }, "air");
 		Serialized.Set(macho, "AbilityCooldowns", new Fix[] { (Fix)0.3f, Fix.One, Fix.One });
-		Serialized.Set(macho, "hitboxesPunch1", new List<RectangleF> { new RectangleF { pos = new Vec2(Fix.One, Fix.Zero) } });
-		Serialized.Set(macho, "hitboxesPunch2", new List<RectangleF> { new RectangleF { pos = new Vec2(Fix.One, Fix.Zero) } });
-		Serialized.Set(macho, "hitboxesPunch3", new List<RectangleF> { new RectangleF { pos = new Vec2(Fix.One, -Fix.One) } });
+		Serialized.Set(macho, "hitboxesPunch1", new List<RectangleF> { new RectangleF { pos = new Vec2(Fix.One, Fix.Zero), size = new Vec2((Fix)1.5f, (Fix)1.5f) } });
+		Serialized.Set(macho, "hitboxesPunch2", new List<RectangleF> { new RectangleF { pos = new Vec2(Fix.One, Fix.Zero), size = new Vec2((Fix)1.5f, (Fix)1.5f) } });
+		Serialized.Set(macho, "hitboxesPunch3", new List<RectangleF> { new RectangleF { pos = new Vec2(Fix.One, -Fix.One), size = new Vec2((Fix)1.5f, (Fix)1.5f) } });
 		Serialized.Set(macho, "punchableThings", (LayerMask)LayerMask.GetMask("Player", "item", "wall"));
 		// Pressed into the platform underfoot lightly enough that a level platform only dips.
 		Serialized.Set(macho, "ConstantDownForce", Fix.One);

@@ -24,7 +24,7 @@ public class Machoman : MonoUpdatable, IAbilityComponent
     /// <summary>
     /// A fixed buffer that holds at most 10 targets per hit.
     /// </summary>
-    Collider2D[] punchedTargets = new Collider2D[10]; // max 10 targets
+    PhysicsParent[] punchedTargets = new PhysicsParent[10]; // max 10 targets
     [SerializeField]
     float downPunchCameraTrauma = 0.3f;
 
@@ -390,13 +390,19 @@ public class Machoman : MonoUpdatable, IAbilityComponent
             // Hitbox offsets are authored for facing right and are mirrored on x when facing left.
             point.x *= (transform.localScale.x < 0) ? -BFix.One : BFix.One;
 
+            Box hitbox = default(Box);
+            hitbox.center = body.position + point;
+            hitbox.right = Vec2.right * hitboxes[i].size.x / 2L;
+            hitbox.up = Vec2.up * hitboxes[i].size.y / 2L;
+            hitbox.inverseExtents = new Vec2(2L / hitboxes[i].size.x, 2L / hitboxes[i].size.y);
+            int hitCount = DetPhysics.Get().CollideBox(hitbox, ref punchedTargets, punchableThings);
 
-            for(int p = 0; p < 0; p++)
+            for(int p = 0; p < hitCount; p++)
             {
                 // Machoman's own hurtbox is skipped, so he never hits himself.
-                if (punchedTargets[p].GetInstanceID() == hurtbox.GetInstanceID()) continue;
+                if (punchedTargets[p].instanceId == hurtbox.gameObject.GetInstanceID()) continue;
 
-                PlayerCollision other = punchedTargets[p].GetComponent<PlayerCollision>();
+                PlayerCollision other = punchedTargets[p].fixTrans.GetComponent<PlayerCollision>();
                 if (other != null)
                 {
                     // it's a player
@@ -404,7 +410,7 @@ public class Machoman : MonoUpdatable, IAbilityComponent
                     continue;
                 }
 
-                BoplBody otherBody = punchedTargets[p].GetComponent<BoplBody>();
+                BoplBody otherBody = punchedTargets[p].fixTrans.GetComponent<BoplBody>();
 
                 if(otherBody != null && otherBody.isActiveAndEnabled)
                 {

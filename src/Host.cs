@@ -316,10 +316,10 @@ public class Host : MonoBehaviour
         {
             //predict where the cursor ends up once the buffered inputs have been applied
             Vec2 estimatedCursor = hostPlayer.CustomAimAbilityPosition;
-            // Replay the buffered joystick directions, newest from index currentDelay down to 0,
-            // to estimate where the cursor will be when this input is applied. The aim is then
-            // taken from that estimated position.
-            for (int i = currentDelay; i >= 0; i--)
+            // Replay the buffered joystick directions, from index currentDelay (at most the
+            // history's last entry) down to 0, to estimate where the cursor will be when this input
+            // is applied. The aim is then taken from that estimated position.
+            for (int i = Math.Min(currentDelay, inputHistory.Length - 1); i >= 0; i--)
             {
                 Vec2 bufferedDirection = Player.InputProfile.inputVectorFromByte(inputHistory[i].input.joystickAngle);
                 estimatedCursor = PlatformTransform.EstimateCursorPosition(estimatedCursor, bufferedDirection);

@@ -481,6 +481,19 @@ public class OnlineTests
 		Assert.DoesNotContain("A client was disconnected, abandoning lobby", TestGame.Log);
 	}
 
+	// At the largest delay the buffer grows to, a keyboard-and-mouse player in platform form still builds its input packet:
+	// the cursor estimate stays inside the input history.
+	[Fact]
+	public void AKeyboardPlayerInPlatformFormBuildsItsPacketAtTheLargestDelay()
+	{
+		TestGame.Start();
+		Launcher.RunFrames(2);
+		UnityEngine.Object.FindObjectOfType<Host>().Init(new List<Client>(), 1, 6, Host.MaxInputDelayBufferSize);
+		GameLobby.isOnlineGame = true;
+		PlayerHandler.Get().SetPlayerList(new List<Player> { new Player(1, 0) { UsesKeyboardAndMouse = true, InPlatformTransform = true } });
+		Host.CurrentInputAsPacket(1, 1, new TimedInputPacket[Host.MaxInputDelayBufferSize]);
+	}
+
 	// A Steam avatar's rows run top first; a texture's row 0 is its bottom row.
 	[Fact]
 	public void AnAvatarKeepsItsRowsTopToBottom()

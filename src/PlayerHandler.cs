@@ -87,13 +87,13 @@ public class PlayerHandler
 	public bool HasAliveTeammate(int playerId)
 	{
 		bool isAnotherPlayerFromSameTeamAlive = false;
-		// Throws if playerId is unknown; the player itself counts, so a living player always
-		// reports a living teammate.
+		// Throws if playerId is unknown; the player itself is skipped, so only another living
+		// player of its team counts.
 		Player player = GetPlayer(playerId);
 
 		for (int i = 0; i < playerList.Count; i++)
 		{
-			isAnotherPlayerFromSameTeamAlive |= (playerList[i].IsAlive && playerList[i].Team == player.Team);
+			isAnotherPlayerFromSameTeamAlive |= (playerList[i].Id != playerId && playerList[i].IsAlive && playerList[i].Team == player.Team);
 		}
 
 		return isAnotherPlayerFromSameTeamAlive;
